@@ -14,11 +14,11 @@ namespace GameCore
         public const int DefaultWindUpTicks = 5;
 
         /// <summary>
-        /// Zero is None and is not a defined attack; the upper bound assumes Fire is the highest
+        /// Zero is None and is not a defined attack; the upper bound assumes BoltCast is the highest
         /// value.
         /// </summary>
         public static bool IsDefined(int value)
-            => value > 0 && value <= (int)AttackAnimation.Fire;
+            => value > 0 && value <= (int)AttackAnimation.BoltCast;
 
         /// <summary>
         /// Any unknown byte becomes None, so it plays no sound and spawns nothing.

@@ -8,7 +8,7 @@ namespace GameCore
         /// <summary>
         /// True for a value a blow can land as.
         /// </summary>
-        public static bool IsDefined(int value) => value >= (int)BlowKind.Normal && value <= (int)BlowKind.Venom;
+        public static bool IsDefined(int value) => value >= (int)BlowKind.Normal && value <= (int)BlowKind.Critical;
 
         /// <summary>An out-of-range byte is read as the common kind.</summary>
         public static BlowKind FromByte(byte value) => IsDefined(value) ? (BlowKind)value : BlowKind.Normal;

@@ -1,32 +1,13 @@
 namespace GameCore;
 
-// Stored as bytes. Append only: every value keeps its byte and its meaning.
-public enum ItemKind : byte
-{
-    Plain = 1,
-    Readable = 2,
-    Quarry = 3,
-    Gear = 4,
-}
-
 public static class ItemKinds
 {
     /// <summary>
     /// Raise this when a kind is appended, or the new value reads as undefined.
     /// </summary>
-    private const byte Highest = (byte)ItemKind.Gear;
+    private const byte Highest = (byte)ItemKind.Readable;
 
     public static bool IsDefined(byte value) => value <= Highest;
-}
-
-// What an item offers in its menu.
-public enum ItemOption : byte
-{
-    Use = 0,
-    Drop = 1,
-    Equip = 2,
-    Eat = 3,
-    Read = 4,
 }
 
 // The menu an item offers: every item says Use and Drop.

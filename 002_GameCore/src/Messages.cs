@@ -161,32 +161,6 @@ public enum ItemOption : byte
     HandOver = 8,
 }
 
-public enum ToolKind : byte
-{
-    None = 0,
-    FishingRod = 1,
-    Pickaxe = 2,
-}
-
-public enum DialogueConditionKind : byte
-{
-    None = 0,
-    HasItem = 1,
-    HasSkillLevel = 2,
-    HasQuestState = 3,
-}
-
-public enum DialogueOutcomeKind : byte
-{
-    None = 0,
-    GrantItem = 1,
-    GrantSkillXp = 2,
-    OpenShop = 3,
-    StartFishing = 4,
-    StartGathering = 5,
-    StartQuest = 6,
-}
-
 /// <summary>
 /// Output of a content parser. Line keeps the source line so errors can be reported there.
 /// </summary>
@@ -679,25 +653,6 @@ public enum SpotPicture : byte
     Rock = 1,
     Vein = 2,
     Emptied = 3,
-}
-
-public enum StatGroup : byte
-{
-    Offence = 0,
-    Defence = 1,
-}
-
-public enum StatId : byte
-{
-    None = 0,
-    Strength = 1,
-    MagicDamage = 2,
-    Accuracy = 3,
-    Defence = 4,
-    Protection = 5,
-    MagicResist = 6,
-    Constitution = 7,
-    Agility = 8,
 }
 
 public struct StationFillMessage

@@ -41,8 +41,7 @@ namespace GameCore
             _options.Clear();
             // They are already with you, so there is nothing left to invite.
             if (!inYourParty) _options.Add(PlayerOption.Invite);
-            _options.Add(PlayerOption.TradeRequest);
-            _options.Add(PlayerOption.DuelRequest);
+            _options.Add(PlayerOption.Trade);
             _options.Add(PlayerOption.Whisper);
         }
 

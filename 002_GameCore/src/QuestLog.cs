@@ -43,6 +43,8 @@ namespace GameCore
     /// </remarks>
     public sealed class QuestLog
     {
+        private readonly Dictionary<int, QuestProgress> _quests;
+
         public QuestLog()
         {
             _quests = new Dictionary<int, QuestProgress>();

@@ -451,7 +451,7 @@ internal sealed class RoamBrain : EntityBrain
             0f,
             forward,
             _yawRadians,
-            Pitch: 0f,
+            pitchRadians: 0f,
             InputButtons.None);
     }
 

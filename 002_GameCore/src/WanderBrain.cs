@@ -346,7 +346,7 @@ internal sealed class WanderBrain : EntityBrain
             0f,
             forward,
             _yawRadians,
-            Pitch: 0f,
+            pitchRadians: 0f,
             InputButtons.None);
     }
 

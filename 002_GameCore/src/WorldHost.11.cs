@@ -626,7 +626,7 @@ namespace GameCore
             {
                 // The peer left while the store was working. If the store had
                 // it checked out, take claim back before anyone forgets.
-                if (result == CheckOutResult.CheckedOut) _asyncStore.BeginCheckIn(characterId, record);
+                if (result == CheckOutResult.Ok) _asyncStore.BeginCheckIn(characterId, record);
                 return;
             }
 
@@ -636,7 +636,7 @@ namespace GameCore
             // nothing stays pending.
             _checkOutTokensByPeer.Remove(peerId);
 
-            if (result != CheckOutResult.CheckedOut)
+            if (result != CheckOutResult.Ok)
             {
                 _transport.Disconnect(peerId, result == CheckOutResult.Banned
                     ? RefusalReason.Banned

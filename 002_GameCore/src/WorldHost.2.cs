@@ -352,10 +352,10 @@ namespace GameCore {
             // Which abilities are armed for the next blow, so the client can show them.
             _armedScratch.Clear();
             if (peer.PendingCritical) {
-                _armedScratch.Add((byte)Ability.Wave);
+                _armedScratch.Add((byte)AbilityId.EmpowerNextBlow);
             }
             if (peer.PendingSiphon) {
-                _armedScratch.Add((byte)Ability.Siphon);
+                _armedScratch.Add((byte)AbilityId.SiphonNextBlow);
             }
             _transport.SendNextBlow(peer.PeerId, new NextBlowMessage {
                 Ticks = ticks > ushort.MaxValue ? ushort.MaxValue : (ushort)ticks,

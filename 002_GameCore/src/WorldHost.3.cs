@@ -440,7 +440,7 @@ namespace GameCore
             _world.SetState(peer.CharacterId, StandAtSpawn(fallen.Yaw));
 
             // Save first; if the save does not land, put the stacks back where they were.
-            if (!Flushes.Landed(Save(peer, cleanExit: false)))
+            if (!Flushes.Landed(Save(peer, checkIn: false)))
             {
                 // Each stack goes back into the slot it came out of, so the pack reads exactly as
                 // it did before the death.
@@ -462,7 +462,7 @@ namespace GameCore
             {
                 ItemStack stack = _deathDropScratch[i].Stack;
                 _groundItems.Drop(in stack, wasAt, ownerCharacterId: peer.CharacterId,
-                    partyId: 0, _world.Tick);
+                    ownerPartyId: 0, _world.Tick);
             }
             _deathDropScratch.Clear();
 
@@ -501,7 +501,7 @@ namespace GameCore
             int partyId = 0;
             if (_parties.TryGetForCharacter(killerCharacterId, out Party union))
             {
-                if (union.LootMode == LootMode.Shared)
+                if (union.LootMode == PartyLootMode.FreeForAll)
                 {
                     // In shared mode the party id rides on each stack, and the killer stays the
                     // owner.

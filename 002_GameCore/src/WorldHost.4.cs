@@ -785,7 +785,7 @@ namespace GameCore
             peer.CatchItemId = 0; peer.CatchQuantity = 0;
             peer.Fight = null;
             peer.FishSentTick = 0;
-            SendFishing(peer, InteractionEnd.Ongoing); // pole in hand
+            SendFishing(peer, InteractionEnd.None); // pole in hand
             if (changedRod) BroadcastAppearance(peer);
         }
 
@@ -801,7 +801,7 @@ namespace GameCore
             {
                 case FishingPhase.Bite:
                     BeginBite(peer);
-                    SendFishing(peer, InteractionEnd.Ongoing);
+                    SendFishing(peer, InteractionEnd.None);
                     break;
 
                 case FishingPhase.Take:
