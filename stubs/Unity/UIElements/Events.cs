@@ -1,0 +1,312 @@
+// Stand-in for the Unity engine (UI Toolkit events): callbacks registered per event type and
+// phase, dispatched by SendEvent with trickle-down and bubbling. Only what the client calls.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public delegate void EventCallback<in TEventType>(TEventType evt);
+
+    public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
+
+    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 4 }
+
+    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
+
+    public interface IEventHandler
+    {
+        void SendEvent(EventBase e);
+    }
+
+    public abstract class EventBase : IDisposable
+    {
+        public IEventHandler target { get; set; }
+        public IEventHandler currentTarget { get; internal set; }
+        public PropagationPhase propagationPhase { get; internal set; }
+        public bool isPropagationStopped { get; private set; }
+        public bool isImmediatePropagationStopped { get; private set; }
+
+        public void StopPropagation() { isPropagationStopped = true; }
+        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
+        public void Dispose() { }
+
+        /// <summary>Set by the first Clickable to act on the event, so clickables further up leave it (Unity's stops the press).</summary>
+        internal bool ClickableHandled;
+
+        internal virtual bool Bubbles => true;
+        internal virtual bool TricklesDown => true;
+    }
+
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
+    {
+        public static T GetPooled() { return new T(); }
+    }
+
+    /// <summary>Holds the callbacks of one element; Unity's base of every element.</summary>
+    public abstract class CallbackEventHandler : IEventHandler
+    {
+        private sealed class Entry
+        {
+            public Type Type;
+            public Delegate Original;
+            public Action<EventBase> Invoke;
+            public TrickleDown Phase;
+        }
+
+        private List<Entry> _callbacks;
+
+        public void RegisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
+            where TEventType : EventBase<TEventType>, new()
+        {
+            if (callback == null) return;
+            _callbacks ??= new List<Entry>();
+            foreach (var e in _callbacks)
+            {
+                if (e.Type == typeof(TEventType) && e.Phase == useTrickleDown && Equals(e.Original, callback)) return;
+            }
+            _callbacks.Add(new Entry { Type = typeof(TEventType), Original = callback, Phase = useTrickleDown, Invoke = evt => callback((TEventType)evt) });
+        }
+
+        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
+            where TEventType : EventBase<TEventType>, new()
+        {
+            _callbacks?.RemoveAll(e => e.Type == typeof(TEventType) && e.Phase == useTrickleDown && Equals(e.Original, callback));
+        }
+
+        public abstract void SendEvent(EventBase e);
+
+        internal void InvokeCallbacks(EventBase evt, TrickleDown phase)
+        {
+            if (_callbacks == null) return;
+            var type = evt.GetType();
+            foreach (var e in _callbacks.ToArray())
+            {
+                if (e.Type != type || e.Phase != phase) continue;
+                e.Invoke(evt);
+                if (evt.isImmediatePropagationStopped) return;
+            }
+        }
+    }
+
+    public interface INotifyValueChanged<T>
+    {
+        T value { get; set; }
+        void SetValueWithoutNotify(T newValue);
+    }
+
+    public static class NotifyValueChangedExtensions
+    {
+        public static bool RegisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
+        {
+            if (control is not CallbackEventHandler handler) return false;
+            handler.RegisterCallback(callback);
+            return true;
+        }
+
+        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
+        {
+            if (control is not CallbackEventHandler handler) return false;
+            handler.UnregisterCallback(callback);
+            return true;
+        }
+    }
+
+    public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
+    {
+        public T previousValue { get; protected set; }
+        public T newValue { get; protected set; }
+
+        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
+        {
+            return new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
+        }
+    }
+
+    // ---------------------------------------------------------------- pointer and mouse
+
+    public interface IPointerEvent
+    {
+        int pointerId { get; }
+        int button { get; }
+        Vector3 position { get; }
+        Vector3 localPosition { get; }
+    }
+
+    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    {
+        public int pointerId { get; internal set; }
+        public int button { get; internal set; }
+        public int clickCount { get; internal set; }
+        public Vector3 position { get; internal set; }
+        public Vector3 localPosition { get; internal set; }
+
+        public static T GetPooled(Vector3 position, int button = 0, int pointerId = 0)
+        {
+            return new T { position = position, localPosition = position, button = button, pointerId = pointerId, clickCount = 1 };
+        }
+    }
+
+    public class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
+    public class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
+    public class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
+    public class ClickEvent : PointerEventBase<ClickEvent> { }
+
+    public class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
+    {
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    public class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
+    {
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
+    {
+        public int button { get; internal set; }
+        public Vector2 mousePosition { get; internal set; }
+        public Vector2 localMousePosition { get; internal set; }
+    }
+
+    public class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
+    {
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    public class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent>
+    {
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    // ---------------------------------------------------------------- keyboard, focus, navigation
+
+    public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
+    {
+        public KeyCode keyCode { get; internal set; }
+        public char character { get; internal set; }
+
+        public static T GetPooled(char c, KeyCode keyCode)
+        {
+            return new T { character = c, keyCode = keyCode };
+        }
+    }
+
+    public class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
+    public class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
+
+    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
+    {
+        public Focusable relatedTarget { get; internal set; }
+    }
+
+    public class FocusInEvent : FocusEventBase<FocusInEvent> { }
+    public class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
+
+    public abstract class NavigationEventBase<T> : EventBase<T> where T : NavigationEventBase<T>, new() { }
+    public class NavigationSubmitEvent : NavigationEventBase<NavigationSubmitEvent> { }
+    public class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent> { }
+
+    // ---------------------------------------------------------------- layout and style (never sent: no layout)
+
+    public class GeometryChangedEvent : EventBase<GeometryChangedEvent>
+    {
+        public Rect oldRect { get; internal set; }
+        public Rect newRect { get; internal set; }
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    public class CustomStyleResolvedEvent : EventBase<CustomStyleResolvedEvent>
+    {
+        internal override bool Bubbles => false;
+        internal override bool TricklesDown => false;
+    }
+
+    // ---------------------------------------------------------------- pointer capture and manipulators
+
+    public static class PointerCaptureHelper
+    {
+        private static readonly Dictionary<int, IEventHandler> Captures = new Dictionary<int, IEventHandler>();
+
+        public static bool HasPointerCapture(this IEventHandler handler, int pointerId)
+        {
+            return Captures.TryGetValue(pointerId, out var h) && ReferenceEquals(h, handler);
+        }
+
+        public static void CapturePointer(this IEventHandler handler, int pointerId)
+        {
+            Captures[pointerId] = handler;
+        }
+
+        public static void ReleasePointer(this IEventHandler handler, int pointerId)
+        {
+            if (HasPointerCapture(handler, pointerId)) Captures.Remove(pointerId);
+        }
+
+        internal static IEventHandler GetCapturingElement(int pointerId)
+        {
+            return Captures.TryGetValue(pointerId, out var h) ? h : null;
+        }
+    }
+
+    public interface IManipulator
+    {
+        VisualElement target { get; set; }
+    }
+
+    /// <summary>Calls its handler when its element is clicked (a ClickEvent) or submitted.</summary>
+    public class Clickable : IManipulator
+    {
+        private VisualElement _target;
+
+        public Clickable(Action handler) { clicked += handler; }
+
+        public event Action clicked;
+
+        public VisualElement target
+        {
+            get => _target;
+            set
+            {
+                if (_target != null)
+                {
+                    _target.UnregisterCallback<ClickEvent>(OnClick);
+                    _target.UnregisterCallback<NavigationSubmitEvent>(OnSubmit);
+                }
+                _target = value;
+                if (_target != null)
+                {
+                    _target.RegisterCallback<ClickEvent>(OnClick);
+                    _target.RegisterCallback<NavigationSubmitEvent>(OnSubmit);
+                }
+            }
+        }
+
+        private void OnClick(ClickEvent evt) { Invoke(evt); }
+        private void OnSubmit(NavigationSubmitEvent evt) { Invoke(evt); }
+
+        private void Invoke(EventBase evt)
+        {
+            if (evt.ClickableHandled || _target == null || !_target.enabledInHierarchy) return;
+            evt.ClickableHandled = true;
+            clicked?.Invoke();
+        }
+    }
+
+    public static class VisualElementExtensions
+    {
+        public static void AddManipulator(this VisualElement ele, IManipulator manipulator)
+        {
+            if (manipulator != null) manipulator.target = ele;
+        }
+
+        public static void RemoveManipulator(this VisualElement ele, IManipulator manipulator)
+        {
+            if (manipulator != null && manipulator.target == ele) manipulator.target = null;
+        }
+    }
+}

@@ -1,0 +1,450 @@
+// Stand-in for the Unity engine (UI Toolkit element tree): hierarchy, names and classes, queries,
+// inline style, enabled state, focus, event dispatch and the scheduler. No layout is computed.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.UIElements
+{
+    public class Focusable : CallbackEventHandler
+    {
+        public bool focusable { get; set; }
+        public int tabIndex { get; set; }
+
+        public virtual void Focus() { }
+        public virtual void Blur() { }
+
+        public override void SendEvent(EventBase e) { }
+    }
+
+    public interface IPanel
+    {
+        VisualElement visualTree { get; }
+        Focusable focusedElement { get; }
+    }
+
+    internal sealed class Panel : IPanel
+    {
+        public Panel(VisualElement root) { visualTree = root; root.OwnPanel = this; }
+        public VisualElement visualTree { get; }
+        public Focusable focusedElement => VisualElement.Focused;
+    }
+
+    public static class RuntimePanelUtils
+    {
+        /// <summary>Panel space is screen space with y running down from the top (scale 1).</summary>
+        public static Vector2 ScreenToPanel(IPanel panel, Vector2 screenPosition)
+        {
+            return new Vector2(screenPosition.x, Screen.height - screenPosition.y);
+        }
+    }
+
+    public class VisualElement : Focusable
+    {
+        private readonly List<VisualElement> _children = new List<VisualElement>();
+        private readonly List<string> _classes = new List<string>();
+        private readonly List<StyleSheet> _sheets = new List<StyleSheet>();
+        private readonly InlineStyle _style = new InlineStyle();
+        private VisualElement _parent;
+        private ResolvedStyle _resolved;
+
+        internal IPanel OwnPanel;
+        internal static VisualElement Focused;
+
+        public VisualElement() { }
+
+        public string name { get; set; }
+        public object userData { get; set; }
+        public string tooltip { get; set; }
+        public PickingMode pickingMode { get; set; }
+
+        public IStyle style => _style;
+        public IResolvedStyle resolvedStyle => _resolved ??= new ResolvedStyle(this);
+        public ICustomStyle customStyle => NoCustomStyle.Instance;
+        public VisualElementStyleSheetSet styleSheets => new VisualElementStyleSheetSet(_sheets);
+
+        public Action<MeshGenerationContext> generateVisualContent { get; set; }
+        public void MarkDirtyRepaint() { }
+
+        public bool visible
+        {
+            get => resolvedStyle.visibility == Visibility.Visible;
+            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
+        }
+
+        public bool enabledSelf { get; private set; } = true;
+
+        public bool enabledInHierarchy
+        {
+            get
+            {
+                for (var e = this; e != null; e = e._parent) { if (!e.enabledSelf) return false; }
+                return true;
+            }
+        }
+
+        public void SetEnabled(bool value) { enabledSelf = value; }
+
+        /// <summary>Not laid out: the inline left/top/width/height in pixels, zero where unset.</summary>
+        public Rect layout => new Rect(_style.left.Pixels ?? 0f, _style.top.Pixels ?? 0f, _style.width.Pixels ?? 0f, _style.height.Pixels ?? 0f);
+
+        public Rect worldBound
+        {
+            get
+            {
+                var r = layout;
+                float x = r.x, y = r.y;
+                for (var p = _parent; p != null; p = p._parent) { var l = p.layout; x += l.x; y += l.y; }
+                return new Rect(x, y, r.width, r.height);
+            }
+        }
+
+        public IPanel panel
+        {
+            get
+            {
+                var e = this;
+                while (e._parent != null) e = e._parent;
+                return e.OwnPanel;
+            }
+        }
+
+        // ------------------------------------------------------------ hierarchy
+
+        public VisualElement parent => _parent;
+        public virtual VisualElement contentContainer => this;
+
+        public int childCount => contentContainer == this ? _children.Count : contentContainer.childCount;
+
+        public VisualElement this[int key] => contentContainer == this ? _children[key] : contentContainer[key];
+
+        public VisualElement ElementAt(int index) { return this[index]; }
+
+        public int IndexOf(VisualElement element) { return contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element); }
+
+        public IEnumerable<VisualElement> Children() { return (contentContainer == this ? _children : contentContainer._children).ToArray(); }
+
+        public void Add(VisualElement child)
+        {
+            if (contentContainer != this) { contentContainer.Add(child); return; }
+            HierarchyInsert(_children.Count, child);
+        }
+
+        public void Insert(int index, VisualElement element)
+        {
+            if (contentContainer != this) { contentContainer.Insert(index, element); return; }
+            HierarchyInsert(index, element);
+        }
+
+        public void Remove(VisualElement element)
+        {
+            if (contentContainer != this) { contentContainer.Remove(element); return; }
+            if (element == null || element._parent != this) throw new ArgumentException("This VisualElement is not my child");
+            HierarchyRemove(element);
+        }
+
+        public void RemoveAt(int index)
+        {
+            if (contentContainer != this) { contentContainer.RemoveAt(index); return; }
+            HierarchyRemove(_children[index]);
+        }
+
+        public void Clear()
+        {
+            if (contentContainer != this) { contentContainer.Clear(); return; }
+            foreach (var c in _children.ToArray()) HierarchyRemove(c);
+        }
+
+        public void RemoveFromHierarchy()
+        {
+            _parent?.HierarchyRemove(this);
+        }
+
+        public void BringToFront()
+        {
+            if (_parent == null) return;
+            _parent._children.Remove(this);
+            _parent._children.Add(this);
+        }
+
+        public void SendToBack()
+        {
+            if (_parent == null) return;
+            _parent._children.Remove(this);
+            _parent._children.Insert(0, this);
+        }
+
+        /// <summary>True when child is this element's descendant.</summary>
+        public bool Contains(VisualElement child)
+        {
+            for (var e = child; e != null; e = e._parent) { if (e._parent == this) return true; }
+            return false;
+        }
+
+        /// <summary>Adds to this element itself, whatever its contentContainer (Unity's hierarchy.Add).</summary>
+        internal void HierarchyInsert(int index, VisualElement child)
+        {
+            if (child == null) throw new ArgumentNullException(nameof(child));
+            if (child._parent == this)
+            {
+                var at = _children.IndexOf(child);
+                _children.RemoveAt(at);
+                if (at < index) index--;
+            }
+            else
+            {
+                child.RemoveFromHierarchy();
+            }
+            _children.Insert(index, child);
+            child._parent = this;
+        }
+
+        internal void HierarchyRemove(VisualElement child)
+        {
+            if (Focused != null && (Focused == child || child.Contains(Focused))) Focused.Blur();
+            _children.Remove(child);
+            child._parent = null;
+        }
+
+        internal List<VisualElement> HierarchyChildren => _children;
+
+        // ------------------------------------------------------------ classes
+
+        public void AddToClassList(string className)
+        {
+            if (!string.IsNullOrEmpty(className) && !_classes.Contains(className)) _classes.Add(className);
+        }
+
+        public void RemoveFromClassList(string className) { _classes.Remove(className); }
+        public void ClearClassList() { _classes.Clear(); }
+        public bool ClassListContains(string cls) { return _classes.Contains(cls); }
+        public IEnumerable<string> GetClasses() { return _classes.ToArray(); }
+
+        public void EnableInClassList(string className, bool enable)
+        {
+            if (enable) AddToClassList(className); else RemoveFromClassList(className);
+        }
+
+        public void ToggleInClassList(string className)
+        {
+            EnableInClassList(className, !ClassListContains(className));
+        }
+
+        // ------------------------------------------------------------ focus
+
+        public bool canGrabFocus => focusable && enabledInHierarchy && panel != null;
+
+        public override void Focus()
+        {
+            if (!canGrabFocus || Focused == this) return;
+            var old = Focused;
+            Focused = this;
+            old?.SendEvent(new FocusOutEvent { relatedTarget = this });
+            SendEvent(new FocusInEvent { relatedTarget = old });
+        }
+
+        public override void Blur()
+        {
+            if (Focused != this) return;
+            Focused = null;
+            SendEvent(new FocusOutEvent());
+        }
+
+        // ------------------------------------------------------------ events
+
+        /// <summary>Trickles down from the root, runs the target's callbacks, then bubbles up.</summary>
+        public override void SendEvent(EventBase e)
+        {
+            if (e == null) return;
+            e.target ??= this;
+            var path = new List<VisualElement>();
+            for (var p = _parent; p != null; p = p._parent) path.Add(p);
+
+            if (e.TricklesDown)
+            {
+                e.propagationPhase = PropagationPhase.TrickleDown;
+                for (int i = path.Count - 1; i >= 0; i--)
+                {
+                    e.currentTarget = path[i];
+                    path[i].InvokeCallbacks(e, TrickleDown.TrickleDown);
+                    if (e.isPropagationStopped) return;
+                }
+            }
+
+            e.propagationPhase = PropagationPhase.AtTarget;
+            e.currentTarget = this;
+            InvokeCallbacks(e, TrickleDown.TrickleDown);
+            if (!e.isImmediatePropagationStopped) InvokeCallbacks(e, TrickleDown.NoTrickleDown);
+            if (e.isPropagationStopped) return;
+
+            if (e.Bubbles)
+            {
+                e.propagationPhase = PropagationPhase.BubbleUp;
+                foreach (var p in path)
+                {
+                    e.currentTarget = p;
+                    p.InvokeCallbacks(e, TrickleDown.NoTrickleDown);
+                    if (e.isPropagationStopped) return;
+                }
+            }
+        }
+
+        // ------------------------------------------------------------ scheduler
+
+        public IVisualElementScheduler schedule => new Scheduler(this);
+
+        private static readonly List<ScheduledItem> Scheduled = new List<ScheduledItem>();
+
+        private static long NowMs => (long)(Time.unscaledTime * 1000f);
+
+        /// <summary>Runs the scheduled items that are due; the host calls this once a frame.</summary>
+        public static void RunScheduled()
+        {
+            long now = NowMs;
+            foreach (var item in Scheduled.ToArray())
+            {
+                if (!item.isActive) { Scheduled.Remove(item); continue; }
+                if (item.element.panel == null) continue;
+                if (item.until != null && item.until()) { item.Pause(); Scheduled.Remove(item); continue; }
+                long due = item.lastRun < 0 ? item.start + item.delay : item.lastRun + item.interval;
+                if (now < due) continue;
+                item.lastRun = now;
+                item.action(new TimerState { start = item.start, now = now });
+                if (item.interval <= 0) { item.isActive = false; Scheduled.Remove(item); }
+            }
+        }
+
+        private sealed class Scheduler : IVisualElementScheduler
+        {
+            private readonly VisualElement _element;
+            public Scheduler(VisualElement element) { _element = element; }
+
+            public IVisualElementScheduledItem Execute(Action updateEvent) { return Execute(_ => updateEvent()); }
+
+            public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent)
+            {
+                var item = new ScheduledItem { element = _element, action = timerUpdateEvent, start = NowMs };
+                item.Resume();
+                return item;
+            }
+        }
+
+        private sealed class ScheduledItem : IVisualElementScheduledItem
+        {
+            public VisualElement element { get; set; }
+            public Action<TimerState> action;
+            public Func<bool> until;
+            public long start, delay, interval, lastRun = -1;
+            public bool isActive { get; set; }
+
+            public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
+            public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
+            public IVisualElementScheduledItem Until(Func<bool> stopCondition) { until = stopCondition; return this; }
+            public void ExecuteLater(long delayMs) { start = NowMs; delay = delayMs; lastRun = -1; Resume(); }
+            public void Pause() { isActive = false; }
+
+            public void Resume()
+            {
+                isActive = true;
+                if (!Scheduled.Contains(this)) Scheduled.Add(this);
+            }
+        }
+    }
+
+    public struct TimerState
+    {
+        public long start { get; set; }
+        public long now { get; set; }
+        public long deltaTime => now - start;
+    }
+
+    public interface IVisualElementScheduler
+    {
+        IVisualElementScheduledItem Execute(Action updateEvent);
+        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
+    }
+
+    public interface IVisualElementScheduledItem
+    {
+        VisualElement element { get; }
+        bool isActive { get; }
+        IVisualElementScheduledItem StartingIn(long delayMs);
+        IVisualElementScheduledItem Every(long intervalMs);
+        IVisualElementScheduledItem Until(Func<bool> stopCondition);
+        void ExecuteLater(long delayMs);
+        void Pause();
+        void Resume();
+    }
+
+    // ---------------------------------------------------------------- queries
+
+    public static class UQueryExtensions
+    {
+        public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        {
+            return Find<T>(e, name, className, null);
+        }
+
+        public static VisualElement Q(this VisualElement e, string name = null, string className = null)
+        {
+            return Find<VisualElement>(e, name, className, null);
+        }
+
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
+        {
+            return new UQueryBuilder<T>(e, name, className);
+        }
+
+        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null)
+        {
+            return new UQueryBuilder<VisualElement>(e, name, className);
+        }
+
+        /// <summary>Depth-first, the root included; collects into all when given, else returns the first match.</summary>
+        internal static T Find<T>(VisualElement e, string name, string className, List<T> all) where T : VisualElement
+        {
+            if (e == null) return null;
+            if (e is T t && (name == null || e.name == name) && (className == null || e.ClassListContains(className)))
+            {
+                if (all == null) return t;
+                all.Add(t);
+            }
+            foreach (var c in e.HierarchyChildren)
+            {
+                var found = Find(c, name, className, all);
+                if (found != null) return found;
+            }
+            return null;
+        }
+    }
+
+    public struct UQueryBuilder<T> where T : VisualElement
+    {
+        private readonly VisualElement _root;
+        private readonly string _name;
+        private readonly string _className;
+
+        public UQueryBuilder(VisualElement root, string name, string className)
+        {
+            _root = root;
+            _name = name;
+            _className = className;
+        }
+
+        public List<T> ToList()
+        {
+            var all = new List<T>();
+            UQueryExtensions.Find(_root, _name, _className, all);
+            return all;
+        }
+
+        public void ToList(List<T> results) { results.AddRange(ToList()); }
+        public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
+        public T First() { return UQueryExtensions.Find<T>(_root, _name, _className, null); }
+
+        public T Last()
+        {
+            var all = ToList();
+            return all.Count == 0 ? null : all[all.Count - 1];
+        }
+    }
+}
