@@ -314,6 +314,7 @@ namespace UnityEngine
             RunStarts();
             SendToRunning("Update");
             RunCoroutines();
+            UnityEngine.UIElements.VisualElement.RunScheduled();
             SendToRunning("LateUpdate");
             Application.RaiseBeforeRender();
             GUI.BeginFrame();
