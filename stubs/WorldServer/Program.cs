@@ -8,7 +8,8 @@ using GameCore;
 using WorldServer;
 
 int port = 9050;
-string secret = Environment.GetEnvironmentVariable("GAME_TICKET_SECRET");
+// The account service stand-in's default secret, so the two agree out of the box; --secret "" takes bare names.
+string secret = Environment.GetEnvironmentVariable("GAME_TICKET_SECRET") ?? "dev-secret";
 string contentPath = null;
 for (int i = 0; i + 1 < args.Length; i += 2)
 {
