@@ -77,7 +77,7 @@ namespace GameClient
             var prefab = PrefabFor(ability);
             // Without prefab art, only the back shot has a fallback. Any other ability is silently
             // skipped.
-            if (prefab is null && ability != AbilityId.BackShot) return;
+            if (prefab is null && ability != AbilityId.ArcaneBackshots) return;
 
             // A target that cannot be resolved this frame gets no strike, and the message is
             // already consumed.

@@ -288,7 +288,7 @@ namespace GameClient
         public void Swing(AttackAnimation animation)
         {
             // Empty is treated as no swing, so it never fires the trigger.
-            if (_animator == null || animation == AttackAnimation.Empty || !_hasAttack) return;
+            if (_animator == null || animation == AttackAnimation.None || !_hasAttack) return;
             // The id is written before the trigger so the transition the trigger fires already
             // sees the right clip id.
             if (_hasAttackId) _animator.SetInteger(AttackIdParameterId, (int)animation);
@@ -305,7 +305,7 @@ namespace GameClient
 
         public void Emote(EmoteId emote)
         {
-            if (_animator == null || emote == EmoteId.Empty || !_hasEmote) return;
+            if (_animator == null || emote == EmoteId.None || !_hasEmote) return;
             // The emote id is narrowed through byte before being written as an int.
             if (_hasEmoteId) _animator.SetInteger(EmoteIdParameterId, (byte)emote);
             _animator.SetTrigger(EmoteTriggerId);

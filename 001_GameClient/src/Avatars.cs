@@ -126,7 +126,7 @@ namespace GameClient
             BodyType engineType = default;
             // Only a prefab key that maps back to a BodyType yields a body type; any other key
             // passes null to BodyPieces.Attach.
-            BodyType? body = GameCore.BodyTypes.TryFromPrefabPath(known.Def.PrefabKey, ref engineType)
+            BodyType? body = GameCore.BodyTypes.TryFromPrefabPath(known.Def.PrefabKey, out engineType)
                 ? (BodyType?)engineType : null;
             BodyPieces pieces = BodyPieces.Attach(avatar, body);
             if (pieces != null)

@@ -514,8 +514,8 @@ namespace GameClient
         {
             var entities = ResolveEntities();
             EntityTable.Known known = default;
-            if (entities != null && _session.Banker.Kind == TargetKind.Npc
-                && entities.Table.TryGet(_session.Banker.Id, ref known)
+            if (entities != null && _session.Banker.Kind == TargetKind.Entity
+                && entities.Table.TryGet(_session.Banker.Id, out known)
                 && !string.IsNullOrEmpty(known.DisplayName))
                 return known.DisplayName + " — Bank";
             return "Bank";
@@ -528,8 +528,8 @@ namespace GameClient
             // A refusal from the server beats the hover and hint, and is styled as an alert.
             var alert = _session.LastEnd switch
             {
-                BankEnd.NotAllowed => "You cannot move that.",
-                BankEnd.NoSpace => "There was no room for that.",
+                BankEnd.Unavailable => "You cannot move that.",
+                BankEnd.Full => "There was no room for that.",
                 _ => string.Empty,
             };
             bool wins = alert.Length > 0;

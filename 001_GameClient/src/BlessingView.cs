@@ -114,7 +114,7 @@ namespace GameClient
             // drawn.
             BlessingMessage message = default;
 
-            while (client.TryDequeueBlessing(ref message))
+            while (client.TryDequeueBlessing(out message))
             {
                 // A new or moved blessing clears old motes at once, so none linger at the previous
                 // spot; a switch-off keeps them to fade out.

@@ -106,7 +106,7 @@ namespace GameClient
 
             // Only the spot's yaw is kept, quantized the same way as input angles, so every peer
             // derives an identical facing.
-            float yaw = InputCommand.QuantizeAngle(spot.eulerAngles.y * Mathf.Deg2Rad);
+            ushort yaw = InputCommand.QuantizeAngle(spot.eulerAngles.y * Mathf.Deg2Rad);
 
             return new CampChestSpot(chest.Id, position, yaw);
         }

@@ -7,7 +7,7 @@ namespace GameClient
     /// <summary>
     /// What a camp chest pays.
     ///
-    /// It is an <see cref="EntityBehaviour.Container"/> entity. Its Open and Look verbs
+    /// It is an <see cref="EntityBehaviour.Idle"/> entity. Its Open and Look verbs
     /// are supplied in front of whatever other options the asset carries. What is in it
     /// comes from drop rows like a creature's; every row rolls on its own for each share.
     ///
@@ -27,11 +27,11 @@ namespace GameClient
         /// </summary>
         private static readonly InteractionOption[] ChestVerbs =
         {
-            new InteractionOption(InteractionKind.Container, "Open", 140, InteractionAction.Open, 2),
-            new InteractionOption(InteractionKind.Look, "Look", 380, InteractionAction.Describe, 0),
+            InteractionOption.Open,
+            InteractionOption.Examine,
         };
 
-        public override EntityBehaviour Behaviour => EntityBehaviour.Container;
+        public override EntityBehaviour Behaviour => EntityBehaviour.Idle;
 
         public override IReadOnlyList<InteractionOption> Options
         {
@@ -55,7 +55,7 @@ namespace GameClient
         public override EntityDef ToCoreDef()
         {
             return new EntityDef(
-                Id, Key, DisplayName, PrefabKey, OptionArray(), EntityBehaviour.Container,
+                Id, Key, DisplayName, PrefabKey, OptionArray(), EntityBehaviour.Idle,
                 Body, DialogueId, Combat, RespawnTicks, Appearance, BillboardKey,
                 BuildTable(contents));
         }

@@ -206,7 +206,7 @@ namespace GameClient
                 // Only a transition out of Disconnected or Failed starts the hold; _settled keeps
                 // its default until a non-Connecting status is seen, so repeated Connecting frames
                 // during one attempt never restart it.
-                if (_phase == Phase.Idle && (_settled == WorldSession.Status.Disconnected
+                if (_phase == Phase.Idle && (_settled == WorldSession.Status.Offline
                     || _settled == WorldSession.Status.Failed))
                 {
                     _phase = Phase.Holding;

@@ -579,7 +579,7 @@ namespace GameClient
             {
                 case ChatTab.Party: return ChatChannel.Party;
                 case ChatTab.Whispers: target = _log.WhisperPartner; return ChatChannel.Whisper;
-                default: return ChatChannel.General;
+                default: return ChatChannel.World;
             }
         }
 
@@ -616,7 +616,7 @@ namespace GameClient
             string body = ChatCommands.StripChannel(text, out ChatChannel channel);
 
             // An unprefixed line follows the tab.
-            if (channel == ChatChannel.General)
+            if (channel == ChatChannel.World)
             {
                 switch (_tab)
                 {
@@ -639,7 +639,7 @@ namespace GameClient
             {
                 case ChatCommandKind.Invite: Invite(client, argument); break;
                 case ChatCommandKind.Leave: client.SendPartyAction(PartyAction.Leave, 0); break;
-                case ChatCommandKind.Minimap:
+                case ChatCommandKind.Gear:
                     _runner.GetComponent<GearMenuPanel>()?.Toggle();
                     break;
             }

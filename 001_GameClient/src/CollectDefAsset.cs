@@ -21,10 +21,10 @@ namespace GameClient
         public override IReadOnlyList<InteractionOption> Options => DeliverOnly;
 
         /// <summary>
-        /// Which skill's quarry it takes — <c>SkillId.NONE</c> for the one that takes anything.
+        /// Which skill's quarry it takes — <c>SkillId.None</c> for the one that takes anything.
         /// </summary>
         [Tooltip("Which skill's quarry this will take. NONE means it takes anything — note that is the opposite of what an empty field usually means here, and it is deliberate: an unfilled crate should be one that works, not one that silently refuses everybody. Anything else means it takes only items authored to train that skill, so a fishmonger will not accept your ore.")]
-        [SerializeField] private SkillId accepts = SkillId.NONE;
+        [SerializeField] private SkillId accepts = SkillId.None;
 
         /// <summary>
         /// NONE takes anything; any other skill restricts delivery to items authored for that

@@ -251,7 +251,7 @@ namespace GameClient
             var hitClip = HitClip(blow.Animation);
             switch (blow.Kind)
             {
-                case BlowKind.Glance:
+                case BlowKind.Glancing:
                     Play(hitClip, volume * GlanceVolume);
                     Play(_glance, volume * GlanceVolume);
                     break;
@@ -289,7 +289,7 @@ namespace GameClient
         /// <summary>An ability is heard when it lands, and a leap when it touches down.</summary>
         private void HearLanding(AbilityId ability)
         {
-            if (ability == AbilityId.InstantLeap)
+            if (ability == AbilityId.Leap)
             {
                 // The leap is not played here; it is armed, and WatchLeap plays it once the
                 // predicted state lands.
@@ -355,7 +355,7 @@ namespace GameClient
                 _leapArmed = false;
                 // A landing that is neither on ground nor in water ends the watch without any
                 // sound.
-                if (state.OnGround || state.Swimming) Play(AbilityClip(AbilityId.InstantLeap));
+                if (state.OnGround || state.Swimming) Play(AbilityClip(AbilityId.Leap));
                 return;
             }
 
@@ -408,20 +408,20 @@ namespace GameClient
         /// <summary>The swing's own clip, the slash's when it has none, and none for a spellcast.</summary>
         private static AudioClip SwingClip(AttackAnimation animation)
         {
-            if (animation == AttackAnimation.Spellcast) return null;
+            if (animation == AttackAnimation.BoltCast) return null;
             var specific = Derived(AttackAnimations.SoundPath(animation));
             // A Slash with no clip returns null at once rather than looking up the same path a
             // second time.
-            if (specific != null || animation == AttackAnimation.Slash) return specific;
-            return Derived(AttackAnimations.SoundPath(AttackAnimation.Slash));
+            if (specific != null || animation == AttackAnimation.Swing) return specific;
+            return Derived(AttackAnimations.SoundPath(AttackAnimation.Swing));
         }
 
         /// <summary>The strike's own landing, then the slash's when that one has none, then the plain hit.</summary>
         private AudioClip HitClip(AttackAnimation animation)
         {
             var specific = Derived(AttackAnimations.HitSoundPath(animation));
-            if (specific == null && animation != AttackAnimation.Slash)
-                specific = Derived(AttackAnimations.HitSoundPath(AttackAnimation.Slash));
+            if (specific == null && animation != AttackAnimation.Swing)
+                specific = Derived(AttackAnimations.HitSoundPath(AttackAnimation.Swing));
             return specific != null ? specific : _hit;
         }
 
@@ -447,7 +447,7 @@ namespace GameClient
         {
             var client = _runner != null ? _runner.ActiveClient : null;
             if (client == null || !_runner.Swings.TryGet(client.CharacterId, out SwingLog.Swing swing))
-                return AttackAnimation.Slash;
+                return AttackAnimation.Swing;
             return swing.Animation;
         }
 

@@ -267,7 +267,7 @@ namespace GameClient
             AbilityId pressed = _abilities.At(slot);
 
             // A press at a selected target beyond the ability's reach is refused here rather than sent.
-            if (casting && IsOutOfReach(client, pressed)) refusal = HotbarRefusal.TooFar;
+            if (casting && IsOutOfReach(client, pressed)) refusal = HotbarRefusal.OutOfReach;
 
             // Refused presses are counted too, so PressCount and LastRefusal report every press,
             // not only the ones that went out.
@@ -339,7 +339,7 @@ namespace GameClient
             Selection selection = Selected();
             // Only actors have a body to measure reach against. Any other kind of target is never
             // refused here for range.
-            if (selection == null || !selection.HasTarget || selection.Target.Kind != TargetKind.Actor) return false;
+            if (selection == null || !selection.HasTarget || selection.Target.Kind != TargetKind.Entity) return false;
 
             EntityTable table = Entities();
             if (table == null || !table.TryGet(selection.Target.Id, out EntityTable.Known entity) || entity.Def == null) return false;
@@ -375,15 +375,15 @@ namespace GameClient
         {
             switch (refusal)
             {
-                case HotbarRefusal.InsufficientEnergy:
+                case HotbarRefusal.Energy:
                     return "Not enough Energy.";
-                case HotbarRefusal.InsufficientMana:
+                case HotbarRefusal.Mana:
                     return "Not enough Mana.";
                 case HotbarRefusal.NoTarget:
-                    return ability == AbilityId.Attack ? "Nothing to attack." : "No target.";
-                case HotbarRefusal.TooFar:
+                    return ability == AbilityId.BasicAttack ? "Nothing to attack." : "No target.";
+                case HotbarRefusal.OutOfReach:
                     // A basic attack out of reach gets no line of its own.
-                    return ability == AbilityId.Attack ? null : "Too far away.";
+                    return ability == AbilityId.BasicAttack ? null : "Too far away.";
                 default:
                     return null;
             }
@@ -610,15 +610,15 @@ namespace GameClient
             string text;
             switch (_combat.LastEnd)
             {
-                case CombatEnd.TooFarAway:
+                case CombatEnd.OutOfRange:
                     // Suppressed while it reads as the end of a fight that was under way.
                     if (_combat.LastEndWasFighting) return;
                     text = "Too far away to attack.";
                     break;
-                case CombatEnd.NotAttackable:
+                case CombatEnd.Unavailable:
                     text = "You cannot attack that.";
                     break;
-                case CombatEnd.ReturningHome:
+                case CombatEnd.Evading:
                     text = "It is heading home.";
                     break;
                 default:

@@ -49,7 +49,7 @@ namespace GameClient
 
             // The attempt count is part of the text, so the label repaints once per attempt, not
             // per frame.
-            SetText(session.LastRefusal == RefusalReason.QueueFull
+            SetText(session.LastRefusal == RefusalReason.CharacterBusy
                 ? $"Waiting for your character to be released… (try {session.AttemptCount})"
                 : $"Connecting… (try {session.AttemptCount})");
         }

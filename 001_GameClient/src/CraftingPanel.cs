@@ -298,7 +298,7 @@ namespace GameClient
             row.AddToClassList("recipe");
             // Rows that cannot be crafted are dimmed but still clickable, so a click reports the
             // reason in the status line.
-            row.EnableInClassList("recipe--dim", can != CraftEnd.CanCraft);
+            row.EnableInClassList("recipe--dim", can != CraftEnd.None);
 
             // Only the first output is shown as the slot; OutputsName adds "and more" when there
             // are others.
@@ -324,7 +324,7 @@ namespace GameClient
             Label level = UiShell.NewLabel("recipe__level");
             level.pickingMode = PickingMode.Ignore;
             level.text = string.Format("{0} {1}", Skill.DisplayName(recipe.Requires.Skill), recipe.Requires.Level);
-            level.EnableInClassList("recipe__level--short", can == CraftEnd.TooLowLevel);
+            level.EnableInClassList("recipe__level--short", can == CraftEnd.NeedsLevel);
             head.Add(level);
 
             body.Add(head);
@@ -355,7 +355,7 @@ namespace GameClient
 
             Button one = new Button { text = "Make" };
             one.AddToClassList("recipe__button");
-            one.EnableInClassList("recipe__button--dim", can != CraftEnd.CanCraft);
+            one.EnableInClassList("recipe__button--dim", can != CraftEnd.None);
             one.clicked += () => _session.TryCraft(client, recipe);
             actions.Add(one);
 
@@ -445,11 +445,11 @@ namespace GameClient
             string makes = OutputsName(recipe, items);
             switch (can)
             {
-                case CraftEnd.TooLowLevel:
+                case CraftEnd.NeedsLevel:
                     return string.Format("{0} — needs {1} level {2}", makes, Skill.DisplayName(recipe.Requires.Skill), recipe.Requires.Level);
-                case CraftEnd.MissingInput:
+                case CraftEnd.MissingInputs:
                     return makes + " — needs " + needs;
-                case CraftEnd.BagFull:
+                case CraftEnd.InventoryFull:
                     return makes + " — your bag has no room for it";
                 default:
                     return makes + " — click to make one from " + needs;
@@ -492,16 +492,16 @@ namespace GameClient
             string text;
             switch (_session.LastEnd)
             {
-                case CraftEnd.TooLowLevel:
+                case CraftEnd.NeedsLevel:
                     text = "Your level is too low to make that.";
                     break;
-                case CraftEnd.MissingInput:
+                case CraftEnd.MissingInputs:
                     text = "You do not have everything that takes.";
                     break;
-                case CraftEnd.BagFull:
+                case CraftEnd.InventoryFull:
                     text = "Your bag is full.";
                     break;
-                case CraftEnd.StationNotHere:
+                case CraftEnd.Unavailable:
                     text = "That cannot be made here.";
                     break;
                 default:

@@ -94,7 +94,7 @@ namespace GameClient
         public bool TryOpenFor(in InteractTarget target, InteractionOption option)
         {
             // Only the hand-over option opens this panel, and only while a barrel is carried.
-            if (option != InteractionOption.HandOverCarried || !_carried.IsCarrying)
+            if (option != InteractionOption.Deliver || !_carried.IsCarrying)
             {
                 return false;
             }
@@ -247,8 +247,8 @@ namespace GameClient
         {
             return kind switch
             {
-                HaulEvent.CatchDefended => "Catch defended",
-                HaulEvent.CatchBlessed => "Catch blessed",
+                HaulEvent.Ambush => "Catch defended",
+                HaulEvent.Blessing => "Catch blessed",
                 _ => "Something happened on the road",
             };
         }
@@ -388,7 +388,7 @@ namespace GameClient
             // Marks that the next loss of the barrel came from this hand-in, which triggers the
             // turn-in sound.
             _handingOver = true;
-            client.Interact(ref _target, InteractionOption.HandOverCarried);
+            client.Interact(ref _target, InteractionOption.Deliver);
         }
 
         /// <summary>
@@ -570,8 +570,8 @@ namespace GameClient
 
             // Uses the collection point's own display name when the target resolves to a
             // definition that has one.
-            if (_target.Kind == TargetKind.Interactable &&
-                client.Interactables.TryGet(_target.Id, ref interactable) &&
+            if (_target.Kind == TargetKind.Placement &&
+                client.Interactables.TryGet(_target.Id, out interactable) &&
                 client.Defs.TryGet(interactable.DefId, out def) &&
                 !string.IsNullOrEmpty(def.DisplayName))
             {

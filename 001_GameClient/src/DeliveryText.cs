@@ -148,8 +148,8 @@ namespace GameClient
 
         private static string LabelOf(HaulEvent kind) => kind switch
         {
-            HaulEvent.AmbushDefeated => "Ambush defeated",
-            HaulEvent.BarrelBlessed => "Blessed",
+            HaulEvent.Ambush => "Ambush defeated",
+            HaulEvent.Blessing => "Blessed",
             _ => "On the road"
         };
 

@@ -289,7 +289,7 @@ namespace GameClient
                     // for the previous session to let go, and is named that way instead of as a
                     // plain retry.
                     line.Append(
-                            session.LastRefusal == RefusalReason.CharacterInUse
+                            session.LastRefusal == RefusalReason.CharacterBusy
                                 ? "  waiting for release (try "
                                 : "  connecting (try ")
                         .Append(session.AttemptCount.ToString(CultureInfo.InvariantCulture))

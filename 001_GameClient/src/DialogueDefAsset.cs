@@ -212,7 +212,7 @@ namespace GameClient
         {
             switch (kind)
             {
-                case DialogueConditionKind.SkillGte:
+                case DialogueConditionKind.SkillAtLeast:
                     // B carries the required level.
                     return new DialogueCondition { Kind = kind, A = (byte)skill, B = amount };
 
@@ -240,7 +240,7 @@ namespace GameClient
         {
             switch (option.OutcomeKind)
             {
-                case DialogueOutcomeKind.GrantSkill: return (byte)option.OutcomeSkill;
+                case DialogueOutcomeKind.GrantXp: return (byte)option.OutcomeSkill;
                 case DialogueOutcomeKind.OpenShop: return IdOf(option.OutcomeShop);
                 case DialogueOutcomeKind.StartQuest:
                 case DialogueOutcomeKind.AdvanceQuest: return IdOf(option.OutcomeQuest);
@@ -304,8 +304,7 @@ namespace GameClient
                     return $"entry rule {i + 1} asks about a quest its 'when' line named but this " +
                            "project does not have.";
 
-                if ((validRules[i].ConditionKind == DialogueConditionKind.HasItem
-                     || validRules[i].ConditionKind == DialogueConditionKind.HasItems)
+                if (validRules[i].ConditionKind == DialogueConditionKind.HasItem
                     && validRules[i].ConditionItem == null)
                     return $"entry rule {i + 1} asks about an item its 'when' line named but this " +
                            "project does not have.";
@@ -316,8 +315,7 @@ namespace GameClient
 
         private static string ValidateOption(Option option, int nodeId)
         {
-            if ((option.ConditionKind == DialogueConditionKind.HasItem
-                 || option.ConditionKind == DialogueConditionKind.HasItems)
+            if (option.ConditionKind == DialogueConditionKind.HasItem
                 && option.ConditionItem == null)
                 return $"node {nodeId} has an option conditioned on an item its 'require' line " +
                        "named but this project does not have.";
@@ -329,7 +327,7 @@ namespace GameClient
 
             // Only GiveItem is checked among item outcomes; other kinds that read OutcomeItem pass
             // with a null item and send 0.
-            if (option.OutcomeKind == DialogueOutcomeKind.GiveItem && option.OutcomeItem == null)
+            if (option.OutcomeKind == DialogueOutcomeKind.GrantItem && option.OutcomeItem == null)
                 return $"node {nodeId} has an option granting an item its 'grant' line named but " +
                        "this project does not have.";
 

@@ -249,7 +249,7 @@ namespace GameClient
             {
                 return true;
             }
-            if (_session.Speaker.Kind != TargetKind.Role
+            if (_session.Speaker.Kind != TargetKind.Entity
                 || !client.TryGetEntityRenderState(
                     _session.Speaker.Id, out var rolePosition, out _))
             {
@@ -279,7 +279,7 @@ namespace GameClient
             hash = hash * 31 + _session.Options.Count;
             for (int i = 0; i < _session.Options.Count; i++)
             {
-                hash = hash * 31 + _session.Options[i].Id;
+                hash = hash * 31 + (int)_session.Options[i].Id;
             }
             return hash;
         }
@@ -388,7 +388,7 @@ namespace GameClient
                 var verdict = _session.Judge(option, Skills, Bag, Gear, journal, questDefs);
                 bool awaited = _session.LeadsIntoStory(option) && !_partyPresent;
                 bool ready = !_session.IsListening
-                    && verdict == ConditionVerdict.Ready
+                    && verdict == ConditionVerdict.Met
                     && !awaited;
                 _entries[i].SetEnabled(ready);
 
@@ -438,10 +438,10 @@ namespace GameClient
 
         private void RefreshStatus(WorldClient client)
         {
-            bool alert = _session.LastEnd == DialogueEnd.Full
-                || _session.LastEnd == DialogueEnd.PartyAway;
-            string text = _session.LastEnd == DialogueEnd.Full ? "Your bag is full."
-                : _session.LastEnd == DialogueEnd.PartyAway ? "Your party needs to be here."
+            bool alert = _session.LastEnd == DialogueEnd.InventoryFull
+                || _session.LastEnd == DialogueEnd.PartyAbsent;
+            string text = _session.LastEnd == DialogueEnd.InventoryFull ? "Your bag is full."
+                : _session.LastEnd == DialogueEnd.PartyAbsent ? "Your party needs to be here."
                 : Hint(client);
             SetText(_status, text, ref _paintedStatus);
             _status?.EnableInClassList("statusline--alert", alert);
@@ -476,7 +476,7 @@ namespace GameClient
 
             var entities = ResolveEntities();
             if (entities == null || client == null
-                || _session.Speaker.Kind != TargetKind.Role
+                || _session.Speaker.Kind != TargetKind.Entity
                 || !entities.Table.TryGet(_session.Speaker.Id, out var role))
             {
                 ShowPortraitColumn(false);
@@ -550,7 +550,7 @@ namespace GameClient
         private string SpeakerName()
         {
             var entities = ResolveEntities();
-            if (entities != null && _session.Speaker.Kind == TargetKind.Role
+            if (entities != null && _session.Speaker.Kind == TargetKind.Entity
                 && entities.Table.TryGet(_session.Speaker.Id, out var role)
                 && !string.IsNullOrEmpty(role.DisplayName))
             {

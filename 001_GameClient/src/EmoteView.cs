@@ -10,7 +10,7 @@ namespace GameClient
     /// Floats an emote's number above the head of the character who made it, the way
     /// damage floats above a creature.
     ///
-    /// Only <see cref="EmoteId.Victory"/> draws. The number stands just over the target's
+    /// Only <see cref="EmoteId.FeedbackScore"/> draws. The number stands just over the target's
     /// nameplate, fades in, drifts up and fades out, then its card is recycled.
     /// </summary>
     [RequireComponent(typeof(SimRunner))]
@@ -148,7 +148,7 @@ namespace GameClient
                 // Marked whatever the emote was, so it is only ever looked at once.
                 _played[characterId] = entry.Count;
 
-                if (entry.Emote == EmoteId.Victory)
+                if (entry.Emote == EmoteId.FeedbackScore)
                 {
                     Begin(characterId, entry.Value);
                 }

@@ -339,20 +339,30 @@ namespace GameClient
             }
         }
 
+        /// <summary><see cref="Options"/> as the array the core's definitions keep.</summary>
+        protected GameCore.InteractionOption[] OptionArray()
+        {
+            var options = Options;
+            if (options == null) return Array.Empty<GameCore.InteractionOption>();
+            var array = new GameCore.InteractionOption[options.Count];
+            for (int i = 0; i < array.Length; i++) array[i] = options[i];
+            return array;
+        }
+
         private static readonly GameCore.InteractionOption[] TalkOnly =
         {
-            GameCore.InteractionOption.For(GameCore.EntityInteraction.Talk),
+            GameCore.InteractionOption.Talk,
         };
 
         private static readonly GameCore.InteractionOption[] AttackOnly =
         {
-            GameCore.InteractionOption.For(GameCore.EntityInteraction.Attack),
+            GameCore.InteractionOption.Attack,
         };
 
         private static readonly GameCore.InteractionOption[] TalkAndAttack =
         {
-            GameCore.InteractionOption.For(GameCore.EntityInteraction.Talk),
-            GameCore.InteractionOption.For(GameCore.EntityInteraction.Attack),
+            GameCore.InteractionOption.Talk,
+            GameCore.InteractionOption.Attack,
         };
 
         /// <summary>
@@ -489,7 +499,7 @@ namespace GameClient
                 // special fails, and the first one found is the one named.
                 for (int i = 0; i < specialsNow.Length; i += 1)
                 {
-                    if (specialsNow[i] != EntitySpecial.Spin)
+                    if (specialsNow[i] != EntitySpecial.SpinMove)
                     {
                         return $"has a {specialsNow[i]} special attack but does no damage, so the wind-up "
                             + "would always land for nothing. Give it a Max Damage, or drop that special from "
@@ -640,7 +650,7 @@ namespace GameClient
             // Behaviour is read here, so every subclass must be able to supply it while in the
             // editor.
             if (attackable && hearingRangeMetres > 0f
-                && Behaviour != EntityBehaviour.Wander && Behaviour != EntityBehaviour.WanderWithChat)
+                && Behaviour != EntityBehaviour.Wander && Behaviour != EntityBehaviour.Roam)
             {
                 // Warned rather than refused: a creature that does not wander still goes to look at a
                 // noise, it simply does not walk back afterwards.

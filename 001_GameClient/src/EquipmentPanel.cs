@@ -672,7 +672,7 @@ namespace GameClient
             _swing = CombatRules.ProfileFor(_loadout.Worn, items, skills);
             _spell = CombatRules.SpellProfileFor(_loadout.Worn, items, skills);
             // Passed by ref, so the last weapon found may be kept when none is found now.
-            CombatRules.TryGetWeapon(_loadout.Worn, items, ref _weapon);
+            CombatRules.TryGetWeapon(_loadout.Worn, items, out _weapon);
 
             SetText(_levels, CharacterSheet.LevelsText(skills), ref _levelsText);
             SetText(_healthValue, CharacterSheet.MaxHealth(skills, _totals).ToString("N0"), ref _healthText);

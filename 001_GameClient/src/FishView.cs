@@ -138,7 +138,7 @@ namespace GameClient
                     int characterId = _fishers[i];
                     GameCore.FishSample fish = default;
                     FishingLine line;
-                    if (!_runner.HookedFish.TryGet(characterId, tick, ref fish)) continue;
+                    if (!_runner.HookedFish.TryGet(characterId, tick, out fish)) continue;
                     if (!_runner.TryGetLine(characterId, out line)) continue;
 
                     Draw(characterId, fish, line, collision, client);
@@ -214,7 +214,7 @@ namespace GameClient
 
             switch (fish.Mode)
             {
-                case FishMode.Flying:
+                case FishMode.Air:
                     t.position = InTheAir(fish, surface, collision, out Vector3 tangent);
                     // Near-zero tangents keep last frame's rotation, as LookRotation has no
                     // direction to face from a zero vector.
@@ -224,7 +224,7 @@ namespace GameClient
                     shown.HasWake = false;
                     break;
 
-                case FishMode.OnTheBank:
+                case FishMode.Flop:
                     t.position = OnTheBank(fish, surface, collision, out int hop);
                     // The roll flips sides with each hop, 70 then -70 degrees, so the fish lands
                     // on alternate flanks.
@@ -233,22 +233,20 @@ namespace GameClient
                     break;
 
                 default:
-                    float sway = fish.Mode == FishMode.Running
+                    float sway = fish.Mode == FishMode.Run
                         ? Mathf.Sin(Time.time * 16f) * 14f
-                        : fish.Mode == FishMode.Thrashing
+                        : fish.Mode == FishMode.Thrash
                             ? Mathf.Sin(Time.time * 30f) * 35f
-                            : fish.Mode == FishMode.Hiding
+                            : fish.Mode == FishMode.Snag
                                 ? Mathf.Sin(Time.time * 45f) * 10f
                                 : Mathf.Sin(Time.time * 5f) * 6f;
 
-                    // Diving: nose down (term 309).
-                    float tilt = fish.Mode == FishMode.Thrashing ? Mathf.Sin(Time.time * 22f) * 40f
-                        : fish.Mode == FishMode.Diving ? 35f
+                    float tilt = fish.Mode == FishMode.Thrash ? Mathf.Sin(Time.time * 22f) * 40f
                         : 0f;
 
                     // Hiding adds a small jitter of at most 0.05 on x and z; it shifts only where
                     // the body is drawn, and the wake and strain below use the unshaken position.
-                    Vector3 shake = fish.Mode == FishMode.Hiding
+                    Vector3 shake = fish.Mode == FishMode.Snag
                         ? new Vector3(Mathf.Sin(Time.time * 41f), 0f, Mathf.Cos(Time.time * 37f)) * 0.05f
                         : Vector3.zero;
 
@@ -366,8 +364,8 @@ namespace GameClient
             {
                 // Uses the same path functions the fish is drawn by, so anything aimed at it meets
                 // the drawn body.
-                case FishMode.Flying:   at = InTheAir(fish, surface, collision, out _); return true;
-                case FishMode.OnTheBank: at = OnTheBank(fish, surface, collision, out _); return true;
+                case FishMode.Air:   at = InTheAir(fish, surface, collision, out _); return true;
+                case FishMode.Flop: at = OnTheBank(fish, surface, collision, out _); return true;
                 default: at = default; return false;
             }
         }
@@ -445,9 +443,9 @@ namespace GameClient
 
         private void WantSway(in FishSample fish)
         {
-            float amount = fish.Mode == FishMode.Circling ? SwayWhileEyeing
-                : fish.Mode == FishMode.Hiding ? SwayWhileHiding
-                : fish.Mode == FishMode.Running ? SwayWhileRunning
+            float amount = fish.Mode == FishMode.Coil ? SwayWhileEyeing
+                : fish.Mode == FishMode.Snag ? SwayWhileHiding
+                : fish.Mode == FishMode.Run ? SwayWhileRunning
                 : 0f;
             // Only circling, hiding and running ask for sway; every other mode leaves the cover at
             // whatever the other fish want.
@@ -508,7 +506,7 @@ namespace GameClient
         {
             // Two thresholds: a spray fires when tension reaches 0.9, and no new one can fire
             // until tension has dropped below 0.5 or the fish stops running.
-            bool loaded = fish.Mode == FishMode.Running && fish.Tension >= (shown.Loaded ? 0.5f : 0.9f);
+            bool loaded = fish.Mode == FishMode.Run && fish.Tension >= (shown.Loaded ? 0.5f : 0.9f);
             if (loaded && !shown.Loaded) Splash(new Vector3(at.x, surface + 0.02f, at.z), 4, StirSpread);
             shown.Loaded = loaded;
         }
@@ -525,13 +523,13 @@ namespace GameClient
 
             // Thrashing and hiding use a tiny spacing and also ring at random about ten times a
             // second, since they barely move.
-            float spacing = mode == FishMode.Thrashing || mode == FishMode.Hiding ? 0.02f : WakeSpacing;
+            float spacing = mode == FishMode.Thrash || mode == FishMode.Snag ? 0.02f : WakeSpacing;
             if ((at - shown.LastWake).sqrMagnitude >= spacing * spacing
-                || ((mode == FishMode.Thrashing || mode == FishMode.Hiding) && Random.value < Time.deltaTime * 10f))
+                || ((mode == FishMode.Thrash || mode == FishMode.Snag) && Random.value < Time.deltaTime * 10f))
             {
                 // SurfaceOffset is added back so the ring sits on the water and not at the fish's
                 // drawn depth.
-                Ripple(new Vector3(at.x, at.y - SurfaceOffset + 0.02f, at.z), mode == FishMode.Thrashing || mode == FishMode.Hiding ? StirSpread : 0.6f, StirSpread);
+                Ripple(new Vector3(at.x, at.y - SurfaceOffset + 0.02f, at.z), mode == FishMode.Thrash || mode == FishMode.Snag ? StirSpread : 0.6f, StirSpread);
                 shown.LastWake = at;
             }
         }
@@ -542,7 +540,7 @@ namespace GameClient
         /// </summary>
         private void Stir(Shown shown, in FishSample fish, Vector3 cover)
         {
-            float rate = fish.Mode == FishMode.Circling ? CoilStirPerSecond : fish.Mode == FishMode.Running ? RunStirPerSecond : 0f;
+            float rate = fish.Mode == FishMode.Coil ? CoilStirPerSecond : fish.Mode == FishMode.Run ? RunStirPerSecond : 0f;
             // The owed fraction is dropped when the fish stops circling or running, so a later
             // mode does not start with a backlog.
             if (rate <= 0f) { shown.StirOwed = 0f; return; }
@@ -567,19 +565,19 @@ namespace GameClient
 
             switch (fish.Mode)
             {
-                case FishMode.Running: Splash(water, 6, 1.2f); Ripple(water, 1.2f, 0.8f); break;
+                case FishMode.Run: Splash(water, 6, 1.2f); Ripple(water, 1.2f, 0.8f); break;
 
-                case FishMode.Thrashing:
+                case FishMode.Thrash:
                     Splash(water, 14, 1.7f);
                     Ripple(water, 1.7f, 1f);
                     break;
 
-                case FishMode.Hiding:
+                case FishMode.Snag:
                     // A ring at the cover it is making for.
                     Ripple(new Vector3(cover.x, surface + 0.02f, cover.z), 1.6f, 1.1f);
                     break;
 
-                case FishMode.Flying:
+                case FishMode.Air:
                     // The leap leaves the water where the fish broke it.
                     Vector3 up = new Vector3(fish.TargetX, surface + 0.02f, fish.TargetZ);
                     Splash(up, 18, 2.2f);
@@ -588,7 +586,7 @@ namespace GameClient
             }
 
             // A leap is heard where the fish broke the water, not where it is drawn now.
-            PlayModeSound(fish.Mode, fish.Mode == FishMode.Flying ? new Vector3(fish.TargetX, surface, fish.TargetZ) : water);
+            PlayModeSound(fish.Mode, fish.Mode == FishMode.Air ? new Vector3(fish.TargetX, surface, fish.TargetZ) : water);
         }
 
         /// <summary>
@@ -600,7 +598,7 @@ namespace GameClient
         {
             // The clip is looked up by the mode's enum name each time a mode begins.
             AudioClip clip = Resources.Load<AudioClip>(SoundFolder + mode);
-            if (clip == null && (mode == FishMode.Thrashing || mode == FishMode.Flying)) clip = _splash;
+            if (clip == null && (mode == FishMode.Thrash || mode == FishMode.Air)) clip = _splash;
             if (clip == null || _audio == null) return;
 
             // There is one shared source, so moving it also moves any one-shot still playing from

@@ -75,7 +75,7 @@ namespace GameClient {
 
             _drag = new ReelClicks(_sources, Load(ReelPath), ReelVolume, DragClickSeconds, DragMaxClicksPerSecond);
             _wind = new ReelClicks(_sources, Load(WindPath), ReelVolume, WindClickSeconds, WindMaxClicksPerSecond);
-            _cast.clip = Load(FishingPhases.SoundPath(FishingPhase.Casting));
+            _cast.clip = Load(FishingPhases.SoundPath(FishingPhase.Bite));
             _splash = Load(SplashPath);
             _window = Load(WindowPath);
         }
@@ -99,7 +99,7 @@ namespace GameClient {
             if (session == null)
                 return;
 
-            var bite = session.Phase == FishingPhase.Hooked;
+            var bite = session.Phase == FishingPhase.Pull;
             // Transitions are compared on the drawn phase, not the raw one. The Hooked check above
             // is taken from the raw phase for that reason.
             var phase = FishingPhases.Drawn(session.Phase);
@@ -109,12 +109,12 @@ namespace GameClient {
                 _announced = phase;
                 // Only this transition stops the cast sound without replaying it. Any other
                 // arrival in Casting would throw and splash again.
-                if (phase == FishingPhase.Casting && before == FishingPhase.Biting) {
+                if (phase == FishingPhase.Bite && before == FishingPhase.Take) {
                     // Back from a bite to the waiting cast: no throw and no
                     // splash to play again.
                     _cast.Stop();
                     _splashAt = -1f;
-                } else if (phase == FishingPhase.Biting) {
+                } else if (phase == FishingPhase.Take) {
                     // The lure is pulled under: the bite's own clip, or the
                     // throw window when none is recorded, and the splash.
                     var breaching = Resources.Load<AudioClip>(FishingPhases.SoundPath(phase));
@@ -124,7 +124,7 @@ namespace GameClient {
                     PlayClip(_splash);
                     _cast.Stop();
                     _splashAt = -1f;
-                } else if (phase == FishingPhase.Casting) {
+                } else if (phase == FishingPhase.Bite) {
                     if (_cast.clip != null) {
                         _cast.pitch = Jitter();
                         _cast.Play();
@@ -166,7 +166,7 @@ namespace GameClient {
                     // A bite gets its own clip when one has been recorded;
                     // otherwise the splash, at a higher pitch so the two still
                     // sound different.
-                    var biting = Resources.Load<AudioClip>(FishingPhases.SoundPath(FishingPhase.Hooked));
+                    var biting = Resources.Load<AudioClip>(FishingPhases.SoundPath(FishingPhase.Pull));
                     if (biting != null)
                         PlayClip(biting);
                     else if (_splash != null) {
@@ -180,11 +180,11 @@ namespace GameClient {
 
             // A new seed while the lure waits, once it has landed, means the
             // fish was spooked off.
-            if (phase == FishingPhase.Casting && session.Seed != _heardSeed && _heardSeed != 0 && _splashAt < 0f)
+            if (phase == FishingPhase.Bite && session.Seed != _heardSeed && _heardSeed != 0 && _splashAt < 0f)
                 Play("Sounds/Fishing/Spook");
             // Outside Casting the seed is forgotten. A fresh cast then starts from zero and cannot
             // trip the spook check on its first seed.
-            _heardSeed = phase == FishingPhase.Casting ? session.Seed : 0;
+            _heardSeed = phase == FishingPhase.Bite ? session.Seed : 0;
         }
 
         void LateUpdate() => ReelTheLine();
@@ -209,7 +209,7 @@ namespace GameClient {
             FishSample fish = default;
             // Every link must be present and the fish must be in the water. Otherwise the reel is
             // treated as idle and both click loops stop.
-            bool fighting = session != null && session.Phase == FishingPhase.Fighting
+            bool fighting = session != null && session.Phase == FishingPhase.Pull
                 && client != null && client.IsReady && body != null
                 && _runner.HookedFish.TryGet(client.CharacterId, client.RemoteRenderTick, out fish)
                 && FishLog.InWater(fish.Mode);
@@ -241,7 +241,7 @@ namespace GameClient {
             _apart = apart;
             _measured = true;
 
-            bool playing = fish.Mode == FishMode.Fighting || fish.Mode == FishMode.Running || fish.Mode == FishMode.Leaping;
+            bool playing = fish.Mode == FishMode.Coil || fish.Mode == FishMode.Run || fish.Mode == FishMode.Thrash;
             bool shaken = fish.Tension < SlackTension;
             if (playing && !shaken)
                 _wasTaut = true;

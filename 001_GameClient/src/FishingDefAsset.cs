@@ -62,7 +62,7 @@ namespace GameClient
 
         private static readonly InteractionOption[] SetUpOnly =
         {
-            new InteractionOption { Id = (int)InteractOption.SetUp, Label = "Set up here" },
+            InteractionOption.SetUp,
         };
 
         public override System.Collections.Generic.IReadOnlyList<InteractionOption> Options => SetUpOnly;

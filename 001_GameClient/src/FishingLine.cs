@@ -86,14 +86,14 @@ namespace GameClient {
             _enteredPhaseAt = Time.time;
             // Idle and Charging drop any bobber and fish, so a stale spot from the last cast is
             // never drawn.
-            if (phase == FishingPhase.Idle || phase == FishingPhase.Charging) {
+            if (phase == FishingPhase.None || phase == FishingPhase.Ready) {
                 _hasBobber = false;
                 _hasFish = false;
                 return;
             }
             // The bobber is found when a charged cast goes out, and kept
             // through the phases that follow.
-            if (!_hasBobber || (phase == FishingPhase.Casting && before == FishingPhase.Charging))
+            if (!_hasBobber || (phase == FishingPhase.Bite && before == FishingPhase.Ready))
                 _hasBobber = TryFindBobber(collision, out _bobber);
         }
 
@@ -119,7 +119,7 @@ namespace GameClient {
                 return false;
 
             Vector3 target;
-            if (_phase == FishingPhase.Fighting && _hasFish)
+            if (_phase == FishingPhase.Pull && _hasFish)
                 target = new Vector3(_fish.X, 0f, _fish.Z);
             else if (_hasBobber)
                 target = _bobber;
@@ -177,7 +177,7 @@ namespace GameClient {
             // rig - finds no tip.
             Transform tip;
             // _phase is checked first, so an idle body never looks up its wardrobe.
-            if (_phase == FishingPhase.Idle || !TryResolveTip(out tip)) {
+            if (_phase == FishingPhase.None || !TryResolveTip(out tip)) {
                 _line.enabled = false;
                 return;
             }
@@ -218,12 +218,12 @@ namespace GameClient {
 
             switch (_phase) {
                 // While the cast is charged the lure hangs just under the tip.
-                case FishingPhase.Charging:
+                case FishingPhase.Ready:
                     to = from + Vector3.down * SlackDrop;
                     return true;
 
                 // The throw is an arc, not a straight run of line.
-                case FishingPhase.Casting:
+                case FishingPhase.Bite:
                     if (!_hasBobber)
                         return false;
                     // The throw lasts exactly as long as the audio's splash delay, so the lure
@@ -244,7 +244,7 @@ namespace GameClient {
                     return true;
 
                 // A bite pulls the bobber under, where it shakes on a taut line.
-                case FishingPhase.Biting:
+                case FishingPhase.Take:
                     if (!_hasBobber)
                         return false;
                     to = _bobber;
@@ -254,7 +254,7 @@ namespace GameClient {
                     sag = 0f;
                     return true;
 
-                case FishingPhase.Fighting:
+                case FishingPhase.Pull:
                     if (_hasFish) {
                         // Without a bobber, the water is taken to lie 1.5 below the rod tip.
                         var waterY = _hasBobber ? _bobber.y - SurfaceLift : from.y - 1.5f;
@@ -271,7 +271,7 @@ namespace GameClient {
                     sag = 0f;
                     return true;
 
-                case FishingPhase.Breach:
+                case FishingPhase.Circle:
                     if (_hasSample) {
                         var surface = _hasBobber ? _bobber.y - SurfaceLift : from.y - 1.5f;
                         // A fish out of the water hangs from the line; one that
@@ -279,7 +279,7 @@ namespace GameClient {
                         if (FishView.TryGetOutOfTheWater(in _fish, surface, _collision, out to)) {
                             // A fish hanging clear of the water pulls the line straight. Any other
                             // mode draws it with the usual sag.
-                            sag = _fish.Mode == FishMode.OutOfWater ? 0f : Sag;
+                            sag = _fish.Mode == FishMode.Air ? 0f : Sag;
                             return true;
                         }
                         to = new Vector3(_fish.X, surface - FishDepth, _fish.Z);
@@ -302,7 +302,7 @@ namespace GameClient {
         // How taut the line is going, 0-1: only a running fish pulls it taut,
         // by how hard it is turning.
         float Tautness() {
-            if (_fish.Mode != FishMode.Running) {
+            if (_fish.Mode != FishMode.Run) {
                 return 0f;
             }
 

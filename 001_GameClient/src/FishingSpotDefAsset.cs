@@ -26,7 +26,7 @@ namespace GameClient
         /// </summary>
         private static readonly InteractionOption[] SpotVerbs = { InteractionOption.Fish };
 
-        public override EntityBehaviour Behaviour => EntityBehaviour.Fishing;
+        public override EntityBehaviour Behaviour => EntityBehaviour.Idle;
 
         public override IReadOnlyList<InteractionOption>? Options
         {
@@ -51,7 +51,7 @@ namespace GameClient
         /// </summary>
         public override EntityDef ToCoreDef() => new EntityDef(
             Id, Key, DisplayName, PrefabKey,
-            OptionArray(), EntityBehaviour.Fishing, Body,
+            OptionArray(), EntityBehaviour.Idle, Body,
             DialogueId, Combat, RespawnTicks, Appearance, BillboardKey, null);
 
         /// <summary>A respawn time is a problem: there is no server side that would ever use it.</summary>

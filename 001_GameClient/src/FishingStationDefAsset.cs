@@ -19,8 +19,8 @@ namespace GameClient
         /// </summary>
         private static readonly InteractionOption[] StationVerbs =
         {
-            new InteractionOption("open", "Open"),
-            new InteractionOption("use", "Fish Here"),
+            InteractionOption.Check,
+            InteractionOption.Fish,
         };
 
         /// <summary>

@@ -227,7 +227,7 @@ namespace GameClient
             FishingSession session = _runner != null ? _runner.Fishing : null;
             if (client == null || !client.IsReady || session == null || !session.IsFishing)
             {
-                _seenPhase = FishingPhase.Idle;
+                _seenPhase = FishingPhase.None;
                 _wasNibbling = false;
                 Forget();
                 return;
@@ -247,7 +247,7 @@ namespace GameClient
 
             Camera camera = ResolveCamera();
             FishSample fish = default;
-            if (camera != null && _runner.HookedFish.TryGet(client.CharacterId, client.RemoteRenderTick, ref fish))
+            if (camera != null && _runner.HookedFish.TryGet(client.CharacterId, client.RemoteRenderTick, out fish))
             {
                 // The marks sit just below the float so they hug the water; with no float the
                 // angler's body height is used, and with neither the plane is at zero.
@@ -313,7 +313,7 @@ namespace GameClient
             }
             _lastWon = won;
 
-            bool held = fish.Mode == FishMode.Fight && fish.Turning > HeldAt;
+            bool held = fish.Mode == FishMode.Run && fish.Turning > HeldAt;
             // _held eases toward 0 or 1 at HeldEase per second, so a full swing takes a quarter of
             // a second and gold tints fade instead of snapping.
             _held = Mathf.MoveTowards(_held, held ? 1f : 0f, HeldEase * Time.deltaTime);
@@ -325,7 +325,7 @@ namespace GameClient
             Vector3 at = new Vector3(fish.X, surface, fish.Z);
 
             DrawFishRing(at, farYaw, fish, camera);
-            if (fish.Mode == FishMode.Run || fish.Mode == FishMode.Fight)
+            if (fish.Mode == FishMode.Coil || fish.Mode == FishMode.Run)
             {
                 DrawHeading(at, new Vector3(fish.TargetX, surface, fish.TargetZ), camera);
                 DrawPull(at, fish, camera);
@@ -341,8 +341,8 @@ namespace GameClient
         private void DrawFishRing(Vector3 at, float farYaw, in FishSample fish, Camera camera)
         {
             float rim = RimFor(camera, at);
-            bool hiding = fish.Mode == FishMode.Held;
-            bool caught = fish.Mode == FishMode.Won;
+            bool hiding = fish.Mode == FishMode.Snag;
+            bool caught = fish.Mode == FishMode.Spent;
             Color track = hiding ? Red : Track;
             float breathe = 1f + BreathDepth * Mathf.Sin(Time.time * (hiding ? HidingBreathRate : BreathRate));
             Color glow = caught ? Gold : Color.Lerp(track, Gold, _held);
@@ -459,7 +459,7 @@ namespace GameClient
             float heading = fish.Heading;
             // While the fish is coiling the gauge shows at most 60% strength, so a preview reads
             // weaker than pull during a fight.
-            float share = fish.Mode == FishMode.Run ? CoilingPullShare : 1f;
+            float share = fish.Mode == FishMode.Coil ? CoilingPullShare : 1f;
             int slots = _gaugeSlots.Quads;
             // Slots are sampled one past the last quad so the final vertex closes the ring at the
             // same angle as the first.
@@ -542,8 +542,8 @@ namespace GameClient
             _standing.gameObject.SetActive(true);
 
             int total = Mathf.Max(0, fish.RunsTotal);
-            bool hiding = fish.Mode == FishMode.Held;
-            bool caught = fish.Mode == FishMode.Won;
+            bool hiding = fish.Mode == FishMode.Snag;
+            bool caught = fish.Mode == FishMode.Spent;
             float now = Time.time;
             // Pips are centred on the board; with 3 runs they sit at -1.45, 0 and 1.45.
             float start = -(total - 1) * PipSpacing / 2f;
@@ -614,24 +614,24 @@ namespace GameClient
             Color colour;
             switch (fish.Mode)
             {
-                case FishMode.Run:
+                case FishMode.Coil:
                     word = "Coiling";
                     colour = Track;
                     break;
-                case FishMode.Fight:
+                case FishMode.Run:
                     if (fish.Turning > HeldAt) { word = "Held"; colour = Gold; }
                     else if (fish.Tension >= 0.9f) { word = "Taking line"; colour = Line; }
                     else { word = "Running"; colour = Track; }
                     break;
-                case FishMode.Turned:
+                case FishMode.Thrash:
                     word = "Turned";
                     colour = Gold;
                     break;
-                case FishMode.Held:
+                case FishMode.Snag:
                     word = "Hiding";
                     colour = Red;
                     break;
-                case FishMode.Won:
+                case FishMode.Spent:
                     word = "Spent";
                     colour = Gold;
                     break;
@@ -669,7 +669,7 @@ namespace GameClient
 
         private void DrawGrab(in FishSample fish, float surface, Camera camera)
         {
-            if (fish.Mode != FishMode.Grab)
+            if (fish.Mode != FishMode.Flop)
             {
                 HideGrab();
                 return;
@@ -748,7 +748,7 @@ namespace GameClient
             // Clearing the remembered word forces Say to set the label again the next time the
             // board is shown.
             _word = null;
-            _wordMode = FishMode.Free;
+            _wordMode = FishMode.None;
             if (_standing != null)
                 _standing.gameObject.SetActive(false);
         }

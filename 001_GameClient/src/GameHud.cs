@@ -159,7 +159,7 @@ namespace GameClient
                 return false;
             }
 
-            if (_runner.Fishing.Phase == FishingPhase.Hooked || _runner.Fishing.Phase == FishingPhase.Landed)
+            if (_runner.Fishing.Phase == FishingPhase.Pull || _runner.Fishing.Phase == FishingPhase.Circle)
             {
                 // While a fish is hooked or landed, Escape falls through to the fight check and
                 // then the menu instead of ending the fishing.
@@ -167,7 +167,7 @@ namespace GameClient
             }
 
             var none = InteractTarget.None;
-            client.Interact(ref none, InteractionOption.Help); // toggles off fishing
+            client.Interact(ref none, InteractionOption.None); // toggles off fishing
             return true;
         }
 
@@ -314,7 +314,7 @@ namespace GameClient
                 }
 
                 var status = _runner.Session.State;
-                return status == WorldSession.Status.AwaitingLogin || status == WorldSession.Status.Failed;
+                return status == WorldSession.Status.Offline || status == WorldSession.Status.Failed;
             }
         }
     }

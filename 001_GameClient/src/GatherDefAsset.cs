@@ -81,6 +81,7 @@ namespace GameClient
         public override InteractableBehaviour Behaviour =>
             InteractableBehaviour.Gather;
         private static readonly InteractionOption[] None = System.Array.Empty<InteractionOption>();
+        private static readonly InteractionOption[] GatherOnly = { InteractionOption.Gather };
         /// <summary>
         /// With a spot the placement offers no verbs of its own; its options come from the spot it
         /// keeps on the water, which is why OffersNothingOnPurpose matches this test.

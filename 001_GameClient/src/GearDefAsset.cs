@@ -22,7 +22,7 @@ namespace GameClient
     {
         [Tooltip("Where this goes on the character. A piece of gear that goes nowhere is not " +
                  "gear — the baker refuses None rather than shipping something nothing can equip.")]
-        [SerializeField] private EquipSlot slot = EquipSlot.Head;
+        [SerializeField] private EquipSlot slot = EquipSlot.Helmet;
 
         [Tooltip("How much damage this is meant to keep off, once there is any. Summed across " +
                  "the worn set and shown on the character sheet; nothing reads it yet, because " +
@@ -213,13 +213,13 @@ namespace GameClient
                 GroundPrefabKey, attackRange, AttackSwingTicks, Value,
                 // An ungeared weapon says nothing, which is what every piece of armour
                 // should say as well — this lives on the weapon slot alone.
-                abilities:       gearClass == null ? null : gearClass.AbilityIds(),
+                grantedAbilityIds: gearClass == null ? null : gearClass.AbilityIds(),
                 attackAnimation: gearClass == null ? AttackAnimation.None : gearClass.AttackAnimation,
                 combatSkill:     gearClass == null ? SkillId.None : gearClass.CombatSkill,
                 appearancePieceId: appearancePiece == null ? 0 : appearancePiece.Id,
                 hidesHair: hidesHair,
                 hidesFace: hidesFace,
-                requirement: Requires,
+                requires: Requires,
                 stats: new EquipmentStats
                 {
                     Strength   = strength,
@@ -254,7 +254,7 @@ namespace GameClient
             if (appearancePiece != null && appearancePiece.Cut != PieceCut.Unisex)
             {
                 // Any cut other than Feminine is treated as the male case in this message.
-                var wearer = appearancePiece.Cut == PieceCut.Feminine ? "female" : "male";
+                var wearer = appearancePiece.Cut == PieceCut.Female ? "female" : "male";
                 return $"points at wardrobe piece '{appearancePiece.name}', which is cut for " +
                        $"{PieceCuts.Label(appearancePiece.Cut)} only — so a {wearer} character wearing this is " +
                        "drawn in whatever they chose underneath, with no sign of it. Fine if this armour is " +

@@ -686,9 +686,8 @@ namespace GameClient
             cell.PressedAt = now;
 
             HotbarRefusal refusal = _hud.LastRefusal;
-            // Held and None both mean the press was accepted, so the cell gets its press nudge but
-            // no shake.
-            if (refusal == HotbarRefusal.None || refusal == HotbarRefusal.Held) { return; }
+            // None means the press was accepted, so the cell gets its press nudge but no shake.
+            if (refusal == HotbarRefusal.None) { return; }
 
             cell.Refusal = refusal;
             cell.RefusedAt = now;
@@ -818,8 +817,7 @@ namespace GameClient
             slot.Seconds.EnableInClassList("hud-slot__seconds--flash",
                 flashing && slot.Refusal == HotbarRefusal.Cooldown);
             slot.Number?.EnableInClassList("hud-slot__number--flash",
-                flashing && (slot.Refusal == HotbarRefusal.Charging
-                    || slot.Refusal == HotbarRefusal.Blinded));
+                flashing && slot.Refusal == HotbarRefusal.GlobalCooldown);
 
             // The refusal shakes the cell sideways; a press sinks it by a pixel.
             var offset = new Vector2(refusing ? Shake(sinceRefusal) : 0f, pressed ? 1f : 0f);
@@ -959,7 +957,7 @@ namespace GameClient
             _riding.AddRange(_hud.Combat.Armed);
             // Quickening adds one more rider after the armed ones; riders beyond the authored
             // charge cells are not shown.
-            if (_hud.Combat.IsQuickened(tick)) { _riding.Add(AbilityId.Sundering); }
+            if (_hud.Combat.IsQuickened(tick)) { _riding.Add(AbilityId.SwiftStrike); }
 
             for (int i = 0; i < _chargeSlots.Count; i++)
             {

@@ -153,6 +153,16 @@ namespace GameClient
         /// </summary>
         protected virtual bool OffersNothingOnPurpose => false;
 
+        /// <summary><see cref="Options"/> as the array the core's definitions keep.</summary>
+        protected InteractionOption[] OptionArray()
+        {
+            IReadOnlyList<InteractionOption> options = Options;
+            if (options == null) return System.Array.Empty<InteractionOption>();
+            var array = new InteractionOption[options.Count];
+            for (int i = 0; i < array.Length; i++) array[i] = options[i];
+            return array;
+        }
+
         /// <summary>
         /// Checks this definition can work at all, without fixing anything.
         /// Null when it can; otherwise what is wrong with it.

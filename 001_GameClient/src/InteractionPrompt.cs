@@ -122,12 +122,12 @@ namespace GameClient
         /// </summary>
         static string FishingEndSentence(InteractionEnd reason) => reason switch
         {
-            InteractionEnd.TooFarWhileRunning => "You went too far from your line, and it came loose.",
-            InteractionEnd.StateChanged => "Your fishing camp is gone.",
+            InteractionEnd.OutOfRange => "You went too far from your line, and it came loose.",
+            InteractionEnd.Unavailable => "Your fishing camp is gone.",
             // Said simply: overflow is a server behaviour, and this says what you can do about it.
-            InteractionEnd.HoldFull => "Your camp's barrel is full.",
+            InteractionEnd.StorageFull => "Your camp's barrel is full.",
             // Nearly always right: the fish went deeper on their own, whilst you waited.
-            InteractionEnd.OutcomeUnavailable => "The fish have moved on. Look for the ripples nearby.",
+            InteractionEnd.SpotMoved => "The fish have moved on. Look for the ripples nearby.",
             _ => null,
         };
 
@@ -176,7 +176,7 @@ namespace GameClient
             {
                 // The one prompt while waiting on a fish: it lands on the thing you act on, where
                 // the status line at the bottom of the screen has to be read away from the fight.
-                if (fishing.Phase == FishingPhase.FishOnLine) PromptTheStrike();
+                if (fishing.Phase == FishingPhase.Take) PromptTheStrike();
                 return;
             }
 
@@ -263,9 +263,9 @@ namespace GameClient
                     position = placement.Position.ToUnity();
                     // Standing on *our* camp reads as opening it: the pond you just fished is within
                     // its reach, and "Cast line" there is not what the key will do.
-                    var verb = option == InteractionOption.Cast
-                        && def.Behaviour == InteractableBehaviour.FishingSpot && OurCampStandsIn(client, placement)
-                        ? InteractionOption.OpenStation : option;
+                    var verb = option == InteractionOption.SetUp
+                        && def.Behaviour == InteractableBehaviour.Fish && OurCampStandsIn(client, placement)
+                        ? InteractionOption.Fish : option;
                     label = $"[{InteractKeyLabel}] {InteractionOptions.Verb(verb)}: {def.DisplayName}";
                     return true;
                 }
@@ -313,29 +313,29 @@ namespace GameClient
             }
             else switch (_interaction.LastEnd)
             {
-                case InteractionEnd.TooFarWhileRunning:
+                case InteractionEnd.OutOfRange:
                     status = _interaction.LastEndWasRunning ? "You moved too far away." : "You are too far away.";
                     break;
-                case InteractionEnd.StateChanged: status = "You cannot use that."; break;
+                case InteractionEnd.Unavailable: status = "You cannot use that."; break;
                 case InteractionEnd.InventoryFull: status = "Your bag is full."; break;
-                case InteractionEnd.StationOwned: status = "You already have a fishing station."; break;
-                case InteractionEnd.NotOurStation: status = "That station belongs to another party."; break;
-                case InteractionEnd.ToolMissing:
+                case InteractionEnd.AlreadyBuilt: status = "You already have a fishing station."; break;
+                case InteractionEnd.NotYours: status = "That station belongs to another party."; break;
+                case InteractionEnd.NeedsTool:
                     // The tool is inferred from the last option asked: Pick means a pickaxe, and
                     // anything else is treated as fishing.
-                    status = client.LastAskedOption == InteractionOption.Pick ? "You need a pickaxe." : "You need a fishing rod.";
+                    status = client.LastAskedOption == InteractionOption.Mine ? "You need a pickaxe." : "You need a fishing rod.";
                     break;
-                case InteractionEnd.LevelTooLow: status = DescribeLevelRefusal(client); break;
-                case InteractionEnd.QuestNotReady: status = DescribeQuestRefusal(client); break;
-                case InteractionEnd.NoShareLeft: status = "There is no share in this chest for you."; break;
+                case InteractionEnd.NeedsLevel: status = DescribeLevelRefusal(client); break;
+                case InteractionEnd.NeedsQuest: status = DescribeQuestRefusal(client); break;
+                case InteractionEnd.NoShare: status = "There is no share in this chest for you."; break;
 
-                case InteractionEnd.StationNoChoice: status = StationPanel.Refusal(InteractionEnd.StationNoChoice); break;
-                case InteractionEnd.HoldFull: status = "Your camp's barrel is full. Haul it to a collector."; break;
+                case InteractionEnd.HandsFull: status = StationPanel.Refusal(InteractionEnd.HandsFull); break;
+                case InteractionEnd.StorageFull: status = "Your camp's barrel is full. Haul it to a collector."; break;
 
-                case InteractionEnd.NoWaterHere: status = "There is no water close enough to cast into."; break;
-                case InteractionEnd.TooFarToCast: status = "You're not facing it any more."; break;
-                case InteractionEnd.VeinDepleted: status = "You've mined all you can from this vein. Find another."; break;
-                case InteractionEnd.OutcomeUnavailable:
+                case InteractionEnd.NoWater: status = "There is no water close enough to cast into."; break;
+                case InteractionEnd.TurnedAway: status = "You're not facing it any more."; break;
+                case InteractionEnd.MinedOut: status = "You've mined all you can from this vein. Find another."; break;
+                case InteractionEnd.SpotMoved:
                     status = "The vein crumbled away. Look for another."; break;
             }
 
@@ -354,7 +354,7 @@ namespace GameClient
 
         string FishingStatus(WorldClient client, FishingSession session)
         {
-            if (session.Phase == FishingPhase.Approaching)
+            if (session.Phase == FishingPhase.Still)
             {
                 string spot = SpotName(session);
                 return (spot != null ? $"Fishing: {spot}…" : "Fishing…") + "  (move or Esc to stop)";
@@ -364,7 +364,7 @@ namespace GameClient
 
             // What there is to do now is SPACE's line to say — and SPACE is what the Strength bar is
             // about, so worded here it would describe a key that is not the core mechanic at all.
-            bool inAction = session.Phase == FishingPhase.Casting || session.Phase == FishingPhase.Reeling;
+            bool inAction = session.Phase == FishingPhase.Bite || session.Phase == FishingPhase.Pull;
             // Outside casting and reeling, the line also tells the player how to stop.
             return inAction ? head : head + "  (Esc to stop)";
         }
@@ -396,7 +396,7 @@ namespace GameClient
             {
                 Interactable candidate = set.At(i);
                 if (!client.Defs.TryGet(candidate.DefId, out var def)) continue;
-                if (def.Behaviour != InteractableBehaviour.FishingSpot) continue;
+                if (def.Behaviour != InteractableBehaviour.Fish) continue;
                 // The first fishing spot whose radius covers the station gives the name, so where
                 // spots overlap, the order of the set decides.
                 if (candidate.DistanceSquaredTo(at) <= candidate.Radius * candidate.Radius)

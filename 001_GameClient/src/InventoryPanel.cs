@@ -576,7 +576,7 @@ namespace GameClient
                         case ItemOption.Drop:
                             client.DropItem(dragged.BagSlot);
                             break;
-                        case ItemOption.Sell:
+                        case ItemOption.HandOver:
                             if (counter != null)
                             {
                                 counter.HandOver(dragged.BagSlot);
@@ -611,7 +611,7 @@ namespace GameClient
                     case ItemOption.Use:
                         client.UseItem(request.BagSlot, request.ToSlot);
                         break;
-                    case ItemOption.Sell:
+                    case ItemOption.HandOver:
                         if (counter != null)
                         {
                             counter.HandOver(request.BagSlot);

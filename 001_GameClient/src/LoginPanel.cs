@@ -527,7 +527,7 @@ namespace GameClient
             {
                 case RefusalReason.CharacterBusy:
                     return "That character is already playing elsewhere.";
-                case RefusalReason.WorldMismatch:
+                case RefusalReason.ContentMismatch:
                     // Players get an "update your game" message; the editor gets the
                     // developer-facing cause instead.
                     if (!Application.isEditor)
@@ -537,7 +537,7 @@ namespace GameClient
                     }
 
                     return "This world's terrain doesn't match yours. Re-bake (Prividor > Bake Collision) and restart the server.";
-                case RefusalReason.PhysicsMismatch:
+                case RefusalReason.BuildMismatch:
                     if (!Application.isEditor)
                     {
                         return "Your game version does not match this world. Update your game, then try again. " +
@@ -553,7 +553,7 @@ namespace GameClient
                     }
 
                     return "This build is out of date — it and the world disagree about the wire format. Download the current client, or rebuild both sides if you are running your own world.";
-                case RefusalReason.BadTicket:
+                case RefusalReason.AuthenticationFailed:
                     return "This world would not accept your login. Sign in again — and if it keeps happening, the world and the website disagree about their shared secret.";
                 case RefusalReason.Banned:
                     return "This account has been banned.";

@@ -59,6 +59,22 @@ namespace GameClient
             // replaces the first.
             _hasReturn = true;
         }
+
+        /// <summary>The reading side of <see cref="Return"/>: one-shot, like <see cref="TryTakeEntry"/>.</summary>
+        public static bool TryTakeReturn(out AccountSession account, out long expiresAtUnixSeconds, out bool failed, out RefusalReason refusal)
+        {
+            account = _returnAccount;
+            expiresAtUnixSeconds = _returnExpiresAt;
+            failed = _returnFailed;
+            refusal = _returnRefusal;
+            bool taken = _hasReturn;
+            _hasReturn = false;
+            _returnAccount = default;
+            _returnExpiresAt = 0;
+            _returnFailed = false;
+            _returnRefusal = RefusalReason.None;
+            return taken;
+        }
     }
 
     /// <summary>Where the player has to be before the world scene does anything.</summary>

@@ -498,12 +498,12 @@ namespace GameClient
             AirState air = default;
             foreach (int id in _remoteIds)
             {
-                if (client.TryGetRemoteRenderState(id, ref position, ref yaw, ref air))
+                if (client.TryGetRemoteRenderState(id, out position, out yaw, out air))
                 {
                     PlaceName(camera, eye, PlateKey(id), NumericsExtensions.ToUnity(position), 2f, NameOf(client, id), PlayerColour, MaxDistance, false);
                 }
             }
-            if (client.TryGetLocalRenderState(ref local, ref air))
+            if (client.TryGetLocalRenderState(out local, out air))
             {
                 PlaceName(camera, eye, PlateKey(client.CharacterId), NumericsExtensions.ToUnity(local), 2f, NameOf(client, client.CharacterId), PlayerColour, MaxDistance, false);
             }
@@ -523,7 +523,7 @@ namespace GameClient
             InteractTarget selected = Selected()?.Target ?? InteractTarget.None;
             foreach (int id in table.Ids)
             {
-                if (!table.TryGet(id, ref known) || !client.TryGetEntityRenderState(id, ref position, ref yaw))
+                if (!table.TryGet(id, out known) || !client.TryGetEntityRenderState(id, out position, out yaw))
                 {
                     continue;
                 }

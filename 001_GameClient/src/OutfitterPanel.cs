@@ -297,8 +297,8 @@ namespace GameClient
         {
             switch (end)
             {
-                case OutfitterEnd.TooFar: return "You are too far away.";
-                case OutfitterEnd.Locked: return "You have not reached the level for that part yet.";
+                case OutfitterEnd.OutOfRange: return "You are too far away.";
+                case OutfitterEnd.NeedsLevel: return "You have not reached the level for that part yet.";
                 // Any other end shows no notice.
                 default: return string.Empty;
             }

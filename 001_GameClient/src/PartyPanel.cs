@@ -188,7 +188,7 @@ namespace GameClient
             string text = taker == OwnCharacterId()
                 ? "The drop is yours."
                 : "The drop goes to " + (_book.NameOf(taker) ?? "somebody who has since left") + ".";
-            ChatPanel.AddSystemLine(text, ChatChannel.System);
+            ChatPanel.AddSystemLine(text, ChatChannel.Party);
         }
 
         private void AnnounceInvite()
@@ -205,7 +205,7 @@ namespace GameClient
 
             if (from != 0)
             {
-                ChatPanel.AddSystemLine(_book.InvitedByName + " invites you to a party.", ChatChannel.System);
+                ChatPanel.AddSystemLine(_book.InvitedByName + " invites you to a party.", ChatChannel.Party);
             }
         }
 
@@ -290,24 +290,24 @@ namespace GameClient
 
             if (_lootFreeForAll != null)
             {
-                _lootFreeForAll.clicked += delegate { Send(PartyAction.SetLootFreeForAll, 0); };
+                _lootFreeForAll.clicked += delegate { Send(PartyAction.LootFreeForAll, 0); };
             }
 
             if (_lootTakeTurns != null)
             {
-                _lootTakeTurns.clicked += delegate { Send(PartyAction.SetLootTakeTurns, 0); };
+                _lootTakeTurns.clicked += delegate { Send(PartyAction.LootTakeTurns, 0); };
             }
 
             Button accept = Require<Button>("party-invite-accept");
             if (accept != null)
             {
-                accept.clicked += delegate { Send(PartyAction.AcceptInvite, 0); };
+                accept.clicked += delegate { Send(PartyAction.Accept, 0); };
             }
 
             Button decline = Require<Button>("party-invite-decline");
             if (decline != null)
             {
-                decline.clicked += delegate { Send(PartyAction.DeclineInvite, 0); };
+                decline.clicked += delegate { Send(PartyAction.Decline, 0); };
             }
 
             // Member names come from players, so rich-text tags are shown literally rather than
@@ -449,7 +449,7 @@ namespace GameClient
                     // The id is copied into a local so each row's handlers capture their own
                     // member.
                     int characterId = member.CharacterId;
-                    row.Add(NewAction("Lead", delegate { Send(PartyAction.PromoteLeader, characterId); }));
+                    row.Add(NewAction("Lead", delegate { Send(PartyAction.Promote, characterId); }));
                     row.Add(NewAction("Kick", delegate { Send(PartyAction.Kick, characterId); }));
                 }
 
@@ -534,12 +534,12 @@ namespace GameClient
             _shownResultSerial = _book.ResultSerial;
 
             // None only advances the serial and adds no chat line.
-            if (_book.LastResult == PartyResult.None)
+            if (_book.LastResult == PartyResult.Ok)
             {
                 return;
             }
 
-            ChatPanel.AddSystemLine(Describe(_book.LastResult), ChatChannel.System);
+            ChatPanel.AddSystemLine(Describe(_book.LastResult), ChatChannel.Party);
         }
 
         private static string Describe(PartyResult result)
@@ -556,9 +556,9 @@ namespace GameClient
                     return "You are not in a party.";
                 case PartyResult.NotTheLeader:
                     return "Only the leader can do that.";
-                case PartyResult.InviteExpired:
+                case PartyResult.NoInvite:
                     return "That invitation has expired.";
-                case PartyResult.CannotInviteSelf:
+                case PartyResult.ThatIsYou:
                     return "That is you.";
                 // Any unlisted result yields an empty string, so a blank system line is posted.
                 default:

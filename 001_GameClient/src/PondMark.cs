@@ -113,7 +113,7 @@ namespace GameClient
         /// <paramref name="rowAlpha"/> is one alpha per step along the ring, so parts of
         /// it can fade without dimming the whole mark.
         /// </summary>
-        public void LayRing(Vector3 centre, float inner, float outer, float fromYaw, float sweep, float tiles, float turn, float[] rowAlpha = null)
+        public void LayRing(Vector3 centre, float inner, float outer, float fromYaw, float sweep, float tiles = 1f, float turn = 0f, float[] rowAlpha = null)
         {
             // The u coordinate runs over "tiles" repeats of the texture per full turn; for tiles =
             // 6, u advances 6 / (2π) per radian.

@@ -7,7 +7,6 @@ namespace GameClient
     /// settings.
     /// </summary>
     public enum AudioChannel { Effects, Ambient, Music }
-    public enum CameraRecentre { Always, WhenMoving, Never }
     public enum KeyAction {
         Interact, Inventory, Character, Skills, Journal, Party, NextTarget,
         Jump, Descend, Emotes, AutoWalk

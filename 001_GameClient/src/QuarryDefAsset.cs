@@ -83,7 +83,7 @@ namespace GameClient
             "the crate deliberately — the fish knows what catching it was worth, and a " +
             "crate that named the skill would pay Fishing for an ore somebody dropped " +
             "in it.")]
-        [SerializeField] private SkillId skill = SkillId.Food;
+        [SerializeField] private SkillId skill = SkillId.Cooking;
 
         // Per item and never per stack, so a barrel of forty trout pays forty of these
         // - which is what makes a long trip worth more than a short one.

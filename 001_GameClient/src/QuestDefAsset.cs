@@ -390,7 +390,7 @@ namespace GameClient
             {
                 // Any kind other than Experience is converted as an item reward. An unresolved
                 // item goes out as id 0 with its amount.
-                rewards[index] = authored[index].Kind == QuestRewardKind.Experience
+                rewards[index] = authored[index].Kind == QuestRewardKind.Xp
                     ? GameCore.QuestReward.Xp(authored[index].Skill, authored[index].Amount)
                     : GameCore.QuestReward.Item(authored[index].Item != null ? authored[index].Item.Id : 0,
                         authored[index].Amount);
@@ -439,15 +439,15 @@ namespace GameClient
                         if (step.Interactable == null) return "step '" + step.Label + "' uses an object its 'use' line named but this project does not have.";
                         // Both quest objects and doors pass here. ValidateDoorGate is the check
                         // that covers where a door's gate sits.
-                        if (step.Interactable.Behaviour != InteractableBehaviour.QuestObject
-                            && step.Interactable.Behaviour != InteractableBehaviour.Gate)
+                        if (step.Interactable.Behaviour != InteractableBehaviour.Quest
+                            && step.Interactable.Behaviour != InteractableBehaviour.Door)
                             return "step '" + step.Label + "' uses '" + step.Interactable.Key + "', which is not a quest object or a door.";
                         break;
                     case GameCore.QuestObjectiveKind.Deliver:
                         if (step.Interactable == null) return "step '" + step.Label + "' delivers to a collection point its 'deliver' line named but this project does not have.";
                         // A collection point is an interactable with Shrine behaviour. Any other
                         // behaviour is refused.
-                        if (step.Interactable.Behaviour != InteractableBehaviour.Shrine)
+                        if (step.Interactable.Behaviour != InteractableBehaviour.Collect)
                             return "step '" + step.Label + "' delivers to '" + step.Interactable.Key + "', which is not a collection point.";
                         break;
                     case GameCore.QuestObjectiveKind.Ambush:

@@ -545,7 +545,7 @@ namespace GameClient
                 // Progress is read once per step but only the current step uses its count; done
                 // steps show their full count, so "{count}" equals "{total}".
                 QuestProgress progress = default;
-                _journal.TryGet(quest.Id, ref progress);
+                _journal.TryGet(quest.Id, out progress);
                 body.Add(NewLabel("node__text", Resolve(step, done ? step.Count : progress.Count)));
 
                 // On a step already done, members standing there can be joined by going back.
@@ -917,7 +917,7 @@ namespace GameClient
         State StateOf(QuestDef quest)
         {
             QuestProgress progress = default;
-            if (!_journal.TryGet(quest.Id, ref progress))
+            if (!_journal.TryGet(quest.Id, out progress))
                 return State.New;
             if (!progress.IsDone)
                 return State.Live;

@@ -22,7 +22,7 @@ namespace GameClient
         static readonly InteractionOption[] UseOnly = { InteractionOption.Use };
         static readonly InteractionOption[] Nothing = new InteractionOption[0];
 
-        public override InteractableBehaviour Behaviour => InteractableBehaviour.QuestObject;
+        public override InteractableBehaviour Behaviour => InteractableBehaviour.Quest;
         public override IReadOnlyList<InteractionOption> Options => placeOnly ? Nothing : UseOnly;
 
         public bool IsPlaceOnly => placeOnly;
@@ -39,7 +39,7 @@ namespace GameClient
         }
 
         public override InteractableDef ToCoreDef() => new InteractableDef(
-            Id, Key, DisplayName, InteractableBehaviour.QuestObject, OptionArray(),
+            Id, Key, DisplayName, InteractableBehaviour.Quest, OptionArray(),
             Requirement(), QuestGate(), null, null, null);
     }
 }

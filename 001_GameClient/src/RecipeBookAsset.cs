@@ -22,7 +22,7 @@ namespace GameClient
             public string key = "";
 
             [Tooltip("The skill this recipe trains and gates on. It pays its experience in this skill, and appears on this skill's compendium page as what it makes.")]
-            public SkillId skill = SkillId.Crafting;
+            public SkillId skill = SkillId.Artifice;
 
             [Tooltip("The level in that skill a character needs to make it. 1 refuses nobody and still puts the recipe at the top of the skill's compendium page.")]
             public int level = 1;
@@ -162,7 +162,7 @@ namespace GameClient
                 return "has a key longer than " + 64 + " characters.";
             }
 
-            if (recipe.skill == SkillId.Undefined || !Skill.IsDefined((byte)recipe.skill))
+            if (recipe.skill == SkillId.None || !Skill.IsDefined((byte)recipe.skill))
             {
                 return "trains no skill. A recipe pays its experience in the skill it needs.";
             }

@@ -363,7 +363,7 @@ namespace GameClient
 
                 case PlayerOption.Trade:
                     ChatPanel.AddSystemLine($"Asking {name} to trade...");
-                    client.SendTradeAction(TradeAction.Propose, characterId);
+                    client.SendTradeAction(TradeAction.Request, characterId);
                     break;
 
                 case PlayerOption.ViewSkills:

@@ -391,7 +391,7 @@ namespace GameClient
                 Special = special,
                 Radius = radius,
                 Phase = State.Following,
-                Ring = new GroundSector("Rockfall", Following, transform, yOffset: 0f, width: 0.4f),
+                Ring = new GroundSector("Rockfall", Following, transform, extraLift: 0f),
             };
 
             GameObject prefab = PrefabFor(special);
@@ -467,6 +467,9 @@ namespace GameClient
             transform.position = centre - transform.TransformVector(rock.CentreOffset);
         }
 
+        /// <summary>How wide the band marking where the rocks land is, in metres.</summary>
+        private const float RingWidth = 0.4f;
+
         private static void DrawRing(Rock rock, Vector3 feet, CollisionWorld collision)
         {
             // A point-target area (radius 0) draws no ring.
@@ -477,7 +480,8 @@ namespace GameClient
 
             rock.Ring.SetActive(true);
             // A half arc of pi makes a full circle around the feet.
-            rock.Ring.Rebuild(feet, yawRadians: 0f, reach: rock.Radius, halfArcRadians: Mathf.PI, feetY: feet.y, collision, maxRangeScale: 0f);
+            rock.Ring.Rebuild(feet, yawRadians: 0f, radius: rock.Radius, halfArcRadians: Mathf.PI, feetY: feet.y, collision,
+                innerRadius: Mathf.Max(0f, rock.Radius - RingWidth));
         }
 
         private static void HideRing(Rock rock)

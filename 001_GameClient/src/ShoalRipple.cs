@@ -157,7 +157,7 @@ namespace GameClient
             {
                 var placement = set.At(i);
                 if (!client.Defs.TryGet(placement.DefId, out var def)
-                    || def.Behaviour != InteractableBehaviour.FishingMarker) continue;
+                    || def.Behaviour != InteractableBehaviour.Fish) continue;
 
                 var hc = placement.Position.ToUnity();
                 // The placement's own point first, then rings out to its reach. The disc reaches

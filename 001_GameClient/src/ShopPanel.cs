@@ -311,8 +311,8 @@ namespace GameClient
             // The keeper's own name is added only for an actor that the entity table knows, and
             // only when both names are non-empty; otherwise the title falls back to the session
             // name or "Shop".
-            if (entities != null && _session.Keeper.Kind == TargetKind.Actor
-                && entities.Table.TryGet(_session.Keeper.Id, ref row)
+            if (entities != null && _session.Keeper.Kind == TargetKind.Entity
+                && entities.Table.TryGet(_session.Keeper.Id, out row)
                 && !string.IsNullOrEmpty(row.DisplayName) && !string.IsNullOrEmpty(_session.DisplayName))
                 return row.DisplayName + " — " + _session.DisplayName;
             return !string.IsNullOrEmpty(_session.DisplayName) ? _session.DisplayName : "Shop";
@@ -329,8 +329,8 @@ namespace GameClient
             // and finally the muted hint when neither gives text.
             string text = _session.LastEnd switch
             {
-                ShopEnd.BagFull    => "Your bag is full.",
-                ShopEnd.CantAfford => "You cannot afford that.",
+                ShopEnd.InventoryFull    => "Your bag is full.",
+                ShopEnd.CannotAfford => "You cannot afford that.",
                 _                  => string.Empty,
             };
             alert = text.Length > 0;

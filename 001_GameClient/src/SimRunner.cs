@@ -213,7 +213,7 @@ namespace GameClient
         public GatherPoseLog GatherPoses { get; } = new GatherPoseLog();
         public FishLog HookedFish { get; } = new FishLog();
 
-        public GameObject PlayerPrefab => Avatars.BodyPrefab(BodyType.Default);
+        public GameObject PlayerPrefab => Avatars.BodyPrefab(BodyType.Male);
 
         public Transform LocalBody => avatar;
 
@@ -381,7 +381,7 @@ namespace GameClient
             if (cameraRig != null)
                 _cameraHome = (cameraRig.position, cameraRig.rotation);
 
-            BuildLocalBody(BodyType.Default);
+            BuildLocalBody(BodyType.Male);
             // The starting pitch is the resting offset's elevation, clamped into the allowed
             // range.
             _pitchDegrees = Mathf.Clamp(CameraBasePitchDegrees(), minPitchDegrees, maxPitchDegrees);
@@ -558,7 +558,7 @@ namespace GameClient
             // Otherwise a default account and zero expiry go back, along with whether the world
             // refused and why.
             LoginHandoff.Return(in account, signedIn ? Accounts.ExpiresAtUnixSeconds : 0L,
-                state == WorldSession.Status.Refused, _session.LastRefusal);
+                state == WorldSession.Status.Failed, _session.LastRefusal);
             GameScenes.TryLoad("Login");
             _leavingForLogin = true;
         }
@@ -698,7 +698,7 @@ namespace GameClient
             SwingLog.Swing swing = default;
             // With no animator the count is not recorded, so the swing still plays once one
             // exists.
-            if (animator == null || !Swings.TryGet(characterId, ref swing))
+            if (animator == null || !Swings.TryGet(characterId, out swing))
                 return;
             _playedSwings.TryGetValue(characterId, out int played);
             if (played == swing.Count)
@@ -710,7 +710,7 @@ namespace GameClient
         private void PlayEmotes(int characterId, AvatarAnimator animator, bool local)
         {
             EmoteLog.Entry entry = default;
-            if (!Emotes.TryGet(characterId, ref entry))
+            if (!Emotes.TryGet(characterId, out entry))
                 return;
             _playedEmotes.TryGetValue(characterId, out int played);
             if (played == entry.Count)
@@ -742,7 +742,7 @@ namespace GameClient
                 animator.Fish(phase);
                 WorldClient client = ActiveClient;
                 ChannelTable.Entry channel = default;
-                animator.Channel(client != null && client.Channels.TryGet(characterId, client.LatestServerTick, ref channel));
+                animator.Channel(client != null && client.Channels.TryGet(characterId, client.LatestServerTick, out channel));
                 animator.Gather(GatherPoses.SkillOf(characterId));
             }
             if (line != null)
@@ -959,7 +959,7 @@ namespace GameClient
         {
             System.Numerics.Vector3 feet = default;
             AirState air = default;
-            if (!client.TryGetLocalRenderState(ref feet, ref air))
+            if (!client.TryGetLocalRenderState(out feet, out air))
                 return;
 
             Vector3 position = NumericsExtensions.ToUnity(feet);
@@ -1200,7 +1200,7 @@ namespace GameClient
 
                 // feet, yaw and air are shared across the loop and overwritten by each call. They
                 // are only read after a successful TryGetRemoteRenderState.
-                bool hasState = client.TryGetRemoteRenderState(id, ref feet, ref yaw, ref air);
+                bool hasState = client.TryGetRemoteRenderState(id, out feet, out yaw, out air);
                 bool drawn = !_remoteCulled.Contains(id);
                 // Without a fresh render state, a body keeps whichever drawn state it had before.
                 if (hasState && avatar != null)

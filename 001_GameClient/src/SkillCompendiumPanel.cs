@@ -32,10 +32,10 @@ namespace GameClient
         private const int MaxRecent = 5;
         private const float MaxBoardAgeSeconds = 30f;
         /// <summary>
-        /// SkillId.Undefined stands for the ALL SKILLS tab, so every check against AllSkills means
+        /// SkillId.None stands for the ALL SKILLS tab, so every check against AllSkills means
         /// "no single skill is picked".
         /// </summary>
-        private const SkillId AllSkills = SkillId.Undefined;
+        private const SkillId AllSkills = SkillId.None;
 
         private readonly CollectionBook _collection = new CollectionBook();
         private readonly Tooltip _tooltip = new Tooltip();
@@ -916,7 +916,7 @@ namespace GameClient
         {
             string category = BoardCategory();
             LeaderboardClient boards = Boards;
-            LeaderboardClient.Status status = boards != null ? boards.StateOf(category) : LeaderboardClient.Status.Idle;
+            LeaderboardClient.Status status = boards != null ? boards.StateOf(category) : LeaderboardClient.Status.Missing;
             LeaderboardClient.Board board = boards?.BoardOf(category);
 
             // The messages are checked in order: no client, then a failed fetch, then no data yet,

@@ -109,14 +109,10 @@ namespace GameClient
         public static Color ChipColour(SkillId skill) => skill switch
         {
             SkillId.Attack => new Color(0.78f, 0.28f, 0.28f),
-            SkillId.Strength => new Color(0.45f, 0.38f, 0.8f),
-            SkillId.Defense => new Color(0.8f, 0.55f, 0.25f),
-            SkillId.Hitpoints => new Color(0.25f, 0.6f, 0.72f),
-            SkillId.Ranged => new Color(0.38f, 0.66f, 0.4f),
+            SkillId.Constitution => new Color(0.25f, 0.6f, 0.72f),
             SkillId.Mining => new Color(0.56f, 0.51f, 0.46f),
-            SkillId.Woodcutting => new Color(0.62f, 0.68f, 0.3f),
-            SkillId.Prayer => new Color(0.86f, 0.7f, 0.3f),
-            SkillId.Magic => new Color(0.5f, 0.58f, 0.66f),
+            SkillId.Tending => new Color(0.62f, 0.68f, 0.3f),
+            SkillId.Arcana => new Color(0.5f, 0.58f, 0.66f),
             SkillId.Fishing => new Color(0.78f, 0.36f, 0.64f),
             _ => Color.HSVToRGB(((int)skill * 0.618034f) % 1f, 0.45f, 0.72f),
         };
@@ -127,14 +123,10 @@ namespace GameClient
         public static Color BarColour(SkillId skill) => skill switch
         {
             SkillId.Attack => Hex(0xA1, 0x2A, 0x2A),
-            SkillId.Strength => Hex(0x5B, 0x45, 0xB8),
-            SkillId.Defense => Hex(0xA4, 0x52, 0x1A),
-            SkillId.Hitpoints => Hex(0x1F, 0x7A, 0x93),
-            SkillId.Ranged => Hex(0x3F, 0x7F, 0x3A),
+            SkillId.Constitution => Hex(0x1F, 0x7A, 0x93),
             SkillId.Mining => Hex(0x6B, 0x5E, 0x52),
-            SkillId.Woodcutting => Hex(0x6A, 0x7A, 0x1E),
-            SkillId.Prayer => Hex(0x9A, 0x74, 0x12),
-            SkillId.Magic => Hex(0x4A, 0x5C, 0x70),
+            SkillId.Tending => Hex(0x6A, 0x7A, 0x1E),
+            SkillId.Arcana => Hex(0x4A, 0x5C, 0x70),
             SkillId.Fishing => Hex(0x95, 0x2E, 0x7A),
             _ => FallbackBar(skill),
         };
@@ -154,14 +146,10 @@ namespace GameClient
         public static Color LightColour(SkillId skill) => skill switch
         {
             SkillId.Attack => Hex(0xFF, 0x8A, 0x78),
-            SkillId.Strength => Hex(0xB9, 0xA8, 0xFF),
-            SkillId.Defense => Hex(0xFF, 0xB4, 0x5E),
-            SkillId.Hitpoints => Hex(0x7F, 0xE0, 0xF2),
-            SkillId.Ranged => Hex(0xA6, 0xE8, 0x9A),
+            SkillId.Constitution => Hex(0x7F, 0xE0, 0xF2),
             SkillId.Mining => Hex(0xD8, 0xC8, 0xB8),
-            SkillId.Woodcutting => Hex(0xDA, 0xEE, 0x8A),
-            SkillId.Prayer => Hex(0xFF, 0xDE, 0x7A),
-            SkillId.Magic => Hex(0xC4, 0xD6, 0xEA),
+            SkillId.Tending => Hex(0xDA, 0xEE, 0x8A),
+            SkillId.Arcana => Hex(0xC4, 0xD6, 0xEA),
             SkillId.Fishing => Hex(0xFF, 0x9C, 0xE0),
             // A skill added without a palette entry must still draw: the chip's hue, at full brightness.
             _ => FallbackLight(skill),

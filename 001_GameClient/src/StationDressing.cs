@@ -190,7 +190,7 @@ namespace GameClient
             // is what a stand is paid in.
             if (_fill >= 0 && fill > _fill)
             {
-                var region = _regions[StationPartSlot.Hand];
+                var region = _regions[StationPartSlot.Barrel];
                 // The object actually in that hand — a standing part has its own and the stand
                 // is standing side by side with the fisher, so this is what lands where she is
                 // looking. The stand when no part replaces it.

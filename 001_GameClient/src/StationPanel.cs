@@ -215,7 +215,7 @@ namespace GameClient
                 close.clicked += () => TryClose();
             }
 
-            BindVerb(Require<Button>("station-haul"), InteractionOption.Move,
+            BindVerb(Require<Button>("station-haul"), InteractionOption.Haul,
                 "Carry the barrel off; the camp stays up");
             BindVerb(Require<Button>("station-pack-up"), InteractionOption.PackUp,
                 "Take the camp down; fish go in your bag");
@@ -303,9 +303,9 @@ namespace GameClient
             {
                 case InteractionEnd.HandsFull:
                     return "You are already carrying a barrel.";
-                case InteractionEnd.ProducerEmpty:
+                case InteractionEnd.NothingToTake:
                     return "The barrel is empty.";
-                case InteractionEnd.BagFull:
+                case InteractionEnd.InventoryFull:
                     return "Your bag has no room for the catch.";
                 case InteractionEnd.OutOfRange:
                     return "You are too far from the camp.";
@@ -363,7 +363,7 @@ namespace GameClient
             // ignored.
             int capacity = 8;
             EntityRenderer entities = ResolveEntities();
-            if (entities != null && _session.Station.Kind == TargetKind.Station
+            if (entities != null && _session.Station.Kind == TargetKind.Entity
                 && entities.Table.TryGetFill(_session.Station.Id, out _, out int reported) && reported > 0)
             {
                 capacity = reported;
@@ -491,7 +491,7 @@ namespace GameClient
         private string Title()
         {
             EntityRenderer entities = ResolveEntities();
-            if (entities != null && _session.Station.Kind == TargetKind.Station
+            if (entities != null && _session.Station.Kind == TargetKind.Entity
                 && entities.Table.TryGet(_session.Station.Id, out EntityTable.Known known)
                 && !string.IsNullOrEmpty(known.DisplayName))
             {
@@ -513,8 +513,8 @@ namespace GameClient
             string alert = _askedVerb && ResolvePrompt() != null ? Refusal(_prompt.LastEnd) : null;
             alert ??= _session.LastEnd switch
             {
-                InteractionEnd.TooSlow => "Somebody beat you to it.",
-                InteractionEnd.BagFull => "Your bag is full.",
+                InteractionEnd.Unavailable => "Somebody beat you to it.",
+                InteractionEnd.InventoryFull => "Your bag is full.",
                 _ => null,
             };
 

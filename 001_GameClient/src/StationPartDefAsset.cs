@@ -26,7 +26,7 @@ namespace GameClient
 
         [Tooltip("Which slot of the station this fits: the floor it stands on, the flag over it, or the "
                  + "barrel the fish go in.")]
-        [SerializeField] private StationPartSlot slot = StationPartSlot.Container;
+        [SerializeField] private StationPartSlot slot = StationPartSlot.Barrel;
 
         // The one gate a definition carries: a skill and a level, or None where the part can be had at once.
         [Tooltip("The skill a character has to have reached before an outfitter will fit this, or None "

@@ -191,7 +191,7 @@ namespace GameClient
             if (client == null || !client.IsReady || !_selection.HasTarget) return;
             // A place is the action menu's target and nothing else. It has no name to show and no spot
             // to hang a label over, so nothing drawn here applies to it.
-            if (_selection.Target.Kind == TargetKind.Site) return;
+            if (_selection.Target.Kind == TargetKind.Placement) return;
 
             Camera camera = ResolveCamera();
             if (camera == null) return;

@@ -219,16 +219,16 @@ namespace GameClient
 
         private string Describe(TradeEnd end) => end switch
         {
-            TradeEnd.Accepted => $"Trade with {NameOfOther()} complete.",
+            TradeEnd.Completed => $"Trade with {NameOfOther()} complete.",
             TradeEnd.Declined => $"{NameOfOther()} declined to trade.",
             TradeEnd.Cancelled => "The trade was cancelled.",
             TradeEnd.Busy => _session.IsOpen ? "You are already trading." : "They are already trading with somebody.",
-            TradeEnd.Gone => "They are not here any more.",
-            TradeEnd.Self => "That is you.",
-            TradeEnd.Far => "You are too far apart to trade.",
-            TradeEnd.TheirsFull => "There was not enough room for that. Nothing was traded.",
-            TradeEnd.ItemsMoved => "Something on the table was no longer there. Nothing was traded.",
-            TradeEnd.NotSaved => "That could not be saved. Nothing was traded.",
+            TradeEnd.NoSuchCharacter => "They are not here any more.",
+            TradeEnd.ThatIsYou => "That is you.",
+            TradeEnd.OutOfRange => "You are too far apart to trade.",
+            TradeEnd.Full => "There was not enough room for that. Nothing was traded.",
+            TradeEnd.Changed => "Something on the table was no longer there. Nothing was traded.",
+            TradeEnd.Failed => "That could not be saved. Nothing was traded.",
             _ => string.Empty,
         };
 

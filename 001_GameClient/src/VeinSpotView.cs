@@ -123,10 +123,10 @@ namespace GameClient
 
             SpotPicture picture = OreFieldRules.WhatASpotShows(known, emptied, StandsOnRock,
                 known && field.EmptiedLookKey.Length > 0);
-            if (picture == SpotPicture.ExposedVein || picture == SpotPicture.EmptiedVein)
+            if (picture == SpotPicture.Vein || picture == SpotPicture.Emptied)
             {
                 _wanted = defId;
-                _wantedEmptied = picture == SpotPicture.EmptiedVein;
+                _wantedEmptied = picture == SpotPicture.Emptied;
             }
             // Otherwise no vein is wanted here.
         }

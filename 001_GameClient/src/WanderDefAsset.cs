@@ -35,7 +35,7 @@ namespace GameClient
         /// <summary>
         /// The one flag picks between pacing round the spawn point and roaming the spawner's area.
         /// </summary>
-        public override EntityBehaviour Behaviour => roams ? EntityBehaviour.WanderRoam : EntityBehaviour.Wander;
+        public override EntityBehaviour Behaviour => roams ? EntityBehaviour.Roam : EntityBehaviour.Wander;
 
         /// <summary>True when this one travels between places rather than pacing round one.</summary>
         public bool Roams => roams;

@@ -43,6 +43,7 @@ namespace GameCore
             if (!inYourParty) _options.Add(PlayerOption.Invite);
             _options.Add(PlayerOption.Trade);
             _options.Add(PlayerOption.Whisper);
+            _options.Add(PlayerOption.ViewSkills);
         }
 
         public void Close()

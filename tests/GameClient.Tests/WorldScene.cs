@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using GameCore;
 using Player;
 using UnityEngine;
@@ -13,11 +15,16 @@ namespace GameClient.Tests;
 public sealed class WorldScene
 {
     public readonly SimRunner Runner;
+    private static readonly List<WorldClient> s_others = new List<WorldClient>();
 
     public WorldScene(bool debugCommands = true)
     {
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "game-client-tests"));
+        // Each test starts as a first run: no saved key bindings or settings from the one before.
+        string saved = Path.Combine(Path.GetTempPath(), "game-client-tests");
+        if (Directory.Exists(saved)) Directory.Delete(saved, true);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saved);
         EngineHost.Restart();
+        s_others.Clear();
         Scenes.Register(debugCommands, SimRunner.NetworkMode.InProcessHost);
         EngineHost.LoadScene(GameScenes.World);
         Runner = UnityEngine.Object.FindAnyObjectByType<SimRunner>();
@@ -30,7 +37,31 @@ public sealed class WorldScene
 
     public static void Frames(int count)
     {
-        for (int i = 0; i < count; i++) EngineHost.Step();
+        for (int i = 0; i < count; i++)
+        {
+            EngineHost.Step();
+            foreach (WorldClient other in s_others)
+            {
+                other.Update(EngineHost.FrameTime);
+                other.PollSnapshots();
+            }
+        }
+    }
+
+    /// <summary>A second player joining this world on the host's own loopback, as "local" did; Frames
+    /// steps it with the scene.</summary>
+    public WorldClient Join(string name)
+    {
+        var loopback = (LoopbackTransport)typeof(WorldHost).GetField("_transport", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Runner.LocalHost)!;
+        WorldContent content;
+        ContentDefs defs;
+        using (FileStream file = File.OpenRead(Path.Combine(Application.streamingAssetsPath, "world.collision"))) content = CollisionData.Read(file);
+        using (FileStream file = File.OpenRead(Path.Combine(Application.streamingAssetsPath, "defs.client"))) defs = InteractableDefData.Read(file, DefFileHalf.Client);
+        var other = new WorldClient(loopback.CreateClient(name), content, defs);
+        other.Connect();
+        s_others.Add(other);
+        Frames(5);
+        return other;
     }
 
     public static void Key(KeyCode key, int frames = 1)
@@ -39,12 +70,14 @@ public sealed class WorldScene
         Frames(frames);
     }
 
-    /// <summary>Types a line into the chat box and sends it, as a player does.</summary>
+    /// <summary>Types a line into the chat box, sends it and leaves the box with Esc, as a player does
+    /// (a frame passes between the Return that opens the box and the one that sends).</summary>
     public static void Say(string text)
     {
-        Key(KeyCode.Return);
+        Key(KeyCode.Return, 2);
         EngineHost.TypeText(text);
         Key(KeyCode.Return, 3);
+        Key(KeyCode.Escape);
     }
 
     public static bool Click(string nameOrText, int frames = 2)

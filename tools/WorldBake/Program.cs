@@ -35,7 +35,7 @@ public static class Program
                     new Vector2(LakeX, LakeZ)) < LakeRadius ? -2.5f : 0f;
 
         var house = new CollisionVolume { Shape = VolumeShape.Box, Center = new Vector3(0f, 1.5f, 17f), HalfX = 4f, HalfY = 1.5f, HalfZ = 3f };
-        var lake = new CollisionVolume { Shape = VolumeShape.Cylinder, Center = new Vector3(LakeX, -1.25f, LakeZ), HalfX = LakeRadius, HalfY = 1f };
+        var lake = new CollisionVolume { Shape = VolumeShape.Cylinder, Center = new Vector3(LakeX, -1.375f, LakeZ), HalfX = LakeRadius, HalfY = 1.125f };
         var collision = new CollisionWorld(new Heightmap(origin, origin, cell, size, size, heights), new[] { house }, new[] { lake });
 
         var interactables = new InteractableSet(new[]

@@ -214,6 +214,19 @@ namespace UnityEngine.UIElements
             return true;
         }
 
+        private static readonly List<KeyCode> s_pendingKeys = new List<KeyCode>();
+
+        /// <summary>A key the host pressed, sent to the focused element in the next frame after
+        /// Update, as the engine dispatches UI events after the scripts have seen the key.</summary>
+        internal static void QueueKey(KeyCode key) => s_pendingKeys.Add(key);
+
+        internal static void SendQueuedKeys()
+        {
+            KeyCode[] keys = s_pendingKeys.ToArray();
+            s_pendingKeys.Clear();
+            foreach (KeyCode key in keys) SendKey(key);
+        }
+
         /// <summary>
         /// A KeyDownEvent to the focused element. Unless a callback stops it, a TextField takes the
         /// key, and Return/KeypadEnter then submit and Escape cancels (navigation events).

@@ -83,17 +83,17 @@ namespace UnityEngine
 
         // ---- input: what the host does is seen by the game's next frame ----
 
-        /// Down on the next frame, up on the one after.
+        /// Down on the next frame, up on the one after; the focused UI element gets it in that frame after Update.
         public static void PressKey(KeyCode key)
         {
             Input.QueueKey(key, true, true);
-            if (!IsMouse(key)) UIDocument.SendKey(key);
+            if (!IsMouse(key)) UIDocument.QueueKey(key);
         }
 
         public static void HoldKey(KeyCode key)
         {
             Input.QueueKey(key, true, false);
-            if (!IsMouse(key)) UIDocument.SendKey(key);
+            if (!IsMouse(key)) UIDocument.QueueKey(key);
         }
 
         public static void ReleaseKey(KeyCode key) => Input.QueueKey(key, false, false);

@@ -313,6 +313,7 @@ namespace UnityEngine
             SceneManagement.SceneManager.LoadPending();
             RunStarts();
             SendToRunning("Update");
+            UnityEngine.UIElements.UIDocument.SendQueuedKeys();
             RunCoroutines();
             UnityEngine.UIElements.VisualElement.RunScheduled();
             SendToRunning("LateUpdate");
