@@ -17,6 +17,8 @@ namespace Player
     {
         public static void Register(bool debugCommands, SimRunner.NetworkMode mode)
         {
+            // The project's layer settings: the one layer the game names.
+            EngineHost.DefineLayer("CharacterPreview");
             EngineHost.RegisterScene(GameScenes.Login, BuildLogin);
             EngineHost.RegisterScene(GameScenes.World, () => BuildWorld(debugCommands, mode));
         }
