@@ -19,16 +19,21 @@ public sealed class WorldScene
 
     public WorldScene(bool debugCommands = true)
     {
-        // Each test starts as a first run: no saved key bindings or settings from the one before.
-        string saved = Path.Combine(Path.GetTempPath(), "game-client-tests");
-        if (Directory.Exists(saved)) Directory.Delete(saved, true);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saved);
-        EngineHost.Restart();
+        FirstRun();
         s_others.Clear();
         Scenes.Register(debugCommands, SimRunner.NetworkMode.InProcessHost);
         EngineHost.LoadScene(GameScenes.World);
         Runner = UnityEngine.Object.FindAnyObjectByType<SimRunner>();
         for (int frame = 0; frame < 5 && !Runner.ActiveClient.IsReady; frame++) EngineHost.Step();
+    }
+
+    /// <summary>A fresh start of the program as on its first run: no saved login, key bindings or settings.</summary>
+    public static void FirstRun()
+    {
+        string saved = Path.Combine(Path.GetTempPath(), "game-client-tests");
+        if (Directory.Exists(saved)) Directory.Delete(saved, true);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saved);
+        EngineHost.Restart();
     }
 
     public WorldClient Client => Runner.ActiveClient;
