@@ -32,6 +32,7 @@ public sealed class WorldScene
     {
         string saved = Path.Combine(Path.GetTempPath(), "game-client-tests");
         if (Directory.Exists(saved)) Directory.Delete(saved, true);
+        Directory.CreateDirectory(saved);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", saved);
         EngineHost.Restart();
     }
