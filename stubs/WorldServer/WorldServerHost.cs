@@ -13,8 +13,8 @@ namespace WorldServer;
 
 public sealed class WorldServerHost
 {
-    /// <summary>The tag LiteNetClientTransport.Connect writes first in its handshake.</summary>
-    public const string GameTag = "glimgoria";
+    /// <summary>FNV-1a of the tag LiteNetClientTransport.Connect writes first in its handshake.</summary>
+    private const ulong GameTagHash = 0x99c8a8fdc18aecbaUL;
 
     private readonly string _secret;
     private readonly WorldContent _content;
@@ -90,7 +90,7 @@ public sealed class WorldServerHost
     private void OnConnectionRequest(ConnectionRequest request)
     {
         // The handshake is the game tag, then the credential, in the order the client writes them.
-        if (!request.Data.TryGetString(out string tag) || tag != GameTag
+        if (!request.Data.TryGetString(out string tag) || Fnv1a.Hash(System.Text.Encoding.UTF8.GetBytes(tag)) != GameTagHash
             || !request.Data.TryGetString(out string credential))
         {
             request.Reject(new[] { (byte)RefusalReason.ProtocolMismatch });

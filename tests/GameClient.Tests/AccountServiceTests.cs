@@ -13,7 +13,7 @@ public sealed class AccountServiceTests : IDisposable
 {
     private const string Secret = "test-secret";
     private readonly AccountServiceHost _service = AccountServiceHost.Start(0, Secret,
-        new[] { new WorldInfo { Id = "world-1", DisplayName = "Prividor I", Address = "127.0.0.1", Port = 9050 } });
+        new[] { new WorldInfo { Id = "world-1", DisplayName = "World 1", Address = "127.0.0.1", Port = 9050 } });
 
     public void Dispose()
     {
@@ -49,6 +49,6 @@ public sealed class AccountServiceTests : IDisposable
 
         Assert.Equal(WorldDirectory.Status.Succeeded, directory.State);
         WorldInfo world = Assert.Single(directory.Worlds);
-        Assert.Equal(("world-1", "Prividor I", "127.0.0.1", 9050), (world.Id, world.DisplayName, world.Address, world.Port));
+        Assert.Equal(("world-1", "World 1", "127.0.0.1", 9050), (world.Id, world.DisplayName, world.Address, world.Port));
     }
 }

@@ -16,8 +16,9 @@ namespace GameClient.Tests;
 /// </summary>
 public sealed class JobsShellTests : IDisposable
 {
-    private static readonly WorldInfo First = new WorldInfo { Id = "world-1", DisplayName = "Prividor I", Address = "127.0.0.1", Port = 9050 };
-    private static readonly WorldInfo Second = new WorldInfo { Id = "world-2", DisplayName = "Prividor II", Address = "127.0.0.1", Port = 9051 };
+    private static readonly WorldInfo First = new WorldInfo { Id = "world-1", DisplayName = "World 1", Address = "127.0.0.1", Port = 9050 };
+    private static readonly string KeyPrefix = (string)typeof(Keybinds).GetField("KeyPrefix", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+    private static readonly WorldInfo Second = new WorldInfo { Id = "world-2", DisplayName = "World 2", Address = "127.0.0.1", Port = 9051 };
     private readonly List<WorldServerHost> _servers = new List<WorldServerHost>();
     private AccountServiceHost _accounts;
     private double _serverClock;
@@ -171,7 +172,7 @@ public sealed class JobsShellTests : IDisposable
         Assert.Contains("0 / 30", WorldScene.Screen);
 
         EngineHost.Restart();
-        Assert.Equal((int)KeyCode.B, PlayerPrefs.GetInt("glimgoria.key.Inventory"));
+        Assert.Equal((int)KeyCode.B, PlayerPrefs.GetInt(KeyPrefix + "Inventory"));
     }
 
     [Fact]
