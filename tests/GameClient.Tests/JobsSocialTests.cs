@@ -36,7 +36,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job4_EnteringARemoteWorldShowsTheCharacterThenTheWelcomeThenPlays()
+    public void EnteringARemoteWorldShowsTheCharacterThenTheWelcomeThenPlays()
     {
         var server = new WorldServerHost(null, WorldServerHost.LoadContent(Path.Combine(Application.streamingAssetsPath, "world.collision")));
         Assert.True(server.Start(0));
@@ -63,7 +63,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job5_KeysWalkJumpAutowalkAndSwimIntoTheLakeAndUnderIt()
+    public void KeysWalkJumpAutowalkAndSwimIntoTheLakeAndUnderIt()
     {
         var scene = new WorldScene();
         EngineHost.HoldKey(KeyCode.W);
@@ -90,7 +90,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job6_TheWheelZoomsAndARightDragTurnsTheWayTheCharacterWalks()
+    public void TheWheelZoomsAndARightDragTurnsTheWayTheCharacterWalks()
     {
         var scene = new WorldScene();
         WorldScene.Frames(2);
@@ -113,7 +113,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job7_ALineSaidInChatReachesAnotherPlayerAndEnterOnABlankLineClosesTheBox()
+    public void ALineSaidInChatReachesAnotherPlayerAndEnterOnABlankLineClosesTheBox()
     {
         var scene = new WorldScene();
         WorldClient bob = scene.Join("bob");
@@ -128,7 +128,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job8_AWhisperShowsFromItsSenderAndSlashRAnswersThem()
+    public void AWhisperShowsFromItsSenderAndSlashRAnswersThem()
     {
         var scene = new WorldScene();
         WorldClient bob = scene.Join("bob");
@@ -141,7 +141,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job9_AnInviteIsAcceptedFromThePromptAndThePartyWindowLeadsIt()
+    public void AnInviteIsAcceptedFromThePromptAndThePartyWindowLeadsIt()
     {
         var scene = new WorldScene();
         WorldClient bob = scene.Join("bob");
@@ -163,7 +163,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job10_TradeFromThePlayerMenuOpensTheTradeWhenTheOtherAcceptsAndBothAcceptingCompletesIt()
+    public void TradeFromThePlayerMenuOpensTheTradeWhenTheOtherAcceptsAndBothAcceptingCompletesIt()
     {
         var scene = new WorldScene();
         WorldClient bob = JoinInFront(scene);
@@ -184,7 +184,7 @@ public class JobsSocialTests
     }
 
     [Fact]
-    public void Job11_ViewSkillsFromThePlayerMenuShowsTheOtherPlayersSkills()
+    public void ViewSkillsFromThePlayerMenuShowsTheOtherPlayersSkills()
     {
         var scene = new WorldScene();
         JoinInFront(scene);

@@ -22,7 +22,7 @@ public class AppearanceTests
     [InlineData(AppearanceSlot.Shirt, 2, 0)]    // not offered by the tailor
     [InlineData(AppearanceSlot.Shirt, 3, 0)]    // not cut for a Male body
     [InlineData(AppearanceSlot.Trousers, 1, 0)] // authored for another slot
-    public void Tailor_takes_only_an_offered_piece_for_the_slot_and_body(AppearanceSlot slot, int pieceId, int expected)
+    public void TailorTakesOnlyAnOfferedPieceForTheSlotAndBody(AppearanceSlot slot, int pieceId, int expected)
     {
         var chosen = default(Appearance).WithChosenPiece(slot, pieceId, Pieces);
 
@@ -30,7 +30,7 @@ public class AppearanceTests
     }
 
     [Fact]
-    public void Changing_body_takes_off_pieces_not_cut_for_it()
+    public void ChangingBodyTakesOffPiecesNotCutForIt()
     {
         var male = default(Appearance)
             .WithChosenPiece(AppearanceSlot.Shirt, 4, Pieces)

@@ -8,7 +8,7 @@ public class ProtocolTests
     private readonly byte[] _buffer = new byte[Protocol.MaxPacketBytes];
 
     [Fact]
-    public void Chat_send_carries_kind_text_channel_and_target_in_order()
+    public void ChatSendCarriesKindTextChannelAndTargetInOrder()
     {
         int length = Protocol.WriteChatSend(_buffer, "hé", ChatChannel.Whisper, 42);
 
@@ -23,7 +23,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void Input_carries_kind_character_and_each_command_in_order()
+    public void InputCarriesKindCharacterAndEachCommandInOrder()
     {
         var command = new InputCommand { Sequence = 7, MoveX = -127, MoveZ = 64, Yaw = 49152, Pitch = 300, Buttons = InputButtons.Jump };
         int length = Protocol.WriteInput(_buffer, new InputMessage { CharacterId = 5, Commands = new[] { command } });
@@ -51,7 +51,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void Welcome_reads_back_what_was_written()
+    public void WelcomeReadsBackWhatWasWritten()
     {
         int p = 0;
         _buffer[p++] = 3;
@@ -75,7 +75,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void Snapshot_reads_back_what_was_written()
+    public void SnapshotReadsBackWhatWasWritten()
     {
         int p = 0;
         _buffer[p++] = 2;
@@ -102,7 +102,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void A_truncated_payload_or_a_wrong_kind_is_refused()
+    public void ATruncatedPayloadOrAWrongKindIsRefused()
     {
         byte[] vein = { 99, 1, 0, 0, 0, 2, 0, 0, 0, 1 };
         Assert.True(Protocol.TryReadVein(vein, out VeinMessage ok));
@@ -115,7 +115,7 @@ public class ProtocolTests
     }
 
     [Fact]
-    public void A_name_longer_than_a_name_may_be_is_refused()
+    public void ANameLongerThanANameMayBeIsRefused()
     {
         byte[] invite = new byte[1 + 4 + 2 + PlayerText.MaxNameBytes + 1];
         invite[0] = 45;

@@ -9,7 +9,7 @@ public class StationKitTests
     });
 
     [Fact]
-    public void Unknown_part_or_a_part_of_another_slot_is_refused()
+    public void UnknownPartOrAPartOfAnotherSlotIsRefused()
     {
         var skills = new SkillSet();
         skills.Load(SkillId.Fishing, (int)XpCurve.XpForLevel(5));
@@ -21,7 +21,7 @@ public class StationKitTests
     }
 
     [Fact]
-    public void Part_is_fitted_only_once_its_level_is_reached()
+    public void PartIsFittedOnlyOnceItsLevelIsReached()
     {
         var skills = new SkillSet();
 
