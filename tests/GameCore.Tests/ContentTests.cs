@@ -15,7 +15,7 @@ public class ContentTests
 
     // The repository root is the folder holding Game.sln, above the test binaries or, when they
     // are built elsewhere, above this file.
-    private static string Shipped(string relative, [CallerFilePath] string source = "")
+    internal static string Shipped(string relative, [CallerFilePath] string source = "")
     {
         foreach (string start in new[] { AppContext.BaseDirectory, source })
             for (string dir = Path.GetDirectoryName(start); dir != null; dir = Path.GetDirectoryName(dir))
