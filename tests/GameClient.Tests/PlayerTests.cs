@@ -19,4 +19,15 @@ public class PlayerTests
         EngineHost.Step();
         Assert.Contains("0 / 30", EngineHost.ScreenText());
     }
+
+    [Fact]
+    public void ADamagedDefinitionsFileLeavesTheWorldWithEmptyDefinitions()
+    {
+        string damaged = System.IO.Path.GetTempFileName();
+        System.IO.File.WriteAllText(damaged, "half client\nitem | id=none\n");
+        var readDefs = typeof(SimRunner).GetMethod("ReadDefs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+        Assert.Same(GameCore.ContentDefs.Empty, readDefs.Invoke(null, new object[] { damaged, GameCore.DefFileHalf.Client, "" }));
+        System.IO.File.Delete(damaged);
+    }
 }
