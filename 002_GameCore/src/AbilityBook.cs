@@ -201,33 +201,15 @@ public sealed class AbilityBook
             target = combat.Target;
         }
 
-        if (Abilities.NeedsTarget(ability) && target.IsEmpty)
+        refusal = Abilities.NeedsTarget(ability) && target.IsEmpty ? HotbarRefusal.NoTarget : Shortfall(slot);
+        if (refusal == HotbarRefusal.None)
         {
-            refusal = HotbarRefusal.NoTarget;
+            if (!_cooldowns.IsReady((int)ability, tick)) refusal = HotbarRefusal.Cooldown;
+            else if (!_cooldowns.CanActivate(ability, tick)) refusal = HotbarRefusal.GlobalCooldown;
         }
-        else if (!Energy.CanAfford(Abilities.EnergyCost(ability)))
-        {
-            refusal = HotbarRefusal.Energy;
-        }
-        else if (!Mana.CanAfford(Abilities.ManaCost(ability)))
-        {
-            refusal = HotbarRefusal.Mana;
-        }
-        else if (!_cooldowns.IsReady((int)ability, tick))
-        {
-            refusal = HotbarRefusal.Cooldown;
-        }
-        else if (!_cooldowns.CanActivate(ability, tick))
-        {
-            refusal = HotbarRefusal.GlobalCooldown;
-        }
-        else
-        {
-            refusal = HotbarRefusal.None;
-            resolved = target;
-            return true;
-        }
+        if (refusal != HotbarRefusal.None) return false;
 
-        return false;
+        resolved = target;
+        return true;
     }
 }

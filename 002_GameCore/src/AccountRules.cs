@@ -7,7 +7,7 @@ namespace GameCore;
 /// </summary>
 public static class AccountRules
 {
-    public const int MinPasswordLength = 8;
+    private const int MinPasswordLength = 8;
 
     /// <summary>
     /// Whether the three fields make an account; when not, <paramref name="rule"/> is the first

@@ -8,19 +8,10 @@ namespace GameCore
     /// </summary>
     public static class Facing
     {
-        private const float Tau = MathF.PI * 2f;
-
         /// <summary>
         /// The same turn wrapped into -PI (exclusive) up to PI, so it names the short way round.
         /// </summary>
-        public static float Shortest(float radians)
-        {
-            // As FishFight.Wrap: the remainder keeps the sign, then both ends are folded in.
-            radians %= Tau;
-            if (radians > MathF.PI) radians -= Tau;
-            if (radians <= -MathF.PI) radians += Tau;
-            return radians;
-        }
+        public static float Shortest(float radians) => FishFight.AngleBetween(radians, 0f);
 
         /// <summary>
         /// The yaw that looks from <paramref name="from"/> at <paramref name="to"/> on the ground

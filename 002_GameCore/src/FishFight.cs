@@ -70,8 +70,8 @@ namespace GameCore
         private const float DefaultSnagReach = 1.2f;
         private const float QuarterTurn = 0.7853982f;
 
-        private static readonly float[] AroundX = { 0, 0.7071068f, 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f };
-        private static readonly float[] AroundZ = { 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f, 0, 0.7071068f };
+        internal static readonly float[] AroundX = { 0, 0.7071068f, 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f };
+        internal static readonly float[] AroundZ = { 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f, 0, 0.7071068f };
 
         private float _turnRate;
         private uint _dashUntilTick;
@@ -963,7 +963,7 @@ namespace GameCore
             ModeStartTick = tick;
         }
 
-        private static float NextUnit(ref Xorshift32 rng)
+        internal static float NextUnit(ref Xorshift32 rng)
         {
             // The top 24 bits scaled into 0 up to but not including 1, each step exactly
             // representable as a float.

@@ -10,7 +10,7 @@ public sealed class FishingSession
     /// How long before a fish takes the lure it is seen nibbling at it: the last second of the
     /// wait the bite's seed sets.
     /// </summary>
-    public const int NibbleTicks = SimConstants.TickRate;
+    private const int NibbleTicks = SimConstants.TickRate;
 
     private WorldClient _drainedFor;
     private uint _waitFrom;

@@ -17,9 +17,6 @@ namespace GameCore
 
         private const int Attempts = 48;
 
-        private static readonly float[] AroundX = { 0, 0.7071068f, 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f };
-        private static readonly float[] AroundZ = { 1, 0.7071068f, 0, -0.7071068f, -1, -0.7071068f, 0, 0.7071068f };
-
         /// <summary>
         /// A random point within <paramref name="radius"/> of <paramref name="centre"/> that is water
         /// of body <paramref name="pond"/> (any water for <see cref="CollisionWorld.AnyWater"/>)
@@ -36,9 +33,9 @@ namespace GameCore
             float farthest = -1f;
             for (int attempt = 0; attempt < Attempts; attempt++)
             {
-                float angle = NextUnit(ref rng) * (float)(2.0 * Math.PI);
+                float angle = FishFight.NextUnit(ref rng) * (float)(2.0 * Math.PI);
                 // The square root spreads the points evenly over the disc.
-                float distance = (float)Math.Sqrt(NextUnit(ref rng)) * Math.Max(0f, radius);
+                float distance = (float)Math.Sqrt(FishFight.NextUnit(ref rng)) * Math.Max(0f, radius);
                 float px = centre.X + (float)Math.Sin(angle) * distance;
                 float pz = centre.Z + (float)Math.Cos(angle) * distance;
                 if (!IsBesideBank(collision, pond, px, pz, centre.Y)) continue;
@@ -62,9 +59,9 @@ namespace GameCore
             if (!collision.IsGroundUnderWater(pond, x, z, feetY)) return false;
             for (float step = BankStep; step <= BankReach; step += BankStep)
             {
-                for (int i = 0; i < AroundX.Length; i++)
+                for (int i = 0; i < FishFight.AroundX.Length; i++)
                 {
-                    if (!collision.IsGroundUnderWater(x + AroundX[i] * step, z + AroundZ[i] * step, feetY))
+                    if (!collision.IsGroundUnderWater(x + FishFight.AroundX[i] * step, z + FishFight.AroundZ[i] * step, feetY))
                         return true;
                 }
             }
@@ -87,12 +84,6 @@ namespace GameCore
         {
             int spread = ticks / 4;
             return Math.Max(1, ticks + rng.NextInclusive(-spread, spread));
-        }
-
-        private static float NextUnit(ref Xorshift32 rng)
-        {
-            // The top 24 bits over 2^24, from 0 up to but not including 1.
-            return (rng.Next() >> 8) * (1f / (1 << 24));
         }
     }
 }

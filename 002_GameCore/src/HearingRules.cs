@@ -12,10 +12,7 @@ namespace GameCore
 
         /// <summary>Ticks an investigating creature needs to walk <paramref name="distance"/>.</summary>
         public static int TravelTicksFor(float distance)
-        {
-            if (distance <= 0f) return 0;
-            return (int)MathF.Ceiling(distance / InvestigateMetersPerTick);
-        }
+            => (int)MathF.Ceiling(distance / InvestigateMetersPerTick);
 
         /// <summary>Whether every yield of this gathering skill makes a noise: picks ring on rock.</summary>
         public static bool IsLoud(SkillId skill) => skill == SkillId.Mining;

@@ -336,8 +336,8 @@ public static class InteractableDefData
 
         public bool Has(string name) => Raw(name) != null;
         public string Str(string name) => Raw(name)?.Replace("\\n", "\n");
-        public int Int(string name) => Raw(name) is string v ? N(new[] { v }, 0) : 0;
-        public float Float(string name) => Raw(name) is string v ? F(new[] { v }, 0) : 0f;
+        public int Int(string name) => Raw(name) is string v ? int.Parse(v, CultureInfo.InvariantCulture) : 0;
+        public float Float(string name) => Raw(name) is string v ? float.Parse(v, CultureInfo.InvariantCulture) : 0f;
         public T Pick<T>(string name) where T : struct, Enum => Raw(name) is string v ? Parse<T>(v) : default;
         public T One<T>(string name, Func<string[], T> parse) =>
             Raw(name) is string v ? parse(v.Split(':', StringSplitOptions.TrimEntries)) : default;

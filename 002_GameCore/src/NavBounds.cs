@@ -4,19 +4,19 @@ using System.Numerics;
 namespace GameCore;
 
 /// <summary>
-/// The square a creature's path search keeps to: <see cref="Centre"/> ± <see cref="HalfExtent"/> on X and Z.
+/// The square a creature's path search keeps to: a centre ± a half extent on X and Z.
 /// </summary>
 public readonly struct NavBounds
 {
-    public readonly Vector3 Centre;
-    public readonly float HalfExtent;
+    private readonly Vector3 _centre;
+    private readonly float _halfExtent;
 
     public NavBounds(Vector3 centre, float halfExtent)
     {
-        Centre = centre;
-        HalfExtent = halfExtent;
+        _centre = centre;
+        _halfExtent = halfExtent;
     }
 
     public bool Contains(float x, float z) =>
-        MathF.Abs(x - Centre.X) <= HalfExtent && MathF.Abs(z - Centre.Z) <= HalfExtent;
+        MathF.Abs(x - _centre.X) <= _halfExtent && MathF.Abs(z - _centre.Z) <= _halfExtent;
 }

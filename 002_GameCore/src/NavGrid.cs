@@ -78,13 +78,4 @@ public static class NavGrid
             if (y >= top) return true;
         }
     }
-
-    /// <summary>One key per cell and floor, the floor in steps of 0.05 (as the spawn flood keys them).</summary>
-    internal static long Key(int cellX, int cellZ, float floor)
-    {
-        long x = (cellX + (1 << 19)) & ((1 << 20) - 1);
-        long z = (cellZ + (1 << 19)) & ((1 << 20) - 1);
-        long f = unchecked((long)MathF.Round(floor * 20f) + (1L << 23)) & ((1L << 24) - 1);
-        return (x << 44) | (z << 24) | f;
-    }
 }

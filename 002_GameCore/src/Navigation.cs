@@ -13,7 +13,7 @@ namespace GameCore;
 public sealed class Navigation
 {
     /// <summary>Search nodes all creatures together may expand in one tick; a search that runs out carries on next tick.</summary>
-    internal const int NodesPerTick = 1024;
+    private const int NodesPerTick = 1024;
 
     private readonly CollisionWorld _collision;
 
@@ -103,7 +103,7 @@ public sealed class Navigation
             _grids.Add((body.Radius, body.Height), grid);
         }
 
-        long key = NavGrid.Key(cellX, cellZ, floor);
+        long key = SpawnPlaces.Key(cellX, cellZ, floor);
         if (!grid.TryGetValue(key, out bool standable))
         {
             standable = NavGrid.IsStandable(_collision, in body, NavGrid.CentreOf(cellX), NavGrid.CentreOf(cellZ), floor);
@@ -133,9 +133,9 @@ public sealed class Navigation
     }
 
     /// <summary>Marks a cell as stood in by <paramref name="follower"/> this tick, unless another got there first.</summary>
-    internal void Claim(int cellX, int cellZ, PathFollower follower) => _claims.TryAdd(NavGrid.Key(cellX, cellZ, 0f), follower);
+    internal void Claim(int cellX, int cellZ, PathFollower follower) => _claims.TryAdd(SpawnPlaces.Key(cellX, cellZ, 0f), follower);
 
     /// <summary>Whether another creature stands in this cell this tick.</summary>
     internal bool IsClaimedByOther(int cellX, int cellZ, PathFollower follower) =>
-        _claims.TryGetValue(NavGrid.Key(cellX, cellZ, 0f), out var claimant) && claimant != follower;
+        _claims.TryGetValue(SpawnPlaces.Key(cellX, cellZ, 0f), out var claimant) && claimant != follower;
 }

@@ -224,7 +224,7 @@ public sealed class PathFollower
                 if (k < 4) sides[k] = true;
 
                 float cost = node.Cost + (dx != 0 && dz != 0 ? 1.4142135f : 1f) * NavGrid.CellSize;
-                if (_index.TryGetValue(NavGrid.Key(x, z, floor), out int m))
+                if (_index.TryGetValue(SpawnPlaces.Key(x, z, floor), out int m))
                 {
                     Node known = _nodes[m];
                     if (known.Closed || cost >= known.Cost) continue;
@@ -246,7 +246,7 @@ public sealed class PathFollower
     private void Open(int x, int z, float floor, bool smooth, int parent, float cost)
     {
         var node = new Node { X = x, Z = z, Floor = floor, Smooth = smooth, Parent = parent, Cost = cost };
-        _index[NavGrid.Key(x, z, floor)] = _nodes.Count;
+        _index[SpawnPlaces.Key(x, z, floor)] = _nodes.Count;
         _nodes.Add(node);
         _open.Enqueue(_nodes.Count - 1, cost + Remaining(in node));
     }

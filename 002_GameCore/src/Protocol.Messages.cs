@@ -25,8 +25,6 @@ namespace GameCore;
 // ↑ = client to server.
 public static partial class Protocol
 {
-    private const int TargetBytes = 5;
-
     private static Appearance ReadAppearance(Reader r)
     {
         var appearance = new Appearance
@@ -44,9 +42,7 @@ public static partial class Protocol
     private static StationKit ReadKit(Reader r)
     {
         var kit = StationKit.Default;
-        kit.SetPart(StationPartSlot.Floor, r.Int32());
-        kit.SetPart(StationPartSlot.Flag, r.Int32());
-        kit.SetPart(StationPartSlot.Barrel, r.Int32());
+        foreach (var slot in StationPartSlots.All) kit.SetPart(slot, r.Int32());
         return kit;
     }
 

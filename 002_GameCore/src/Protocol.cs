@@ -89,8 +89,6 @@ public static partial class Protocol
 
     private static void WriteByte(byte[] buffer, ref int position, byte value) => buffer[position++] = value;
 
-    private static void WriteBool(byte[] buffer, ref int position, bool value) => buffer[position++] = value ? (byte)1 : (byte)0;
-
     /// <summary>A u16 byte length, then the UTF-8 bytes; null goes as empty.</summary>
     private static void WriteString(byte[] buffer, ref int position, string value)
     {

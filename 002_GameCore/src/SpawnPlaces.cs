@@ -123,7 +123,7 @@ public static class SpawnPlaces
     private static bool IsInCave(CollisionWorld collision, float x, float z, float floor) =>
         collision.CaveCount > 0 && collision.TryGetCaveAir(x, floor + CaveProbe, z, out _, out _);
 
-    private static long Key(int cellX, int cellZ, float floor)
+    internal static long Key(int cellX, int cellZ, float floor)
     {
         // Twenty bits for each cell and twenty-four for the floor; a column far enough out
         // aliases with another.

@@ -48,7 +48,7 @@ namespace GameCore
             out StationKit kit, out StationKitRefusal why)
         {
             kit = this;
-            if (slot != StationPartSlot.Floor && slot != StationPartSlot.Flag && slot != StationPartSlot.Barrel)
+            if (!StationPartSlots.IsDefined((byte)slot))
             {
                 why = StationKitRefusal.NoSuchSlot;
                 return false;
