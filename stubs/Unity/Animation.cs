@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (animation): an Animator with no controller graph. It returns the
-// parameters and layer weights set on it and the state last played; nothing is animated.
+// parameters (not their values) and layer weights set on it and the state last played; nothing is
+// animated.
 using System.Collections.Generic;
 using System.Text;
 
@@ -7,31 +8,30 @@ namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
+    // With no controller there are no clips: the client only reads these from what the Animator hands out.
     public class AnimationEvent
     {
-        public float time { get; set; }
-        public string functionName { get; set; } = string.Empty;
+        public float time { get; }
+        public string functionName { get; } = string.Empty;
     }
 
     public class AnimationClip : Object
     {
-        public float length { get; set; }
-        public AnimationEvent[] events { get; set; } = new AnimationEvent[0];
+        public float length { get; }
+        public AnimationEvent[] events { get; } = new AnimationEvent[0];
     }
 
     public class RuntimeAnimatorController : Object { }
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
-        public int nameHash { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
+        public int nameHash { get; internal set; }
+        public AnimatorControllerParameterType type { get; internal set; }
     }
 
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
         public float normalizedTime { get; internal set; }
     }
 
@@ -43,11 +43,10 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         private readonly List<AnimatorControllerParameter> _parameters = new List<AnimatorControllerParameter>();
-        private readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
         private readonly Dictionary<int, float> _layerWeights = new Dictionary<int, float>();
         private readonly Dictionary<int, AnimatorStateInfo> _states = new Dictionary<int, AnimatorStateInfo>();
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; }
         public bool applyRootMotion { get; set; }
         public bool fireEvents { get; set; } = true;
 
@@ -63,24 +62,18 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        /// <summary>The parameters set on this animator so far.</summary>
+        /// <summary>The parameters set on this animator so far (their values are not read back).</summary>
         public AnimatorControllerParameter[] parameters => _parameters.ToArray();
 
-        private void Set(int id, AnimatorControllerParameterType type, float value)
+        private void Set(int id, AnimatorControllerParameterType type)
         {
-            if (!_floats.ContainsKey(id)) _parameters.Add(new AnimatorControllerParameter { nameHash = id, type = type });
-            _floats[id] = value;
+            if (!_parameters.Exists(p => p.nameHash == id)) _parameters.Add(new AnimatorControllerParameter { nameHash = id, type = type });
         }
 
-        private float Get(int id) { return _floats.TryGetValue(id, out var v) ? v : 0f; }
-
-        public void SetFloat(int id, float value) { Set(id, AnimatorControllerParameterType.Float, value); }
-        public void SetInteger(int id, int value) { Set(id, AnimatorControllerParameterType.Int, value); }
-        public void SetBool(int id, bool value) { Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f); }
-        public void SetTrigger(int id) { Set(id, AnimatorControllerParameterType.Trigger, 1f); }
-        public float GetFloat(int id) { return Get(id); }
-        public int GetInteger(int id) { return (int)Get(id); }
-        public bool GetBool(int id) { return Get(id) != 0f; }
+        public void SetFloat(int id, float value) { Set(id, AnimatorControllerParameterType.Float); }
+        public void SetInteger(int id, int value) { Set(id, AnimatorControllerParameterType.Int); }
+        public void SetBool(int id, bool value) { Set(id, AnimatorControllerParameterType.Bool); }
+        public void SetTrigger(int id) { Set(id, AnimatorControllerParameterType.Trigger); }
 
         /// <summary>No controller, so no named layers: -1, as for a missing layer.</summary>
         public int GetLayerIndex(string layerName) { return -1; }
@@ -96,7 +89,7 @@ namespace UnityEngine
 
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
-            _states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { fullPathHash = stateNameHash, shortNameHash = stateNameHash, normalizedTime = normalizedTime };
+            _states[layer < 0 ? 0 : layer] = new AnimatorStateInfo { fullPathHash = stateNameHash, normalizedTime = normalizedTime };
         }
 
         public void Update(float deltaTime) { }

@@ -4,8 +4,8 @@ using System;
 
 namespace UnityEngine
 {
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioClipLoadType { DecompressOnLoad = 0, Streaming = 2 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2, Failed = 3 }
 
     public sealed class AudioClip : Object
     {

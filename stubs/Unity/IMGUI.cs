@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (IMGUI): nothing is drawn; the text of labels, boxes and buttons
-// is recorded for the frame, and a click the host places is seen by the next frame's GUI.Button.
+// Stand-in for the Unity engine (IMGUI): nothing is drawn; the text of labels and boxes is
+// recorded for the frame.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -7,24 +7,21 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
     public enum TextAnchor
     {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2,
-        MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
-        LowerLeft = 6, LowerCenter = 7, LowerRight = 8
+        UpperLeft = 0,
+        UpperCenter = 1,
+        MiddleLeft = 3,
+        MiddleCenter = 4,
     }
 
     public class GUIContent
     {
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
 
-        public string text { get; set; } = string.Empty;
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = string.Empty;
+        public string text { get; }
 
         public static GUIContent none => new GUIContent(string.Empty);
     }
@@ -32,7 +29,6 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.white;
-        public Texture2D background { get; set; }
     }
 
     public class GUIStyle
@@ -48,7 +44,7 @@ namespace UnityEngine
             wordWrap = other.wordWrap;
             richText = other.richText;
             font = other.font;
-            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            normal = new GUIStyleState { textColor = other.normal.textColor };
         }
 
         public int fontSize { get; set; }
@@ -57,28 +53,21 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; }
         public Font font { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; private set; } = new GUIStyleState();
 
         /// <summary>No font metrics: a character is half the font size wide, a line 1.25 of it high.</summary>
         public Vector2 CalcSize(GUIContent content)
         {
             float size = fontSize > 0 ? fontSize : 13f;
-            var text = GUI.Plain(content?.text, richText);
-            int longest = 0, lines = 1, run = 0;
-            foreach (var c in text)
-            {
-                if (c == '\n') { lines++; run = 0; continue; }
-                longest = Math.Max(longest, ++run);
-            }
+            (int longest, int lines) = GUI.Measure(GUI.Plain(content?.text, richText));
             return new Vector2(longest * size * 0.5f, lines * size * 1.25f);
         }
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle label { get; } = new GUIStyle { wordWrap = true };
+        public GUIStyle box { get; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
     }
 
     public static class GUI
@@ -86,59 +75,29 @@ namespace UnityEngine
         private static readonly List<string> Drawn = new List<string>();
         private static readonly Regex Tags = new Regex("<[^>]*>");
         private static GUISkin _skin;
-        private static Vector2? _pendingClick;
-        private static Vector2? _click;
 
-        public static GUISkin skin
-        {
-            get => _skin ??= ScriptableObject.CreateInstance<GUISkin>();
-            set => _skin = value;
-        }
+        public static GUISkin skin => _skin ??= new GUISkin();
 
-        public static Color color { get; set; } = Color.white;
         public static Color contentColor { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         public static void Label(Rect position, string text) { Record(text, skin.label); }
         public static void Label(Rect position, string text, GUIStyle style) { Record(text, style); }
-        public static void Label(Rect position, GUIContent content) { Record(content?.text, skin.label); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { Record(content?.text, style); }
 
-        public static void Box(Rect position, string text) { Record(text, skin.box); }
         public static void Box(Rect position, GUIContent content) { Record(content?.text, skin.box); }
 
         public static void DrawTexture(Rect position, Texture image) { }
 
-        public static bool Button(Rect position, string text) { return Button(position, text, skin.button); }
-        public static bool Button(Rect position, GUIContent content) { return Button(position, content?.text, skin.button); }
-
-        /// <summary>Pressed when the click the host placed for this frame lies inside the (transformed) rect.</summary>
-        public static bool Button(Rect position, string text, GUIStyle style)
-        {
-            Record("[" + Plain(text, style != null && style.richText) + "]", null);
-            if (!enabled || _click == null) return false;
-            Vector2 a = matrix.MultiplyPoint3x4(new Vector3(position.xMin, position.yMin, 0f));
-            Vector2 b = matrix.MultiplyPoint3x4(new Vector3(position.xMax, position.yMax, 0f));
-            var rect = Rect.MinMaxRect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-            if (!rect.Contains(_click.Value)) return false;
-            _click = null;
-            return true;
-        }
-
         // ------------------------------------------------------------ the host's part
 
-        /// <summary>Starts a frame's GUI: clears the recorded text and arms the click placed since the last frame.</summary>
-        public static void BeginFrame()
+        /// <summary>Starts a frame's GUI: clears the recorded text.</summary>
+        internal static void BeginFrame()
         {
             Drawn.Clear();
-            _click = _pendingClick;
-            _pendingClick = null;
         }
 
         /// <summary>The labels of the last frame drawn, one per line (a shadow drawn under the same text counts once).</summary>
-        public static string LastFrameText
+        internal static string LastFrameText
         {
             get
             {
@@ -153,16 +112,23 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>A click at a screen point (origin bottom-left, like Input.mousePosition) for the next frame's GUI.</summary>
-        public static void ClickAt(Vector2 screenPoint)
-        {
-            _pendingClick = new Vector2(screenPoint.x, Screen.height - screenPoint.y);
-        }
-
+        /// <summary>The text without its rich-text tags (when rich).</summary>
         internal static string Plain(string text, bool rich)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
             return rich ? Tags.Replace(text, string.Empty) : text;
+        }
+
+        /// <summary>Characters in the longest line, and the number of lines (IMGUI and TextMeshPro measure with it).</summary>
+        internal static (int longest, int lines) Measure(string text)
+        {
+            int longest = 0, lines = 1, run = 0;
+            foreach (var c in text)
+            {
+                if (c == '\n') { lines++; run = 0; continue; }
+                longest = Math.Max(longest, ++run);
+            }
+            return (longest, lines);
         }
 
         private static void Record(string text, GUIStyle style)

@@ -3,12 +3,12 @@
 // are struct handles onto the system), so a module read into a local still changes its system.
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, MeshRenderer = 13 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
-    public enum ParticleSystemShapeMultiModeValue { Random = 0, Loop = 1, PingPong = 2, BurstSpread = 3 }
+    public enum ParticleSystemRenderMode { Billboard = 0, HorizontalBillboard = 2 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Circle = 10, MeshRenderer = 13 }
+    public enum ParticleSystemMeshShapeType { Vertex = 0, Triangle = 2 }
+    public enum ParticleSystemShapeMultiModeValue { Random = 0 }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -45,27 +45,19 @@ namespace UnityEngine
 
         public bool IsAlive(bool withChildren) { return _emitting || particleCount > 0; }
 
+        // Curves and gradients only feed the simulation, which does not run here: nothing is kept.
         public struct MinMaxCurve
         {
-            public MinMaxCurve(float constant) { this.constant = constant; curve = null; curveMultiplier = 0f; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) { constant = 0f; curveMultiplier = multiplier; this.curve = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { }
 
-            public float constant { get; set; }
-            public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get; set; }
-
-            public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
+            public static implicit operator MinMaxCurve(float constant) { return default; }
         }
 
         public struct MinMaxGradient
         {
-            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { color = default; this.gradient = gradient; }
+            public MinMaxGradient(Gradient gradient) { }
 
-            public Color color { get; set; }
-            public Gradient gradient { get; set; }
-
-            public static implicit operator MinMaxGradient(Color color) { return new MinMaxGradient(color); }
+            public static implicit operator MinMaxGradient(Color color) { return default; }
         }
 
         public struct EmitParams
@@ -82,18 +74,17 @@ namespace UnityEngine
             public bool loop { get; set; } = true;
             public bool playOnAwake { get; set; } = true;
             public int maxParticles { get; set; } = 1000;
-            public MinMaxCurve startLifetime { get; set; } = 5f;
-            public MinMaxCurve startSpeed { get; set; } = 5f;
-            public MinMaxCurve startSize { get; set; } = 1f;
+            public MinMaxCurve startLifetime { get; set; }
+            public MinMaxCurve startSpeed { get; set; }
+            public MinMaxCurve startSize { get; set; }
             public MinMaxCurve gravityModifier { get; set; }
-            public MinMaxGradient startColor { get; set; } = Color.white;
+            public MinMaxGradient startColor { get; set; }
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
         }
 
         public sealed class EmissionModule
         {
-            public bool enabled { get; set; } = true;
-            public MinMaxCurve rateOverTime { get; set; } = 10f;
+            public MinMaxCurve rateOverTime { get; set; }
         }
 
         public sealed class ShapeModule

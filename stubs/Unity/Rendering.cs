@@ -1,19 +1,19 @@
 // Stand-in for the Unity engine (rendering): shaders, materials, textures, meshes, renderers,
-// lights and render settings keep the values set on them and draw nothing.
+// lights and render settings keep the values the client reads back and draw nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+    public enum ColorSpace { Gamma = 0, Linear = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
+    public enum LightShadows { None = 0 }
+    public enum LineAlignment { View = 0 }
 
     public class Shader : Object
     {
@@ -41,21 +41,17 @@ namespace UnityEngine
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
-        private readonly HashSet<string> _keywords = new HashSet<string>();
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
         public Material(Material source)
         {
             if (source is null) return;
-            shader = source.shader;
             name = source.name;
             renderQueue = source.renderQueue;
             foreach (var kv in source._values) _values[kv.Key] = kv.Value;
-            _keywords.UnionWith(source._keywords);
         }
 
-        public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
 
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
@@ -71,69 +67,42 @@ namespace UnityEngine
         public void SetTexture(int nameID, Texture value) { _values[nameID] = value; }
         public Texture GetTexture(int nameID) { return _values.TryGetValue(nameID, out var v) ? v as Texture : null; }
 
-        public void EnableKeyword(string keyword) { _keywords.Add(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return _keywords.Contains(keyword); }
+        public void EnableKeyword(string keyword) { }
     }
 
+    /// <summary>Per-renderer overrides only feed drawing, so nothing is kept.</summary>
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
-
-        public void SetColor(int nameID, Color value) { _values[nameID] = value; }
-        public Color GetColor(int nameID) { return _values.TryGetValue(nameID, out var v) && v is Color c ? c : default; }
-
-        internal void CopyTo(MaterialPropertyBlock other)
-        {
-            other._values.Clear();
-            foreach (var kv in _values) other._values[kv.Key] = kv.Value;
-        }
+        public void SetColor(int nameID, Color value) { }
     }
 
     // ---------------------------------------------------------------- textures
 
+    /// <summary>Keeps its size; pixels only feed drawing and are not kept. Every texture here is 2D.</summary>
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
         public TextureWrapMode wrapMode { get => wrapModeU; set { wrapModeU = value; wrapModeV = value; } }
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
-        public virtual TextureDimension dimension { get; set; } = TextureDimension.Tex2D;
+        public TextureDimension dimension => TextureDimension.Tex2D;
     }
 
     public class Texture2D : Texture
     {
-        private readonly Color[] _pixels;
-
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
-            _pixels = new Color[Math.Max(0, width * height)];
         }
 
-        public TextureFormat format { get; }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            return x >= 0 && y >= 0 && x < width && y < height ? _pixels[y * width + x] : default;
-        }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            for (int i = 0; i < _pixels.Length && i < colors.Length; i++) _pixels[i] = colors[i];
-        }
-
+        public void SetPixel(int x, int y, Color color) { }
+        public void SetPixels32(Color32[] colors) { }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
@@ -144,25 +113,16 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
         }
 
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool Create() { _created = true; return true; }
-        public void Release() { _created = false; }
-
-        private bool _created;
+        public bool Create() { return true; }
+        public void Release() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
@@ -171,7 +131,7 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture };
         }
     }
 
@@ -200,23 +160,15 @@ namespace UnityEngine
         public Mesh() { }
 
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = value == null ? Array.Empty<Vector3>() : (Vector3[])value.Clone(); }
-        public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
-        public Color[] colors { get; set; } = Array.Empty<Color>();
-        public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
-        public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
-        public Bounds bounds { get; set; }
-        public bool isReadable => true;
 
-        public int subMeshCount
-        {
-            get => _submeshes.Count;
-            set
-            {
-                while (_submeshes.Count < value) _submeshes.Add(Array.Empty<int>());
-                if (value >= 0 && _submeshes.Count > value) _submeshes.RemoveRange(value, _submeshes.Count - value);
-            }
-        }
+        /// <summary>Normals, bind poses and bone weights are never set by the client: always empty.</summary>
+        public Vector3[] normals => Array.Empty<Vector3>();
+        public Color[] colors { get; set; } = Array.Empty<Color>();
+        public Matrix4x4[] bindposes => Array.Empty<Matrix4x4>();
+        public BoneWeight[] boneWeights => Array.Empty<BoneWeight>();
+        public Bounds bounds { get; private set; }
+        public bool isReadable => true;
+        public int subMeshCount => _submeshes.Count;
 
         public int[] triangles
         {
@@ -237,12 +189,12 @@ namespace UnityEngine
         public void SetVertices(List<Vector3> inVertices) { vertices = inVertices?.ToArray(); }
         public void SetColors(Color[] inColors) { colors = inColors == null ? Array.Empty<Color>() : (Color[])inColors.Clone(); }
         public void SetColors(List<Color> inColors) { colors = inColors?.ToArray() ?? Array.Empty<Color>(); }
-        public void SetUVs(int channel, Vector2[] uvs) { if (channel == 0) uv = uvs == null ? Array.Empty<Vector2>() : (Vector2[])uvs.Clone(); }
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs?.ToArray() ?? Array.Empty<Vector2>(); }
+        public void SetUVs(int channel, Vector2[] uvs) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
 
         public void SetTriangles(int[] triangles, int submesh)
         {
-            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
+            while (_submeshes.Count <= submesh) _submeshes.Add(Array.Empty<int>());
             _submeshes[submesh] = triangles == null ? Array.Empty<int>() : (int[])triangles.Clone();
         }
 
@@ -252,9 +204,7 @@ namespace UnityEngine
         public void Clear()
         {
             _vertices = Array.Empty<Vector3>();
-            normals = Array.Empty<Vector3>();
             colors = Array.Empty<Color>();
-            uv = Array.Empty<Vector2>();
             triangles = Array.Empty<int>();
         }
 
@@ -283,7 +233,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = Array.Empty<Material>();
-        private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
 
         public bool enabled { get; set; } = true;
         public bool receiveShadows { get; set; } = true;
@@ -308,25 +257,11 @@ namespace UnityEngine
             set => _materials = value == null ? Array.Empty<Material>() : (Material[])value.Clone();
         }
 
-        /// <summary>The renderer's own copy of its shared material, made on first use (as Unity does).</summary>
+        /// <summary>Only set by the client (Unity's getter would hand out a per-renderer copy).</summary>
         public Material material
         {
-            get
-            {
-                var shared = sharedMaterial;
-                if (shared is null || _ownsMaterial) return shared;
-                sharedMaterial = new Material(shared);
-                _ownsMaterial = true;
-                return sharedMaterial;
-            }
-            set
-            {
-                sharedMaterial = value;
-                _ownsMaterial = false;
-            }
+            set => sharedMaterial = value;
         }
-
-        private bool _ownsMaterial;
 
         /// <summary>World bounds of the mesh on this object's MeshFilter (position and scale only).</summary>
         public Bounds bounds
@@ -342,8 +277,8 @@ namespace UnityEngine
             }
         }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) { _block.CopyTo(properties); }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { properties?.CopyTo(_block); }
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class MeshRenderer : Renderer { }
@@ -363,18 +298,9 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        private Vector3[] _positions = Array.Empty<Vector3>();
+        public int positionCount { get; set; }
 
-        public int positionCount
-        {
-            get => _positions.Length;
-            set => Array.Resize(ref _positions, Math.Max(0, value));
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < _positions.Length && i < positions.Length; i++) _positions[i] = positions[i];
-        }
+        public void SetPositions(Vector3[] positions) { }
 
         public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; } = 1f;
@@ -402,7 +328,6 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     // ---------------------------------------------------------------- lights and settings
@@ -424,14 +349,14 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
         public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f, 1f);
         public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f, 1f);
-        public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
-        public static SphericalHarmonicsL2 ambientProbe { get; set; }
+        public static Color ambientLight => ambientSkyColor;
+        public static SphericalHarmonicsL2 ambientProbe { get; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
+        public static Light sun { get; }
     }
 
     public static class QualitySettings
@@ -449,11 +374,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4 }
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum TextureDimension { None = 0, Tex2D = 2, Cube = 4 }
 
     /// <summary>No lighting is baked: every direction evaluates to black.</summary>
     public struct SphericalHarmonicsL2
@@ -477,8 +402,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
+    public enum CameraOverrideOption { Off = 0, UsePipelineSettings = 2 }
+    public enum CameraRenderType { Base = 0 }
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {

@@ -46,10 +46,10 @@ namespace UnityEngine.InputSystem
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, Baseline = 4098 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+    public enum FontStyles { Normal = 0, Bold = 1 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, Center = 514, Right = 516, Baseline = 4098 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
     public class TMP_FontAsset : ScriptableObject
     {
@@ -67,7 +67,7 @@ namespace TMPro
             {
                 if (_default == null)
                 {
-                    _default = ScriptableObject.CreateInstance<TMP_FontAsset>();
+                    _default = new TMP_FontAsset();
                     _default.name = "LiberationSans SDF";
                     _default.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" };
                 }
@@ -141,12 +141,7 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text)
         {
             float em = fontSize * 0.1f;
-            int longest = 0, lines = 1, run = 0;
-            foreach (var c in text ?? string.Empty)
-            {
-                if (c == '\n') { lines++; run = 0; continue; }
-                if (++run > longest) longest = run;
-            }
+            (int longest, int lines) = GUI.Measure(text ?? string.Empty);
             return new Vector2(longest * (em * 0.5f + characterSpacing * em * 0.01f), lines * em);
         }
 

@@ -29,24 +29,21 @@ namespace UnityEngine.Networking
         private static readonly HttpClient s_client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         private readonly List<KeyValuePair<string, string>> _headers = new List<KeyValuePair<string, string>>();
-        private volatile bool _isDone;
+        private readonly string _url;
+        private readonly string _method;
 
         public UnityWebRequest(string url, string method)
         {
-            this.url = url;
-            this.method = method;
+            _url = url;
+            _method = method;
         }
 
-        public string url { get; set; }
-        public string method { get; set; } = kHttpVerbGET;
         /// Seconds; 0 waits for ever.
         public int timeout { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public long responseCode { get; private set; }
         public Result result { get; private set; }
-        public string error { get; private set; }
-        public bool isDone => _isDone;
 
         public static UnityWebRequest Get(string uri) =>
             new UnityWebRequest(uri, kHttpVerbGET) { downloadHandler = new DownloadHandlerBuffer() };
@@ -57,7 +54,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var operation = new UnityWebRequestAsyncOperation(this);
+            var operation = new UnityWebRequestAsyncOperation();
             _ = Task.Run(async () =>
             {
                 try
@@ -66,7 +63,6 @@ namespace UnityEngine.Networking
                 }
                 finally
                 {
-                    _isDone = true;
                     operation.SetDone();
                 }
             });
@@ -78,8 +74,8 @@ namespace UnityEngine.Networking
             using var cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             try
             {
-                using var message = new HttpRequestMessage(new HttpMethod(method), url);
-                string contentType = uploadHandler?.contentType;
+                using var message = new HttpRequestMessage(new HttpMethod(_method), _url);
+                string contentType = null;
                 foreach (KeyValuePair<string, string> header in _headers)
                 {
                     if (string.Equals(header.Key, "Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = header.Value;
@@ -94,30 +90,12 @@ namespace UnityEngine.Networking
                 byte[] body = await response.Content.ReadAsByteArrayAsync(cancel.Token);
                 responseCode = (long)response.StatusCode;
                 downloadHandler?.SetData(body);
-                if (response.IsSuccessStatusCode)
-                {
-                    result = Result.Success;
-                }
-                else
-                {
-                    result = Result.ProtocolError;
-                    error = $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
-                }
+                result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
             }
-            catch (OperationCanceledException)
+            catch (Exception e) when (e is OperationCanceledException || e is HttpRequestException
+                                      || e is UriFormatException || e is InvalidOperationException || e is FormatException)
             {
                 result = Result.ConnectionError;
-                error = "Request timeout";
-            }
-            catch (HttpRequestException e)
-            {
-                result = Result.ConnectionError;
-                error = e.Message;
-            }
-            catch (Exception e) when (e is UriFormatException || e is InvalidOperationException || e is FormatException)
-            {
-                result = Result.ConnectionError;
-                error = e.Message;
             }
         }
 
@@ -126,38 +104,25 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
+        internal UnityWebRequestAsyncOperation() { }
     }
 
-    public class DownloadHandler : IDisposable
+    public class DownloadHandler
     {
         private byte[] _data;
 
-        public byte[] data => _data;
         public string text => _data == null ? string.Empty : Encoding.UTF8.GetString(_data);
-        public bool isDone { get; private set; }
 
-        internal void SetData(byte[] data)
-        {
-            _data = data;
-            isDone = true;
-        }
-
-        public void Dispose() { }
+        internal void SetData(byte[] data) { _data = data; }
     }
 
     public sealed class DownloadHandlerBuffer : DownloadHandler
     {
     }
 
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
-        public byte[] data { get; protected set; }
-        public string contentType { get; set; }
-
-        public void Dispose() { }
+        internal byte[] data { get; private protected set; }
     }
 
     public sealed class UploadHandlerRaw : UploadHandler

@@ -1,48 +1,27 @@
 // Stand-in for the Unity engine: scenes are builders the host registers by name. Loading one
-// (Single mode) destroys the objects of the current scene and runs its builder; the first load
-// also runs the [RuntimeInitializeOnLoadMethod] hooks.
+// (Single mode, the only one the client uses) destroys the objects of the current scene and runs
+// its builder; after the first load the [RuntimeInitializeOnLoadMethod] hooks run.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
-
-    public struct Scene
-    {
-        internal Scene(string name, int buildIndex)
-        {
-            this.name = name;
-            this.buildIndex = buildIndex;
-        }
-
-        public string name { get; }
-        public int buildIndex { get; }
-        public bool isLoaded => name != null;
-
-        public bool IsValid() => name != null;
-    }
+    public enum LoadSceneMode { Single = 0 }
 
     public static class SceneManager
     {
         private static readonly Dictionary<string, Action> s_builders = new Dictionary<string, Action>();
-        private static readonly List<string> s_order = new List<string>();
         private static string s_active;
         private static string s_pendingName;
-        private static LoadSceneMode s_pendingMode;
         private static AsyncOperation s_pendingOperation;
         private static bool s_started;
 
-        internal static void Register(string name, Action builder)
-        {
-            if (!s_builders.ContainsKey(name)) s_order.Add(name);
-            s_builders[name] = builder;
-        }
+        internal static void Register(string name, Action builder) => s_builders[name] = builder;
 
         internal static bool IsRegistered(string name) => name != null && s_builders.ContainsKey(name);
 
-        public static Scene GetActiveScene() => new Scene(s_active, s_active == null ? -1 : s_order.IndexOf(s_active));
+        internal static string ActiveName => s_active;
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
         {
@@ -52,7 +31,6 @@ namespace UnityEngine.SceneManagement
                 return null;
             }
             s_pendingName = sceneName;
-            s_pendingMode = mode;
             s_pendingOperation = new AsyncOperation();
             return s_pendingOperation;
         }
@@ -65,20 +43,19 @@ namespace UnityEngine.SceneManagement
             AsyncOperation operation = s_pendingOperation;
             s_pendingName = null;
             s_pendingOperation = null;
-            Load(name, s_pendingMode);
+            Load(name);
             operation.SetDone();
         }
 
-        internal static void Load(string name, LoadSceneMode mode)
+        internal static void Load(string name)
         {
             if (!IsRegistered(name)) throw new ArgumentException($"No scene named '{name}' is registered.");
             bool first = !s_started;
             s_started = true;
-            if (first) RunHooks(false);
-            if (mode == LoadSceneMode.Single) PlayerLoop.DestroyScene(false);
+            PlayerLoop.DestroyScene(false);
             s_active = name;
             s_builders[name]();
-            if (first) RunHooks(true);
+            if (first) RunHooks();
         }
 
         internal static void Reset()
@@ -89,12 +66,11 @@ namespace UnityEngine.SceneManagement
             s_started = false;
         }
 
-        private static void RunHooks(bool afterSceneLoad)
+        /// Every hook runs after the first scene load (the client's hooks are all AfterSceneLoad).
+        private static void RunHooks()
         {
             foreach (MethodInfo method in FindHooks())
             {
-                var attribute = method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>();
-                if ((attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad) != afterSceneLoad) continue;
                 try
                 {
                     method.Invoke(null, null);

@@ -5,19 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public class BindableElement : VisualElement
+    public class TemplateContainer : VisualElement
     {
-        public string bindingPath { get; set; }
     }
 
-    public class TemplateContainer : BindableElement
-    {
-        public TemplateContainer() { }
-        public TemplateContainer(string templateId) { this.templateId = templateId; }
-        public string templateId { get; }
-    }
-
-    public class TextElement : BindableElement
+    public class TextElement : VisualElement
     {
         private string _text = string.Empty;
 
@@ -38,25 +30,15 @@ namespace UnityEngine.UIElements
 
     public class Button : TextElement
     {
-        private Clickable _clickable;
+        private readonly Clickable _clickable;
 
         public Button() : this(null) { }
 
         public Button(Action clickEvent)
         {
             focusable = true;
-            clickable = new Clickable(clickEvent);
-        }
-
-        public Clickable clickable
-        {
-            get => _clickable;
-            set
-            {
-                if (_clickable != null) this.RemoveManipulator(_clickable);
-                _clickable = value;
-                if (_clickable != null) this.AddManipulator(_clickable);
-            }
+            _clickable = new Clickable(clickEvent);
+            this.AddManipulator(_clickable);
         }
 
         public event Action clicked
@@ -66,24 +48,15 @@ namespace UnityEngine.UIElements
         }
     }
 
-    public class Image : VisualElement
-    {
-        public Texture image { get; set; }
-        public Sprite sprite { get; set; }
-        public Color tintColor { get; set; } = Color.white;
-    }
-
     // ---------------------------------------------------------------- fields
 
-    public abstract class BaseField<TValueType> : BindableElement, INotifyValueChanged<TValueType>
+    public abstract class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
     {
         private TValueType _value;
 
-        protected BaseField(string label) { this.label = label; focusable = true; }
+        protected BaseField() { focusable = true; }
 
         public string label { get; set; }
-
-        protected TValueType rawValue { get => _value; set => _value = value; }
 
         /// <summary>Setting a different value sends a ChangeEvent while the field is on a panel.</summary>
         public virtual TValueType value
@@ -95,26 +68,21 @@ namespace UnityEngine.UIElements
                 var previous = _value;
                 SetValueWithoutNotify(value);
                 if (panel == null || EqualityComparer<TValueType>.Default.Equals(previous, _value)) return;
-                using var evt = ChangeEvent<TValueType>.GetPooled(previous, _value);
-                evt.target = this;
-                SendEvent(evt);
+                SendEvent(new ChangeEvent<TValueType> { newValue = _value });
             }
         }
 
         public virtual void SetValueWithoutNotify(TValueType newValue) { _value = newValue; }
     }
 
-    public enum ScrollerVisibility { Auto = 0, AlwaysVisible = 1, Hidden = 2 }
+    public enum ScrollerVisibility { Auto = 0 }
 
     public abstract class TextInputBaseField<TValueType> : BaseField<TValueType>
     {
-        protected TextInputBaseField(string label) : base(label) { }
-
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public int maxLength { get; set; } = -1;
         public bool multiline { get; set; }
-        public bool isReadOnly { get; set; }
         public int cursorIndex { get; set; }
         public int selectIndex { get; set; }
         public bool selectAllOnFocus { get; set; } = true;
@@ -124,19 +92,7 @@ namespace UnityEngine.UIElements
 
     public class TextField : TextInputBaseField<string>
     {
-        public TextField() : this(null) { }
-
-        public TextField(string label) : base(label) { rawValue = string.Empty; }
-
-        public TextField(string label, int maxLength, bool multiline, bool isPasswordField, char maskChar) : this(label)
-        {
-            this.maxLength = maxLength;
-            this.multiline = multiline;
-            this.isPasswordField = isPasswordField;
-            this.maskChar = maskChar;
-        }
-
-        public string text => value;
+        public TextField() { SetValueWithoutNotify(string.Empty); }
 
         public override void SetValueWithoutNotify(string newValue)
         {
@@ -146,8 +102,7 @@ namespace UnityEngine.UIElements
         /// <summary>What a keystroke does to the text: characters go in (up to maxLength), Backspace takes one out.</summary>
         internal void TypeKey(KeyCode key, char character)
         {
-            if (isReadOnly) return;
-            var v = value ?? string.Empty;
+            var v = value;
             if (key == KeyCode.Backspace)
             {
                 if (v.Length > 0) value = v.Substring(0, v.Length - 1);
@@ -165,9 +120,7 @@ namespace UnityEngine.UIElements
     {
         private readonly VisualElement _checkmark = new VisualElement { name = "unity-checkmark" };
 
-        public Toggle() : this(null) { }
-
-        public Toggle(string label) : base(label)
+        public Toggle()
         {
             _checkmark.AddToClassList("unity-toggle__checkmark");
             HierarchyInsert(0, _checkmark);
@@ -175,18 +128,15 @@ namespace UnityEngine.UIElements
             RegisterCallback<NavigationSubmitEvent>(_ => { if (enabledInHierarchy) value = !value; });
         }
 
-        public string text { get; set; }
-
         /// <summary>Where a click on the toggle lands: its check mark, as on screen.</summary>
         internal VisualElement ClickTarget => _checkmark;
     }
 
     public class Slider : BaseField<float>
     {
-        public Slider() : this(null, 0f, 10f) { }
-        public Slider(float start, float end) : this(null, start, end) { }
+        public Slider() : this(0f, 10f) { }
 
-        public Slider(string label, float start = 0f, float end = 10f) : base(label)
+        public Slider(float start, float end)
         {
             lowValue = start;
             highValue = end;
@@ -194,7 +144,6 @@ namespace UnityEngine.UIElements
 
         public float lowValue { get; set; }
         public float highValue { get; set; }
-        public float range => Math.Abs(highValue - lowValue);
 
         public override void SetValueWithoutNotify(float newValue)
         {
@@ -209,63 +158,39 @@ namespace UnityEngine.UIElements
 
     // ---------------------------------------------------------------- scrolling
 
+    /// <summary>No layout, so nothing overflows: the range stays 0..0 and the value 0.</summary>
     public class Scroller : VisualElement
     {
         private float _value;
 
-        public Scroller() { }
-
-        public Scroller(float lowValue, float highValue, Action<float> valueChanged = null)
-        {
-            this.lowValue = lowValue;
-            this.highValue = highValue;
-            this.valueChanged = valueChanged;
-        }
-
-        public float lowValue { get; set; }
-        public float highValue { get; set; }
-        public Action<float> valueChanged { get; set; }
+        public float lowValue { get; }
+        public float highValue { get; }
 
         public float value
         {
             get => _value;
-            set
-            {
-                var v = Slider.Clamp(value, lowValue, highValue);
-                if (v.Equals(_value)) return;
-                _value = v;
-                valueChanged?.Invoke(v);
-            }
+            set => _value = Slider.Clamp(value, lowValue, highValue);
         }
     }
-
-    public enum ScrollViewMode { Vertical = 0, Horizontal = 1, VerticalAndHorizontal = 2 }
 
     public class ScrollView : VisualElement
     {
         private readonly VisualElement _content;
 
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
-
-        public ScrollView(ScrollViewMode scrollViewMode)
+        public ScrollView()
         {
-            mode = scrollViewMode;
-            contentViewport = new VisualElement { name = "unity-content-viewport" };
+            var viewport = new VisualElement { name = "unity-content-viewport" };
             _content = new VisualElement { name = "unity-content-container" };
-            contentViewport.Add(_content);
+            viewport.Add(_content);
             verticalScroller = new Scroller { name = "unity-vertical-scroller" };
             horizontalScroller = new Scroller { name = "unity-horizontal-scroller" };
-            HierarchyInsert(0, contentViewport);
+            HierarchyInsert(0, viewport);
             HierarchyInsert(1, verticalScroller);
             HierarchyInsert(2, horizontalScroller);
         }
 
-        public ScrollViewMode mode { get; set; }
-        public VisualElement contentViewport { get; }
         public Scroller verticalScroller { get; }
         public Scroller horizontalScroller { get; }
-        public ScrollerVisibility verticalScrollerVisibility { get; set; }
-        public ScrollerVisibility horizontalScrollerVisibility { get; set; }
         public override VisualElement contentContainer => _content;
 
         public Vector2 scrollOffset
@@ -283,7 +208,7 @@ namespace UnityEngine.UIElements
 
     public enum ArcDirection { Clockwise = 0, CounterClockwise = 1 }
     public enum FillRule { NonZero = 0, OddEven = 1 }
-    public enum LineJoin { Miter = 0, Bevel = 1, Round = 2 }
+    public enum LineJoin { Miter = 0, Round = 2 }
 
     public class Painter2D
     {
@@ -301,10 +226,11 @@ namespace UnityEngine.UIElements
         public void Stroke() { }
     }
 
+    /// <summary>Never made here: generateVisualContent is not called, as nothing is drawn.</summary>
     public class MeshGenerationContext
     {
-        internal MeshGenerationContext(VisualElement element) { visualElement = element; }
-        public VisualElement visualElement { get; }
+        private MeshGenerationContext() { }
+
         public Painter2D painter2D { get; } = new Painter2D();
     }
 }

@@ -9,37 +9,27 @@ namespace UnityEngine.UIElements
 
     public enum TrickleDown { NoTrickleDown = 0, TrickleDown = 1 }
 
-    public enum PropagationPhase { None = 0, TrickleDown = 1, AtTarget = 2, BubbleUp = 4 }
-
-    public enum MouseButton { LeftMouse = 0, RightMouse = 1, MiddleMouse = 2 }
+    public enum MouseButton { LeftMouse = 0 }
 
     public interface IEventHandler
     {
         void SendEvent(EventBase e);
     }
 
-    public abstract class EventBase : IDisposable
+    /// <summary>Every event the stand-in sends trickles down and bubbles up.</summary>
+    public abstract class EventBase
     {
-        public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
+        public IEventHandler target { get; internal set; }
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
 
         public void StopPropagation() { isPropagationStopped = true; }
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void Dispose() { }
 
         /// <summary>Set by the first Clickable to act on the event, so clickables further up leave it (Unity's stops the press).</summary>
         internal bool ClickableHandled;
-
-        internal virtual bool Bubbles => true;
-        internal virtual bool TricklesDown => true;
     }
 
     public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        public static T GetPooled() { return new T(); }
     }
 
     /// <summary>Holds the callbacks of one element; Unity's base of every element.</summary>
@@ -67,12 +57,6 @@ namespace UnityEngine.UIElements
             _callbacks.Add(new Entry { Type = typeof(TEventType), Original = callback, Phase = useTrickleDown, Invoke = evt => callback((TEventType)evt) });
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            _callbacks?.RemoveAll(e => e.Type == typeof(TEventType) && e.Phase == useTrickleDown && Equals(e.Original, callback));
-        }
-
         public abstract void SendEvent(EventBase e);
 
         internal void InvokeCallbacks(EventBase evt, TrickleDown phase)
@@ -81,9 +65,7 @@ namespace UnityEngine.UIElements
             var type = evt.GetType();
             foreach (var e in _callbacks.ToArray())
             {
-                if (e.Type != type || e.Phase != phase) continue;
-                e.Invoke(evt);
-                if (evt.isImmediatePropagationStopped) return;
+                if (e.Type == type && e.Phase == phase) e.Invoke(evt);
             }
         }
     }
@@ -102,47 +84,24 @@ namespace UnityEngine.UIElements
             handler.RegisterCallback(callback);
             return true;
         }
-
-        public static bool UnregisterValueChangedCallback<T>(this INotifyValueChanged<T> control, EventCallback<ChangeEvent<T>> callback)
-        {
-            if (control is not CallbackEventHandler handler) return false;
-            handler.UnregisterCallback(callback);
-            return true;
-        }
     }
 
     public class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; protected set; }
-        public T newValue { get; protected set; }
-
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
-        {
-            return new ChangeEvent<T> { previousValue = previousValue, newValue = newValue };
-        }
+        public T newValue { get; internal set; }
     }
 
     // ---------------------------------------------------------------- pointer and mouse
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; }
-        int button { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-    }
-
-    public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; internal set; }
         public int button { get; internal set; }
-        public int clickCount { get; internal set; }
         public Vector3 position { get; internal set; }
-        public Vector3 localPosition { get; internal set; }
 
         public static T GetPooled(Vector3 position, int button = 0, int pointerId = 0)
         {
-            return new T { position = position, localPosition = position, button = button, pointerId = pointerId, clickCount = 1 };
+            return new T { position = position, button = button, pointerId = pointerId };
         }
     }
 
@@ -151,36 +110,11 @@ namespace UnityEngine.UIElements
     public class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public class ClickEvent : PointerEventBase<ClickEvent> { }
 
-    public class PointerEnterEvent : PointerEventBase<PointerEnterEvent>
-    {
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
-
-    public class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent>
-    {
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
-
-    public abstract class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
-    {
-        public int button { get; internal set; }
-        public Vector2 mousePosition { get; internal set; }
-        public Vector2 localMousePosition { get; internal set; }
-    }
-
-    public class MouseEnterEvent : MouseEventBase<MouseEnterEvent>
-    {
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
-
-    public class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent>
-    {
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
+    // Registered for by the client, never sent here: no pointer moves over laid-out elements.
+    public class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { }
+    public class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { }
+    public class MouseEnterEvent : EventBase<MouseEnterEvent> { }
+    public class MouseLeaveEvent : EventBase<MouseLeaveEvent> { }
 
     // ---------------------------------------------------------------- keyboard, focus, navigation
 
@@ -196,35 +130,15 @@ namespace UnityEngine.UIElements
     }
 
     public class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
-
-    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
-    {
-        public Focusable relatedTarget { get; internal set; }
-    }
-
-    public class FocusInEvent : FocusEventBase<FocusInEvent> { }
-    public class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
-
-    public abstract class NavigationEventBase<T> : EventBase<T> where T : NavigationEventBase<T>, new() { }
-    public class NavigationSubmitEvent : NavigationEventBase<NavigationSubmitEvent> { }
-    public class NavigationCancelEvent : NavigationEventBase<NavigationCancelEvent> { }
+    public class FocusInEvent : EventBase<FocusInEvent> { }
+    public class FocusOutEvent : EventBase<FocusOutEvent> { }
+    public class NavigationSubmitEvent : EventBase<NavigationSubmitEvent> { }
+    public class NavigationCancelEvent : EventBase<NavigationCancelEvent> { }
 
     // ---------------------------------------------------------------- layout and style (never sent: no layout)
 
-    public class GeometryChangedEvent : EventBase<GeometryChangedEvent>
-    {
-        public Rect oldRect { get; internal set; }
-        public Rect newRect { get; internal set; }
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
-
-    public class CustomStyleResolvedEvent : EventBase<CustomStyleResolvedEvent>
-    {
-        internal override bool Bubbles => false;
-        internal override bool TricklesDown => false;
-    }
+    public class GeometryChangedEvent : EventBase<GeometryChangedEvent> { }
+    public class CustomStyleResolvedEvent : EventBase<CustomStyleResolvedEvent> { }
 
     // ---------------------------------------------------------------- pointer capture and manipulators
 
@@ -258,7 +172,7 @@ namespace UnityEngine.UIElements
         VisualElement target { get; set; }
     }
 
-    /// <summary>Calls its handler when its element is clicked (a ClickEvent) or submitted.</summary>
+    /// <summary>Calls its handler when its element is clicked (a ClickEvent) or submitted; added to one element once.</summary>
     public class Clickable : IManipulator
     {
         private VisualElement _target;
@@ -272,17 +186,9 @@ namespace UnityEngine.UIElements
             get => _target;
             set
             {
-                if (_target != null)
-                {
-                    _target.UnregisterCallback<ClickEvent>(OnClick);
-                    _target.UnregisterCallback<NavigationSubmitEvent>(OnSubmit);
-                }
                 _target = value;
-                if (_target != null)
-                {
-                    _target.RegisterCallback<ClickEvent>(OnClick);
-                    _target.RegisterCallback<NavigationSubmitEvent>(OnSubmit);
-                }
+                _target.RegisterCallback<ClickEvent>(OnClick);
+                _target.RegisterCallback<NavigationSubmitEvent>(OnSubmit);
             }
         }
 
@@ -301,12 +207,7 @@ namespace UnityEngine.UIElements
     {
         public static void AddManipulator(this VisualElement ele, IManipulator manipulator)
         {
-            if (manipulator != null) manipulator.target = ele;
-        }
-
-        public static void RemoveManipulator(this VisualElement ele, IManipulator manipulator)
-        {
-            if (manipulator != null && manipulator.target == ele) manipulator.target = null;
+            manipulator.target = ele;
         }
     }
 }

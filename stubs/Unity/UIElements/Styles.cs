@@ -5,63 +5,45 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined = 0, Null = 1, Auto = 2, None = 3, Initial = 4 }
+    public enum StyleKeyword { Undefined = 0, Null = 1, Auto = 2, None = 3 }
     public enum DisplayStyle { Flex = 0, None = 1 }
     public enum Visibility { Visible = 0, Hidden = 1 }
     public enum Position { Relative = 0, Absolute = 1 }
     public enum LengthUnit { Pixel = 0, Percent = 1 }
     public enum PickingMode { Position = 0, Ignore = 1 }
 
-    public struct Length : IEquatable<Length>
+    public struct Length
     {
         public Length(float value) : this(value, LengthUnit.Pixel) { }
-        public Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
+        private Length(float value, LengthUnit unit) { this.value = value; this.unit = unit; }
 
-        public float value { get; set; }
-        public LengthUnit unit { get; set; }
+        public float value { get; }
+        public LengthUnit unit { get; }
 
         public static Length Percent(float value) { return new Length(value, LengthUnit.Percent); }
         public static implicit operator Length(float value) { return new Length(value); }
-
-        public bool Equals(Length other) { return value.Equals(other.value) && unit == other.unit; }
-        public override bool Equals(object obj) { return obj is Length l && Equals(l); }
-        public override int GetHashCode() { return HashCode.Combine(value, unit); }
-        public static bool operator ==(Length a, Length b) { return a.Equals(b); }
-        public static bool operator !=(Length a, Length b) { return !a.Equals(b); }
-        public override string ToString() { return unit == LengthUnit.Percent ? value + "%" : value + "px"; }
     }
 
+    // Angles, translations, scales and backgrounds only feed drawing, so they keep nothing.
     public struct Angle
     {
-        public Angle(float value) { this.value = value; }
-        /// <summary>Degrees.</summary>
-        public float value { get; set; }
-        public static Angle Degrees(float value) { return new Angle(value); }
-        public static implicit operator Angle(float value) { return new Angle(value); }
+        public static implicit operator Angle(float value) { return default; }
     }
 
     public struct Translate
     {
-        public Translate(Length x, Length y) { this.x = x; this.y = y; }
-        public Length x { get; set; }
-        public Length y { get; set; }
+        public Translate(Length x, Length y) { }
     }
 
     public struct Scale
     {
-        public Scale(Vector3 scale) { value = scale; }
-        public Vector3 value { get; set; }
+        public Scale(Vector3 scale) { }
     }
 
     public struct Background
     {
-        public Texture2D texture { get; set; }
-        public Sprite sprite { get; set; }
-        public RenderTexture renderTexture { get; set; }
-
-        public static Background FromTexture2D(Texture2D t) { return new Background { texture = t }; }
-        public static Background FromRenderTexture(RenderTexture rt) { return new Background { renderTexture = rt }; }
-        public static Background FromSprite(Sprite s) { return new Background { sprite = s }; }
+        public static Background FromTexture2D(Texture2D t) { return default; }
+        public static Background FromRenderTexture(RenderTexture rt) { return default; }
     }
 
     public struct StyleEnum<T> : IEquatable<StyleEnum<T>> where T : struct, IConvertible
@@ -80,7 +62,6 @@ namespace UnityEngine.UIElements
         public override int GetHashCode() { return HashCode.Combine(value, keyword); }
         public static bool operator ==(StyleEnum<T> lhs, StyleEnum<T> rhs) { return lhs.Equals(rhs); }
         public static bool operator !=(StyleEnum<T> lhs, StyleEnum<T> rhs) { return !lhs.Equals(rhs); }
-        public override string ToString() { return keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString(); }
     }
 
     public struct StyleLength
@@ -128,7 +109,7 @@ namespace UnityEngine.UIElements
     {
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
-        public StyleBackground(Sprite v) : this(Background.FromSprite(v)) { }
+        public StyleBackground(Sprite v) : this(default(Background)) { }
         public StyleBackground(StyleKeyword keyword) { value = default; this.keyword = keyword; }
 
         public Background value { get; set; }
@@ -225,10 +206,8 @@ namespace UnityEngine.UIElements
     {
         DisplayStyle display { get; }
         Visibility visibility { get; }
-        float opacity { get; }
         float width { get; }
         float height { get; }
-        Color color { get; }
         Color backgroundColor { get; }
         Color borderTopColor { get; }
         Color borderBottomColor { get; }
@@ -244,10 +223,8 @@ namespace UnityEngine.UIElements
 
         public DisplayStyle display => S.display.keyword == StyleKeyword.Undefined ? S.display.value : DisplayStyle.Flex;
         public Visibility visibility => S.visibility.keyword == StyleKeyword.Undefined ? S.visibility.value : Visibility.Visible;
-        public float opacity => S.opacity.keyword == StyleKeyword.Undefined ? S.opacity.value : 1f;
         public float width => _owner.layout.width;
         public float height => _owner.layout.height;
-        public Color color => Of(S.color, Color.black);
         public Color backgroundColor => Of(S.backgroundColor, Color.clear);
         public Color borderTopColor => Of(S.borderTopColor, Color.clear);
         public Color borderBottomColor => Of(S.borderBottomColor, Color.clear);
@@ -257,39 +234,24 @@ namespace UnityEngine.UIElements
 
     public struct CustomStyleProperty<T>
     {
-        public CustomStyleProperty(string propertyName) { name = propertyName; }
-        public string name { get; }
+        public CustomStyleProperty(string propertyName) { }
     }
 
     public interface ICustomStyle
     {
-        bool TryGetValue(CustomStyleProperty<float> property, out float value);
-        bool TryGetValue(CustomStyleProperty<int> property, out int value);
-        bool TryGetValue(CustomStyleProperty<bool> property, out bool value);
         bool TryGetValue(CustomStyleProperty<Color> property, out Color value);
-        bool TryGetValue(CustomStyleProperty<string> property, out string value);
     }
 
     /// <summary>Stylesheets are not read, so no custom property is ever found.</summary>
     internal sealed class NoCustomStyle : ICustomStyle
     {
         public static readonly NoCustomStyle Instance = new NoCustomStyle();
-        public bool TryGetValue(CustomStyleProperty<float> property, out float value) { value = 0f; return false; }
-        public bool TryGetValue(CustomStyleProperty<int> property, out int value) { value = 0; return false; }
-        public bool TryGetValue(CustomStyleProperty<bool> property, out bool value) { value = false; return false; }
         public bool TryGetValue(CustomStyleProperty<Color> property, out Color value) { value = default; return false; }
-        public bool TryGetValue(CustomStyleProperty<string> property, out string value) { value = null; return false; }
     }
 
+    /// <summary>No .uss ships with the client, so Resources never loads one; the type is only named.</summary>
     public class StyleSheet : ScriptableObject
     {
-        /// <summary>Used by Resources: the file's content is not read (stylesheets are not applied).</summary>
-        public static StyleSheet LoadFromFile(string path)
-        {
-            var sheet = ScriptableObject.CreateInstance<StyleSheet>();
-            sheet.name = System.IO.Path.GetFileNameWithoutExtension(path);
-            return sheet;
-        }
     }
 
     public struct VisualElementStyleSheetSet
@@ -297,10 +259,7 @@ namespace UnityEngine.UIElements
         private readonly List<StyleSheet> _sheets;
         internal VisualElementStyleSheetSet(List<StyleSheet> sheets) { _sheets = sheets; }
 
-        public int count => _sheets.Count;
         public void Add(StyleSheet styleSheet) { if (styleSheet != null && !_sheets.Contains(styleSheet)) _sheets.Add(styleSheet); }
-        public bool Remove(StyleSheet styleSheet) { return _sheets.Remove(styleSheet); }
         public bool Contains(StyleSheet styleSheet) { return _sheets.Contains(styleSheet); }
-        public void Clear() { _sheets.Clear(); }
     }
 }

@@ -5,28 +5,21 @@ using System.Collections.Generic;
 
 namespace UnityEngine.UIElements
 {
-    public class Focusable : CallbackEventHandler
+    public abstract class Focusable : CallbackEventHandler
     {
         public bool focusable { get; set; }
-        public int tabIndex { get; set; }
 
-        public virtual void Focus() { }
-        public virtual void Blur() { }
-
-        public override void SendEvent(EventBase e) { }
+        public abstract void Focus();
+        public abstract void Blur();
     }
 
+    /// <summary>A document's panel: only whether an element is on one matters here.</summary>
     public interface IPanel
     {
-        VisualElement visualTree { get; }
-        Focusable focusedElement { get; }
     }
 
     internal sealed class Panel : IPanel
     {
-        public Panel(VisualElement root) { visualTree = root; root.OwnPanel = this; }
-        public VisualElement visualTree { get; }
-        public Focusable focusedElement => VisualElement.Focused;
     }
 
     public static class RuntimePanelUtils
@@ -64,12 +57,6 @@ namespace UnityEngine.UIElements
 
         public Action<MeshGenerationContext> generateVisualContent { get; set; }
         public void MarkDirtyRepaint() { }
-
-        public bool visible
-        {
-            get => resolvedStyle.visibility == Visibility.Visible;
-            set => style.visibility = value ? Visibility.Visible : Visibility.Hidden;
-        }
 
         public bool enabledSelf { get; private set; } = true;
 
@@ -115,11 +102,7 @@ namespace UnityEngine.UIElements
 
         public int childCount => contentContainer == this ? _children.Count : contentContainer.childCount;
 
-        public VisualElement this[int key] => contentContainer == this ? _children[key] : contentContainer[key];
-
-        public VisualElement ElementAt(int index) { return this[index]; }
-
-        public int IndexOf(VisualElement element) { return contentContainer == this ? _children.IndexOf(element) : contentContainer.IndexOf(element); }
+        public VisualElement ElementAt(int index) { return contentContainer == this ? _children[index] : contentContainer.ElementAt(index); }
 
         public IEnumerable<VisualElement> Children() { return (contentContainer == this ? _children : contentContainer._children).ToArray(); }
 
@@ -133,13 +116,6 @@ namespace UnityEngine.UIElements
         {
             if (contentContainer != this) { contentContainer.Insert(index, element); return; }
             HierarchyInsert(index, element);
-        }
-
-        public void Remove(VisualElement element)
-        {
-            if (contentContainer != this) { contentContainer.Remove(element); return; }
-            if (element == null || element._parent != this) throw new ArgumentException("This VisualElement is not my child");
-            HierarchyRemove(element);
         }
 
         public void RemoveAt(int index)
@@ -164,13 +140,6 @@ namespace UnityEngine.UIElements
             if (_parent == null) return;
             _parent._children.Remove(this);
             _parent._children.Add(this);
-        }
-
-        public void SendToBack()
-        {
-            if (_parent == null) return;
-            _parent._children.Remove(this);
-            _parent._children.Insert(0, this);
         }
 
         /// <summary>True when child is this element's descendant.</summary>
@@ -215,18 +184,11 @@ namespace UnityEngine.UIElements
         }
 
         public void RemoveFromClassList(string className) { _classes.Remove(className); }
-        public void ClearClassList() { _classes.Clear(); }
         public bool ClassListContains(string cls) { return _classes.Contains(cls); }
-        public IEnumerable<string> GetClasses() { return _classes.ToArray(); }
 
         public void EnableInClassList(string className, bool enable)
         {
             if (enable) AddToClassList(className); else RemoveFromClassList(className);
-        }
-
-        public void ToggleInClassList(string className)
-        {
-            EnableInClassList(className, !ClassListContains(className));
         }
 
         // ------------------------------------------------------------ focus
@@ -238,8 +200,8 @@ namespace UnityEngine.UIElements
             if (!canGrabFocus || Focused == this) return;
             var old = Focused;
             Focused = this;
-            old?.SendEvent(new FocusOutEvent { relatedTarget = this });
-            SendEvent(new FocusInEvent { relatedTarget = old });
+            old?.SendEvent(new FocusOutEvent());
+            SendEvent(new FocusInEvent());
         }
 
         public override void Blur()
@@ -254,37 +216,24 @@ namespace UnityEngine.UIElements
         /// <summary>Trickles down from the root, runs the target's callbacks, then bubbles up.</summary>
         public override void SendEvent(EventBase e)
         {
-            if (e == null) return;
             e.target ??= this;
             var path = new List<VisualElement>();
             for (var p = _parent; p != null; p = p._parent) path.Add(p);
 
-            if (e.TricklesDown)
+            for (int i = path.Count - 1; i >= 0; i--)
             {
-                e.propagationPhase = PropagationPhase.TrickleDown;
-                for (int i = path.Count - 1; i >= 0; i--)
-                {
-                    e.currentTarget = path[i];
-                    path[i].InvokeCallbacks(e, TrickleDown.TrickleDown);
-                    if (e.isPropagationStopped) return;
-                }
+                path[i].InvokeCallbacks(e, TrickleDown.TrickleDown);
+                if (e.isPropagationStopped) return;
             }
 
-            e.propagationPhase = PropagationPhase.AtTarget;
-            e.currentTarget = this;
             InvokeCallbacks(e, TrickleDown.TrickleDown);
-            if (!e.isImmediatePropagationStopped) InvokeCallbacks(e, TrickleDown.NoTrickleDown);
+            InvokeCallbacks(e, TrickleDown.NoTrickleDown);
             if (e.isPropagationStopped) return;
 
-            if (e.Bubbles)
+            foreach (var p in path)
             {
-                e.propagationPhase = PropagationPhase.BubbleUp;
-                foreach (var p in path)
-                {
-                    e.currentTarget = p;
-                    p.InvokeCallbacks(e, TrickleDown.NoTrickleDown);
-                    if (e.isPropagationStopped) return;
-                }
+                p.InvokeCallbacks(e, TrickleDown.NoTrickleDown);
+                if (e.isPropagationStopped) return;
             }
         }
 
@@ -296,20 +245,15 @@ namespace UnityEngine.UIElements
 
         private static long NowMs => (long)(Time.unscaledTime * 1000f);
 
-        /// <summary>Runs the scheduled items that are due; the host calls this once a frame.</summary>
-        public static void RunScheduled()
+        /// <summary>Runs once each scheduled item that is due and whose element is on a panel; the frame loop calls this.</summary>
+        internal static void RunScheduled()
         {
             long now = NowMs;
             foreach (var item in Scheduled.ToArray())
             {
-                if (!item.isActive) { Scheduled.Remove(item); continue; }
-                if (item.element.panel == null) continue;
-                if (item.until != null && item.until()) { item.Pause(); Scheduled.Remove(item); continue; }
-                long due = item.lastRun < 0 ? item.start + item.delay : item.lastRun + item.interval;
-                if (now < due) continue;
-                item.lastRun = now;
-                item.action(new TimerState { start = item.start, now = now });
-                if (item.interval <= 0) { item.isActive = false; Scheduled.Remove(item); }
+                if (item.Element.panel == null || now < item.Start + item.Delay) continue;
+                Scheduled.Remove(item);
+                item.Action();
             }
         }
 
@@ -318,61 +262,32 @@ namespace UnityEngine.UIElements
             private readonly VisualElement _element;
             public Scheduler(VisualElement element) { _element = element; }
 
-            public IVisualElementScheduledItem Execute(Action updateEvent) { return Execute(_ => updateEvent()); }
-
-            public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent)
+            public IVisualElementScheduledItem Execute(Action updateEvent)
             {
-                var item = new ScheduledItem { element = _element, action = timerUpdateEvent, start = NowMs };
-                item.Resume();
+                var item = new ScheduledItem { Element = _element, Action = updateEvent, Start = NowMs };
+                Scheduled.Add(item);
                 return item;
             }
         }
 
         private sealed class ScheduledItem : IVisualElementScheduledItem
         {
-            public VisualElement element { get; set; }
-            public Action<TimerState> action;
-            public Func<bool> until;
-            public long start, delay, interval, lastRun = -1;
-            public bool isActive { get; set; }
+            public VisualElement Element;
+            public Action Action;
+            public long Start, Delay;
 
-            public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
-            public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; return this; }
-            public IVisualElementScheduledItem Until(Func<bool> stopCondition) { until = stopCondition; return this; }
-            public void ExecuteLater(long delayMs) { start = NowMs; delay = delayMs; lastRun = -1; Resume(); }
-            public void Pause() { isActive = false; }
-
-            public void Resume()
-            {
-                isActive = true;
-                if (!Scheduled.Contains(this)) Scheduled.Add(this);
-            }
+            public IVisualElementScheduledItem StartingIn(long delayMs) { Delay = delayMs; return this; }
         }
-    }
-
-    public struct TimerState
-    {
-        public long start { get; set; }
-        public long now { get; set; }
-        public long deltaTime => now - start;
     }
 
     public interface IVisualElementScheduler
     {
         IVisualElementScheduledItem Execute(Action updateEvent);
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
     }
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
         IVisualElementScheduledItem StartingIn(long delayMs);
-        IVisualElementScheduledItem Every(long intervalMs);
-        IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        void ExecuteLater(long delayMs);
-        void Pause();
-        void Resume();
     }
 
     // ---------------------------------------------------------------- queries
@@ -392,11 +307,6 @@ namespace UnityEngine.UIElements
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
         {
             return new UQueryBuilder<T>(e, name, className);
-        }
-
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null)
-        {
-            return new UQueryBuilder<VisualElement>(e, name, className);
         }
 
         /// <summary>Depth-first, the root included; collects into all when given, else returns the first match.</summary>
@@ -423,7 +333,7 @@ namespace UnityEngine.UIElements
         private readonly string _name;
         private readonly string _className;
 
-        public UQueryBuilder(VisualElement root, string name, string className)
+        internal UQueryBuilder(VisualElement root, string name, string className)
         {
             _root = root;
             _name = name;
@@ -435,16 +345,6 @@ namespace UnityEngine.UIElements
             var all = new List<T>();
             UQueryExtensions.Find(_root, _name, _className, all);
             return all;
-        }
-
-        public void ToList(List<T> results) { results.AddRange(ToList()); }
-        public void ForEach(Action<T> funcCall) { foreach (var e in ToList()) funcCall(e); }
-        public T First() { return UQueryExtensions.Find<T>(_root, _name, _className, null); }
-
-        public T Last()
-        {
-            var all = ToList();
-            return all.Count == 0 ? null : all[all.Count - 1];
         }
     }
 }

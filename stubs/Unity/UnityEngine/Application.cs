@@ -19,7 +19,6 @@ namespace UnityEngine
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
 
         public static bool isEditor => false;
-        public static bool isPlaying => true;
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
 
@@ -78,44 +77,36 @@ namespace UnityEngine
     {
         private static readonly Stopwatch s_clock = Stopwatch.StartNew();
 
-        public static float timeScale { get; set; } = 1f;
+        private static double s_time;
+
+        /// Time is never scaled here, so the scaled and unscaled values are the same.
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
-        public static double timeAsDouble { get; private set; }
+        public static float unscaledDeltaTime => deltaTime;
+        public static float time => (float)s_time;
+        public static float unscaledTime => time;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
 
-        internal static void BeginFrame(float unscaled)
+        internal static void BeginFrame(float delta)
         {
             frameCount++;
-            unscaledDeltaTime = unscaled;
-            deltaTime = unscaled * timeScale;
-            unscaledTime += unscaled;
-            timeAsDouble += deltaTime;
-            time = (float)timeAsDouble;
+            deltaTime = delta;
+            s_time += delta;
         }
 
         internal static void Reset()
         {
             frameCount = 0;
-            deltaTime = unscaledDeltaTime = 0f;
-            time = unscaledTime = 0f;
-            timeAsDouble = 0.0;
-            timeScale = 1f;
+            deltaTime = 0f;
+            s_time = 0.0;
         }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, MaximizedWindow = 2, Windowed = 3 }
+    public enum FullScreenMode { ExclusiveFullScreen = 0, FullScreenWindow = 1, Windowed = 3 }
 
     public struct RefreshRate
     {
-        public uint numerator;
-        public uint denominator;
-
-        public double value => denominator == 0 ? 0.0 : (double)numerator / denominator;
+        public double value { get; internal set; }
     }
 
     public struct Resolution
@@ -123,8 +114,6 @@ namespace UnityEngine
         public int width { get; set; }
         public int height { get; set; }
         public RefreshRate refreshRateRatio { get; set; }
-
-        public override string ToString() => $"{width} x {height} @ {refreshRateRatio.value}Hz";
     }
 
     public struct DisplayInfo
@@ -132,47 +121,35 @@ namespace UnityEngine
         public int width;
         public int height;
         public RefreshRate refreshRate;
-        public string name;
     }
 
     public static class Screen
     {
-        private static readonly RefreshRate s_refresh = new RefreshRate { numerator = 60, denominator = 1 };
+        private static readonly RefreshRate s_refresh = new RefreshRate { value = 60.0 };
 
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static float dpi => 96f;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.Windowed;
-        public static bool fullScreen
-        {
-            get => fullScreenMode != FullScreenMode.Windowed;
-            set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-        }
 
         public static Resolution currentResolution =>
             new Resolution { width = DisplayWidth, height = DisplayHeight, refreshRateRatio = s_refresh };
 
         public static DisplayInfo mainWindowDisplayInfo =>
-            new DisplayInfo { width = DisplayWidth, height = DisplayHeight, refreshRate = s_refresh, name = "Display" };
+            new DisplayInfo { width = DisplayWidth, height = DisplayHeight, refreshRate = s_refresh };
 
         /// The size of the (imagined) monitor; the window starts at that size.
-        internal static int DisplayWidth = 1920;
-        internal static int DisplayHeight = 1080;
+        private const int DisplayWidth = 1920;
+        private const int DisplayHeight = 1080;
 
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode)
         {
-            SetSize(width, height);
+            Screen.width = width;
+            Screen.height = height;
             fullScreenMode = fullscreenMode;
-        }
-
-        internal static void SetSize(int w, int h)
-        {
-            width = w;
-            height = h;
         }
     }
 
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {

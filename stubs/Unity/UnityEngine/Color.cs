@@ -19,13 +19,7 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
 
         public float maxColorComponent => MathF.Max(MathF.Max(r, g), b);
 
@@ -38,14 +32,13 @@ namespace UnityEngine
         private static float ToGamma(float c) =>
             c <= 0f ? 0f : c <= 0.0031308f ? 12.92f * c : c < 1f ? 1.055f * MathF.Pow(c, 0.41666f) - 0.055f : MathF.Pow(c, 0.45454545f);
 
-        public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
 
-        public static Color LerpUnclamped(Color a, Color b, float t) =>
-            new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-
-        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
-
-        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        public static Color HSVToRGB(float H, float S, float V)
         {
             if (S == 0f) return new Color(V, V, V, 1f);
             if (V == 0f) return new Color(0f, 0f, 0f, 1f);
@@ -55,7 +48,7 @@ namespace UnityEngine
             float p = V * (1f - S);
             float q = V * (1f - S * f);
             float t = V * (1f - S * (1f - f));
-            Color c = sector switch
+            return sector switch
             {
                 0 => new Color(V, t, p, 1f),
                 1 => new Color(q, V, p, 1f),
@@ -64,13 +57,6 @@ namespace UnityEngine
                 4 => new Color(t, p, V, 1f),
                 _ => new Color(V, p, q, 1f),
             };
-            if (!hdr)
-            {
-                c.r = Mathf.Clamp01(c.r);
-                c.g = Mathf.Clamp01(c.g);
-                c.b = Mathf.Clamp01(c.b);
-            }
-            return c;
         }
 
         public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
@@ -95,16 +81,8 @@ namespace UnityEngine
             H = h;
         }
 
-        public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-        public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator *(float d, Color a) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator /(Color a, float d) => new Color(a.r / d, a.g / d, a.b / d, a.a / d);
-        public static bool operator ==(Color a, Color b) => (Vector4)a == (Vector4)b;
+        public static bool operator ==(Color a, Color b) => a.Equals(b);
         public static bool operator !=(Color a, Color b) => !(a == b);
-        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);

@@ -7,7 +7,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write("Log", message, null);
-        public static void Log(object message, Object context) => Write("Log", message, context);
         public static void LogWarning(object message) => Write("Warning", message, null);
         public static void LogWarning(object message, Object context) => Write("Warning", message, context);
         public static void LogError(object message) => Write("Error", message, null);
@@ -16,10 +15,6 @@ namespace UnityEngine
         public static void LogException(Exception exception, Object context) => Write("Exception", exception, context);
 
         public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true)
         {
         }
 

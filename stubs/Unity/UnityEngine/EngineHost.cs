@@ -15,9 +15,9 @@ namespace UnityEngine
         public static void RegisterScene(string name, Action build) => SceneManager.Register(name, build);
 
         /// Loads a registered scene at once: the current scene's objects are destroyed, then the builder runs.
-        public static void LoadScene(string name) => SceneManager.Load(name, LoadSceneMode.Single);
+        public static void LoadScene(string name) => SceneManager.Load(name);
 
-        public static string ActiveScene => SceneManager.GetActiveScene().name;
+        public static string ActiveScene => SceneManager.ActiveName;
 
         /// True once the game called Application.Quit.
         public static bool QuitRequested => Application.QuitRequested;
@@ -76,8 +76,6 @@ namespace UnityEngine
             Application.QuitRequested = false;
         }
 
-        public static void SetScreenSize(int width, int height) => Screen.SetSize(width, height);
-
         /// Adds a layer to the project's (imagined) Tags and Layers settings; returns its number.
         public static int DefineLayer(string name) => LayerMask.Define(name);
 
@@ -103,26 +101,21 @@ namespace UnityEngine
         /// Screen pixels with the origin at the bottom left, as Input.mousePosition.
         public static void MoveMouse(float x, float y) => Input.QueueMouse(x, y);
 
-        /// Moves the mouse there and presses a button; a left click also reaches IMGUI buttons.
+        /// Moves the mouse there and presses a button.
         public static void Click(float x, float y, int button = 0)
         {
             MoveMouse(x, y);
             PressKey(KeyCode.Mouse0 + button);
-            if (button == 0) GUI.ClickAt(new Vector2(x, y));
         }
 
         /// Mouse wheel notches (positive away from the user) for the next frame.
         public static void Scroll(float notches) => Input.QueueScroll(notches);
 
         /// Clicks the visible UI Toolkit element with that name or text; false when there is none.
-        public static bool ClickElement(string nameOrText) => UIDocument.ClickElement(nameOrText);
+        public static bool ClickElement(string nameOrText) => UIDocument.ClickElement(nameOrText, 0);
 
-        /// Types into the focused text field (and Input.inputString on the next frame).
-        public static bool TypeText(string text)
-        {
-            Input.QueueText(text);
-            return UIDocument.TypeIntoFocused(text);
-        }
+        /// Types into the focused text field.
+        public static bool TypeText(string text) => UIDocument.TypeIntoFocused(text);
 
         /// The text of every visible UI Toolkit element in tree order, then the IMGUI labels of the last frame.
         public static string ScreenText() => UIDocument.DescribeScreen() + GUI.LastFrameText;

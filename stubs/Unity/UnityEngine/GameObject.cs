@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cube = 3, Quad = 5 }
 
     public sealed class GameObject : Object
     {
@@ -17,8 +17,6 @@ namespace UnityEngine
         private Transform _transform;
         private bool _activeSelf = true;
         internal bool _suspended;
-
-        public GameObject() : this("New Game Object", false) { }
 
         public GameObject(string name) : this(name, false) { }
 
@@ -38,7 +36,6 @@ namespace UnityEngine
 
         internal List<Component> ComponentList => _components;
 
-        public GameObject gameObject => this;
         public Transform transform => _transform;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -55,8 +52,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -89,10 +84,8 @@ namespace UnityEngine
             if (componentType == typeof(RectTransform)) return SwapToRectTransform();
             foreach (RequireComponent require in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
-                foreach (Type needed in new[] { require.m_Type0, require.m_Type1, require.m_Type2 })
-                {
-                    if (needed != null && !needed.IsAbstract && GetComponent(needed) == null) AddComponent(needed);
-                }
+                Type needed = require.m_Type0;
+                if (!needed.IsAbstract && GetComponent(needed) == null) AddComponent(needed);
             }
             if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
             {
@@ -159,12 +152,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -222,23 +209,12 @@ namespace UnityEngine
             return default;
         }
 
+        /// An active object by name (the client passes no paths).
         public static GameObject Find(string name)
         {
             foreach (GameObject go in PlayerLoop.GameObjects)
             {
-                if (go._destroyed || !go.activeInHierarchy) continue;
-                if (name.Contains('/'))
-                {
-                    if (go.transform.ParentRaw is not null) continue;
-                    int slash = name.IndexOf('/');
-                    if (go.name != name.Substring(0, slash)) continue;
-                    Transform found = go.transform.Find(name.Substring(slash + 1));
-                    if (found != null && found.gameObject.activeInHierarchy) return found.gameObject;
-                }
-                else if (go.name == name)
-                {
-                    return go;
-                }
+                if (!go._destroyed && go.activeInHierarchy && go.name == name) return go;
             }
             return null;
         }
@@ -260,11 +236,6 @@ namespace UnityEngine
             "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI",
         };
 
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
         /// Unity's built-in layers, plus any the host adds (a project's Tags and Layers settings).
         internal static int Define(string layerName)
         {
@@ -281,7 +252,5 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(layerName)) return -1;
             return s_names.IndexOf(layerName);
         }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < s_names.Count ? s_names[layer] : "";
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the legacy Input manager, with its state set by the host
-// (EngineHost) between frames, and KeyCode with Unity's names and numbers.
+// (EngineHost) between frames, and KeyCode with Unity's names and numbers for keyboard and mouse.
 using System;
 using System.Collections.Generic;
 
@@ -17,16 +17,12 @@ namespace UnityEngine
         private static Vector3 s_mouseDelta;
         private static float s_scroll;
         private static float s_scrollQueued;
-        private static string s_typedQueued = string.Empty;
 
         public static Vector3 mousePosition => s_mouse;
-        public static bool anyKey => s_held.Count > 0;
         public static bool anyKeyDown => s_down.Count > 0;
-        public static string inputString { get; private set; } = string.Empty;
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => s_held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => s_down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => s_up.Contains(KeyCode.Mouse0 + button);
@@ -55,12 +51,9 @@ namespace UnityEngine
 
         private static float Pair(KeyCode a, KeyCode b) => s_held.Contains(a) || s_held.Contains(b) ? 1f : 0f;
 
-        internal static IEnumerable<KeyCode> KeysDownThisFrame => s_down;
-
         internal static void QueueKey(KeyCode key, bool down, bool tap) => s_queued.Add((key, down, tap));
         internal static void QueueMouse(float x, float y) => s_mouseQueued = new Vector3(x, y, 0f);
         internal static void QueueScroll(float notches) => s_scrollQueued += notches;
-        internal static void QueueText(string text) => s_typedQueued += text;
 
         /// Applies what the host did since the last frame.
         internal static void BeginFrame()
@@ -89,8 +82,6 @@ namespace UnityEngine
             s_mouse = s_mouseQueued;
             s_scroll = s_scrollQueued;
             s_scrollQueued = 0f;
-            inputString = s_typedQueued;
-            s_typedQueued = string.Empty;
         }
 
         internal static void Reset()
@@ -102,7 +93,6 @@ namespace UnityEngine
             s_releaseNextFrame.Clear();
             s_mouse = s_mouseQueued = s_mouseDelta = Vector3.zero;
             s_scroll = s_scrollQueued = 0f;
-            s_typedQueued = inputString = string.Empty;
         }
     }
 
@@ -256,185 +246,5 @@ namespace UnityEngine
         Mouse4 = 327,
         Mouse5 = 328,
         Mouse6 = 329,
-        JoystickButton0 = 330,
-        JoystickButton1 = 331,
-        JoystickButton2 = 332,
-        JoystickButton3 = 333,
-        JoystickButton4 = 334,
-        JoystickButton5 = 335,
-        JoystickButton6 = 336,
-        JoystickButton7 = 337,
-        JoystickButton8 = 338,
-        JoystickButton9 = 339,
-        JoystickButton10 = 340,
-        JoystickButton11 = 341,
-        JoystickButton12 = 342,
-        JoystickButton13 = 343,
-        JoystickButton14 = 344,
-        JoystickButton15 = 345,
-        JoystickButton16 = 346,
-        JoystickButton17 = 347,
-        JoystickButton18 = 348,
-        JoystickButton19 = 349,
-        Joystick1Button0 = 350,
-        Joystick1Button1 = 351,
-        Joystick1Button2 = 352,
-        Joystick1Button3 = 353,
-        Joystick1Button4 = 354,
-        Joystick1Button5 = 355,
-        Joystick1Button6 = 356,
-        Joystick1Button7 = 357,
-        Joystick1Button8 = 358,
-        Joystick1Button9 = 359,
-        Joystick1Button10 = 360,
-        Joystick1Button11 = 361,
-        Joystick1Button12 = 362,
-        Joystick1Button13 = 363,
-        Joystick1Button14 = 364,
-        Joystick1Button15 = 365,
-        Joystick1Button16 = 366,
-        Joystick1Button17 = 367,
-        Joystick1Button18 = 368,
-        Joystick1Button19 = 369,
-        Joystick2Button0 = 370,
-        Joystick2Button1 = 371,
-        Joystick2Button2 = 372,
-        Joystick2Button3 = 373,
-        Joystick2Button4 = 374,
-        Joystick2Button5 = 375,
-        Joystick2Button6 = 376,
-        Joystick2Button7 = 377,
-        Joystick2Button8 = 378,
-        Joystick2Button9 = 379,
-        Joystick2Button10 = 380,
-        Joystick2Button11 = 381,
-        Joystick2Button12 = 382,
-        Joystick2Button13 = 383,
-        Joystick2Button14 = 384,
-        Joystick2Button15 = 385,
-        Joystick2Button16 = 386,
-        Joystick2Button17 = 387,
-        Joystick2Button18 = 388,
-        Joystick2Button19 = 389,
-        Joystick3Button0 = 390,
-        Joystick3Button1 = 391,
-        Joystick3Button2 = 392,
-        Joystick3Button3 = 393,
-        Joystick3Button4 = 394,
-        Joystick3Button5 = 395,
-        Joystick3Button6 = 396,
-        Joystick3Button7 = 397,
-        Joystick3Button8 = 398,
-        Joystick3Button9 = 399,
-        Joystick3Button10 = 400,
-        Joystick3Button11 = 401,
-        Joystick3Button12 = 402,
-        Joystick3Button13 = 403,
-        Joystick3Button14 = 404,
-        Joystick3Button15 = 405,
-        Joystick3Button16 = 406,
-        Joystick3Button17 = 407,
-        Joystick3Button18 = 408,
-        Joystick3Button19 = 409,
-        Joystick4Button0 = 410,
-        Joystick4Button1 = 411,
-        Joystick4Button2 = 412,
-        Joystick4Button3 = 413,
-        Joystick4Button4 = 414,
-        Joystick4Button5 = 415,
-        Joystick4Button6 = 416,
-        Joystick4Button7 = 417,
-        Joystick4Button8 = 418,
-        Joystick4Button9 = 419,
-        Joystick4Button10 = 420,
-        Joystick4Button11 = 421,
-        Joystick4Button12 = 422,
-        Joystick4Button13 = 423,
-        Joystick4Button14 = 424,
-        Joystick4Button15 = 425,
-        Joystick4Button16 = 426,
-        Joystick4Button17 = 427,
-        Joystick4Button18 = 428,
-        Joystick4Button19 = 429,
-        Joystick5Button0 = 430,
-        Joystick5Button1 = 431,
-        Joystick5Button2 = 432,
-        Joystick5Button3 = 433,
-        Joystick5Button4 = 434,
-        Joystick5Button5 = 435,
-        Joystick5Button6 = 436,
-        Joystick5Button7 = 437,
-        Joystick5Button8 = 438,
-        Joystick5Button9 = 439,
-        Joystick5Button10 = 440,
-        Joystick5Button11 = 441,
-        Joystick5Button12 = 442,
-        Joystick5Button13 = 443,
-        Joystick5Button14 = 444,
-        Joystick5Button15 = 445,
-        Joystick5Button16 = 446,
-        Joystick5Button17 = 447,
-        Joystick5Button18 = 448,
-        Joystick5Button19 = 449,
-        Joystick6Button0 = 450,
-        Joystick6Button1 = 451,
-        Joystick6Button2 = 452,
-        Joystick6Button3 = 453,
-        Joystick6Button4 = 454,
-        Joystick6Button5 = 455,
-        Joystick6Button6 = 456,
-        Joystick6Button7 = 457,
-        Joystick6Button8 = 458,
-        Joystick6Button9 = 459,
-        Joystick6Button10 = 460,
-        Joystick6Button11 = 461,
-        Joystick6Button12 = 462,
-        Joystick6Button13 = 463,
-        Joystick6Button14 = 464,
-        Joystick6Button15 = 465,
-        Joystick6Button16 = 466,
-        Joystick6Button17 = 467,
-        Joystick6Button18 = 468,
-        Joystick6Button19 = 469,
-        Joystick7Button0 = 470,
-        Joystick7Button1 = 471,
-        Joystick7Button2 = 472,
-        Joystick7Button3 = 473,
-        Joystick7Button4 = 474,
-        Joystick7Button5 = 475,
-        Joystick7Button6 = 476,
-        Joystick7Button7 = 477,
-        Joystick7Button8 = 478,
-        Joystick7Button9 = 479,
-        Joystick7Button10 = 480,
-        Joystick7Button11 = 481,
-        Joystick7Button12 = 482,
-        Joystick7Button13 = 483,
-        Joystick7Button14 = 484,
-        Joystick7Button15 = 485,
-        Joystick7Button16 = 486,
-        Joystick7Button17 = 487,
-        Joystick7Button18 = 488,
-        Joystick7Button19 = 489,
-        Joystick8Button0 = 490,
-        Joystick8Button1 = 491,
-        Joystick8Button2 = 492,
-        Joystick8Button3 = 493,
-        Joystick8Button4 = 494,
-        Joystick8Button5 = 495,
-        Joystick8Button6 = 496,
-        Joystick8Button7 = 497,
-        Joystick8Button8 = 498,
-        Joystick8Button9 = 499,
-        Joystick8Button10 = 500,
-        Joystick8Button11 = 501,
-        Joystick8Button12 = 502,
-        Joystick8Button13 = 503,
-        Joystick8Button14 = 504,
-        Joystick8Button15 = 505,
-        Joystick8Button16 = 506,
-        Joystick8Button17 = 507,
-        Joystick8Button18 = 508,
-        Joystick8Button19 = 509,
     }
 }

@@ -8,28 +8,20 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
         public static float Tan(float f) => MathF.Tan(f);
         public static float Asin(float f) => MathF.Asin(f);
-        public static float Acos(float f) => MathF.Acos(f);
         public static float Atan(float f) => MathF.Atan(f);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Exp(float power) => MathF.Exp(power);
-        public static float Log(float f) => MathF.Log(f);
-        public static float Log10(float f) => MathF.Log10(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Floor(float f) => MathF.Floor(f);
         public static float Ceil(float f) => MathF.Ceiling(f);
-        public static float Round(float f) => MathF.Round(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
@@ -44,21 +36,11 @@ namespace UnityEngine
         public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-
-        public static float InverseLerp(float a, float b, float value) =>
-            a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
         public static bool Approximately(float a, float b) =>
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
 
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - MathF.Abs(t - length);
-        }
 
         public static float DeltaAngle(float current, float target)
         {
@@ -71,13 +53,6 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta) return target;
-            return MoveTowards(current, current + delta, maxDelta);
-        }
-
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -86,10 +61,7 @@ namespace UnityEngine
         }
 
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
-
-        public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) =>
-            SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
+            SmoothDamp(current, target, ref currentVelocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
 
         /// A critically damped spring, integrated with a rational approximation of exp(-2t/smoothTime).
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime,
@@ -114,23 +86,12 @@ namespace UnityEngine
             }
             return result;
         }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime,
-                                            float maxSpeed, float deltaTime)
-        {
-            target = current + DeltaAngle(current, target);
-            return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime);
-        }
-
-        public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) =>
-            SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
     }
 
     public static class Random
     {
-        private static System.Random s_random = new System.Random();
+        private static readonly System.Random s_random = new System.Random();
 
-        public static void InitState(int seed) { s_random = new System.Random(seed); }
 
         /// A float in [0, 1], both ends included.
         public static float value => (float)(s_random.Next(0, 16777217) / 16777216.0);

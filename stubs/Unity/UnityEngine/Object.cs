@@ -11,12 +11,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61,
     }
@@ -40,8 +34,6 @@ namespace UnityEngine
         }
 
         public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _instanceId;
 
         public override string ToString() => _destroyed ? "null" : $"{name} ({GetType().FullName})";
 
@@ -67,11 +59,6 @@ namespace UnityEngine
         {
             if (IsNull(obj)) return;
             PlayerLoop.QueueDestroy(obj, t);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!IsNull(obj)) PlayerLoop.DestroyNow(obj);
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true);
@@ -117,7 +104,7 @@ namespace UnityEngine
             {
                 t.SetParent(parent, worldPositionStays);
             }
-            GameObjectCloner.Activate(clone);
+            clone.FinishSuspended();
             return map[original];
         }
 
@@ -129,8 +116,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
-
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
@@ -138,7 +123,7 @@ namespace UnityEngine
     }
 
     /// Clones a GameObject hierarchy: objects and components first, then their fields (with
-    /// references into the copied hierarchy pointed at the copies), then wakes the copy.
+    /// references into the copied hierarchy pointed at the copies), suspended until Instantiate wakes it.
     internal static class GameObjectCloner
     {
         internal static GameObject Clone(GameObject source, Dictionary<Object, Object> map)
@@ -201,23 +186,9 @@ namespace UnityEngine
         private static bool IsEngineBase(Type t) =>
             t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour)
             || t == typeof(Transform) || t == typeof(RectTransform);
-
-        internal static void Activate(GameObject root)
-        {
-            root.FinishSuspended();
-        }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var instance = (ScriptableObject)Activator.CreateInstance(type, true);
-            PlayerLoop.Send(instance, "Awake");
-            PlayerLoop.Send(instance, "OnEnable");
-            return instance;
-        }
     }
 }

@@ -32,7 +32,7 @@ namespace UnityEngine
         {
             if (s_messages.TryGetValue((type, message), out MethodInfo cached)) return cached;
             MethodInfo found = null;
-            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
                 found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
                     null, parameters, null);
@@ -42,20 +42,19 @@ namespace UnityEngine
             return found;
         }
 
-        internal static object Send(Object target, string message) => Send(target, message, Type.EmptyTypes, null);
+        internal static void Send(Object target, string message) => Send(target, message, Type.EmptyTypes, null);
 
-        internal static object Send(Object target, string message, Type[] parameters, object[] args)
+        internal static void Send(Object target, string message, Type[] parameters, object[] args)
         {
             MethodInfo method = FindMessage(target.GetType(), message, parameters);
-            if (method == null) return null;
+            if (method == null) return;
             try
             {
-                return method.Invoke(target, args);
+                method.Invoke(target, args);
             }
             catch (TargetInvocationException e)
             {
                 Debug.LogException(e.InnerException ?? e, target);
-                return null;
             }
         }
 
@@ -196,15 +195,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine co, IEnumerator routine)
-        {
-            foreach (Coroutine c in s_coroutines)
-            {
-                if (c.Owner == owner && (c == co || routine != null && c.Root == routine)) c.Done = true;
-            }
-            s_coroutines.RemoveAll(c => c.Done);
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_coroutines)
@@ -214,54 +204,24 @@ namespace UnityEngine
             s_coroutines.RemoveAll(c => c.Done);
         }
 
+        /// Runs the routine to its next yield (the client yields null or an AsyncOperation).
         private static void Advance(Coroutine co)
         {
-            while (!co.Done)
+            try
             {
-                IEnumerator top = co.Stack.Peek();
-                bool moved;
-                try
-                {
-                    moved = top.MoveNext();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e, co.Owner);
-                    co.Done = true;
-                    return;
-                }
-                if (co.Done) return;
-                if (!moved)
-                {
-                    co.Stack.Pop();
-                    if (co.Stack.Count == 0) co.Done = true;
-                    continue;
-                }
-                object current = top.Current;
-                if (current is IEnumerator nested && current is not CustomYieldInstruction)
-                {
-                    co.Stack.Push(nested);
-                    continue;
-                }
-                co.Waiting = current;
-                co.YieldFrame = Time.frameCount;
-                if (current is WaitForSeconds wait) co.ResumeAt = Time.time + wait.Seconds;
-                return;
+                if (!co.Routine.MoveNext()) co.Done = true;
             }
+            catch (Exception e)
+            {
+                Debug.LogException(e, co.Owner);
+                co.Done = true;
+            }
+            co.Waiting = co.Routine.Current;
+            co.YieldFrame = Time.frameCount;
         }
 
-        private static bool Ready(Coroutine co)
-        {
-            if (Time.frameCount <= co.YieldFrame) return false;
-            return co.Waiting switch
-            {
-                WaitForSeconds _ => Time.time >= co.ResumeAt,
-                AsyncOperation op => op.isDone,
-                CustomYieldInstruction custom => !custom.keepWaiting,
-                Coroutine other => other.Done,
-                _ => true,
-            };
-        }
+        private static bool Ready(Coroutine co) =>
+            Time.frameCount > co.YieldFrame && (co.Waiting is not AsyncOperation op || op.isDone);
 
         private static void RunCoroutines()
         {
@@ -293,7 +253,7 @@ namespace UnityEngine
                     s_pendingStart.Remove(mb);
                     mb._started = true;
                     any = true;
-                    if (Send(mb, "Start") is IEnumerator routine) mb.StartCoroutine(routine);
+                    Send(mb, "Start");
                 }
             }
         }
@@ -334,51 +294,26 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour Owner;
-        internal readonly IEnumerator Root;
-        internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
+        internal readonly IEnumerator Routine;
         internal object Waiting;
         internal int YieldFrame;
-        internal float ResumeAt;
         internal bool Done;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             Owner = owner;
-            Root = routine;
-            Stack.Push(routine);
+            Routine = routine;
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         private volatile bool _isDone;
 
         public bool isDone => _isDone;
-        public float progress => _isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         internal void SetDone() { _isDone = true; }
     }

@@ -45,7 +45,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
             }
-            set { this = Euler(value); }
         }
 
         private static float Wrap(float degrees)
@@ -141,24 +140,9 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-            return dot > 0.999999f ? 0f : MathF.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t,
-                a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-        }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
             float dot = Dot(a, b);
             if (dot < 0f)
             {
@@ -175,13 +159,6 @@ namespace UnityEngine
             float wa = MathF.Sin((1f - t) * theta) / sin;
             float wb = MathF.Sin(t * theta) / sin;
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f) return to;
-            return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
         }
 
         public static Quaternion operator *(Quaternion l, Quaternion r) => new Quaternion(
@@ -202,9 +179,6 @@ namespace UnityEngine
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
         public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
@@ -214,7 +188,7 @@ namespace UnityEngine
 
     /// Row/column fields as Unity names them: mRC is row R, column C.
     [Serializable]
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m01, m02, m03;
         public float m10, m11, m12, m13;
@@ -232,8 +206,6 @@ namespace UnityEngine
         public static Matrix4x4 identity => new Matrix4x4(
             new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f),
             new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f));
-
-        public static Matrix4x4 zero => default;
 
         public float this[int row, int column]
         {
@@ -262,9 +234,6 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int index) =>
             new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-
-        public Vector4 GetRow(int index) =>
-            new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -297,30 +266,9 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w == 0f ? v : v / w;
-        }
-
         public Vector3 MultiplyVector(Vector3 v) => new Vector3(
             m00 * v.x + m01 * v.y + m02 * v.z,
             m10 * v.x + m11 * v.y + m12 * v.z,
             m20 * v.x + m21 * v.y + m22 * v.z);
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (!Get(i).Equals(other.Get(i))) return false;
-            }
-            return true;
-        }
-        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
     }
 }

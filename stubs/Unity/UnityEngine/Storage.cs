@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine: PlayerPrefs (kept in a file under persistentDataPath),
 // JsonUtility (public and [SerializeField] fields, over System.Text.Json) and Resources (views
-// and style sheets read from Assets/Resources; nothing else is there, so other loads are null).
+// read from Assets/Resources; nothing else is there, so other loads are null).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -94,14 +94,13 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
-        private static readonly JsonSerializerOptions s_options = Options(false);
-        private static readonly JsonSerializerOptions s_pretty = Options(true);
+        private static readonly JsonSerializerOptions s_options = Options();
 
-        private static JsonSerializerOptions Options(bool indented)
+        private static JsonSerializerOptions Options()
         {
             var resolver = new DefaultJsonTypeInfoResolver();
             resolver.Modifiers.Add(SerializedFieldsOnly);
-            return new JsonSerializerOptions { IncludeFields = true, WriteIndented = indented, TypeInfoResolver = resolver };
+            return new JsonSerializerOptions { IncludeFields = true, TypeInfoResolver = resolver };
         }
 
         /// Unity serialises fields only: public ones and [SerializeField] ones, not static, readonly or [NonSerialized].
@@ -128,12 +127,10 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return string.Empty;
-            return JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? s_pretty : s_options);
+            return JsonSerializer.Serialize(obj, obj.GetType(), s_options);
         }
 
         /// Null for a null or empty text; malformed text throws ArgumentException, as in Unity.
@@ -153,24 +150,18 @@ namespace UnityEngine
 
     public static class Resources
     {
-        private static readonly Dictionary<(string, Type), Object> s_loaded = new Dictionary<(string, Type), Object>();
+        private static readonly Dictionary<string, UIElements.VisualTreeAsset> s_loaded = new Dictionary<string, UIElements.VisualTreeAsset>();
 
         public static T Load<T>(string path) where T : Object
         {
-            string extension = typeof(T) == typeof(UIElements.VisualTreeAsset) ? ".uxml"
-                : typeof(T) == typeof(UIElements.StyleSheet) ? ".uss"
-                : null;
-            if (extension == null) return null;
-            if (s_loaded.TryGetValue((path, typeof(T)), out Object cached) && cached != null) return (T)cached;
-            string file = Path.Combine(Application.dataPath, "Resources", path + extension);
+            if (typeof(T) != typeof(UIElements.VisualTreeAsset)) return null;
+            if (s_loaded.TryGetValue(path, out UIElements.VisualTreeAsset cached)) return cached as T;
+            string file = Path.Combine(Application.dataPath, "Resources", path + ".uxml");
             if (!File.Exists(file)) return null;
-            Object asset = extension == ".uxml"
-                ? UIElements.VisualTreeAsset.LoadFromFile(file)
-                : UIElements.StyleSheet.LoadFromFile(file);
-            if (asset is null) return null;
+            UIElements.VisualTreeAsset asset = UIElements.VisualTreeAsset.LoadFromFile(file);
             asset.name = Path.GetFileName(path);
-            s_loaded[(path, typeof(T))] = asset;
-            return (T)asset;
+            s_loaded[path] = asset;
+            return asset as T;
         }
 
         public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();

@@ -1,13 +1,12 @@
 // Stand-in for the Unity engine: the transform hierarchy with local and world position,
 // rotation and scale, computed for real.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum Space { World = 0, Self = 1 }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         private Transform _parent;
         private List<Transform> _children = new List<Transform>();
@@ -20,36 +19,9 @@ namespace UnityEngine
         internal Transform ParentRaw => _parent;
         internal List<Transform> Children => _children;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t._parent is not null) t = t._parent;
-                return t;
-            }
-        }
-
         public int childCount => _children.Count;
 
         public Transform GetChild(int index) => _children[index];
-
-        public IEnumerator GetEnumerator() => new List<Transform>(_children).GetEnumerator();
-
-        public int GetSiblingIndex() => _parent is null ? 0 : _parent._children.IndexOf(this);
-
-        public void SetAsLastSibling()
-        {
-            if (_parent is null) return;
-            _parent._children.Remove(this);
-            _parent._children.Add(this);
-        }
 
         public bool IsChildOf(Transform parent)
         {
@@ -60,28 +32,8 @@ namespace UnityEngine
             return false;
         }
 
-        /// Finds a child by name, or by a path of names separated by '/'.
-        public Transform Find(string n)
-        {
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform child in current._children)
-                {
-                    if (child.name == part)
-                    {
-                        next = child;
-                        break;
-                    }
-                }
-                if (next is null) return null;
-                current = next;
-            }
-            return current;
-        }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
+        /// A direct child by name (the client passes no paths).
+        public Transform Find(string n) => _children.Find(child => child.name == n);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -152,12 +104,6 @@ namespace UnityEngine
             set => _localScale = value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => _localRotation.eulerAngles;
-            set => _localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 position
         {
             get => _parent is null ? _localPosition : _parent.localToWorldMatrix.MultiplyPoint3x4(_localPosition);
@@ -170,31 +116,13 @@ namespace UnityEngine
             set => localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -220,24 +148,11 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public Vector3 InverseTransformVector(Vector3 vector) => worldToLocalMatrix.MultiplyVector(vector);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            _localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
         }
 
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
@@ -246,20 +161,10 @@ namespace UnityEngine
             else localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
         }
 
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion turn = Quaternion.Euler(eulers);
-            if (relativeTo == Space.World) rotation = turn * rotation;
-            else localRotation = _localRotation * turn;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        public void LookAt(Vector3 worldPosition)
         {
             Vector3 direction = worldPosition - position;
-            if (direction != Vector3.zero) rotation = Quaternion.LookRotation(direction, worldUp);
+            if (direction != Vector3.zero) rotation = Quaternion.LookRotation(direction, Vector3.up);
         }
     }
 
@@ -267,10 +172,5 @@ namespace UnityEngine
     {
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; }
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 }
