@@ -1,6 +1,7 @@
 using GameCore;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace GameClient
@@ -340,14 +341,7 @@ namespace GameClient
         }
 
         /// <summary><see cref="Options"/> as the array the core's definitions keep.</summary>
-        protected GameCore.InteractionOption[] OptionArray()
-        {
-            var options = Options;
-            if (options == null) return Array.Empty<GameCore.InteractionOption>();
-            var array = new GameCore.InteractionOption[options.Count];
-            for (int i = 0; i < array.Length; i++) array[i] = options[i];
-            return array;
-        }
+        protected GameCore.InteractionOption[] OptionArray() => Options?.ToArray() ?? Array.Empty<GameCore.InteractionOption>();
 
         private static readonly GameCore.InteractionOption[] TalkOnly =
         {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using GameCore;
 using UnityEngine;
 
@@ -154,14 +155,7 @@ namespace GameClient
         protected virtual bool OffersNothingOnPurpose => false;
 
         /// <summary><see cref="Options"/> as the array the core's definitions keep.</summary>
-        protected InteractionOption[] OptionArray()
-        {
-            IReadOnlyList<InteractionOption> options = Options;
-            if (options == null) return System.Array.Empty<InteractionOption>();
-            var array = new InteractionOption[options.Count];
-            for (int i = 0; i < array.Length; i++) array[i] = options[i];
-            return array;
-        }
+        protected InteractionOption[] OptionArray() => Options?.ToArray() ?? System.Array.Empty<InteractionOption>();
 
         /// <summary>
         /// Checks this definition can work at all, without fixing anything.

@@ -22,7 +22,7 @@ namespace AccountService
     /// <summary>
     /// The account service stand-in, started in-process: accounts (in memory, or in a JSON file when
     /// one is named), tickets signed with the secret the world servers share, the world list with
-    /// populations asked of each world by <see cref="WorldQuery"/>, and feedback kept in memory.
+    /// populations asked of each world by <see cref="WorldQuery"/>, and feedback written to the console.
     /// </summary>
     public sealed class AccountServiceHost
     {
@@ -41,7 +41,6 @@ namespace AccountService
         private readonly IReadOnlyList<WorldInfo> _worlds;
         private readonly string _accountsFile;
         private readonly List<Account> _accounts;
-        private readonly List<(string Username, string Title, string Description)> _feedback = new();
         private readonly ConcurrentDictionary<uint, TaskCompletionSource<int>> _pings = new();
         private readonly NetManager _pinger;
         private WebApplication _app;
@@ -182,8 +181,6 @@ namespace AccountService
             if (!authorization.StartsWith("Bearer ", StringComparison.Ordinal)
                 || !AuthTicket.TryValidate(_secret, authorization.Substring("Bearer ".Length), out string username))
                 return Error(401, "Your sign-in has expired. Sign in again to send feedback.");
-            lock (_feedback)
-                _feedback.Add((username, request.title, request.description));
             Console.WriteLine($"Feedback from {username}: {request.title}");
             return Results.Json(new { });
         }

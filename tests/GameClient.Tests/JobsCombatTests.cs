@@ -11,11 +11,11 @@ public class JobsCombatTests
 
     public JobsCombatTests() => WorldScene.Frames(10);
 
-    /// <summary>A debug command typed into chat; Escape then hands the keys back to the game.</summary>
+    /// <summary>A debug command typed into chat, and five frames for the world to answer it.</summary>
     private static void Command(string line)
     {
         WorldScene.Say(line);
-        WorldScene.Key(KeyCode.Escape, 5);
+        WorldScene.Frames(5);
     }
 
     private Targeting Targeting => _scene.Runner.GetComponent<Targeting>();

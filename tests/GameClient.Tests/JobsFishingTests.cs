@@ -13,21 +13,14 @@ public class JobsFishingTests
     private WorldHost Host => _scene.Runner.LocalHost;
     private int Me => _scene.Client.CharacterId;
 
-    /// <summary>A chat line, then Esc to leave the chat box.</summary>
-    private static void Say(string text)
-    {
-        WorldScene.Say(text);
-        WorldScene.Key(KeyCode.Escape, 2);
-    }
-
     /// <summary>With a rod, E at the perch shoal sets the station up at your feet; a step off it
     /// (the station behind you), E starts fishing there.</summary>
     private void StartFishing()
     {
-        Say("/give rod.wooden 1");
-        Say("/tp 17 0 0");
+        WorldScene.Say("/give rod.wooden 1");
+        WorldScene.Say("/tp 17 0 0");
         WorldScene.Key(KeyCode.E, 5);
-        Say("/tp 17 0 1");
+        WorldScene.Say("/tp 17 0 1");
         WorldScene.Key(KeyCode.E, 5);
     }
 
@@ -50,7 +43,7 @@ public class JobsFishingTests
             {
                 WorldScene.Frames(10);
                 FishFight fish = Host.FishOf(Me);
-                Say(FormattableString.Invariant($"/tp {fish.X} 0 {fish.Z}"));
+                WorldScene.Say(FormattableString.Invariant($"/tp {fish.X} 0 {fish.Z}"));
             }
         }
         return atTake;
@@ -59,7 +52,7 @@ public class JobsFishingTests
     /// <summary>Standing just south of the station, facing it: E checks it.</summary>
     private static void CheckTheStation()
     {
-        Say("/tp 17 0 -1");
+        WorldScene.Say("/tp 17 0 -1");
         WorldScene.Key(KeyCode.E, 5);
     }
 
@@ -111,7 +104,7 @@ public class JobsFishingTests
         Assert.True(WorldScene.Click("station-haul", 5));
         Assert.Contains("Hauling a barrel · 1 fish", WorldScene.Screen);
 
-        Say("/tp 16 0 -6");
+        WorldScene.Say("/tp 16 0 -6");
         WorldScene.Key(KeyCode.E, 5);
         Assert.Contains("Fish Market Crate", WorldScene.Screen);
         int xp = Host.SkillsOf(Me).GetXp(SkillId.Fishing);
@@ -124,7 +117,7 @@ public class JobsFishingTests
     [Fact]
     public void GatheringPaysWhileYouStayAndTheCopperVeinNeedsAPickaxe()
     {
-        Say("/tp -4 0 -15.5");
+        WorldScene.Say("/tp -4 0 -15.5");
         WorldScene.Key(KeyCode.E, 240);
         Assert.Contains("Gather: Berry Bush…", WorldScene.Screen);
         Assert.Equal(1, Host.InventoryOf(Me).CountOf(105));
@@ -134,11 +127,11 @@ public class JobsFishingTests
         int spot = Enumerable.Range(1, _scene.Client.Interactables.Count).First(
             id => _scene.Client.TryGetPlacementDef(id, out _, out InteractableDef def) && def.Id == 204);
         _scene.Client.TryGetPlacementDef(spot, out Interactable rocks, out _);
-        Say(FormattableString.Invariant($"/tp {rocks.Position.X} 0 {rocks.Position.Z - 1.5f}"));
+        WorldScene.Say(FormattableString.Invariant($"/tp {rocks.Position.X} 0 {rocks.Position.Z - 1.5f}"));
         WorldScene.Key(KeyCode.E, 5);
         Assert.Contains("You need a pickaxe.", WorldScene.Screen);
 
-        Say("/give pickaxe.bronze 1");
+        WorldScene.Say("/give pickaxe.bronze 1");
         WorldScene.Key(KeyCode.E, 300);
         Assert.Contains("Mine: Copper Vein…", WorldScene.Screen);
         Assert.Equal(1, Host.InventoryOf(Me).CountOf(103));

@@ -8,13 +8,6 @@ public class JobsItemsTests
 {
     private readonly WorldScene _scene = new WorldScene();
 
-    /// <summary>Debug /give lines typed into chat, then Esc to hand the keys back to the game.</summary>
-    private static void Give(params string[] items)
-    {
-        foreach (string item in items) WorldScene.Say("/give " + item);
-        WorldScene.Key(KeyCode.Escape, 3);
-    }
-
     /// <summary>The pointer onto an element, then the right button on it.</summary>
     private static void RightClick(string name)
     {
@@ -43,7 +36,8 @@ public class JobsItemsTests
     [Fact]
     public void DraggingAStackOffTheBagDropsItOnTheGround()
     {
-        Give("coins 5", "bread 2");
+        WorldScene.Say("/give coins 5");
+        WorldScene.Say("/give bread 2");
         WorldScene.Key(KeyCode.I, 3);
         Assert.Contains("2 / 30", WorldScene.Screen);
 
@@ -59,7 +53,7 @@ public class JobsItemsTests
     [Fact]
     public void ClickingGearWearsItAndClickingTheWornSquareTakesItOff()
     {
-        Give("sword.short 1");
+        WorldScene.Say("/give sword.short 1");
         WorldScene.Key(KeyCode.I, 3);
         WorldScene.Click("inventory-slot-1", 5);
         WorldScene.Key(KeyCode.C, 3);
@@ -74,7 +68,7 @@ public class JobsItemsTests
     [Fact]
     public void ADroppedStackIsPickedUpAgainWithE()
     {
-        Give("bread 2");
+        WorldScene.Say("/give bread 2");
         WorldScene.Key(KeyCode.I, 3);
         RightClick("inventory-slot-1");
         WorldScene.Click("Drop", 5);
@@ -88,7 +82,7 @@ public class JobsItemsTests
     [Fact]
     public void ReadFromTheBagMenuOpensTheJournalsPageAndEscShutsIt()
     {
-        Give("book.journal 1");
+        WorldScene.Say("/give book.journal 1");
         WorldScene.Key(KeyCode.I, 3);
         RightClick("inventory-slot-1");
         WorldScene.Click("Read", 3);
@@ -102,7 +96,7 @@ public class JobsItemsTests
     public void EAndTheRightClickMenuBothTalkToTheMerchantInFront()
     {
         WorldScene.Say("/tp 6 0 2.5");
-        WorldScene.Key(KeyCode.Escape, 20);
+        WorldScene.Frames(20);
         Assert.Contains("[E] Talk to: Mara the Merchant", WorldScene.Screen);
         WorldScene.Key(KeyCode.E, 10);
         Assert.Contains("Show me your wares.", WorldScene.Screen);

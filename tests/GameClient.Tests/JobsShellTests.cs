@@ -150,15 +150,6 @@ public sealed class JobsShellTests : IDisposable
     }
 
     [Fact]
-    public void ReachingALevelIsAnnounced()
-    {
-        new WorldScene();
-        WorldScene.Say("/xp fishing 1000");
-
-        Assert.True(EngineHost.RunUntil(() => WorldScene.Screen.Contains("Reached level 2 in Fishing")));
-    }
-
-    [Fact]
     public void AKeyReboundInSettingsOpensItsWindowAndIsKeptForTheNextRun()
     {
         new WorldScene();

@@ -42,8 +42,7 @@ public class JobsSocialTests
         Assert.True(server.Start(0));
         try
         {
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "game-client-tests"));
-            EngineHost.Restart();
+            WorldScene.FirstRun();
             Scenes.Register(false, SimRunner.NetworkMode.RemoteServer);
             LoginHandoff.Enter(new AccountSession("alice"), 0L, new WorldInfo { Id = "t", DisplayName = "Testworld", Address = "127.0.0.1", Port = server.Port });
             EngineHost.LoadScene(GameScenes.World);
