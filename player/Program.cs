@@ -131,15 +131,28 @@ namespace Player
                         if (!EngineHost.TypeText(rest)) Console.Error.WriteLine("type: no text field has the focus.");
                         return 1;
                     case "click":
-                        if (!EngineHost.ClickElement(rest)) Console.Error.WriteLine($"click: nothing called '{rest}' on the screen.");
+                    case "rclick":
+                        if (!EngineHost.ClickElement(rest, words[0] == "rclick" ? 1 : 0)) Console.Error.WriteLine($"{words[0]}: nothing called '{rest}' on the screen.");
                         return 1;
                     case "mouse":
                         EngineHost.Click(float.Parse(args[0], CultureInfo.InvariantCulture), float.Parse(args[1], CultureInfo.InvariantCulture));
                         return 1;
+                    case "move":
+                        EngineHost.MoveMouse(float.Parse(args[0], CultureInfo.InvariantCulture), float.Parse(args[1], CultureInfo.InvariantCulture));
+                        return 1;
+                    case "scroll":
+                        EngineHost.Scroll(float.Parse(rest, CultureInfo.InvariantCulture));
+                        return 1;
+                    case "down":
+                        EngineHost.HoldKey(Key(rest));
+                        return 1;
+                    case "up":
+                        EngineHost.ReleaseKey(Key(rest));
+                        return 1;
                     case "wait":
                         return int.Parse(rest, CultureInfo.InvariantCulture);
                     case "screen":
-                        Console.Out.Write($"--- screen, frame {Time.frameCount} ---\n{EngineHost.ScreenText()}");
+                        Console.Out.Write($"--- screen, frame {Time.frameCount} ---\n{EngineHost.ScreenText()}{CameraLine()}\n");
                         Console.Out.Flush();
                         return 0;
                     case "quit":
@@ -152,8 +165,16 @@ namespace Player
                 Console.Error.WriteLine($"{words[0]}: {e.Message}");
                 return 0;
             }
-            Console.Error.WriteLine("Commands: key K | hold K frames | type text | click name-or-text | mouse x y | wait frames | screen | quit");
+            Console.Error.WriteLine("Commands: key K | hold K frames | down K | up K | type text | click name-or-text | rclick name-or-text"
+                + " | mouse x y | move x y | scroll notches | wait frames | screen | quit");
             return 0;
+        }
+
+        /// The main camera, as the stand-in draws no picture: where it is and which way it looks.
+        private static string CameraLine()
+        {
+            Camera camera = Camera.main;
+            return camera == null ? "camera: none" : $"camera at {camera.transform.position} looking {camera.transform.forward}";
         }
 
         /// A KeyCode by Unity's name (I, W, Return, Escape, Space…); a lone digit is the number-row key.

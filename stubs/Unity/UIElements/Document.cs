@@ -133,9 +133,9 @@ namespace UnityEngine.UIElements
             }
         }
 
-        private static VisualElement Find(string nameOrText)
+        private static VisualElement Find(string nameOrText, VisualElement within = null)
         {
-            var shown = Shown().Where(e => e.enabledInHierarchy).ToList();
+            var shown = Shown().Where(e => e.enabledInHierarchy && (within == null || within.Contains(e))).ToList();
             var found = shown.FirstOrDefault(e => e.name == nameOrText)
                 ?? shown.FirstOrDefault(e => TextOf(e) == nameOrText)
                 ?? shown.FirstOrDefault(e => string.Equals(TextOf(e)?.Trim(), nameOrText.Trim(), StringComparison.OrdinalIgnoreCase));
@@ -147,14 +147,20 @@ namespace UnityEngine.UIElements
         /// <summary>
         /// Pointer down, focus, pointer up and (left button) a ClickEvent on the element found by
         /// name or text: a Button's clicked fires, a Toggle flips, a TextField takes the focus.
+        /// When the whole text names nothing, its first word names an element and the rest one inside it.
         /// </summary>
         public static bool ClickElement(string nameOrText, int button)
         {
             var target = nameOrText == null ? null : Find(nameOrText);
+            int space = nameOrText == null ? -1 : nameOrText.IndexOf(' ');
+            var outer = target == null && space > 0 ? Shown().FirstOrDefault(e => e.name == nameOrText.Substring(0, space)) : null;
+            if (outer != null) target = Find(nameOrText.Substring(space + 1), outer);
             if (target == null) return false;
             var hit = target is Toggle toggle ? toggle.ClickTarget : target;
             var center = target.worldBound.center;
             var at = new Vector3(center.x, center.y, 0f);
+            // The pointer goes onto the element, as a hand's would; Input has it from the next frame.
+            Input.QueueMouse(at.x, Screen.height - at.y);
 
             hit.SendEvent(PointerDownEvent.GetPooled(at, button));
             var focus = hit;

@@ -111,8 +111,9 @@ namespace UnityEngine
         /// Mouse wheel notches (positive away from the user) for the next frame.
         public static void Scroll(float notches) => Input.QueueScroll(notches);
 
-        /// Clicks the visible UI Toolkit element with that name or text; false when there is none.
-        public static bool ClickElement(string nameOrText) => UIDocument.ClickElement(nameOrText, 0);
+        /// Clicks the visible UI Toolkit element with that name or text with a mouse button (0 left,
+        /// 1 right); false when there is none.
+        public static bool ClickElement(string nameOrText, int button = 0) => UIDocument.ClickElement(nameOrText, button);
 
         /// Types into the focused text field.
         public static bool TypeText(string text) => UIDocument.TypeIntoFocused(text);
