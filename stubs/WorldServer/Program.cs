@@ -1,29 +1,33 @@
 // Stand-in for a world server: the console entry point. Reads the settings, loads world.collision
-// and runs WorldServerHost at the simulation's tick rate until Ctrl+C.
+// and the simulation's definitions, and runs WorldServerHost from the wall clock until Ctrl+C.
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using GameCore;
 using WorldServer;
 
 int port = 9050;
 // The account service stand-in's default secret, so the two agree out of the box; --secret "" takes bare names.
 string secret = Environment.GetEnvironmentVariable("GAME_TICKET_SECRET") ?? "dev-secret";
-string contentPath = null;
-for (int i = 0; i + 1 < args.Length; i += 2)
+string contentPath = null, defsPath = null;
+bool debugCommands = false;
+for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
     {
-        case "--port": port = int.Parse(args[i + 1]); break;
-        case "--secret": secret = args[i + 1]; break;
-        case "--content": contentPath = args[i + 1]; break;
+        case "--debug-commands": debugCommands = true; continue;
+        case "--port" when i + 1 < args.Length: port = int.Parse(args[++i]); break;
+        case "--secret" when i + 1 < args.Length: secret = args[++i]; break;
+        case "--content" when i + 1 < args.Length: contentPath = args[++i]; break;
+        case "--defs" when i + 1 < args.Length: defsPath = args[++i]; break;
         default: Console.Error.WriteLine($"Unknown setting {args[i]}"); return 2;
     }
 }
-contentPath ??= DefaultContentPath();
+string root = ProjectRoot();
+contentPath ??= root == null ? null : Path.Combine(root, "001_GameClient", "Assets", "StreamingAssets", "world.collision");
+defsPath ??= root == null ? null : Path.Combine(root, "Content", "defs.server");
 
-var host = new WorldServerHost(secret, WorldServerHost.LoadContent(contentPath));
+var host = new WorldServerHost(secret, WorldServerHost.LoadContent(contentPath), WorldServerHost.LoadDefs(defsPath), debugCommands);
 if (!host.Start(port))
 {
     Console.Error.WriteLine($"Could not listen on 127.0.0.1:{port}");
@@ -31,37 +35,34 @@ if (!host.Start(port))
 }
 Console.WriteLine($"World server stand-in on 127.0.0.1:{host.Port}; "
     + (string.IsNullOrEmpty(secret) ? "bare names (no secret)" : "tickets required")
-    + $"; content {(File.Exists(contentPath) ? contentPath : "empty")} (hash {host.ContentHash:x16}). Ctrl+C stops it.");
+    + $"; content {(File.Exists(contentPath) ? contentPath : "empty")} (hash {host.ContentHash:x16})"
+    + $"; definitions {(File.Exists(defsPath) ? defsPath : "none")}; debug commands {(debugCommands ? "on" : "off")}. Ctrl+C stops it.");
+string dangling = host.ReportDanglingDefinitions();
+if (dangling != null) Console.Error.WriteLine(dangling);
 
 bool running = true;
 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; running = false; };
 var clock = Stopwatch.StartNew();
-double last = 0d, accumulator = 0d;
+double last = 0d;
 while (running)
 {
     host.PollEvents();
     double now = clock.Elapsed.TotalSeconds;
-    accumulator = Math.Min(accumulator + now - last, SimConstants.MaxCatchUpSeconds);
+    host.Update(now - last);
     last = now;
-    while (accumulator >= SimConstants.TickDelta)
-    {
-        host.Tick();
-        accumulator -= SimConstants.TickDelta;
-    }
     Thread.Sleep(1);
 }
 host.Stop();
 return 0;
 
-// The client's shipped world.collision, found from the folder that holds Game.sln.
-static string DefaultContentPath()
+// The folder that holds Game.sln, where the shipped content is found.
+static string ProjectRoot()
 {
     foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
     {
         for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
         {
-            if (File.Exists(Path.Combine(dir.FullName, "Game.sln")))
-                return Path.Combine(dir.FullName, "001_GameClient", "Assets", "StreamingAssets", "world.collision");
+            if (File.Exists(Path.Combine(dir.FullName, "Game.sln"))) return dir.FullName;
         }
     }
     return null;

@@ -1,9 +1,11 @@
-// Stand-in for a world server: the server's half of the wire codec (Welcome, Snapshot and Chat
-// written, Input and ChatSend read), built on Protocol's public primitives in the layout of the
-// table at the top of GameCore's Protocol.Messages.cs.
+// Stand-in for a world server: the server's half of the wire codec, in the layout of the table at
+// the top of GameCore's Protocol.Messages.cs. Every message is its kind byte and then its public
+// fields in declaration order, so one writer (server to client) and one reader (client to server)
+// walk any message's fields; Appearance and StationKit go by their slots, as the table says.
 using System;
 using System.IO;
 using System.Numerics;
+using System.Reflection;
 using System.Text;
 using GameCore;
 
@@ -11,73 +13,38 @@ namespace WorldServer;
 
 public static class ServerCodec
 {
-    private const int CommandBytes = 11;
-
-    public static int WriteWelcome(byte[] buffer, in WelcomeMessage message)
+    public static int Write(byte[] buffer, byte kind, object message)
     {
         int position = 0;
-        WriteByte(buffer, ref position, 3);
-        Protocol.WriteUInt16(buffer, ref position, message.ProtocolVersion);
-        Protocol.WriteInt32(buffer, ref position, message.CharacterId);
-        Protocol.WriteUInt32(buffer, ref position, message.Tick);
-        WriteState(buffer, ref position, message.State);
-        WriteUInt64(buffer, ref position, message.ContentHash);
-        WriteUInt64(buffer, ref position, message.TuningHash);
+        WriteByte(buffer, ref position, kind);
+        WriteValue(buffer, ref position, message.GetType(), message);
         return position;
     }
 
-    /// <summary>The stand-in has no entities, so the entity list always goes out empty.</summary>
-    public static int WriteSnapshot(byte[] buffer, in SnapshotMessage message)
+    /// <summary>
+    /// The event a client's message makes, its kind being the <see cref="ServerEventType"/>; false
+    /// for a short, foreign or over-long payload. Chat carries its fields on the event itself.
+    /// </summary>
+    public static bool TryReadEvent(byte[] data, int peerId, out ServerEvent evt)
     {
-        int position = 0;
-        WriteByte(buffer, ref position, 2);
-        Protocol.WriteUInt32(buffer, ref position, message.Tick);
-        WriteByte(buffer, ref position, message.InputBacklog);
-        Protocol.WriteUInt16(buffer, ref position, (ushort)message.Characters.Length);
-        foreach (CharacterSnapshot character in message.Characters)
-        {
-            Protocol.WriteInt32(buffer, ref position, character.CharacterId);
-            WriteState(buffer, ref position, character.State);
-            Protocol.WriteUInt32(buffer, ref position, character.LastAppliedSequence);
-        }
-        Protocol.WriteUInt16(buffer, ref position, 0);
-        return position;
-    }
-
-    public static int WriteChat(byte[] buffer, in ChatMessage message)
-    {
-        int position = 0;
-        WriteByte(buffer, ref position, 5);
-        Protocol.WriteInt32(buffer, ref position, message.CharacterId);
-        WriteString(buffer, ref position, message.Name);
-        WriteString(buffer, ref position, message.Text);
-        WriteByte(buffer, ref position, (byte)message.Channel);
-        WriteString(buffer, ref position, message.Target);
-        return position;
-    }
-
-    public static bool TryReadInput(byte[] data, out InputMessage message)
-    {
-        message = default;
+        evt = new ServerEvent { Type = (ServerEventType)data[0], PeerId = peerId };
+        if (evt.Type <= ServerEventType.PeerDisconnected || !Enum.IsDefined(evt.Type)) return false;
+        int position = 1;
         try
         {
-            int position = Start(data, ServerEventType.Input);
-            message.CharacterId = Protocol.ReadInt32(data, ref position);
-            int count = Protocol.ReadUInt16(data, ref position);
-            if (count * CommandBytes > data.Length - position) return false;
-            message.Commands = new InputCommand[count];
-            for (int i = 0; i < count; i++)
+            if (evt.Type == ServerEventType.Chat)
             {
-                message.Commands[i] = new InputCommand
-                {
-                    Sequence = Protocol.ReadUInt32(data, ref position),
-                    MoveX = (sbyte)ReadByte(data, ref position),
-                    MoveZ = (sbyte)ReadByte(data, ref position),
-                    Yaw = Protocol.ReadUInt16(data, ref position),
-                    Pitch = Protocol.ReadUInt16(data, ref position),
-                    Buttons = (InputButtons)ReadByte(data, ref position),
-                };
+                evt.Text = ReadString(data, ref position);
+                evt.Channel = (ChatChannel)ReadByte(data, ref position);
+                evt.TargetId = Protocol.ReadInt32(data, ref position);
+                return true;
             }
+            // The event's field of the kind's name holds the message; kinds without one carry nothing.
+            FieldInfo field = typeof(ServerEvent).GetField(evt.Type.ToString());
+            if (field == null) return position == data.Length;
+            object boxed = evt;
+            field.SetValue(boxed, ReadValue(data, ref position, field.FieldType));
+            evt = (ServerEvent)boxed;
             return true;
         }
         catch (InvalidDataException)
@@ -86,57 +53,73 @@ public static class ServerCodec
         }
     }
 
-    public static bool TryReadChatSend(byte[] data, out string text, out ChatChannel channel, out int targetId)
+    private static void WriteValue(byte[] buffer, ref int position, Type type, object value)
     {
-        text = null;
-        channel = default;
-        targetId = 0;
-        try
+        if (type == typeof(string)) WriteString(buffer, ref position, (string)value);
+        else if (type.IsArray)
         {
-            int position = Start(data, ServerEventType.Chat);
-            text = ReadString(data, ref position, PlayerText.MaxMessageBytes);
-            channel = (ChatChannel)ReadByte(data, ref position);
-            targetId = Protocol.ReadInt32(data, ref position);
-            return true;
+            var items = (Array)value ?? Array.CreateInstance(type.GetElementType(), 0);
+            Protocol.WriteUInt16(buffer, ref position, (ushort)items.Length);
+            foreach (object item in items) WriteValue(buffer, ref position, type.GetElementType(), item);
         }
-        catch (InvalidDataException)
+        else if (type.IsEnum) WriteByte(buffer, ref position, (byte)Convert.ToInt64(value));
+        else if (type == typeof(bool)) WriteByte(buffer, ref position, (bool)value ? (byte)1 : (byte)0);
+        else if (type == typeof(byte)) WriteByte(buffer, ref position, (byte)value);
+        else if (type == typeof(sbyte)) WriteByte(buffer, ref position, (byte)(sbyte)value);
+        else if (type == typeof(ushort)) Protocol.WriteUInt16(buffer, ref position, (ushort)value);
+        else if (type == typeof(int)) Protocol.WriteInt32(buffer, ref position, (int)value);
+        else if (type == typeof(uint)) Protocol.WriteUInt32(buffer, ref position, (uint)value);
+        else if (type == typeof(float)) Protocol.WriteSingle(buffer, ref position, (float)value);
+        else if (type == typeof(ulong))
         {
-            return false;
+            // Low u32, then high u32.
+            Protocol.WriteUInt32(buffer, ref position, (uint)(ulong)value);
+            Protocol.WriteUInt32(buffer, ref position, (uint)((ulong)value >> 32));
+        }
+        else if (type == typeof(Vector3))
+        {
+            var vector = (Vector3)value;
+            Protocol.WriteSingle(buffer, ref position, vector.X);
+            Protocol.WriteSingle(buffer, ref position, vector.Y);
+            Protocol.WriteSingle(buffer, ref position, vector.Z);
+        }
+        else
+        {
+            foreach (FieldInfo field in Fields(type)) WriteValue(buffer, ref position, field.FieldType, field.GetValue(value));
+            if (value is Appearance appearance)
+                foreach (AppearanceSlot slot in AppearanceSlots.All) Protocol.WriteInt32(buffer, ref position, appearance.PieceOf(slot));
+            else if (value is StationKit kit)
+                foreach (StationPartSlot slot in StationPartSlots.All) Protocol.WriteInt32(buffer, ref position, kit.PartOf(slot));
         }
     }
 
-    private static int Start(byte[] data, ServerEventType kind)
+    private static object ReadValue(byte[] data, ref int position, Type type)
     {
-        if (data.Length == 0 || data[0] != (byte)kind) throw new InvalidDataException("Another kind of message.");
-        return 1;
+        if (type == typeof(string)) return ReadString(data, ref position);
+        if (type.IsArray)
+        {
+            int count = Protocol.ReadUInt16(data, ref position);
+            if (count > data.Length - position) throw new InvalidDataException("More elements than bytes left.");
+            var items = Array.CreateInstance(type.GetElementType(), count);
+            for (int i = 0; i < count; i++) items.SetValue(ReadValue(data, ref position, type.GetElementType()), i);
+            return items;
+        }
+        if (type.IsEnum) return Enum.ToObject(type, ReadByte(data, ref position));
+        if (type == typeof(bool)) return ReadByte(data, ref position) != 0;
+        if (type == typeof(byte)) return ReadByte(data, ref position);
+        if (type == typeof(sbyte)) return (sbyte)ReadByte(data, ref position);
+        if (type == typeof(ushort)) return Protocol.ReadUInt16(data, ref position);
+        if (type == typeof(int)) return Protocol.ReadInt32(data, ref position);
+        if (type == typeof(uint)) return Protocol.ReadUInt32(data, ref position);
+        if (type == typeof(float)) return Protocol.ReadSingle(data, ref position);
+        if (type == typeof(Vector3))
+            return new Vector3(Protocol.ReadSingle(data, ref position), Protocol.ReadSingle(data, ref position), Protocol.ReadSingle(data, ref position));
+        object value = Activator.CreateInstance(type);
+        foreach (FieldInfo field in Fields(type)) field.SetValue(value, ReadValue(data, ref position, field.FieldType));
+        return value;
     }
 
-    private static void WriteState(byte[] buffer, ref int position, in CharacterState state)
-    {
-        WriteVector(buffer, ref position, state.Position);
-        WriteVector(buffer, ref position, state.Velocity);
-        Protocol.WriteUInt16(buffer, ref position, state.Yaw);
-        WriteByte(buffer, ref position, state.OnGround ? (byte)1 : (byte)0);
-        WriteByte(buffer, ref position, state.CoyoteRemaining);
-        WriteByte(buffer, ref position, state.JumpBufferRemaining);
-        WriteByte(buffer, ref position, state.Swimming ? (byte)1 : (byte)0);
-        Protocol.WriteUInt16(buffer, ref position, state.BreathTicks);
-        WriteByte(buffer, ref position, state.LeapTicks);
-    }
-
-    private static void WriteVector(byte[] buffer, ref int position, Vector3 value)
-    {
-        Protocol.WriteSingle(buffer, ref position, value.X);
-        Protocol.WriteSingle(buffer, ref position, value.Y);
-        Protocol.WriteSingle(buffer, ref position, value.Z);
-    }
-
-    /// <summary>Low u32, then high u32.</summary>
-    private static void WriteUInt64(byte[] buffer, ref int position, ulong value)
-    {
-        Protocol.WriteUInt32(buffer, ref position, (uint)value);
-        Protocol.WriteUInt32(buffer, ref position, (uint)(value >> 32));
-    }
+    private static FieldInfo[] Fields(Type type) => type.GetFields(BindingFlags.Public | BindingFlags.Instance);
 
     private static void WriteByte(byte[] buffer, ref int position, byte value) => buffer[position++] = value;
 
@@ -155,10 +138,11 @@ public static class ServerCodec
         return data[position++];
     }
 
-    private static string ReadString(byte[] data, ref int position, int maxBytes)
+    /// <summary>The only string a client sends is a chat line, so none may be longer than one.</summary>
+    private static string ReadString(byte[] data, ref int position)
     {
         int length = Protocol.ReadUInt16(data, ref position);
-        if (length > maxBytes || length > data.Length - position) throw new InvalidDataException("String too long.");
+        if (length > PlayerText.MaxMessageBytes || length > data.Length - position) throw new InvalidDataException("String too long.");
         string value = Encoding.UTF8.GetString(data, position, length);
         position += length;
         return value;

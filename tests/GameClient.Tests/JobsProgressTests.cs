@@ -104,7 +104,7 @@ public sealed class JobsProgressRemoteTests : IDisposable
     }
 
     // Frames in real time, the world server stand-in pumped before each.
-    private bool Run(Func<bool> until) => EngineHost.RunUntil(() => { _server.PollEvents(); _server.Tick(); return until(); });
+    private bool Run(Func<bool> until) => EngineHost.RunUntil(() => { _server.PollEvents(); _server.Update(SimConstants.TickDelta); return until(); });
 
     [Fact]
     public void TheCompendiumsHiscoresListTheAccountServicesRanking()

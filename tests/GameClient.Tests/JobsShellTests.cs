@@ -21,7 +21,6 @@ public sealed class JobsShellTests : IDisposable
     private static readonly WorldInfo Second = new WorldInfo { Id = "world-2", DisplayName = "World 2", Address = "127.0.0.1", Port = 9051 };
     private readonly List<WorldServerHost> _servers = new List<WorldServerHost>();
     private AccountServiceHost _accounts;
-    private double _serverClock;
 
     public JobsShellTests() => Application.onBeforeRender += Serve;
 
@@ -35,13 +34,12 @@ public sealed class JobsShellTests : IDisposable
         EngineHost.Restart();
     }
 
-    /// <summary>The world servers run with the frames, at the simulation's tick rate.</summary>
-    private void Serve()
+    /// <summary>The world servers run with the frames.</summary>
+    private void Serve() => _servers.ForEach(server =>
     {
-        _servers.ForEach(server => server.PollEvents());
-        for (_serverClock += Time.deltaTime; _serverClock >= SimConstants.TickDelta; _serverClock -= SimConstants.TickDelta)
-            _servers.ForEach(server => server.Tick());
-    }
+        server.PollEvents();
+        server.Update(Time.deltaTime);
+    });
 
     private static SimRunner Runner => UnityEngine.Object.FindAnyObjectByType<SimRunner>();
 

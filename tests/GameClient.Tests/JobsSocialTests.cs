@@ -46,7 +46,7 @@ public class JobsSocialTests
             Scenes.Register(false, SimRunner.NetworkMode.RemoteServer);
             LoginHandoff.Enter(new AccountSession("alice"), 0L, new WorldInfo { Id = "t", DisplayName = "Testworld", Address = "127.0.0.1", Port = server.Port });
             EngineHost.LoadScene(GameScenes.World);
-            bool Run(Func<bool> done) => EngineHost.RunUntil(() => { server.PollEvents(); server.Tick(); return done(); });
+            bool Run(Func<bool> done) => EngineHost.RunUntil(() => { server.PollEvents(); server.Update(SimConstants.TickDelta); return done(); });
 
             Assert.True(Run(() => WorldScene.Screen.Contains("[Play]")));
             Assert.Contains("alice\nTestworld\nTotal level 10", WorldScene.Screen.Replace("\r", ""));

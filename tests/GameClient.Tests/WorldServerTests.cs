@@ -43,7 +43,7 @@ public sealed class WorldServerTests : IDisposable
         {
             Thread.Sleep(10);
             _server.PollEvents();
-            _server.Tick();
+            _server.Update(SimConstants.TickDelta);
             double now = clock.Elapsed.TotalSeconds;
             foreach (WorldSession session in sessions) session.Update(now - last);
             last = now;
