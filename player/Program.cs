@@ -15,21 +15,27 @@ namespace Player
     /// file would set. Everything else is added by the components' own Awake.
     public static class Scenes
     {
-        public static void Register(bool debugCommands, SimRunner.NetworkMode mode)
+        /// <paramref name="accountServiceUrl"/>, when given, stands in both scenes' value for the
+        /// account service's address.
+        public static void Register(bool debugCommands, SimRunner.NetworkMode mode, string accountServiceUrl = null)
         {
             // The project's layer settings: the one layer the game names.
             EngineHost.DefineLayer("CharacterPreview");
-            EngineHost.RegisterScene(GameScenes.Login, BuildLogin);
-            EngineHost.RegisterScene(GameScenes.World, () => BuildWorld(debugCommands, mode));
+            EngineHost.RegisterScene(GameScenes.Login, () => BuildLogin(accountServiceUrl));
+            EngineHost.RegisterScene(GameScenes.World, () => BuildWorld(debugCommands, mode, accountServiceUrl));
         }
 
-        private static void BuildLogin()
+        private static void BuildLogin(string accountServiceUrl)
         {
             new GameObject("UI Shell").AddComponent<UiShell>();
-            new GameObject("Login Screen").AddComponent<LoginScreen>();
+            var screen = new GameObject("Login Screen");
+            screen.SetActive(false);
+            LoginScreen login = screen.AddComponent<LoginScreen>();
+            if (accountServiceUrl != null) Serialize(login, "accountServiceUrl", accountServiceUrl);
+            screen.SetActive(true);
         }
 
-        private static void BuildWorld(bool debugCommands, SimRunner.NetworkMode mode)
+        private static void BuildWorld(bool debugCommands, SimRunner.NetworkMode mode, string accountServiceUrl)
         {
             new GameObject("UI Shell").AddComponent<UiShell>();
             new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
@@ -48,11 +54,12 @@ namespace Player
             Serialize(runner, "debugCommands", debugCommands);
             Serialize(runner, "avatar", avatar.transform);
             Serialize(runner, "cameraRig", rig.transform);
+            if (accountServiceUrl != null) Serialize(runner, "accountServiceUrl", accountServiceUrl);
             host.SetActive(true);
         }
 
-        private static void Serialize(SimRunner runner, string field, object value) =>
-            typeof(SimRunner).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(runner, value);
+        private static void Serialize(Component component, string field, object value) =>
+            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
     }
 
     public static class Program

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using AccountService;
 using GameCore;
 using Player;
@@ -117,11 +116,9 @@ public sealed class JobsProgressRemoteTests : IDisposable
         accounts.Register(_service.Url, "alice", "alice@example.com", "correct horse");
         Assert.True(EngineHost.RunUntil(() => accounts.State != AccountClient.Status.Busy));
         LoginHandoff.Enter(accounts.Account, 0, world);
-        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer);
+        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer, _service.Url);
         EngineHost.LoadScene(GameScenes.World);
         var runner = UnityEngine.Object.FindAnyObjectByType<SimRunner>();
-        // The scene's value for the account service, which the stand-in holds on a free port here.
-        typeof(SimRunner).GetField("accountServiceUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(runner, _service.Url);
         Assert.True(Run(() => runner.ActiveClient?.IsReady == true));
         WorldScene.Click("Play");
         WorldScene.Click("Continue");

@@ -12,13 +12,14 @@ namespace GameClient.Tests;
 /// <summary>
 /// The shell around the game. Signing in, choosing and entering a world run as the shipped game
 /// does: the Login scene in Remote Server mode against the two stand-ins on the ports the client
-/// names. The menus, settings and tools run in the in-process world scene.
+/// names, each on a port the system hands out. The menus, settings and tools run in the in-process
+/// world scene.
 /// </summary>
 public sealed class JobsShellTests : IDisposable
 {
-    private static readonly WorldInfo First = new WorldInfo { Id = "world-1", DisplayName = "World 1", Address = "127.0.0.1", Port = 9050 };
+    private static readonly WorldInfo First = new WorldInfo { Id = "world-1", DisplayName = "World 1", Address = "127.0.0.1" };
     private static readonly string KeyPrefix = (string)typeof(Keybinds).GetField("KeyPrefix", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
-    private static readonly WorldInfo Second = new WorldInfo { Id = "world-2", DisplayName = "World 2", Address = "127.0.0.1", Port = 9051 };
+    private static readonly WorldInfo Second = new WorldInfo { Id = "world-2", DisplayName = "World 2", Address = "127.0.0.1" };
     private readonly List<WorldServerHost> _servers = new List<WorldServerHost>();
     private AccountServiceHost _accounts;
 
@@ -43,18 +44,19 @@ public sealed class JobsShellTests : IDisposable
 
     private static SimRunner Runner => UnityEngine.Object.FindAnyObjectByType<SimRunner>();
 
-    /// <summary>The shipped game on its first run: the account service (on the client's default port) lists the worlds, each served with <paramref name="secret"/>.</summary>
+    /// <summary>The shipped game on its first run: the account service, which the scenes name, lists the worlds, each served with <paramref name="secret"/>.</summary>
     private void StartAtLogin(string secret, params WorldInfo[] worlds)
     {
-        _accounts = AccountServiceHost.Start(8080, AccountServiceHost.DevelopmentSecret, worlds);
         WorldContent content = WorldServerHost.LoadContent(Path.Combine(Application.streamingAssetsPath, "world.collision"));
-        foreach (WorldInfo world in worlds)
+        for (int i = 0; i < worlds.Length; i++)
         {
             _servers.Add(new WorldServerHost(secret, content));
-            Assert.True(_servers[^1].Start(world.Port));
+            Assert.True(_servers[^1].Start(0));
+            worlds[i].Port = _servers[^1].Port;
         }
+        _accounts = AccountServiceHost.Start(0, AccountServiceHost.DevelopmentSecret, worlds);
         WorldScene.FirstRun();
-        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer);
+        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer, _accounts.Url);
         EngineHost.LoadScene(GameScenes.Login);
         Assert.True(EngineHost.RunUntil(() => WorldScene.Screen.Contains("[Create an account]")));
     }
@@ -94,7 +96,7 @@ public sealed class JobsShellTests : IDisposable
         Assert.Equal(1, _servers[0].Population);
 
         EngineHost.Restart();
-        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer);
+        Scenes.Register(false, SimRunner.NetworkMode.RemoteServer, _accounts.Url);
         EngineHost.LoadScene(GameScenes.Login);
         Assert.True(EngineHost.RunUntil(() => WorldScene.Screen.Contains("Logged in: alice")));
     }
