@@ -15,7 +15,7 @@ for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
     {
-        case "--debug-commands": debugCommands = true; continue;
+        case "--debug-commands": debugCommands = true; break;
         case "--port" when i + 1 < args.Length: port = int.Parse(args[++i]); break;
         case "--secret" when i + 1 < args.Length: secret = args[++i]; break;
         case "--content" when i + 1 < args.Length: contentPath = args[++i]; break;

@@ -11,8 +11,8 @@ namespace GameClient.Tests;
 
 /// <summary>
 /// The shell around the game. Signing in, choosing and entering a world run as the shipped game
-/// does: the Login scene in Remote Server mode against the two stand-ins on the ports the client
-/// names, each on a port the system hands out. The menus, settings and tools run in the in-process
+/// does: the Login scene in Remote Server mode against the two stand-ins, each on a port the system
+/// hands out, which the scenes are pointed at. The menus, settings and tools run in the in-process
 /// world scene.
 /// </summary>
 public sealed class JobsShellTests : IDisposable
