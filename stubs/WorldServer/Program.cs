@@ -1,6 +1,7 @@
 // Stand-in for a world server: the console entry point. Reads the settings, loads world.collision
 // and the simulation's definitions, and runs WorldServerHost from the wall clock until Ctrl+C.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -11,6 +12,7 @@ int port = 9050;
 string secret = Environment.GetEnvironmentVariable("GAME_TICKET_SECRET") ?? "dev-secret";
 string contentPath = null, defsPath = null;
 bool debugCommands = false;
+var feedbackPoints = new Dictionary<string, int>();
 for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
@@ -20,6 +22,7 @@ for (int i = 0; i < args.Length; i++)
         case "--secret" when i + 1 < args.Length: secret = args[++i]; break;
         case "--content" when i + 1 < args.Length: contentPath = args[++i]; break;
         case "--defs" when i + 1 < args.Length: defsPath = args[++i]; break;
+        case "--feedback-points" when i + 1 < args.Length && AddFeedbackPoints(args[i + 1], feedbackPoints): i++; break;
         default: Console.Error.WriteLine($"Unknown setting {args[i]}"); return 2;
     }
 }
@@ -27,7 +30,7 @@ string root = ProjectRoot();
 contentPath ??= root == null ? null : Path.Combine(root, "001_GameClient", "Assets", "StreamingAssets", "world.collision");
 defsPath ??= root == null ? null : Path.Combine(root, "Content", "defs.server");
 
-var host = new WorldServerHost(secret, WorldServerHost.LoadContent(contentPath), WorldServerHost.LoadDefs(defsPath), debugCommands);
+var host = new WorldServerHost(secret, WorldServerHost.LoadContent(contentPath), WorldServerHost.LoadDefs(defsPath), debugCommands, feedbackPoints);
 if (!host.Start(port))
 {
     Console.Error.WriteLine($"Could not listen on 127.0.0.1:{port}");
@@ -54,6 +57,15 @@ while (running)
 }
 host.Stop();
 return 0;
+
+// NAME=N gives the player NAME N feedback points.
+static bool AddFeedbackPoints(string setting, Dictionary<string, int> feedbackPoints)
+{
+    int split = setting.LastIndexOf('=');
+    if (split <= 0 || !int.TryParse(setting.Substring(split + 1), out int points)) return false;
+    feedbackPoints[setting.Substring(0, split)] = points;
+    return true;
+}
 
 // The folder that holds Game.sln, where the shipped content is found.
 static string ProjectRoot()

@@ -1,5 +1,6 @@
 // Stand-in for a world server: GameCore's WorldHost, the authoritative world, run over the
 // LiteNetLib link of NetServerTransport, as SimRunner runs it over LoopbackTransport in-process.
+using System.Collections.Generic;
 using System.IO;
 using GameCore;
 
@@ -13,13 +14,15 @@ public sealed class WorldServerHost
 
     /// <summary>
     /// With a secret the handshake credential must be a ticket signed with it; without one (null
-    /// or empty) the credential is taken as the player's bare name.
+    /// or empty) the credential is taken as the player's bare name. <paramref name="feedbackPoints"/>
+    /// gives players' names their feedback points; anyone else has none.
     /// </summary>
-    public WorldServerHost(string secret, WorldContent content, ContentDefs defs = null, bool debugCommands = false)
+    public WorldServerHost(string secret, WorldContent content, ContentDefs defs = null, bool debugCommands = false,
+        IReadOnlyDictionary<string, int> feedbackPoints = null)
     {
         _transport = new NetServerTransport(secret);
         _content = content ?? WorldContent.Empty;
-        _host = new WorldHost(new World(_content.Collision), _transport, new MemoryCharacterStore(), _content, defs, debugCommands);
+        _host = new WorldHost(new World(_content.Collision), _transport, new FeedbackPointsStore(feedbackPoints), _content, defs, debugCommands);
     }
 
     public int Port => _transport.Port;
