@@ -442,10 +442,10 @@ public sealed partial class WorldHost
             return false;
         _transport.SendXpGain(peer.PeerId,
             new XpGainMessage { Skill = skill, Amount = granted, NewXp = newXp });
-        // The party is only told when max health changed, not on every grant.
-        if (MaxHealthOf(peer) != healthBefore
-            && _parties.TryGetForCharacter(peer.CharacterId, out var party))
-            NotifyParty(party);
+        // The player, and the party with them, are only told when max health changed, not on
+        // every grant; at full health the figure rises with the maximum.
+        if (MaxHealthOf(peer) != healthBefore)
+            SendPlayerHealth(peer);
         return true;
     }
     int FishingSharerCount(Peer earner)

@@ -124,4 +124,11 @@ public class JobsCombatTests
         Assert.Contains(Ground.Ids, id => Ground.TryGet(id, out GroundItemTable.Known item)
             && item.DisplayName == "Bread" && item.Quantity == 2 && item.Position.X == 5f);
     }
+
+    [Fact]
+    public void AConstitutionLevelAtFullHealthRaisesTheHealthLineToTheNewMaximum()
+    {
+        Command("/xp Constitution 2000");
+        Assert.Contains("115 / 115", WorldScene.Screen);
+    }
 }
