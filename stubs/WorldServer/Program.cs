@@ -12,7 +12,7 @@ int port = 9050;
 string secret = Environment.GetEnvironmentVariable("GAME_TICKET_SECRET") ?? "dev-secret";
 string contentPath = null, defsPath = null;
 bool debugCommands = false;
-var feedbackPoints = new Dictionary<string, int>();
+var feedbackPoints = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 for (int i = 0; i < args.Length; i++)
 {
     switch (args[i])
