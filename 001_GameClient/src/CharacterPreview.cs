@@ -234,10 +234,11 @@ namespace GameClient
 
             _body = body.transform;
             _body.localPosition = Vector3.zero;
+            _yaw = PortraitYaw;
             _body.localRotation = Quaternion.Euler(0f, PortraitYaw, 0f);
             // When CreateEntity hands back a facing transform, the body is turned 180 degrees
             // instead of using the portrait yaw.
-            if (facing != null) _body.localRotation = Quaternion.Euler(0f, 180f, 0f);
+            if (facing != null) { _yaw = 180f; _body.localRotation = Quaternion.Euler(0f, 180f, 0f); }
             SetLayer(_root, _layer);
 
             Avatars.DressEntity(client, body, in known);
@@ -466,6 +467,7 @@ namespace GameClient
             _fill = null;
             _wardrobe = null;
             _subjectIsEntity = false;
+            _dressedVersion = -1;
         }
         private void Release()
         {
