@@ -750,6 +750,7 @@ namespace GameClient
             {
                 view = _lines[0];
                 _lines.RemoveAt(0);
+                if (view.Row.parent != _logView.contentContainer) _logView.Add(view.Row);
             }
 
             view.Line = line;
