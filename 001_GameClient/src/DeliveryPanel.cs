@@ -371,6 +371,9 @@ namespace GameClient
             _tooltip.Attach(_window.parent);
 
             _hasBuilt = false;
+            _titleText = null!;
+            _worthText = null!;
+            _statusText = null!;
             Show(false);
             return true;
         }
