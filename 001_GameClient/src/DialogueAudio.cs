@@ -89,7 +89,7 @@ namespace GameClient
         private void Update()
         {
             DialogueSession session = _panel != null ? _panel.Session : null;
-            if (session == null) return;
+            if (session == null) { _greeted = 0; return; }
 
             // A non-entity speaker reads as 0, resetting _greeted so talking to the same NPC again
             // greets again.
