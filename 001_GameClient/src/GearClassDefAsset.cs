@@ -87,12 +87,13 @@ namespace GameClient
 
         public string Validate()
         {
-            // A class passes this check if any one of abilities, attack animation or combat skill
-            // is set. Each of the three is a reason to point at it.
-            if (abilities.Count == 0 && attackAnimation == AttackAnimation.None && combatSkill == SkillId.None)
+            // A class passes this check if any one of abilities, attack animation, combat skill
+            // or tool kind is set. Each of the four is a reason to point at it.
+            if (abilities.Count == 0 && attackAnimation == AttackAnimation.None && combatSkill == SkillId.None
+                && tool == ToolKind.None)
             {
-                return $"gear class '{name}' grants no abilities, names no attack animation and names " +
-                       "no combat skill, so pointing at it does nothing. Either give it one of the three " +
+                return $"gear class '{name}' grants no abilities, names no attack animation, no combat " +
+                       "skill and no tool kind, so pointing at it does nothing. Either give it one of the four " +
                        "or clear the Gear Class field on whatever names it.";
             }
 
