@@ -213,7 +213,7 @@ namespace GameClient
 
             // Read once: Options is a property a subclass may compute on every call.
             IReadOnlyList<InteractionOption> options = Options;
-            for (int i = 0; i < options.Count; i++)
+            for (int i = 0; options != null && i < options.Count; i++)
             {
                 // Every option must be one the behaviour has a handler for, under the same rules
                 // the core uses.
