@@ -78,7 +78,7 @@ namespace GameClient
             // Must follow the same choice Create makes, or a pooled object for one definition
             // could be reused for another: items sharing a model share a pool, and the rest are
             // keyed by id.
-            if (modelKey.Length > 0)
+            if (modelKey.Length > 0 && Resources.Load<GameObject>(modelKey) != null)
             {
                 return modelKey;
             }
