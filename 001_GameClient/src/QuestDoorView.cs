@@ -66,9 +66,10 @@ namespace GameClient
             }
             var client = _runner != null ? _runner.ActiveClient : null;
 
-            _isOpen = client == null ? openWithNoWorld : Decide(client);
+            if (client == null) { _serialSeen = -1; _isOpen = false; }
+            else _isOpen = Decide(client);
 
-            float target = _isOpen ? 1f : 0f;
+            float target = (client == null ? openWithNoWorld : _isOpen) ? 1f : 0f;
             // The blend moves at 1/swingSeconds per second, so a 0.6s swing covers 0 to 1 in 0.6s.
             // If the door reverses mid-swing, it turns back from where it is.
             _blend = swingSeconds <= 0f ? target : Mathf.MoveTowards(_blend, target, Time.deltaTime / swingSeconds);
