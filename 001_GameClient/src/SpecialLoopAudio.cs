@@ -78,6 +78,11 @@ namespace GameClient
                 else
                 {
                     GameAudio.SetVolume(voice, volume);
+                    if (voice.clip != clip)
+                    {
+                        voice.clip = clip;
+                        voice.Play();
+                    }
                 }
             }
 
