@@ -202,6 +202,10 @@ namespace GameClient
             _worthLine = Require<Label>("station-worth");
             _status = Require<Label>("station-status");
             _slots = Require<VisualElement>("station-slots");
+            _titleText = null;
+            _usedText = null;
+            _worthLineText = null;
+            _statusText = null;
             // Item and station names go into these labels as they stand; rich text off keeps a tag
             // in a name from being read as markup.
             foreach (TextElement label in _window.Query<TextElement>().ToList())
