@@ -45,6 +45,7 @@ namespace GameClient
             // box, which is why all paint caches are reset below.
             if (layer == null || (layer == _layer && IsAttached)) return;
 
+            _box?.RemoveFromHierarchy();
             _layer = layer;
             _box = new VisualElement { pickingMode = PickingMode.Ignore };
             _box.AddToClassList("tip");
