@@ -124,6 +124,7 @@ namespace GameClient
             _drag.Bind(_window, "trade-header");
             _tooltip.Attach(_root);
             _hasBuilt = false;
+            _titleText = _theirHeadingText = _youAcceptedText = _theyAcceptedText = _promptTextText = null;
             // A freshly attached window starts hidden; Update decides each frame what is shown.
             Show(_window, false);
             Show(_prompt, false);
