@@ -145,14 +145,19 @@ namespace GameCore
             {
                 // Read before Target is replaced, so it tells whether the fight the message ends
                 // was under way.
-                LastEndWasFighting = IsFighting;
+                bool wasFighting = IsFighting;
                 if (message.Reason == CombatEnd.TargetDied)
                 {
                     KillCount++;
                 }
                 Target = message.Target;
-                LastEnd = message.Reason;
-                LastEndSecondsAgo = 0f;
+                // A message that names a target and gives no end reason starts a fight and ends none.
+                if (message.Reason != CombatEnd.None || message.Target.IsEmpty)
+                {
+                    LastEndWasFighting = wasFighting;
+                    LastEnd = message.Reason;
+                    LastEndSecondsAgo = 0f;
+                }
             }
             while (client.TryDequeuePlayerHealth(out PlayerHealthMessage message))
             {
