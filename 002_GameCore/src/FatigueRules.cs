@@ -7,7 +7,7 @@ namespace GameCore;
 public static class FatigueRules
 {
     /// <summary>Whether fatigue is on at all.</summary>
-    public static readonly bool Enabled;
+    public static readonly bool Enabled = true;
 
     /// <summary>How long a player may stay out of bounds before fatigue starts to charge.</summary>
     public const float GraceSeconds = 20f;
