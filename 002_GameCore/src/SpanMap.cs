@@ -255,12 +255,13 @@ namespace GameCore
                 SortByHeight(hits);
 
                 // Struck first by a downward face: solid from the lowest point of the geometry up to it.
+                int first = 0, lead = 0;
                 if (!hits[0].FacesUp)
                 {
                     float head = hits[0].Y;
                     // Nothing is added when that face sits at the geometry's lowest point.
-                    if (head > minY) spans.Add(new SolidSpan(minY, head));
-                    continue;
+                    if (head > minY) { spans.Add(new SolidSpan(minY, head)); lead = 1; }
+                    first = 1;
                 }
 
                 int open = 0;
@@ -268,7 +269,7 @@ namespace GameCore
                 int made = 0;
                 // open counts nested up-facing surfaces, so overlapping shells join into one span
                 // from the first opening to the last closing.
-                for (int i = 0; i < hits.Count && made < MaxSpansPerColumn; i++)
+                for (int i = first; i < hits.Count && made + lead < MaxSpansPerColumn; i++)
                 {
                     if (hits[i].FacesUp)
                     {
