@@ -50,8 +50,10 @@ public sealed class TradeTable
         }
 
         // Removes from both indexes; closing a trade not in the table does no harm.
-        _byCharacter.Remove(trade.First.CharacterId);
-        _byCharacter.Remove(trade.Second.CharacterId);
+        if (_byCharacter.TryGetValue(trade.First.CharacterId, out var firstTrade) && ReferenceEquals(firstTrade, trade))
+            _byCharacter.Remove(trade.First.CharacterId);
+        if (_byCharacter.TryGetValue(trade.Second.CharacterId, out var secondTrade) && ReferenceEquals(secondTrade, trade))
+            _byCharacter.Remove(trade.Second.CharacterId);
         _trades.Remove(trade.Id);
     }
 }
