@@ -137,8 +137,9 @@ namespace GameCore
                 return;
             }
             // Waits retryDelaySeconds between dials so a refusing server is not hammered every
-            // frame.
-            if (_sinceAttempt >= _retryDelaySeconds)
+            // frame, and leaves an attempt that is still shaking hands to finish.
+            if (_sinceAttempt >= _retryDelaySeconds
+                && (_transport == null || _transport.State != ClientConnectionState.Connecting))
                 BeginAttempt();
         }
 
