@@ -187,6 +187,9 @@ namespace GameClient
             _used = Require<Label>("bank-used");
             _status = Require<Label>("bank-status");
             _slots = Require<ScrollView>("bank-slots");
+            _titleText = null;
+            _usedText = null;
+            _statusText = null;
             // Item names and chat-free labels are still text from outside, so rich text is turned
             // off to keep a name's angle brackets from being read as markup.
             foreach (var text in _window.Query<TextElement>().ToList())

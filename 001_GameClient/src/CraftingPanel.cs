@@ -197,6 +197,8 @@ namespace GameClient
             _title = Require<Label>("crafting-title");
             _status = Require<Label>("crafting-status");
             _list = Require<ScrollView>("crafting-recipes");
+            _titleText = null;
+            _statusText = null;
 
             // The window's labels show their text as written, without rich-text markup.
             foreach (Label text in _window.Query<Label>().ToList())

@@ -298,6 +298,7 @@ namespace GameClient
             _layer = _window.parent;
             _grid = Require<VisualElement>("inventory-grid");
             _used = Require<Label>("inventory-count");
+            _usedText = null;
 
             // Without the grid there is no bag to draw, so the window is thrown out and asked for again
             // on the next frame. Without the others the bag works and says less about itself, which is

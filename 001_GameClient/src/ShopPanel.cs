@@ -141,6 +141,7 @@ namespace GameClient
             _purse  = Require<Label>("shop-purse");
             _status = Require<Label>("shop-status");
             _stock  = Require<ScrollView>("shop-stock");
+            _titleText = _purseText = _statusText = null;
 
             // UXML labels ship with rich text ON, and these strings carry item and resource names. A bare '<' must never be parsed as a
             // tag; these are display-only strings, so plain text is the right setting rather than relying on existing content staying safe.
