@@ -131,4 +131,20 @@ public class JobsCombatTests
         Command("/xp Constitution 2000");
         Assert.Contains("115 / 115", WorldScene.Screen);
     }
+
+    [Fact]
+    public void StayingOutsideTheWorldsBoundsPastTheGraceCostsATenthOfTheHealth()
+    {
+        Command("/tp 0 0 59");
+        EngineHost.HoldKey(KeyCode.W);
+        WorldScene.Frames(30);
+        EngineHost.ReleaseKey(KeyCode.W);
+        WorldScene.Frames(5);
+        Assert.True(_scene.Client.PredictedState.Position.Z > 60f);
+        Assert.Contains("Fatigue 20s", WorldScene.Screen);
+
+        WorldScene.Frames(1220);
+        Assert.Contains("Exhausted", WorldScene.Screen);
+        Assert.Contains("90 / 100", WorldScene.Screen);
+    }
 }
