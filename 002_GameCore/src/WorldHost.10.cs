@@ -185,9 +185,9 @@ public sealed partial class WorldHost
     {
         foreach (var (def, quantity) in giving)
         {
-            // Every entry must pass, and TryAdd must report left equal to the quantity asked for.
+            // Every entry must pass, and TryAdd must report added equal to the quantity asked for.
             // Anything else voids the whole exchange rather than giving part of it.
-            if (!bag.TryAdd(def, quantity, out var left) || left != quantity) return false;
+            if (!bag.TryAdd(def, quantity, out var added) || added != quantity) return false;
         }
         return true;
     }
