@@ -286,9 +286,7 @@ namespace GameCore
             // A buffered jump still tracks the key, so a press on the way down is
             // remembered the same way it is on foot.
             coyoteNext = 0;
-            // Copied into a local because an in parameter can't be passed on to Has without one.
-            var held = input;
-            jumpBufferNext = held.Has(InputButtons.Jump) ? (byte)4 : Decay(state.JumpBufferRemaining);
+            jumpBufferNext = input.Has(InputButtons.Jump) ? (byte)4 : Decay(state.JumpBufferRemaining);
             return new Vector3(state.Velocity.X, state.Velocity.Y - 22f * dt, state.Velocity.Z);
         }
 
@@ -302,8 +300,8 @@ namespace GameCore
             float pitch = input.PitchRadians;
             float sinPitch = MathF.Sin(pitch);
             float cosPitch = MathF.Cos(pitch);
-            // With pitch up (positive), forward gets a downward part: at 90 degrees, Z input moves
-            // straight down and adds no Z at all.
+            // With a positive pitch (the camera looking down), forward gets a downward part: at 90
+            // degrees, Z input moves straight down and adds no Z at all.
             Vector3 water = new Vector3(wish.X, -wish.Z * sinPitch, wish.Z * cosPitch);
 
             Vector3 world = RotateToWorld(water, input.YawRadians);
