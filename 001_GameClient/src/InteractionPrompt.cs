@@ -190,7 +190,7 @@ namespace GameClient
 
             // No prompt at a distance: pressing the key then walks you the rest of the way and
             // says so in the status line on arrival. Naming the verb a screen early, from across
-            // a clearing is exactly the instruction GDD §9.3 objects to.
+            // a clearing is exactly the kind of instruction to avoid.
             if (!InteractionState.IsInRange(client, GroundItems(), target)) return;
 
             if (!TryDescribe(client, target, option, out var position, out var label)) return;
@@ -340,7 +340,7 @@ namespace GameClient
             }
 
             // A session the player stopped themselves — moving off shore, dropping the rod — says
-            // where the fish were, not that something went wrong (GDD §5.2.3.8).
+            // where the fish were, not that something went wrong.
             if (status == null && _runner.Fishing != null && _runner.Fishing.IsFishing)
                 status = FishingStatus(client, _runner.Fishing);
 
@@ -390,7 +390,7 @@ namespace GameClient
 
             _pondFor = standingOn;
             _pondName = null;
-            // Found where it is, never named by what it happens to be (GDD §11.10).
+            // Found where it is, never named by what it happens to be.
             InteractableSet set = client.Interactables;
             for (int i = 0; i < set.Count; i++)
             {

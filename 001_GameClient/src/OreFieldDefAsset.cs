@@ -5,7 +5,7 @@ using UnityEngine;
 namespace GameClient
 {
     /// <summary>
-    /// An area whose veins move around inside it (GDD 5.3.2.6.5): it holds a few veins at once on
+    /// An area whose veins move around inside it: it holds a few veins at once on
     /// its spots and moves each on to another spot after a while.
     /// </summary>
     [CreateAssetMenu(menuName = "Glimgoria/Interactable/Ore Field", fileName = "NewOreField")]

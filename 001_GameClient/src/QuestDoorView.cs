@@ -8,7 +8,7 @@ namespace GameClient
     /// Attach next to <see cref="InteractableAuthoring"/> on a door whose definition has a quest
     /// gate, with the leaf assigned.
     ///
-    /// It renders a fact the server already decided (GDD 2.2.2.5): it reads
+    /// It renders a fact the server already decided: it reads
     /// <see cref="QuestJournalPanel"/>'s cached journal and decides again only when its serial changes.
     ///
     /// The leaf is the only thing it turns: the frame stays where the authored prefab puts it, so

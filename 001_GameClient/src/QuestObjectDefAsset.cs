@@ -6,7 +6,7 @@ namespace GameClient
 {
     /// <summary>
     /// Something a quest step asks somebody to do at, that has to be nameable from cold start
-    /// (GDD 11.12, 11.12.8) — the cauldron, and the other things an errand says "use" about.
+    /// — the cauldron, and the other things an errand says "use" about.
     /// Rides the interaction channel like any other object; the quest is what says it is the point.
     /// </summary>
     [CreateAssetMenu(menuName = "Glimgoria/Interactable/Quest Object", fileName = "NewQuestObject")]

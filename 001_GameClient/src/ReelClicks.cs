@@ -11,8 +11,8 @@ namespace GameClient
     /// a tooth at a time, not felt all at once — the recording opens with the gain
     /// slide running past zero, and that slide is where the speed is lost. Cut a
     /// click at a time and they come as they are, ringing out after every one; a
-    /// single set turns coiling out, where the teeth were heard as a ratchet (see
-    /// COMPENDIUM.md, reported 2026-07-29).
+    /// single set turns coiling out, where the teeth were heard as a ratchet
+    /// (reported 2026-07-29).
     ///
     /// Each click sits after a wall that hides it — the wall arriving at the same
     /// moment is what the client hears of the tooth reaching the ratchet face, and
@@ -254,7 +254,7 @@ namespace GameClient
         /// Finds the attacks rather than taking the clicks where they were assumed to
         /// fall — they ran earlier from each transient by 1.2 ms to 2.13 ms, and from
         /// another cut the same day clicks began where the previous ones were going,
-        /// 19 ms late (COMPENDIUM.md, recorded 2026-07-26). From each onset it keeps
+        /// 19 ms late (recorded 2026-07-26). From each onset it keeps
         /// up to the next one, minus the lead. The decay is not wanted from it: the
         /// reel is heard as its own sound, carrying part of the cast again after every
         /// tooth is what turns the warning into a coiling, and the carry runs under
@@ -377,7 +377,7 @@ namespace GameClient
         /// Softened and echoed because the recording is made the way it was heard, not the way it
         /// sounds in the open on a machined wheel, and from one pair of hydrophones it cannot be
         /// both. What it had was a level that climbed to 18 kHz, so the surface hit that
-        /// would have been made is put back inside the wall (NLOUD.md, recorded 2026-07-30).
+        /// would have been made is put back inside the wall (recorded 2026-07-30).
         /// </remarks>
         private static float[] PutOutside(float[] dry, int rate)
         {

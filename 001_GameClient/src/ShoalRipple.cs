@@ -7,7 +7,7 @@ namespace GameClient
 {
     /// <summary>
     /// Rings spreading over the surface where there is a kind of fish to find — the cue the wire
-    /// sheet's §9.2 calls for, so it is not the shadow.
+    /// sheet calls for, so it is not the shadow.
     /// </summary>
     /// <remarks>
     /// ONE circle does not animate. The mesh is a set of rings out from the centre, every vertex
@@ -24,13 +24,12 @@ namespace GameClient
     ///
     /// The renderer casts no shadow, so it does not draw into the shadow map — the ducks'
     /// light belongs to the water, not to the ripple over it. Part of what stops the ripple
-    /// being read as the shadow taken off again (docs/game/designs/WIRE_visual.md §9.2: it
+    /// being read as the shadow taken off again (it
     /// "must not read as a shadow", and a second silhouette over the pond is what it read as).
     /// Two sections, not one: the ripple is where Amphibious's DO ✗ sits (2026-07-28), and the
     /// wire vocabulary is wire + body for dynamic things and wire + area for what is standing
     /// there. The shoal's disc and the area ring that used to say where to cast read as one
     /// thing; the disc stays, this is the area reading beside the wire.
-    /// docs/game/WIRE_VISUAL_DESIGN.md §9.2.
     /// </remarks>
     [DisallowMultipleComponent]
     public sealed class ShoalRipple : MonoBehaviour
@@ -80,7 +79,7 @@ namespace GameClient
         private const int SearchRings = 4;
 
         /// <summary>Crest lift toward white — low, so the crests brighten rather than turn
-        /// opaque (WIRE_visual.md §9.1: "not white water").</summary>
+        /// opaque (not white water).</summary>
         private const float CrestWhiteness = 0.55f;
 
         /// <summary>Trough alpha — a ripple that can be missed is the intended weight.</summary>

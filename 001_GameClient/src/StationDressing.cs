@@ -10,9 +10,9 @@ namespace GameClient
     /// </summary>
     /// <remarks>
     /// Child objects, not bone attachments, to start: the skeleton does not yet carry a
-    /// separate hand and wrist apiece (#153/#174), and a stand beside the fisher needs no rig.
+    /// separate hand and wrist apiece, and a stand beside the fisher needs no rig.
     /// Build changes never touch these objects, so TextureRefresh does not repaint them
-    /// (#164, recorded 2026-07-28).
+    /// (recorded 2026-07-28).
     ///
     /// Don't move the tuck-in — the element stands in the fisher's hands, and a
     /// grip across the sleeve reads as a wound (recorded 2026-07-27).

@@ -28,7 +28,7 @@ namespace GameClient
         /// </summary>
         const float TurnDegreesPerPixel = 0.6f;
 
-        // The class's handle on a name only the .uxml knows: one place to look, one message on
+        // The class's handle on a name only the .uxml knows: one place to look, one message on
         // a miss.
         T Require<T>(string name) where T : VisualElement
         {
@@ -45,8 +45,8 @@ namespace GameClient
 
         /// <summary>
         /// True while the player's own Tailor is open.  <c>InputHandler</c> reads this so walking,
-        /// jumping and the action keys all sit out while a window has their attention (A-48, like
-        /// every other window since A-21) -- not a tailor exception.
+        /// jumping and the action keys all sit out while a window has their attention (like
+        /// every other window) -- not a tailor exception.
         /// </summary>
         public static bool IsOpen { get; private set; }
 
@@ -87,7 +87,7 @@ namespace GameClient
             public Label Piece;
         }
 
-        // The row for each garment slot.  The list never grows with what a Tailor sells: it is
+        // The row for each garment slot.  The list never grows with what a Tailor sells: it is
         // the body being dressed, not the stock of the shop.
         readonly List<CyclerRow> _rows = new List<CyclerRow>();
 
@@ -100,8 +100,8 @@ namespace GameClient
         /// </summary>
         WorldClient _paintedFor;
 
-        // The little words the view last printed: every pass writes the same text back, and
-        // dropping the repeats leaves the text field untouched.  `null` means nothing printed.
+        // The little words the view last printed: every pass writes the same text back, and
+        // dropping the repeats leaves the text field untouched.  `null` means nothing printed.
         string _noticePainted;
 
         /// <summary>
@@ -109,8 +109,8 @@ namespace GameClient
         /// </summary>
         void Awake() => _runner = GetComponent<SimRunner>();
 
-        /// <summary>Leaving play drops every reference the window holds (D-45); if playmode is
-        /// exited with the Tailor open, nothing used to clear it .</summary>
+        /// <summary>Leaving play drops every reference the window holds; if playmode is
+        /// exited with the Tailor open, nothing used to clear it.</summary>
         void OnDisable()
         {
             // Cleared here so input handling is not left sitting out once play stops.
@@ -122,7 +122,7 @@ namespace GameClient
             ShowPreview(false);
         }
 
-        /// <summary>The rig owns a camera and a render texture (A3-40 §7.7).</summary>
+        /// <summary>The rig owns a camera and a render texture.</summary>
         void OnDestroy() => _rig.Dispose();
 
         void Update()
@@ -141,7 +141,7 @@ namespace GameClient
             // missing hides it.
             bool visible = client != null && client.IsReady && _session.IsOpen;
 
-            // Front on, not left over from last time's turn (A3-58 §3).
+            // Front on, not left over from last time's turn.
             if (visible && !_wasVisible)
                 _rig.FaceFront();
             _wasVisible = visible;
@@ -160,7 +160,7 @@ namespace GameClient
         // ------------------------------------------------------------------ window assembly
 
         /// <summary>
-        /// Attaches the window to the live shell once it exists: <c>UiShell.Awake</c> can
+        /// Attaches the window to the live shell once it exists: <c>UiShell.Awake</c> can
         /// run after this panel's, so the attach is retried until the shell is there.
         /// </summary>
         bool EnsureWindow()
@@ -299,7 +299,7 @@ namespace GameClient
             }
         }
 
-        /// <summary>The body's row (A3-44 §3.9).</summary>
+        /// <summary>The body's row.</summary>
         void BuildBodyRow()
         {
             var row = new VisualElement { name = "wardrobe-row-body" };
@@ -328,7 +328,7 @@ namespace GameClient
             forward.clicked += () => CycleBody(+1);
         }
 
-        /// <summary>The skin's row (A3-58 §3).</summary>
+        /// <summary>The skin's row.</summary>
         void BuildSkinRow()
         {
             var row = new VisualElement { name = "wardrobe-row-skin" };
@@ -386,7 +386,7 @@ namespace GameClient
             forward.clicked += () => CycleHair(+1);
         }
 
-        /// <summary>The skin row's readout (A-52 §3).</summary>
+        /// <summary>The skin row's readout.</summary>
         Label _skinTone;
 
         /// <summary>The hair colour row's readout.</summary>
@@ -397,7 +397,7 @@ namespace GameClient
 
         // ------------------------------------------------------------------ input
 
-        /// <summary>Steps one worn slot's piece through its options (A3-29 §3.12).</summary>
+        /// <summary>Steps one worn slot's piece through its options.</summary>
         void Cycle(AppearanceSlot slot, int direction)
         {
             var client = _runner.ActiveClient;
@@ -410,7 +410,7 @@ namespace GameClient
             _session.TryCycle(client, slot, ref chosen, direction);
         }
 
-        /// <summary>The skin row's buttons (A3-58 §3).</summary>
+        /// <summary>The skin row's buttons.</summary>
         void CycleSkin(int direction)
         {
             var client = _runner.ActiveClient;
@@ -420,7 +420,7 @@ namespace GameClient
             _session.TryCycleSkinTone(client, Chosen(client).SkinTone, direction);
         }
 
-        /// <summary>The body row's buttons (A3-44 §3.9).</summary>
+        /// <summary>The body row's buttons.</summary>
         void CycleBody(int direction)
         {
             var client = _runner.ActiveClient;
@@ -440,7 +440,7 @@ namespace GameClient
             _session.TryCycleHairTone(client, Chosen(client).HairTone, direction);
         }
 
-        /// <summary>The full choice the cyclers are taken from .</summary>
+        /// <summary>The full choice the cyclers are taken from.</summary>
         Appearance Chosen(WorldClient client) => _runner.Appearances.Of(client.CharacterId).Chosen;
 
         // ------------------------------------------------------------------ view
@@ -490,7 +490,7 @@ namespace GameClient
 
         /// <summary>
         /// Rebuilds the turning figure when the mirror opens and keeps its texture matched to the box
-        /// it is drawn in (A3-40 §11.3), so a resolution change never stretches it.
+        /// it is drawn in, so a resolution change never stretches it.
         /// </summary>
         void RefreshPreview(WorldClient client)
         {
@@ -594,7 +594,7 @@ namespace GameClient
             // with no pointer held.
             if (!visible && _turningPointer >= 0)
             {
-                // A close mid-drag must not strand the hold on the turning (A-28 §8.4).
+                // A close mid-drag must not strand the hold on the turning.
                 if (_preview != null && _preview.HasPointerCapture(_turningPointer))
                     _preview.ReleasePointer(_turningPointer);
                 _turningPointer = -1;
@@ -611,10 +611,10 @@ namespace GameClient
             return shell != null && shell.WindowContains(_window, guiPoint);
         }
 
-        /// <summary>Closes this window down for another's Escape .</summary>
+        /// <summary>Closes this window down for another's Escape.</summary>
         public bool TryClose() => _session.TryClose(_runner.ActiveClient);
 
-        /// <summary>Writes only when the words are not already there .</summary>
+        /// <summary>Writes only when the words are not already there.</summary>
         static void SetText(Label label, string value, ref string last)
         {
             // A null label or unchanged text writes nothing; last starts as null, so the first

@@ -13,7 +13,7 @@ namespace GameClient
     /// <para>
     /// Panels populate their world box entirely from <see cref="Worlds"/>.  Selecting a world is
     /// separate from connecting and never changes the account-service address that supplied this
-    /// list (A3-22 §7.3).
+    /// list.
     /// </para>
     /// </summary>
     public sealed class WorldDirectory : MonoBehaviour
@@ -61,7 +61,7 @@ namespace GameClient
 
         /// <summary>
         /// Submits one request, unless one is already loading. A blank address is a deliberate
-        /// failure, not a local-host fallback (A3-22 §7.2).
+        /// failure, not a local-host fallback.
         /// </summary>
         public void Refresh(string accountServiceUrl)
         {

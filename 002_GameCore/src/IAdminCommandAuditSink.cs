@@ -4,7 +4,7 @@ namespace GameCore
 {
     /// <summary>
     /// Optional server audit surface for character ownership administration
-    /// (<c>roadmap_platform.md</c> account-linking). A host that has no
+    /// (account-linking). A host that has no
     /// interest in tracking repairs can still confirm, but on an unwired
     /// transfer it has no audit record of the repair — the same optionality
     /// as <see cref="IErrorLogSink"/> (absent is fine). Counted whether or not

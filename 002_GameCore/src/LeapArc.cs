@@ -4,7 +4,7 @@ using System.Numerics;
 namespace GameCore
 {
     /// <summary>
-    /// §77.2: the ballistic line of a leap or a shove. Movement flies it with no steering and full
+    /// The ballistic line of a leap or a shove. Movement flies it with no steering and full
     /// gravity, so the launch velocity alone decides where it comes down.
     /// </summary>
     public static class LeapArc

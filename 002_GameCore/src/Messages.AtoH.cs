@@ -143,8 +143,8 @@ namespace GameCore
         public float X;
         public float Z;
     }
-    /// <summary>How good a blow landed (roadmap_combat.md): the test damage
-    /// change that (for roadmap_balance.md's "fights end quickly" aim) now
+    /// <summary>How good a blow landed: the test damage
+    /// change that (for the "fights end quickly" aim) now
     /// drives normal hits, not an intended long-term hit curve. A critical
     /// blow is the unusual part; glancing and normal splits are not final
     /// content numbers.</summary>
@@ -162,7 +162,7 @@ namespace GameCore
     /// <summary>
     /// The camp's last escort went the whole way out: it never turns back, and
     /// its end takes a fifth of the chest for everyone who was with it
-    /// (roadmap_world.md, share). The sender took it; the flag is for the party
+    /// as their share. The sender took it; the flag is for the party
     /// they were taking it back to, who share too. Unreliable — clients play
     /// their own departure when the escort's walk ends.
     /// </summary>
@@ -186,14 +186,14 @@ namespace GameCore
     public static class CampRules
     {
         /// <summary>How long a cleared camp stays quiet, in 0.1 s steps: ten
-        /// minutes, whoever clears it (roadmap_world.md).</summary>
+        /// minutes, whoever clears it.</summary>
         public const int RestockTicks = 6000;
         /// <summary>The radius within which a creature patrolling out on its own
         /// notices an attacker: close enough that it has seen the camp still
         /// standing, or wandered off by habit. Feels of sight, not a combat
         /// number, so it stays out of content and client code.</summary>
         public const float AlarmRadius = 8f;
-        /// <summary>The shorter clock on a camp full of strangers (roadmap_world.md):
+        /// <summary>The shorter clock on a camp full of strangers:
         /// two minutes from the moment it empties, not a constant hold — someone
         /// is on their way, they said.</summary>
         public const int AbandonedRestockTicks = 1200;
@@ -203,7 +203,7 @@ namespace GameCore
         /// cleric stood in the middle of a dungeon one never sets it off.</summary>
         public const float PresenceMargin = 12f;
         /// <summary>How many people a cleared camp's chest is shared between —
-        /// five, however many actually were (roadmap_world.md): the old count
+        /// five, however many actually were: the old count
         /// talked of a four-person party, but nothing ever held one to it, so
         /// someone here alone got their whole chest while a full party got
         /// fifth apiece — more chest in every bigger group.</summary>
@@ -215,7 +215,7 @@ namespace GameCore
         /// <summary>How many join the haul so far — carrier first — for the
         /// client's line about how the chest is split; 0 once nobody does.</summary>
         public int Sharers;
-        /// <summary>The larger catch this boat carried (roadmap_catching.md),
+        /// <summary>The larger catch this boat carried,
         /// in thousandths so the size crosses the wire without a float; the
         /// format rounds it back for the line about what was in the haul.
         /// 0 when the haul is worth its plain list price.</summary>
@@ -279,7 +279,7 @@ namespace GameCore
         Connected,
     }
     /// <summary>One catch type a character has brought in, sent as a record:
-    /// <c>{ item, count, biggest }</c> (roadmap_fishing.md). The counts
+    /// <c>{ item, count, biggest }</c>. The counts
     /// have to travel whole rather than be added up from a capped message
     /// ring — the Saltcracker's Turn alone is far past eight fish.</summary>
     public struct CollectionEntry
@@ -296,7 +296,7 @@ namespace GameCore
         public int Count;         // lifetime
         public int BiggestGrams;  // 0 for anything else
     }
-    /// <summary>The log as the client last heard it (roadmap_fishing.md).</summary>
+    /// <summary>The log as the client last heard it.</summary>
     public struct CollectionMessage
     {
         public CollectionEntry[] Entries;
@@ -314,7 +314,7 @@ namespace GameCore
         Fish,
         Rods,
     }
-    /// <summary>Why an auto-attack ended on the server (roadmap_combat.md
+    /// <summary>Why an auto-attack ended on the server
     /// kills with a tiny opening. Clients report the local target as lost
     /// when one predicted the end; the server ends the target's engagement
     /// and sends the end back, so the message exists even though today's
@@ -337,7 +337,7 @@ namespace GameCore
     }
     /// <summary>
     /// What a hidden option's condition asks of a character
-    /// (<c>roadmap_character_gates.md</c>): met, or nothing — and for the quest
+    /// — met, or nothing — and for the quest
     /// reason, WHY. Translated into the wire's annotation byte at one place,
     /// with the same C#/TypeScript vectors as every other declared table.
     /// </summary>
@@ -380,14 +380,14 @@ namespace GameCore
         public int RecipeId;   // <=0 cancels what the station was doing
         public byte Count;
     }
-    /// <summary>How a recipe is carried out (<c>roadmap_skills.md</c>). Only
+    /// <summary>How a recipe is carried out. Only
     /// one value until something needs timed making.</summary>
     public enum CraftMethod : byte
     {
         None,     // declares nothing; the decoder rejects it
         Instant,  // one use, the inputs, the outputs, the next use
     }
-    /// <summary>The panel as the server last keeps it (roadmap_crafting.md):
+    /// <summary>The panel as the server last keeps it:
     /// the Forge's recipes are no different after being used and the
     /// player buys items instead of building them, so the server tells
     /// the client rather than sending notices about a known shelf.</summary>
@@ -398,7 +398,7 @@ namespace GameCore
         public InteractTarget Station;
     }
     /// <summary>Which source an item's name was added from, when the saved IDs
-    /// are checked against the server's own (<c>roadmap_platform.md</c>):
+    /// are checked against the server's own:
     /// the SERVER data can grow or change independently (new interactables,
     /// entities, a spawn moved), so the client's IDs can drift from the
     /// server's even though its own saved references all still resolve. The
@@ -413,7 +413,7 @@ namespace GameCore
         SimulationOnly,
     }
     // ------------------------------------------------------------------
-    // Dialogue (roadmap_dialogue.md). A declared tree, not a blob: every
+    // Dialogue. A declared tree, not a blob: every
     // NodeId, OptionId and EntryIndex named here is declared in the def the
     // character is standing near, checked by the shared checker — there is
     // no value a packet can carry that walks to nowhere.
@@ -477,8 +477,7 @@ namespace GameCore
         /// out of agreement.</summary>
         PartyAbsent,
     }
-    /// <summary>One grant, mirroring the authored outcome kinds
-    /// (<c>roadmap_dialogue.md</c>).
+    /// <summary>One grant, mirroring the authored outcome kinds.
     /// </summary>
     public enum DialogueOutcomeKind : byte
     {
@@ -500,7 +499,7 @@ namespace GameCore
         public uint OptionId;             // declared on NodeId within the same dialogue
     }
     /// <summary>"Drop this bag slot" (client to server). The server is
-    /// authoritative over inventory (<c>roadmap_items.md</c>), so this
+    /// authoritative over inventory, so this
     /// doesn't change the client's local inventory until the next record
     /// says so — if the server refuses (no such stack in that slot), nothing
     /// happens.
@@ -509,7 +508,7 @@ namespace GameCore
     {
         public int BagSlot;
     }
-    /// <summary>"Eat this bag slot" (client to server, <c>roadmap_items.md</c>):
+    /// <summary>"Eat this bag slot" (client to server):
     /// the server decides — only food in hand is eaten, and the pet that
     /// rejects it says so (the reason rides the next message about the bag,
     /// a mourning or a refusal, not a packet of its own).</summary>
@@ -520,7 +519,7 @@ namespace GameCore
     /// <summary>The social signals: one a local key plays for ourselves and
     /// relays; the server answers with the same message to everyone else, or
     /// with a chat line when it refuses (a zero reply is for the refuser
-    /// alone). Optional lines are decls, not prose (roadmap_dialogue.md):
+    /// alone). Optional lines are decls, not prose:
     /// an option that makes no sense wears a requirement instead.</summary>
     public enum EmoteId : byte
     {
@@ -557,7 +556,7 @@ namespace GameCore
         public int EntityId;
         public int Health;   // 0 goes with a leave or a corpse somewhere
     }
-    /// <summary>One set of creature-life records (tick-rate §4.2: up to 64 per 20 Hz tick).</summary>
+    /// <summary>One set of creature-life records (up to 64 per 20 Hz tick).</summary>
     public struct EntityHealthMessage
     {
         public EntityHealth[] Entities;
@@ -577,7 +576,7 @@ namespace GameCore
         public ushort FallTicks;                // Rockfall's zone fall (0 for the others)
     }
     /// <summary>One creature's server-side state, relayed to players
-    /// standing near (roadmap_combat.md). <c>Yaw</c> is the direction the
+    /// standing near. <c>Yaw</c> is the direction the
     /// creature's front points, in whole degrees, so a client can draw it
     /// as it actually is on the server rather than its default orientation.
     /// <c>EngagedWithViewer</c> is whether the creature is one the specific
@@ -614,7 +613,7 @@ namespace GameCore
     {
         public EntitySpawn[] Entities;
     }
-    /// <summary>Where and what in an entity's casting (roadmap_combat.md kind
+    /// <summary>Where and what in an entity's casting (kind
     /// <c>spawner</c>). Camp radius rides along so clients can draw the
     /// camp (and later alert it) without a second definition lookup.
     /// </summary>
@@ -626,7 +625,7 @@ namespace GameCore
         public int Count;          // alive at once
         public int Camp;           // camp id, threat rank
     }
-    /// <summary>The thing behind a special swing (roadmap_combat.md
+    /// <summary>The thing behind a special swing (its
     /// <c>kind</c>), announced with its wind-up and landed with its
     /// strike. Values double as golden-serializer tags.</summary>
     public enum EntitySpecial : byte
@@ -642,7 +641,7 @@ namespace GameCore
     }
     /// <summary>
     /// One monster's swing to everyone with a client in earshot
-    /// (roadmap_combat.md; delivery is proximity-scoped like the other
+    /// (delivery is proximity-scoped like the other
     /// entity messages). Like the ability strikes, these are a client's
     /// only signal that the creature has taken a swing — its position and
     /// facing already replicate, so this one carries the swing itself.
@@ -654,7 +653,7 @@ namespace GameCore
         public int Target;          // 0 when the aim wasn't a direct hit
         public ushort TravelTicks;  // >0 for a shot: the client flies one to Target in this time
     }
-    /// <summary>A creature beginning a heavy attack (roadmap_combat.md),
+    /// <summary>A creature beginning a heavy attack,
     /// sent to everyone with a client in earshot when it locks in: the
     /// aim, the clock, and for Rockfall the zone to warn about. The strike
     /// arrives separately when the clock runs out.
@@ -697,7 +696,7 @@ namespace GameCore
         Caught,        // landed to its last turn
     }
     /// <summary>What kind of quality a catch was cast with
-    /// (roadmap_fishing.md "which rarity"). Values double as
+    /// ("which rarity"). Values double as
     /// golden-serializer tags.</summary>
     public enum FishGrade : byte
     {
@@ -735,7 +734,7 @@ namespace GameCore
         public byte Turning;        // degrees per tick, signed
         public int Grams;           // ItemFish: what the reel said
     }
-    /// <summary>What the catch is doing right now (<c>roadmap_fishing.md</c>).</summary>
+    /// <summary>What the catch is doing right now.</summary>
     public enum FishMode : byte
     {
         None,
@@ -747,7 +746,7 @@ namespace GameCore
         Air,      // clear of the water for the first time: fast line still
         Flop,     // on the bank: how much of whatever line is left is the timer
     }
-    /// <summary>One point of the species' temperament curve (<c>roadmap_fishing.md</c>).
+    /// <summary>One point of the species' temperament curve.
     /// Fractions of the spec's per-field ranges, 0..1 with Max ≥ Min (<see
     /// cref="Mechanics.Temperament"/>) — rendering interpolates these into
     /// <see cref="FishMessage"/>'s already-named rate fields, no new wire
@@ -772,7 +771,7 @@ namespace GameCore
         public int Grams;           // ItemFish
     }
     /// <summary>Which behaviour a cast's species pattern carries
-    /// (<c>roadmap_fishing.md</c>); <c>ByRarity</c> keeps the pre-temperament
+    /// — <c>ByRarity</c> keeps the pre-temperament
     /// sampling unchanged for the species the moves reference has QA
     /// fixtures for.
     /// </summary>
@@ -785,7 +784,7 @@ namespace GameCore
         Monster,
     }
     /// <summary>A fishing station's cast, reset, or refusal, server to client
-    /// (<c>roadmap_vertical_slice.md</c> fishing puzzle): what the client
+    /// for the fishing puzzle: what the client
     /// shows while waiting, or the reason it wasn't started or got the
     /// reel wrong. The live state is <see cref="FishingPoseMessage"/>, which
     /// competitors see too.
@@ -800,7 +799,7 @@ namespace GameCore
         public float CircleX;
         public float CircleZ; // landing window (0,0 when nothing's cast)
         public int CatchItemId;
-        /// <summary>A hook-and-dig found (<c>roadmap_crafting.md</c>): what the
+        /// <summary>A hook-and-dig found: what the
         /// hook came up with — a dug site's crop, or a wild thicket's plant —
         /// where it was last seen, and whether it is together at once. 0 when a
         /// Take came up empty.
@@ -809,8 +808,8 @@ namespace GameCore
         public byte FoundQuantity;
         public bool FoundOnGround;
     }
-    /// <summary>Where a cast sits in its sequence (<c>roadmap_fishing.md</c>,
-    /// <c>roadmap_crafting.md</c>): idle, a bite waiting, a fight under way, a
+    /// <summary>Where a cast sits in its sequence:
+    /// idle, a bite waiting, a fight under way, a
     /// Circle cast open, or a hook-and-dig's own wait for the player to stop
     /// digging. A cast's live state is <see cref="FishingPoseMessage"/>, which
     /// every in-range peer sees, not just the caster.
@@ -826,7 +825,7 @@ namespace GameCore
         Still,    // the lull after Circle: settling into Take
     }
     /// <summary>Where one cast's line and hook are, broadcast to every client
-    /// in range whenever it changes (<c>roadmap_fishing.md</c> server-
+    /// in range whenever it changes (server-
     /// authoritative casts): casts running side by side are visible both to the
     /// person casting and to whoever is watching from a shore.
     /// </summary>
@@ -837,7 +836,7 @@ namespace GameCore
         public float HookX;
         public float HookZ;   // the cast spot's footing (both lines start together)
     }
-    /// <summary>How a character's record left the server (<c>roadmap_platform.md</c>
+    /// <summary>How a character's record left the server (the
     /// "named outcomes") — the value a platform front actually has to branch on,
     /// since <c>WorldClient.FlushAndDisconnect</c> only reports "a goodbye
     /// arrived" and so can't tell "saved" from "never owned" from "refused".
@@ -849,7 +848,7 @@ namespace GameCore
         Banned,
     }
     /// <summary>Where a character is handling, and what the handling is for
-    /// (<c>roadmap_skills.md</c> gathering presentation). No record and no
+    /// (gathering presentation). No record and no
     /// XP: just the posture the crowd should see — the Fish message's
     /// lookalike for the old swing, since a harvest is a kneel and a dig
     /// a bend rather than a shrug.
@@ -860,7 +859,7 @@ namespace GameCore
         public SkillId Skill;       // which craft's handling
     }
     /// <summary>A special attack's ground effect caught on current wire.
-    /// Ground (roadmap_combat.md, roadmap_abilities.md): a damaging zone that
+    /// Ground: a damaging zone that
     /// follows who triggered it.
     /// </summary>
     public struct GroundEffectMessage
@@ -904,8 +903,8 @@ namespace GameCore
         Grey,
     }
     /// <summary>What a spawn is about, told while it falls and carried for what
-    /// a client that arrives late has to draw (<c>roadmap_fishing.md</c> larger
-    /// fish from better conditions; <c>roadmap_combat.md</c> quest
+    /// a client that arrives late has to draw (larger
+    /// fish from better conditions; quest
     /// ambushes). The spec's public wire entity-replication commitment is
     /// untouched: a hauled fish and an ambush's monsters are ordinary
     /// things while they are there.
@@ -917,7 +916,7 @@ namespace GameCore
         Blessing,
     }
     /// <summary>The outcome of an activation this server judged
-    /// (<c>roadmap_hotbar.md</c>), told directly to its actor alone: each is a
+    /// and told directly to its actor alone: each is a
     /// reason the press did nothing, and what to print.
     /// </summary>
     public enum HotbarRefusal : byte

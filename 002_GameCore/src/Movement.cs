@@ -23,7 +23,7 @@ namespace GameCore
             var next = state;
             float feetY = state.Position.Y;
 
-            // §96: the depth of any water at our feet. Deterministic — both peers
+            // The depth of any water at our feet. Deterministic — both peers
             // run this against the same collision data.
             bool inWater = collision.TryGetWaterSurface(
                 state.Position.X, feetY, state.Position.Z, out float surfaceY);
@@ -46,14 +46,14 @@ namespace GameCore
             }
             else if (state.LeapTicks > 0 && !state.OnGround)
             {
-                // §77.2: a leap carries its line. No steering, full gravity, and
+                // A leap carries its line. No steering, full gravity, and
                 // coyote can't be spent mid-air on a free "second jump".
                 rawVelocity = LeapVelocity(in state, in input, dt,
                     out next.CoyoteRemaining, out next.JumpBufferRemaining);
             }
             else
             {
-                // §100: on a wall the slope check can zero our speed with no way
+                // On a wall the slope check can zero our speed with no way
                 // past. Name the wall's gradient so the ground step can push us
                 // back off it.
                 Vector2 wallGradient = state.OnGround
@@ -150,7 +150,7 @@ namespace GameCore
                 else if (state.OnGround && !bumpedHead
                     && rawVelocity.Y <= 0f && newY - support <= 0.5f)
                 {
-                    // §100: we walked onto ground that drops away within a step
+                    // We walked onto ground that drops away within a step
                     // below us — a step down. Stay glued to it rather than start
                     // a fall.
                     newY = support;
@@ -165,7 +165,7 @@ namespace GameCore
                 }
             }
 
-            // §77.2: a leap counts down one tick per Step while it is airborne.
+            // A leap counts down one tick per Step while it is airborne.
             if (state.LeapTicks > 0)
             {
                 // Whichever comes first, landing or water, ends the leap at once, even with ticks
@@ -174,7 +174,7 @@ namespace GameCore
                 {
                     next.LeapTicks = 0;
 
-                    // §100: landing from a leap drops its horizontal speed.
+                    // Landing from a leap drops its horizontal speed.
                     // Buoyancy is the one other thing that ends a leap, and it
                     // keeps its speed.
                     if (next.OnGround && !state.OnGround)
@@ -273,7 +273,7 @@ namespace GameCore
         }
 
         /// <summary>
-        /// §77.2: a leap coasts on the line it took off with. No control, full
+        /// A leap coasts on the line it took off with. No control, full
         /// gravity — the arc is the ability's, not the player's to amend.
         /// </summary>
         private static Vector3 LeapVelocity(
@@ -457,7 +457,7 @@ namespace GameCore
         /// <summary>
         /// Replays a slice of the input log from a known state, using the SAME
         /// Movement.Step the client ran. This is the whole of server
-        /// reconciliation (DESIGN §23): because both peers run this one function,
+        /// reconciliation: because both peers run this one function,
         /// the server can accept an older authoritative state and still produce
         /// the same predicted result by replaying the inputs since.
         ///

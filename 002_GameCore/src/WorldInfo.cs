@@ -5,7 +5,7 @@ namespace GameCore
     /// <summary>
     /// One world a client can switch between: a stable id and a display name
     /// for the menu (the world's identity, not the process behind it — that
-    /// goes stale the moment the fleet grows; see roadmap_platform.md), an
+    /// goes stale the moment the fleet grows), an
     /// address and port to reach it, and — measured by the menu, not shared —
     /// how many players are currently in it. <see cref="Population"/> is -1
     /// while still measuring, so the menu can print something without numbers.
@@ -20,7 +20,7 @@ namespace GameCore
         public int Population;
         /// <summary>False while the roster says a number can't yet be trusted —
         /// the same distinction the platform lists draw between "not answering"
-        /// and "empty" (<c>roadmap_platform.md</c>), and not yet measured at
+        /// and "empty", and not yet measured at
         /// all. Separate from <see cref="Population"/>, not overloaded on it.
         /// </summary>
         public bool PopulationKnown;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace GameClient.Tests;
 
-/// <summary>Fighting (jobs 27-30) in the world scene, driven by keys, clicks and debug chat commands.</summary>
+/// <summary>Fighting in the world scene, driven by keys, clicks and debug chat commands.</summary>
 public class JobsCombatTests
 {
     private readonly WorldScene _scene = new WorldScene();

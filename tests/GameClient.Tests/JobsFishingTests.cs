@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace GameClient.Tests;
 
-/// <summary>Jobs 23–26: fishing, the station's barrel, hauling it to the crate, gathering and mining.</summary>
+/// <summary>Fishing, the station's barrel, hauling it to the crate, gathering and mining.</summary>
 public class JobsFishingTests
 {
     private readonly WorldScene _scene = new WorldScene();

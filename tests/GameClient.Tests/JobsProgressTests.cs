@@ -8,7 +8,7 @@ using WorldServer;
 
 namespace GameClient.Tests;
 
-/// <summary>Jobs 12–17 (jobs.md §2 D and 17): skills, collection, journal, quests and dialogue, in the in-process world scene.</summary>
+/// <summary>Skills, collection, journal, quests and dialogue, in the in-process world scene.</summary>
 public class JobsProgressTests
 {
     private readonly WorldScene _scene = new WorldScene();
@@ -88,7 +88,7 @@ public class JobsProgressTests
     }
 }
 
-/// <summary>Job 13: the hiscores, which only a Remote Server world with an account service shows.</summary>
+/// <summary>The hiscores, which only a Remote Server world with an account service shows.</summary>
 public sealed class JobsProgressRemoteTests : IDisposable
 {
     private const string Secret = "test-secret";

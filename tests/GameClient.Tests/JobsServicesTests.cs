@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace GameClient.Tests;
 
-/// <summary>Jobs 18–22: the NPC services, each opened by the server from a dialogue outcome (or the anvil).</summary>
+/// <summary>The NPC services, each opened by the server from a dialogue outcome (or the anvil).</summary>
 public class JobsServicesTests
 {
     private readonly WorldScene _scene = new WorldScene();

@@ -7,7 +7,7 @@ using WorldServer;
 
 namespace GameClient.Tests;
 
-/// <summary>Jobs 4–11 (jobs.md §2 A–C): entering, moving, looking, and dealing with another player.</summary>
+/// <summary>Entering, moving, looking, and dealing with another player.</summary>
 public class JobsSocialTests
 {
     private static bool Heard(WorldClient client, string text, ChatChannel channel)

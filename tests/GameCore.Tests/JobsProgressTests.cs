@@ -4,7 +4,7 @@ using GameCore;
 
 namespace GameCore.Tests;
 
-/// <summary>Job 15 (jobs.md §2): the quest journal's sync with a party member, which needs two players.</summary>
+/// <summary>The quest journal's sync with a party member, which needs two players.</summary>
 public class JobsProgressTests
 {
     private static string Shipped(string relative, [CallerFilePath] string source = "")
