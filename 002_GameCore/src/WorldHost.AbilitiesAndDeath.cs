@@ -147,7 +147,7 @@ namespace GameCore
                 || !_world.TryGetState(peer.CharacterId, out CharacterState state)) return false;
 
             AttackProfile profile = CombatRules.ProfileFor(peer.Equipment, _defs.Items, peer.Skills);
-            int amount = SpendCritical(peer, Abilities.ScaleByAttackDamage(profile.AttackDamage, 1.0f),
+            int amount = SpendCritical(peer, Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.BackstabAttackDamageScaling),
                 out BlowKind blow);
 
             // A pending siphon turns the blow's damage into healing for the attacker.
@@ -179,7 +179,7 @@ namespace GameCore
                 StopFighting(peer, CombatEnd.Unavailable);
                 return true;                // the move happened, so the request is not refused
             }
-            if (peer.Energy.Gain(25)) SendEnergy(peer);
+            if (peer.Energy.Gain(Abilities.EnergyPerBlow)) SendEnergy(peer);
 
             _transport.BroadcastSwing(new SwingMessage
             {
@@ -211,7 +211,7 @@ namespace GameCore
                 || !_world.TryGetState(peer.CharacterId, out CharacterState state)) return false;
 
             AttackProfile profile = CombatRules.ProfileFor(peer.Equipment, _defs.Items, peer.Skills);
-            int amount = SpendCritical(peer, Abilities.ScaleByAttackDamage(profile.AttackDamage, 0.75f),
+            int amount = SpendCritical(peer, Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.StaggerAttackDamageScaling),
                 out BlowKind blow);
 
             // A pending siphon turns the blow's damage into healing for the attacker.
@@ -224,7 +224,7 @@ namespace GameCore
             }
 
             // Energy is granted at the press, before the blow is resolved.
-            if (peer.Energy.Gain(25)) SendEnergy(peer);     // paid, not refunded on a miss
+            if (peer.Energy.Gain(Abilities.EnergyPerBlow)) SendEnergy(peer);     // paid, not refunded on a miss
 
             // The blow owns the hand until it lands, so nothing begins while it is being thrown.
             // Without it a second request walks through in the window in between and is begun
@@ -273,7 +273,7 @@ namespace GameCore
             if (!WithinReach(entity, state.Position, Abilities.TargetRange(AbilityId.Provoke, 0f),
                     in BodySize.Player)) return false;
 
-            return _entities.Provoke(entity.Id, peer.CharacterId, state.Position, 120);
+            return _entities.Provoke(entity.Id, peer.CharacterId, state.Position, Abilities.ProvokeTicks);
         }
 
         /// <summary>
@@ -330,7 +330,7 @@ namespace GameCore
             if (!_world.TryGetState(peer.CharacterId, out CharacterState state)) return;
 
             AttackProfile profile = CombatRules.ProfileFor(peer.Equipment, _defs.Items, peer.Skills);
-            int damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 0.5f);
+            int damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.SweepAttackDamageScaling);
             float reach = peer.CastReach;
             float halfArc = Abilities.HalfArcRadians(AbilityId.Sweep);
             // The yaw is quantized so that 32768 stands for a half turn, which this converts to
@@ -361,7 +361,7 @@ namespace GameCore
                 if (!_entities.TryDamage(entity.Id, damage, peer.CharacterId, state.Position, out bool defeated)) continue;
 
                 // Every hit builds energy; the update is sent once for the cast.
-                refilled |= peer.Energy.Gain(25);
+                refilled |= peer.Energy.Gain(Abilities.EnergyPerBlow);
                 OweForDamage(entity, peer.CharacterId, profile.CombatSkill, before - entity.Health);
 
                 if (defeated)
@@ -383,7 +383,7 @@ namespace GameCore
             var forward = new Vector3(MathF.Sin(yaw), 0f, MathF.Cos(yaw));
             // The extra 0.25 keeps a gap between the two bodies. With radii 0.5 and 0.4 the
             // attacker stands 1.15 behind.
-            float distance = entity.Def.Body.Radius + BodySize.Player.Radius + 0.25f;
+            float distance = entity.Def.Body.Radius + BodySize.Player.Radius + Abilities.BackstabGap;
             Vector3 p = entity.State.Position;
             return new Vector3(p.X - forward.X * distance, p.Y, p.Z - forward.Z * distance);
         }
@@ -586,7 +586,7 @@ namespace GameCore
             if (!_peers.TryGetValue(peerId, out Peer? peer)) return;
             // The spending here runs before the station lookup, so a request that is later refused
             // still uses up its credit.
-            if (!TrySpendCredit(ref peer.CraftPaidThrough, 10, 24)) return;
+            if (!TrySpendCredit(ref peer.CraftPaidThrough, CraftCostTicks, CraftBurst)) return;
             if (!TryGetOpenStation(peer, out CraftingDef? station)) return;
 
             if (!_defs.Recipes.TryGet(recipeId, out RecipeDef recipe) || !recipe.IsMadeAt(station.Id))
@@ -659,7 +659,7 @@ namespace GameCore
         private void OnCraftClose(int peerId)
         {
             if (!_peers.TryGetValue(peerId, out Peer? peer)) return;
-            if (!TrySpendCredit(ref peer.CraftPaidThrough, 10, 24)) return;
+            if (!TrySpendCredit(ref peer.CraftPaidThrough, CraftCostTicks, CraftBurst)) return;
             EndCrafting(peer, CraftEnd.Closed);
         }
 
@@ -823,7 +823,7 @@ namespace GameCore
         private void OnPutDown(int peerId)
         {
             if (!_peers.TryGetValue(peerId, out Peer? peer)) return;
-            if (!TrySpendCredit(ref peer.InteractPaidThrough, 10, 8)) return;
+            if (!TrySpendCredit(ref peer.InteractPaidThrough, InteractCostTicks, InteractBurst)) return;
             if (peer.Carrying == null) return;
 
             // A catch put down while it can go back to its own station is handed back to it whole.
@@ -885,7 +885,7 @@ namespace GameCore
             }
 
             if (!_world.TryGetState(peer.CharacterId, out CharacterState state)
-                || !WithinTalkRange(entity, state.Position, 4f))
+                || !WithinTalkRange(entity, state.Position, InteractionRules.TalkRange))
             {
                 EndDialogue(peer, DialogueEnd.OutOfRange);
                 return;
@@ -918,7 +918,7 @@ namespace GameCore
         private void OnDialogueChoose(int peerId, int nodeId, uint optionId)
         {
             if (!_peers.TryGetValue(peerId, out Peer? peer)) return;
-            if (!TrySpendCredit(ref peer.DialoguePaidThrough, 10, 16)) return;
+            if (!TrySpendCredit(ref peer.DialoguePaidThrough, DialogueCostTicks, DialogueBurst)) return;
 
             // Node 0 is the request to close the page.
             if (nodeId == 0)

@@ -13,7 +13,7 @@ public sealed partial class WorldHost
             return;
         }
         var profile = CombatRules.ProfileFor(AbilityId.ArcanaEruption, peer.Equipment, _defs.Items, peer.Skills);
-        var damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 0.35f);
+        var damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.ArcanaEruptionMagicDamageScaling);
         _groundEffects.Add(new GroundEffect
         {
             Ability = AbilityId.ArcanaEruption,
@@ -109,7 +109,7 @@ public sealed partial class WorldHost
             }
             if (attenuates)
             {
-                restoredEnergy |= peer.Energy.Gain(25);
+                restoredEnergy |= peer.Energy.Gain(Abilities.EnergyPerBlow);
             }
             // Credit uses the health actually lost, which can be less than the effect's damage
             // when the entity had less left.
@@ -151,7 +151,7 @@ public sealed partial class WorldHost
         var dx0 = groundX - state.Position.X;
         var dz0 = groundZ - state.Position.Z;
         var toClick = MathF.Sqrt(dx0 * dx0 + dz0 * dz0);
-        var maxReach = 15f;
+        var maxReach = Abilities.LeapMaxRange;
         // Example: a click 30 away gives a scale of 0.5, landing 15 along the same line. The
         // toClick > 0 test keeps the division away from zero.
         if (toClick > maxReach && toClick > 0f)
@@ -173,7 +173,7 @@ public sealed partial class WorldHost
         {
             Ability = AbilityId.Leap,
             CharacterId = peer.CharacterId,
-            Damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 0.5f),
+            Damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.LeapAttackDamageScaling),
             Skill = profile.CombatSkill,
         };
         return true;
@@ -246,7 +246,7 @@ public sealed partial class WorldHost
             Ability = AbilityId.ArcanePush,
             CharacterId = peer.CharacterId,
             Position = state.Position,
-            Damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 0.5f),
+            Damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.ArcanePushMagicDamageScaling),
             Skill = profile.CombatSkill,
         };
         _transport.BroadcastSwing(new SwingMessage
@@ -276,7 +276,7 @@ public sealed partial class WorldHost
             return;
         }
         // Rate-limits drops per peer; a request without credit is ignored silently.
-        if (!TrySpendCredit(ref peer.DropPaidThrough, 10, 6))
+        if (!TrySpendCredit(ref peer.DropPaidThrough, DropCostTicks, DropBurst))
         {
             return;
         }
@@ -806,7 +806,7 @@ public sealed partial class WorldHost
         var tick = _world.Tick;
         // Fighting, or being engaged by an entity, pushes regen back to 100 ticks from now; this
         // is refreshed every tick while it lasts.
-        var graceAppliedFromTick = tick + 100;
+        var graceAppliedFromTick = tick + CombatRules.HealthRegenDelayTicks;
         foreach (var kv in _peers)
         {
             if (!kv.Value.Fighting.IsEmpty)
@@ -825,7 +825,7 @@ public sealed partial class WorldHost
             }
         }
         // Healing runs only every 20th tick, 4 health each time.
-        if (tick % 20 != 0)
+        if (tick % SimConstants.TickRate != 0)
         {
             return;
         }
@@ -836,7 +836,7 @@ public sealed partial class WorldHost
             {
                 continue;
             }
-            HealCharacter(peer.CharacterId, 4);
+            HealCharacter(peer.CharacterId, CombatRules.HealthRegenPerSecond);
         }
     }
 
@@ -932,7 +932,7 @@ public sealed partial class WorldHost
         var position = state.Position;
         // A peer more than 2.5 above or below the spot is never hit, whatever the horizontal
         // distance.
-        if (MathF.Abs(position.Y - spot.Y) > 2.5f)
+        if (MathF.Abs(position.Y - spot.Y) > EntitySpecials.RockfallHeightTolerance)
         {
             return false;
         }
@@ -940,7 +940,7 @@ public sealed partial class WorldHost
         var dz = position.Z - spot.Z;
         // The 0.5 added to the radius stands for the peer's body, so a peer whose edge overlaps
         // the area is hit.
-        var reach = impact.Radius + 0.5f;
+        var reach = impact.Radius + BodySize.Player.Radius;
         return dx * dx + dz * dz <= reach * reach;
     }
 

@@ -62,7 +62,7 @@ namespace GameCore {
                 return;
             }
             // A sentence and a command pass the same rate gate.
-            if (!TrySpendCredit(ref peer.ChatPaidThrough, ChatCostTicks, 4)) {
+            if (!TrySpendCredit(ref peer.ChatPaidThrough, ChatCostTicks, ChatBurst)) {
                 return;
             }
             if (clean[0] == '/') {
@@ -367,7 +367,7 @@ namespace GameCore {
 
         private void OnAttack(Peer peer, in InteractTarget target, InteractionOption option) {
             // Attack requests pass a rate gate of their own.
-            if (!TrySpendCredit(ref peer.AttackPaidThrough, 10, 12)) {
+            if (!TrySpendCredit(ref peer.AttackPaidThrough, AttackCostTicks, AttackBurst)) {
                 return;
             }
             BeginFight(peer, in target, option);
@@ -487,13 +487,13 @@ namespace GameCore {
                     StopFighting(peer, CombatEnd.Unavailable);
                     continue;
                 }
-                if (peer.Energy.Gain(25)) {
+                if (peer.Energy.Gain(Abilities.EnergyPerBlow)) {
                     SendEnergy(peer);
                 }
                 // The taunted swings but the last come every 20 ticks; the last returns to the
                 // normal swing wait.
                 int swinging = tauntedSwing && peer.TauntedSwingsLeft > 1
-                    ? 20 : Abilities.SwiftStrikeWait(profile.SwingTicks, SwiftStrikeTicksLeft(peer));
+                    ? EntitySpecials.TauntSwingTicks : Abilities.SwiftStrikeWait(profile.SwingTicks, SwiftStrikeTicksLeft(peer));
                 peer.NextSwingTick = _world.Tick + (uint)swinging;
                 peer.SwingIntervalTicks = swinging;
                 SendNextBlow(peer);
@@ -841,11 +841,11 @@ namespace GameCore {
 
         private void BeginTaunt(Peer peer, Entity entity) {
             peer.TauntedBy = entity.Id;
-            peer.TauntedSwingsLeft = 3;
+            peer.TauntedSwingsLeft = EntitySpecials.TauntSwings;
             peer.Fighting = InteractTarget.Entity(entity.Id);
             // The first forced swing is due this tick, at a 20-tick interval.
             peer.NextSwingTick = _world.Tick;
-            peer.SwingIntervalTicks = 20;
+            peer.SwingIntervalTicks = EntitySpecials.TauntSwingTicks;
             // The taunted player's energy is filled and the forced fight is sent to them.
             if (peer.Energy.Fill()) {
                 SendEnergy(peer);
@@ -918,7 +918,7 @@ namespace GameCore {
             int taken = damage < health ? damage : health;
             // Taking a blow earns Constitution, doubled, for the health it actually wore off.
             if (taken > 0) {
-                int award = taken * 2;
+                int award = taken * CombatRules.ConstitutionXpPerDamageTaken;
                 // Without a live attacker the award is granted at once; an attacker still in the
                 // fight holds it as owed.
                 if (!_entities.TryGet(fromEntityId, out Entity attacker)) {
@@ -928,7 +928,7 @@ namespace GameCore {
                 }
             }
             // Energy for taking a hit comes only if the character survives.
-            if (peer.Record.ResolveHealth(_defs.Items) > 0 && damage < health && peer.Energy.Gain(10)) {
+            if (peer.Record.ResolveHealth(_defs.Items) > 0 && damage < health && peer.Energy.Gain(Abilities.EnergyPerHitTaken)) {
                 SendEnergy(peer);
             }
             return true;
@@ -940,17 +940,17 @@ namespace GameCore {
         /// </summary>
         private void StepResources() {
             // Runs once per 20 ticks.
-            if (_world.Tick % 20u != 0) {
+            if (_world.Tick % SimConstants.TickRate != 0) {
                 return;
             }
             foreach (KeyValuePair<int, Peer> pair in _peers) {
                 Peer peer = pair.Value;
                 bool idle = peer.Fighting.IsEmpty;
-                if (idle && peer.Energy.Decay(10)) {
+                if (idle && peer.Energy.Decay(Abilities.EnergyDecayPerSecond)) {
                     SendEnergy(peer);
                 }
                 // Mana comes back at 8 a second out of combat and 2 in it.
-                if (peer.Mana.Regenerate(idle ? 8 : 2, CombatRules.MaxManaFor(peer.Skills))) {
+                if (peer.Mana.Regenerate(idle ? Abilities.ManaRegenPerSecondResting : Abilities.ManaRegenPerSecondFighting, CombatRules.MaxManaFor(peer.Skills))) {
                     SendMana(peer);
                 }
             }

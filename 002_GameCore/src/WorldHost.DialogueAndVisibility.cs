@@ -273,7 +273,7 @@ namespace GameCore
             if (!_peers.TryGetValue(peerId, out Peer peer)) return;
             // Spending credit comes first, so even malformed or unaffordable emotes use up the
             // allowance.
-            if (!TrySpendCredit(ref peer.EmotePaidThrough, 20, 2)) return;
+            if (!TrySpendCredit(ref peer.EmotePaidThrough, EmoteCostTicks, EmoteBurst)) return;
             if (!Emotes.IsDefined(emote)) return;
 
             int feedbackPoints = _store.FeedbackPointsOf(peer.CharacterId);
@@ -695,7 +695,7 @@ namespace GameCore
             { Stop(peer, InteractionEnd.NoWater); return; }
 
             // Sharing lasts 6000 ticks from the start of this session.
-            peer.FishingShareUntilTick = _world.Tick + 6000u;
+            peer.FishingShareUntilTick = _world.Tick + (uint)ShareRules.ShareWindowTicks;
             BeginFishing(peer, target, from, pond, rodFromBag);
         }
 
@@ -794,7 +794,7 @@ namespace GameCore
             if (!_peers.TryGetValue(peerId, out Peer peer)) return;
             // Credit is spent before the state checks, so casts with no pole out still use up the
             // allowance.
-            if (!TrySpendCredit(ref peer.InteractPaidThrough, 10, 8)) return;
+            if (!TrySpendCredit(ref peer.InteractPaidThrough, InteractCostTicks, InteractBurst)) return;
             if (peer.FishingAt.IsEmpty) return; // a cast with no pole out does nothing
 
             switch (peer.FishingPhase)

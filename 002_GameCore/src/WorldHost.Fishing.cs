@@ -361,7 +361,7 @@ public sealed partial class WorldHost
         }
 
         // Marks this angler as sharing xp for the next 6000 ticks.
-        peer.FishingShareUntilTick = _world.Tick + 6000u;
+        peer.FishingShareUntilTick = _world.Tick + (uint)ShareRules.ShareWindowTicks;
         int xp = FishingRules.XpForFish(shoal.Xp, WorthOf(itemId), WorthOf(shoal.ItemId));
         GrantSharedXp(peer, shoal.Skill, FishingRules.CatchXp(xp, luck), XpSource.Gathering);
 
@@ -869,7 +869,7 @@ public sealed partial class WorldHost
         float dx = groundX - state.Position.X;
         float dz = groundZ - state.Position.Z;
         float distance = MathF.Sqrt(dx * dx + dz * dz);
-        float reach = 12f;
+        float reach = Abilities.ArcanaEruptionMaxRange;
         // An aim 24 m away gives a scale of 0.5 and lands 12 m out in the same direction. The
         // distance > 0 check guards the division.
         if (distance > reach && distance > 0f)
@@ -888,7 +888,7 @@ public sealed partial class WorldHost
         var cast = new PlayerCastMessage
         {
             CharacterId = peer.CharacterId,
-            Ability = 6,
+            Ability = (int)AbilityId.ArcanaEruption,
             CastTicks = (ushort)peer.CastTicksLeft,
             Reach = 0f,
         };

@@ -11,7 +11,7 @@ namespace GameCore
             if (!_peers.TryGetValue(peerId, out peer)) return;
             // Each request spends interaction credit first. Requests over the allowance are
             // dropped silently with no reply, and this includes stop requests.
-            if (!TrySpendCredit(ref peer.InteractPaidThrough, 10, 8)) return;
+            if (!TrySpendCredit(ref peer.InteractPaidThrough, InteractCostTicks, InteractBurst)) return;
 
             // An empty target is the player asking to stop everything: gathering, fighting and
             // fishing all end together.
@@ -262,7 +262,7 @@ namespace GameCore
                 // Once a gather is under way it may drift one unit past the radius the start
                 // needed. Without this, standing right at the edge would stop it on the smallest
                 // step.
-                float leeway = interactable.Radius + 1f;
+                float leeway = interactable.Radius + InteractionRules.BreakRangePadding;
                 CharacterState state;
                 if (!_world.TryGetState(peer.CharacterId, out state) ||
                     interactable.DistanceSquaredTo(state.Position) > leeway * leeway)
@@ -288,7 +288,7 @@ namespace GameCore
             // Rules that depend on the player's own input wait for a settle of 10 ticks after the
             // gather starts. A move request or a body still turning toward the target in those
             // first ticks does not cancel the swing.
-            bool settled = _world.Tick - peer.GatherSinceTick >= 10;
+            bool settled = _world.Tick - peer.GatherSinceTick >= InteractionRules.GatherMoveGraceTicks;
             InputCommand input;
             if (settled && _world.TryGetLastInput(peer.CharacterId, out input) && Abilities.AsksToMove(in input))
             {
@@ -402,7 +402,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.UseItemPaidThrough, 10, 12)) return;
+            if (!TrySpendCredit(ref peer.UseItemPaidThrough, UseItemCostTicks, UseItemBurst)) return;
             // Using a slot on itself is ignored before either slot is looked up.
             if (fromSlot == onSlot) return;
 
@@ -416,7 +416,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.MoveItemPaidThrough, 2, 24)) return;
+            if (!TrySpendCredit(ref peer.MoveItemPaidThrough, MoveItemCostTicks, MoveItemBurst)) return;
             if (peer.Inventory.TryMove(fromSlot, toSlot)) SendInventory(peer);
         }
 
@@ -433,7 +433,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.EatPaidThrough, 5, 16)) return;
+            if (!TrySpendCredit(ref peer.EatPaidThrough, EatCostTicks, EatBurst)) return;
             ItemDef def;
             if (!TryResolveSlot(peer, bagSlot, out def)) return;
             ConsumableDef consumable = def as ConsumableDef;
@@ -470,7 +470,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.ReadPaidThrough, 10, 6)) return;
+            if (!TrySpendCredit(ref peer.ReadPaidThrough, ReadCostTicks, ReadBurst)) return;
             ItemDef def;
             if (!TryResolveSlot(peer, bagSlot, out def)) return;
             if (!(def is ReadableDef)) return;
@@ -481,7 +481,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.EquipPaidThrough, 10, 12)) return;
+            if (!TrySpendCredit(ref peer.EquipPaidThrough, EquipCostTicks, EquipBurst)) return;
             peer.Record.Health = peer.Record.ResolveHealth(_defs.Items);
             if (!peer.Equipment.TryEquip(peer.Inventory, bagSlot, _defs.Items, peer.Skills)) return;
             OnEquipmentChanged(peer);
@@ -491,7 +491,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.EquipPaidThrough, 10, 12)) return;
+            if (!TrySpendCredit(ref peer.EquipPaidThrough, EquipCostTicks, EquipBurst)) return;
             peer.Record.Health = peer.Record.ResolveHealth(_defs.Items);
             if (!peer.Equipment.TryUnequip(peer.Inventory, slot, _defs.Items)) return;
             OnEquipmentChanged(peer);
@@ -548,7 +548,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.LevelUpPaidThrough, 5, 4)) return;
+            if (!TrySpendCredit(ref peer.LevelUpPaidThrough, LevelUpCostTicks, LevelUpBurst)) return;
             if (!Skill.IsDefined((byte)skill)) return;
             int actual = peer.Skills.LevelOf(skill);
             int shown;
@@ -806,7 +806,7 @@ namespace GameCore
         bool TryBeginFitting(int peerId, out Peer peer)
         {
             if (!_peers.TryGetValue(peerId, out peer)) return false;
-            if (!TrySpendCredit(ref peer.OutfitterPaidThrough, 10, 6)) return false;
+            if (!TrySpendCredit(ref peer.OutfitterPaidThrough, OutfitterCostTicks, OutfitterBurst)) return false;
             // Fitting requests that arrive with no outfitter open get a Closed reply, which
             // resyncs a client that thinks it is still open.
             if (peer.OutfitterOpen) return true;
@@ -818,7 +818,7 @@ namespace GameCore
         {
             Peer peer;
             if (!_peers.TryGetValue(peerId, out peer)) return;
-            if (!TrySpendCredit(ref peer.OutfitterPaidThrough, 10, 6)) return;
+            if (!TrySpendCredit(ref peer.OutfitterPaidThrough, OutfitterCostTicks, OutfitterBurst)) return;
             EndOutfitter(peer, OutfitterEnd.Closed);
         }
 
@@ -947,10 +947,10 @@ namespace GameCore
 
             // Credit is spent only after every refusal check, so refused invites cost nothing. A
             // new invite overwrites any pending one on the target.
-            if (!TrySpendCredit(ref peer.InvitePaidThrough, 60, 10)) return;
+            if (!TrySpendCredit(ref peer.InvitePaidThrough, InviteCostTicks, InviteBurst)) return;
             target.InvitedByCharacterId = peer.CharacterId;
             // An invite lasts 1200 ticks from now.
-            target.InviteExpiresAtTick = _world.Tick + 1200;
+            target.InviteExpiresAtTick = _world.Tick + InviteExpiryTicks;
             _transport.SendPartyInvite(target.PeerId, new PartyInviteMessage
             {
                 FromCharacterId = peer.CharacterId,

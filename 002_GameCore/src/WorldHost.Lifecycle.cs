@@ -390,8 +390,8 @@ namespace GameCore
             // 0.27 s accumulated it is 5, and after each step's decrement it reads 4, 3, 2, 1, 0,
             // so only the last three steps snapshot. Float rounding can let the loop run once more
             // than counted; the count then goes negative and that step still snapshots.
-            int steps = (int)(_accumulator / 0.05f);
-            while (_accumulator >= 0.05f)
+            int steps = (int)(_accumulator / SimConstants.TickDelta);
+            while (_accumulator >= SimConstants.TickDelta)
             {
                 // Fall speeds are recorded before the world steps, so fall damage can compare them
                 // with the landing that follows.
@@ -438,7 +438,7 @@ namespace GameCore
                 UpdateGroundItemVisibility();
                 // The subtraction uses the same float step as the count, keeping the loop and the
                 // count in step with each other.
-                _accumulator -= 0.05f;
+                _accumulator -= SimConstants.TickDelta;
                 steps--;
 
                 // Snapshot only the last couple of steps of a big catch-up batch; the
@@ -465,7 +465,7 @@ namespace GameCore
 
             // At 0.05 s per step, 200 ticks is a periodic flush every 10 seconds of simulated
             // time.
-            if (_world.Tick - _lastFlushTick >= 200u)
+            if (_world.Tick - _lastFlushTick >= (uint)FlushIntervalTicks)
             {
                 _lastFlushTick = _world.Tick;
                 FlushAll();

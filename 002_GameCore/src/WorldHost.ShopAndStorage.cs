@@ -270,7 +270,7 @@ public sealed partial class WorldHost
             return;
         // Every shop request spends rate credit first, so a flood of requests is dropped before
         // any shop lookup.
-        if (!TrySpendCredit(ref peer.ShopPaidThrough, 10, 12))
+        if (!TrySpendCredit(ref peer.ShopPaidThrough, ShopCostTicks, ShopBurst))
             return;
         if (!TryGetOpenShop(peer, out var shop))
             return;
@@ -306,7 +306,7 @@ public sealed partial class WorldHost
     {
         if (!_peers.TryGetValue(peerId, out var peer))
             return;
-        if (!TrySpendCredit(ref peer.ShopPaidThrough, 10, 12))
+        if (!TrySpendCredit(ref peer.ShopPaidThrough, ShopCostTicks, ShopBurst))
             return;
         if (!TryGetOpenShop(peer, out var shop))
             return;
@@ -350,7 +350,7 @@ public sealed partial class WorldHost
     {
         if (!_peers.TryGetValue(peerId, out var peer))
             return;
-        if (!TrySpendCredit(ref peer.ShopPaidThrough, 10, 12))
+        if (!TrySpendCredit(ref peer.ShopPaidThrough, ShopCostTicks, ShopBurst))
             return;
         EndShop(peer, ShopEnd.Closed);
     }
@@ -491,7 +491,7 @@ public sealed partial class WorldHost
             return;
         // Owed combat XP is three per point of damage, e.g. 7 damage owes 21; zero or negative
         // damage owes nothing.
-        entity.Owed.Add(characterId, skill, damageDealt * 3);
+        entity.Owed.Add(characterId, skill, damageDealt * CombatRules.XpPerDamage);
     }
     void PayOwed(Entity entity)
     {
@@ -512,7 +512,7 @@ public sealed partial class WorldHost
         // `peerId` is the asker's own live peer, rate-limited like the other
         // inspect requests
         if (!_peers.TryGetValue(peerId, out var asker) || !TrySpendCredit(ref asker.InspectPaidThrough,
-                10, 8))
+                InspectCostTicks, InspectBurst))
             return;
         if (_peersByCharacter.TryGetValue(characterId, out var peer))
             _transport.SendSkills(peerId, BuildSkills(peer));
@@ -668,7 +668,7 @@ public sealed partial class WorldHost
     {
         if (!_peers.TryGetValue(peerId, out var peer))
             return;
-        if (!TrySpendCredit(ref peer.StoragePaidThrough, 10,
+        if (!TrySpendCredit(ref peer.StoragePaidThrough, BankCostTicks,
                 BankBurst))
             return;
         CloseStorage(peer, InteractionEnd.Stopped);
@@ -681,7 +681,7 @@ public sealed partial class WorldHost
         station = null;
         if (!_peers.TryGetValue(peerId, out peer))
             return false;
-        if (!TrySpendCredit(ref peer.StoragePaidThrough, 10,
+        if (!TrySpendCredit(ref peer.StoragePaidThrough, BankCostTicks,
                 BankBurst))
             return false;
         if (peer.CheckingStation.IsEmpty)
@@ -884,7 +884,7 @@ public sealed partial class WorldHost
         // Charging again restarts the window from this moment
         bool wasAlreadyCharging = peer.SwiftStrikeUntilTick > now;
         // A window of 200 ticks from now.
-        peer.SwiftStrikeUntilTick = now + 200u;
+        peer.SwiftStrikeUntilTick = now + (uint)Abilities.SwiftStrikeTicks;
         // A pending taunt keeps its own swing tempo
         if (!wasAlreadyCharging && peer.TauntedSwingsLeft == 0
             && peer.NextSwingTick > now)
@@ -892,7 +892,7 @@ public sealed partial class WorldHost
             uint due = peer.NextSwingTick;
             // Only reached when the swing is due in the future, so due - now is positive.
             int ticks = (int)(due - now);
-            uint shortened = now + (uint)Abilities.SwiftStrikeWait(ticks, 200);
+            uint shortened = now + (uint)Abilities.SwiftStrikeWait(ticks, Abilities.SwiftStrikeTicks);
             // The shortened swing never lands before a blow already in flight
             for (int i = 0; i < peer.PendingBlows.Count; i++)
             {
@@ -905,7 +905,7 @@ public sealed partial class WorldHost
             // A swing interval of zero is left alone.
             if (peer.SwingIntervalTicks > 0)
                 peer.SwingIntervalTicks = Abilities.SwiftStrikeWait(
-                    peer.SwingIntervalTicks, 200);
+                    peer.SwingIntervalTicks, Abilities.SwiftStrikeTicks);
         }
         SendNextBlow(peer);
         return true;

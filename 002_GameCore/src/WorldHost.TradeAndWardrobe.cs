@@ -30,12 +30,12 @@ public sealed partial class WorldHost
         if (!InTradeRange(peer, other)) { SendTradeTo(peer, TradeEnd.OutOfRange); return; }
         // Credit is spent only after every cheaper check passes, so refused requests cost nothing.
         // When credit runs out, the request is dropped without any reply.
-        if (!TrySpendCredit(ref peer.TradeRequestPaidThrough, 10, 4)) return;
+        if (!TrySpendCredit(ref peer.TradeRequestPaidThrough, TradeRequestCostTicks, TradeRequestBurst)) return;
 
         other.TradeRequestedByCharacterId = peer.CharacterId;
         // The request overwrites any earlier pending request to the same character, so only the
         // latest asker can be accepted.
-        other.TradeRequestExpiresAtTick = _world.Tick + 200u;
+        other.TradeRequestExpiresAtTick = _world.Tick + (uint)TradeRequestExpiryTicks;
         _transport.SendTradeRequest(other.PeerId, new TradeRequestMessage { FromCharacterId = peer.CharacterId, FromName = peer.Name });
     }
 
@@ -250,7 +250,7 @@ public sealed partial class WorldHost
         if (!_peers.TryGetValue(peerId, out peer)) return false;
         // Trade actions share one credit pool per peer. An unknown peer or an exhausted pool is
         // refused before the trade lookup.
-        if (!TrySpendCredit(ref peer.TradePaidThrough, 4, TradeBurst)) return false;
+        if (!TrySpendCredit(ref peer.TradePaidThrough, TradeCostTicks, TradeBurst)) return false;
         return _trades.TryGetForCharacter(peer.CharacterId, out trade);
     }
 
@@ -435,7 +435,7 @@ public sealed partial class WorldHost
     private bool TryBeginChange(int peerId, out Peer peer)
     {
         if (!_peers.TryGetValue(peerId, out peer)) return false;
-        if (!TrySpendCredit(ref peer.AppearancePaidThrough, 10, 6)) return false;
+        if (!TrySpendCredit(ref peer.AppearancePaidThrough, AppearanceCostTicks, AppearanceBurst)) return false;
         // Credit is spent even for an edit that arrives while the wardrobe is closed. That edit
         // then gets a Closed reply instead of being applied.
         if (peer.WardrobeOpen) return true;
@@ -461,7 +461,7 @@ public sealed partial class WorldHost
     private void OnWardrobeClose(int peerId)
     {
         if (!_peers.TryGetValue(peerId, out var peer)) return;
-        if (!TrySpendCredit(ref peer.AppearancePaidThrough, 10, 6)) return;
+        if (!TrySpendCredit(ref peer.AppearancePaidThrough, AppearanceCostTicks, AppearanceBurst)) return;
         EndWardrobe(peer, WardrobeEnd.Closed);
     }
 

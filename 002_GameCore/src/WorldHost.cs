@@ -52,7 +52,7 @@ namespace GameCore
         /// <para>One minute is long enough to read and answer an ask in the HUD and short
         /// enough that an ignored ask stops blocking.</para>
         /// </summary>
-        private const int InviteExpiryTicks = 20 * 60;
+        private const int InviteExpiryTicks = SimConstants.TickRate * 60;
 
         /// <summary>
         /// What one inspect request costs, and how much credit may build up.
@@ -350,7 +350,7 @@ namespace GameCore
                 return false;
 
             AttackProfile profile = CombatRules.ProfileFor(AbilityId.ArcaneBackshots, peer.Equipment, _defs.Items, peer.Skills);
-            int damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 1f);
+            int damage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.ArcaneBackshotsMagicDamageScaling);
             // The landing tick is always at least one tick ahead, even with zero animation delay.
             // For example, at tick 1000 with a delay of 4, landsAt is 1005 and LandsInTicks is 5.
             uint landsAt = _world.Tick + 1u + (uint)Abilities.LandsAfterTicks(AbilityId.ArcaneBackshots, profile.Animation);
@@ -725,8 +725,8 @@ namespace GameCore
                 return false;
 
             AttackProfile profile = CombatRules.ProfileFor(peer.Equipment, _defs.Items, peer.Skills);
-            int bleedDamage = Abilities.ScaleByAttackDamage(profile.AttackDamage, 1.5f);
-            if (peer.Energy.Gain(25))
+            int bleedDamage = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.BleedAttackDamageScaling);
+            if (peer.Energy.Gain(Abilities.EnergyPerBlow))
                 SendEnergy(peer);
 
             int delay = Abilities.LandsAfterTicks(AbilityId.Bleed, profile.Animation);
@@ -781,7 +781,7 @@ namespace GameCore
                 // The pulse is given elapsed ticks, computed as 200 minus the remaining ticks. For
                 // example, 199 remaining gives 1 elapsed. The bleed is ended before the final blow
                 // lands, and that last pulse still applies.
-                int damage = Abilities.BleedPulseDamage(entity.BleedDamage, 200 - entity.BleedTicks);
+                int damage = Abilities.BleedPulseDamage(entity.BleedDamage, Abilities.BleedDurationTicks - entity.BleedTicks);
                 SkillId skill = entity.BleedSkill;
                 if (entity.BleedTicks <= 0)
                     EntityWorld.EndBleed(entity);
@@ -1043,7 +1043,7 @@ namespace GameCore
                 Ability = AbilityId.LifeDrain,
                 TargetId = entity.Id,
                 Anchor = state.Position,
-                Worth = Abilities.ScaleByAttackDamage(profile.AttackDamage, 1.5f),
+                Worth = Abilities.ScaleByAttackDamage(profile.AttackDamage, Abilities.LifeDrainMagicDamageScaling),
                 Skill = profile.CombatSkill,
             };
 
