@@ -107,7 +107,7 @@ namespace GameCore
             // slot) so two new stacks in one message appear in a fixed order.
             _diffIds.Clear();
             // Assumes thirty bag slots; slots past 29 are never checked for gains.
-            for (var i = 0; i < 30; i++)
+            for (var i = 0; i < Inventory.SlotCount; i++)
             {
                 var stack = after.At(i);
                 if (stack.IsEmpty) continue;

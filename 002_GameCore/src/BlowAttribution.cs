@@ -22,7 +22,7 @@ public sealed class BlowAttribution
 		_resolved[sequence] = blow;
 		_order.Enqueue(sequence);
 		// Keeps only the newest 64 sequences; an older sequence seen again is resolved afresh.
-		if (_order.Count > 64)
+		if (_order.Count > Remembered)
 		{
 			_resolved.Remove(_order.Dequeue());
 		}
@@ -73,7 +73,7 @@ public sealed class BlowAttribution
 		uint expected = swing.ExpectedLandingTick;
 		// Window is three ticks early to twenty late: with landing at 100, hits from 97 to 120
 		// qualify. The early side adds to hitTick so it cannot wrap below zero.
-		if (hitTick + 3 < expected || hitTick > expected + 20)
+		if (hitTick + EarlyTicks < expected || hitTick > expected + LateTicks)
 		{
 			return false;
 		}

@@ -5,7 +5,7 @@ public readonly struct BodySize
 {
 	public readonly float Radius;
 	public readonly float Height;
-	public static readonly BodySize Player = new BodySize(0.5f, 2f);
+	public static readonly BodySize Player = new BodySize(SimConstants.PlayerRadius, SimConstants.PlayerHeight);
 	public BodySize(float radius, float height)
 	{
 		// Written as a negated greater-than so NaN is rejected too.

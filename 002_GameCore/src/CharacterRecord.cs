@@ -15,7 +15,7 @@ public sealed class CharacterRecord
 	public StationKit StationKit;
 	public QuestLog Quests;
 	public CollectionLog Collection;
-	public CharacterRecord(in CharacterState state, SkillSet skills, Inventory inventory, Equipment equipment, int health = -1, Appearance appearance = default(Appearance), Bank bank = null, StationKit stationKit = default(StationKit), QuestLog quests = null, CollectionLog collection = null)
+	public CharacterRecord(in CharacterState state, SkillSet skills, Inventory inventory, Equipment equipment, int health = FullHealth, Appearance appearance = default(Appearance), Bank bank = null, StationKit stationKit = default(StationKit), QuestLog quests = null, CollectionLog collection = null)
 	{
 		State = state;
 		Skills = skills ?? new SkillSet();
@@ -40,7 +40,7 @@ public sealed class CharacterRecord
 		int maximum = CombatRules.MaxHealthFor(Skills, WornStats(items));
 		// Stored health above the current maximum, for example after gear is removed, is capped;
 		// other negatives read as zero.
-		if (Health == -1 || Health > maximum)
+		if (Health == FullHealth || Health > maximum)
 		{
 			return maximum;
 		}

@@ -70,17 +70,17 @@ public static class CharacterSheet
             HealthName,
             new[]
             {
-                new StatLine("Base", Number(100)),
-                new StatLine(Skill.DisplayName(SkillId.Constitution) + " " + Number(constitution), Plus(5 * (constitution - 1))),
-                new StatLine("From gear", Plus(5 * worn.Constitution)),
+                new StatLine("Base", Number(CombatRules.BaseMaxHealth)),
+                new StatLine(Skill.DisplayName(SkillId.Constitution) + " " + Number(constitution), Plus(CombatRules.HealthPerConstitutionLevel * (constitution - 1))),
+                new StatLine("From gear", Plus(CombatRules.HealthPerConstitutionLevel * worn.Constitution)),
             },
-            "Your maximum health. Once you have been out of a fight for " + Number(5) + " seconds, it comes back " + Number(4) + " a second.");
+            "Your maximum health. Once you have been out of a fight for " + Number(5) + " seconds, it comes back " + Number(CombatRules.HealthRegenPerSecond) + " a second.");
     }
 
     /// <summary>The energy bar — the cap only, since energy is empty until a fight fills it and nothing sits in it meanwhile.</summary>
     public static SheetEntry Energy() => new SheetEntry(
         EnergyName,
-        new[] { new StatLine("Cap", Number(100)) },
+        new[] { new StatLine("Cap", Number(Abilities.EnergyMax)) },
         "Built up by fighting and spent on melee abilities.");
 
     /// <summary>
@@ -95,8 +95,8 @@ public static class CharacterSheet
             ManaName,
             new[]
             {
-                new StatLine("Base", Number(100)),
-                new StatLine(Skill.DisplayName(SkillId.Arcana) + " " + Number(arcana), Plus(5 * (arcana - 1))),
+                new StatLine("Base", Number(CombatRules.BaseMana)),
+                new StatLine(Skill.DisplayName(SkillId.Arcana) + " " + Number(arcana), Plus(CombatRules.ManaPerArcanaLevel * (arcana - 1))),
             },
             "Spent on spells and restored by resting.");
     }
@@ -156,10 +156,10 @@ public static class CharacterSheet
                 new StatLine("From gear", Number(power)),
                 new StatLine("Total", Number(swing.Accuracy))
             },
-            StatId.Agility => new[] { new StatLine("From gear", Number(power)), new StatLine("Critical chance", Percent(CombatRules.CritChanceFor(power))), new StatLine("A critical blow", "×" + Decimal(1.5f)) },
+            StatId.Agility => new[] { new StatLine("From gear", Number(power)), new StatLine("Critical chance", Percent(CombatRules.CritChanceFor(power))), new StatLine("A critical blow", "×" + Decimal(CombatRules.CritMultiplier)) },
             StatId.Protection => new[] { new StatLine("From gear", Number(power)), new StatLine("Off every melee blow", Percent(CombatRules.MitigationFraction(power))) },
             StatId.MagicResist => new[] { new StatLine("From gear", Number(power)), new StatLine("Off every magic blow", Percent(CombatRules.Share(power, 10))) },
-            StatId.Constitution => new[] { new StatLine("From gear", Number(power)), new StatLine(HealthName, Plus(power * 5)) },
+            StatId.Constitution => new[] { new StatLine("From gear", Number(power)), new StatLine(HealthName, Plus(power * CombatRules.HealthPerConstitutionLevel)) },
             _ => new[] { new StatLine("From gear", Number(power)) }
         };
 
@@ -191,7 +191,7 @@ public static class CharacterSheet
         => profile.MinDamage == profile.MaxDamage ? Number(profile.MaxDamage) : Number(profile.MinDamage) + "–" + Number(profile.MaxDamage);
 
     /// <summary>A stat's damage multiplier.</summary>
-    private static string Multiplier(int power) => "×" + Decimal(1f + CombatRules.Share(power, 25));
+    private static string Multiplier(int power) => "×" + Decimal(1f + CombatRules.Share(power, CombatRules.StrengthHalfPoint));
 
     /// <summary>
     /// Invariant culture keeps the readout the same on every machine; N0 adds thousands separators.

@@ -20,7 +20,7 @@ public struct CharacterState
 			Yaw = yaw,
 			OnGround = onGround,
 			Swimming = false,
-			BreathTicks = 1200
+			BreathTicks = SimConstants.MaxBreathTicks
 		};
 	}
 	public static CharacterState AtOrigin => Spawn(new Vector3(0f, 0f, 0f), 0, onGround: true);

@@ -66,7 +66,7 @@ public sealed class ChatLog
 				_bubbles[message.CharacterId] = new Bubble
 				{
 					Text = message.Text,
-					ExpiresAt = _clock + 6.0
+					ExpiresAt = _clock + BubbleSeconds
 				};
 			}
 		}
@@ -75,7 +75,7 @@ public sealed class ChatLog
 	private void Append(ChatLine line, List<ChatLine> appended)
 	{
 		_lines.Add(line.Display);
-		if (_lines.Count > 200)
+		if (_lines.Count > MaxLines)
 		{
 			_lines.RemoveAt(0);
 		}

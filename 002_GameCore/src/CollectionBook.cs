@@ -72,7 +72,7 @@ public sealed class CollectionBook
 					});
 					// Only the newest 16 fills and bests are kept; ids keep rising, so a viewer
 					// can tell which ones it has already seen.
-					if (_fills.Count > 16)
+					if (_fills.Count > KeptFills)
 					{
 						_fills.RemoveAt(0);
 					}
@@ -87,7 +87,7 @@ public sealed class CollectionBook
 						PreviousGrams = before.BiggestGrams,
 						Id = _nextBestId++
 					});
-					if (_bests.Count > 16)
+					if (_bests.Count > KeptFills)
 					{
 						_bests.RemoveAt(0);
 					}

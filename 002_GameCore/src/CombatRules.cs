@@ -285,7 +285,7 @@ public static class CombatRules
         if (metresPerSecond <= 0f) return 0;
         float metres = Vector3.Distance(from, to);
         // The factor 20 converts seconds to ticks, at 20 ticks per second.
-        float exact = metres / metresPerSecond * 20f;
+        float exact = metres / metresPerSecond * SimConstants.TickRate;
         // The 0.001 slack stops float error from rounding an exact tick count up by one, for
         // example 2.0000002 becoming 3.
         return Math.Max(1, (int)MathF.Ceiling(exact - 0.001f));

@@ -109,7 +109,7 @@ public static class EntitySpecials
 
     /// <summary>How far the entity may turn each tick while winding up, in radians.</summary>
     public static float TurnPerTick(EntitySpecial special)
-        => special == EntitySpecial.HeavyBlow ? HeavyBlowTurnRateRadiansPerSecond / 20f : 0.175f;
+        => special == EntitySpecial.HeavyBlow ? HeavyBlowTurnRateRadiansPerSecond / SimConstants.TickRate : 0.175f;
 
     public static float HalfArcRadians(EntitySpecial special)
     {

@@ -313,7 +313,7 @@ public sealed class EntityWorld
             state.Owed.Add(entity.SpawnerIndex);
             // 6000 ticks is 5 min at 20 Hz. Every death restarts the whole camp's countdown, not
             // just this creature's.
-            state.QuietTicks = 6000;
+            state.QuietTicks = CampRules.RestockTicks;
         }
         else if (entity.SpawnerIndex >= 0 && entity.Def.RespawnTicks > 0)
         {
@@ -341,7 +341,7 @@ public sealed class EntityWorld
         if (amount < 0) amount = 0;
 
         // Any hit keeps the fight alive for at least 100 ticks (5 s).
-        if (entity.EngagedTicks < 100) entity.EngagedTicks = 100;
+        if (entity.EngagedTicks < CombatRules.EngageTicks) entity.EngagedTicks = CombatRules.EngageTicks;
 
         // A provocation held by someone else keeps the creature's facing and target while still
         // letting the damage land.
@@ -502,7 +502,7 @@ public sealed class EntityWorld
         if (entity.IsReturning) return false;
 
         entity.BleedBy = characterId;
-        entity.BleedTicks = 200;
+        entity.BleedTicks = Abilities.BleedDurationTicks;
         entity.BleedDamage = damage;
         entity.BleedSkill = skill;
         return true;
@@ -581,7 +581,7 @@ public sealed class EntityWorld
         if (characterId == 0) return;
         if (!_entities.TryGetValue(entityId, out var entity)) return;
         entity.Attending = characterId;
-        entity.AttendingTicks = 10;
+        entity.AttendingTicks = InteractionRules.AttendTicks;
     }
 
     /// <summary>Renews an attendance that is still running for the same character.</summary>
@@ -589,7 +589,7 @@ public sealed class EntityWorld
     {
         if (characterId == 0 || !_entities.TryGetValue(entityId, out var entity)) return;
         if (entity.Attending != characterId) return;
-        entity.AttendingTicks = 10;
+        entity.AttendingTicks = InteractionRules.AttendTicks;
     }
 
     /// <summary>Copies every living creature's id.</summary>
@@ -645,7 +645,7 @@ public sealed class EntityWorld
             {
                 // A stunned creature holds its facing and stays still; when the stun ends it is
                 // immune to another for a while.
-                if (--entity.StunTicks == 0) entity.StunImmuneTicks = 100;
+                if (--entity.StunTicks == 0) entity.StunImmuneTicks = CombatRules.StunImmunityTicks;
                 command = Still(entity.State.Yaw * 9.58738e-05f);
             }
             else
@@ -675,7 +675,7 @@ public sealed class EntityWorld
             }
 
             // 0.05 s is the 20 Hz tick that every tick count in this class assumes.
-            entity.State = Movement.Step(in entity.State, in command, 0.05f, _collision, entity.Def.Body);
+            entity.State = Movement.Step(in entity.State, in command, SimConstants.TickDelta, _collision, entity.Def.Body);
         }
     }
 
@@ -755,7 +755,7 @@ public sealed class EntityWorld
 
                 if (fighting)
                 {
-                    camp.QuietTicks = 6000;
+                    camp.QuietTicks = CampRules.RestockTicks;
                 }
                 else if (--camp.QuietTicks <= 0 || camp.AbandonedTicks >= MaxReturnTicks)
                 {
@@ -1372,7 +1372,7 @@ public sealed class EntityWorld
     {
         // For example, 16 ft gives (3 + 6) × 20 = 180 ticks. The result is clamped to between 1
         // and 1200.
-        var ticks = (int)((3f + distance / 8f * 3f) * 20f);
+        var ticks = (int)((3f + distance / 8f * 3f) * SimConstants.TickRate);
         return ticks < 1 ? 1 : ticks > EntityWorld.MaxReturnTicks ? EntityWorld.MaxReturnTicks : ticks;
     }
 

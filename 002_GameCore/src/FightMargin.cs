@@ -32,7 +32,7 @@ namespace GameCore
         public const double HardFrom = 0.5;
 
         /// <summary>Seconds per server tick.</summary>
-        private const double TickSeconds = 0.05f;
+        private const double TickSeconds = SimConstants.TickDelta;
 
         /// <summary>
         /// Estimates a fight between the player in <paramref name="worn"/> and every

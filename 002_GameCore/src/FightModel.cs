@@ -81,7 +81,7 @@ public sealed class FightEstimate
     /// <summary>
     /// 20 ticks per second, the same rate `ProjectileTravelTicks` assumes.
     /// </summary>
-    private const float SecondsPerTick = 0.05f;
+    private const float SecondsPerTick = SimConstants.TickDelta;
 
     internal FightEstimate() { }
 

@@ -65,7 +65,7 @@ namespace GameCore
     /// </summary>
     public sealed class FishFight
     {
-        private const float Dt = 0.05f;
+        private const float Dt = SimConstants.TickDelta;
         private const float LeashRadius = 20f;
         private const float DefaultSnagReach = 1.2f;
         private const float QuarterTurn = 0.7853982f;

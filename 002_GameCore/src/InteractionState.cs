@@ -287,7 +287,7 @@ public sealed class InteractionState
                 float distanceSquared = Vector3.DistanceSquared(at2, at);
                 // Four metres, matching InteractionRules.TalkRange and the entity range used by
                 // TryGetEntityTarget and IsInRange.
-                if (distanceSquared > 4.0f * 4.0f) continue;
+                if (distanceSquared > InteractionRules.TalkRange * InteractionRules.TalkRange) continue;
 
                 Consider(in at, in at2, forwardX, forwardZ, distanceSquared, InteractTarget.Entity(id), option1);
             }
@@ -295,7 +295,7 @@ public sealed class InteractionState
         if (groundItems != null)
         {
             // The same two metres as InteractionRules.PickUpRange.
-            const float pickUpRange = 2f;
+            const float pickUpRange = InteractionRules.PickUpRange;
 
             foreach (int id in groundItems.Ids)
             {
@@ -311,7 +311,7 @@ public sealed class InteractionState
 
         if (_faced.Count == 0) return false;
         // The same ten degrees as InteractionRules.EquallyFacedDegrees.
-        const float equalAngleEpsilon = 10f; // degrees — tolerance for "same as the min".
+        const float equalAngleEpsilon = InteractionRules.EquallyFacedDegrees; // degrees — tolerance for "same as the min".
         float least = float.PositiveInfinity;
         for (int i = 0; i < _faced.Count; i++) least = MathF.Min(least, _faced[i].Degrees);
 
@@ -401,7 +401,7 @@ public sealed class InteractionState
         {
             case TargetKind.Entity:
                 return client.TryGetEntityRenderState(target.Id, out var entityPosition, out _)
-                    && Vector3.DistanceSquared(entityPosition, at) <= 4.0f * 4.0f;
+                    && Vector3.DistanceSquared(entityPosition, at) <= InteractionRules.TalkRange * InteractionRules.TalkRange;
 
             case TargetKind.GroundItem:
                 return groundItems != null
@@ -451,7 +451,7 @@ public sealed class InteractionState
 
         if (client == null || !client.IsReady || entities == null) return false;
         Vector3 at = client.PredictedState.Position;
-        const float actionRangeSquared = 4.0f * 4.0f;
+        const float actionRangeSquared = InteractionRules.TalkRange * InteractionRules.TalkRange;
 
         foreach (int id in entities.Ids)
         {

@@ -104,7 +104,7 @@ public sealed class InventoryMenu
     public void ToggleMenu(Inventory bag, int slot)
     {
         // The bag holds 30 slots here, 0 to 29; the same bound appears in every slot check below.
-        if (slot < 0 || slot >= 30 || bag.At(slot).IsEmpty)
+        if (slot < 0 || slot >= Inventory.SlotCount || bag.At(slot).IsEmpty)
         {
             OpenSlot = -1;
             return;
@@ -128,7 +128,7 @@ public sealed class InventoryMenu
     {
         // The menu closes even when the drag is refused.
         CloseMenu();
-        if (slot < 0 || slot >= 30 || bag.At(slot).IsEmpty)
+        if (slot < 0 || slot >= Inventory.SlotCount || bag.At(slot).IsEmpty)
         {
             DraggedSlot = -1;
             return false;
@@ -161,7 +161,7 @@ public sealed class InventoryMenu
         {
             // Dropping onto its own slot or an out-of-range slot produces nothing. The destination
             // slot may be empty, which makes a move into a free slot.
-            if (overSlot == fromSlot || overSlot < 0 || overSlot >= 30)
+            if (overSlot == fromSlot || overSlot < 0 || overSlot >= Inventory.SlotCount)
                 return false;
             request = new ItemRequest(ItemOption.Move, fromSlot, overSlot);
             return true;
@@ -235,7 +235,7 @@ public sealed class InventoryMenu
             ArmedSlot = NoSlot;
             // The armed slot is used up whether or not this click is valid; a self-click, an
             // out-of-range slot or an empty slot cancels the sequence.
-            if (slot == fromSlot || slot < 0 || slot >= 30 || bag.At(slot).IsEmpty)
+            if (slot == fromSlot || slot < 0 || slot >= Inventory.SlotCount || bag.At(slot).IsEmpty)
                 return false;
 
             request = new ItemRequest(ItemOption.Use, fromSlot, slot);
@@ -247,7 +247,7 @@ public sealed class InventoryMenu
         {
             // With a counter open, any item is handed over whatever its definition, and gear is
             // not equipped.
-            if (slot < 0 || slot >= 30 || bag.At(slot).IsEmpty)
+            if (slot < 0 || slot >= Inventory.SlotCount || bag.At(slot).IsEmpty)
                 return false;
             request = new ItemRequest(ItemOption.HandOver, slot);
             return true;

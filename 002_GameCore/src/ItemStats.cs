@@ -47,7 +47,7 @@ public static class ItemStats
 
             if (gear.AttackRange > 0f) lines.Add(new StatLine("Reach", gear.AttackRange.ToString("0.##", CultureInfo.InvariantCulture) + " m"));
             // A tick is 0.05 s here, so 30 ticks shows as "1.5 s".
-            if (gear.AttackSwingTicks > 0) lines.Add(new StatLine("Swing", (gear.AttackSwingTicks * 0.05f).ToString("0.0", CultureInfo.InvariantCulture) + " s"));
+            if (gear.AttackSwingTicks > 0) lines.Add(new StatLine("Swing", (gear.AttackSwingTicks * SimConstants.TickDelta).ToString("0.0", CultureInfo.InvariantCulture) + " s"));
             if (gear.CombatSkill != SkillId.None) lines.Add(new StatLine("Trains", Skill.DisplayName(gear.CombatSkill)));
 
             if (gear.IsFishingRod && gear.FinerFishPercent > 0)

@@ -33,8 +33,8 @@ namespace GameCore
             // Hysteresis: start swimming at 1.2 deep, stop below 0.9, so we don't
             // bounce between the two physics models at the threshold.
             bool swimming = state.Swimming
-                ? depth > 0.9f
-                : depth >= 1.2f;
+                ? depth > SimConstants.SwimExitDepth
+                : depth >= SimConstants.SwimEnterDepth;
             next.Swimming = swimming;
 
             Vector3 rawVelocity;
@@ -111,7 +111,7 @@ namespace GameCore
                 // The 0.01 gap keeps the head just under the ceiling rather than touching it, so
                 // the next tick doesn't start inside it.
                 float headroom = collision.CeilingHeightAt(
-                    newXraw, newZraw, feetY + body.Height) - body.Height - 0.01f;
+                    newXraw, newZraw, feetY + body.Height) - body.Height - SimConstants.CeilingClearance;
                 if (newY > headroom)
                 {
                     newY = headroom;
@@ -148,7 +148,7 @@ namespace GameCore
                     next.OnGround = true;
                 }
                 else if (state.OnGround && !bumpedHead
-                    && rawVelocity.Y <= 0f && newY - support <= 0.5f)
+                    && rawVelocity.Y <= 0f && newY - support <= SimConstants.StepHeight)
                 {
                     // We walked onto ground that drops away within a step
                     // below us — a step down. Stay glued to it rather than start
@@ -202,7 +202,7 @@ namespace GameCore
             Vector3 wish = input.MoveVector;
             // The scale applies to the whole vector, so a diagonal backpedal is slowed on its
             // sideways part too.
-            if (wish.Z < 0f) wish *= 0.65f; // backpedal penalty
+            if (wish.Z < 0f) wish *= SimConstants.BackpedalScale; // backpedal penalty
             return wish;
         }
 
@@ -212,7 +212,7 @@ namespace GameCore
         {
             // Squared length above 1 means the ground rises faster than one unit per unit of
             // distance, the same limit IsClimbable uses.
-            bool walled = groundGradient.LengthSquared() > 1f;
+            bool walled = groundGradient.LengthSquared() > SimConstants.MaxSlopeRatio * SimConstants.MaxSlopeRatio;
             var horizontal = new Vector3(state.Velocity.X, 0f, state.Velocity.Z);
             Vector3 wishHorizontal;
             float accel;
@@ -222,17 +222,17 @@ namespace GameCore
                 // gradient alone. Our own velocity has no say in which side of
                 // the wall we leave by, and at a standstill it has none.
                 Vector2 outward = -Vector2.Normalize(groundGradient);
-                wishHorizontal = new Vector3(outward.X, 0f, outward.Y) * 6f;
+                wishHorizontal = new Vector3(outward.X, 0f, outward.Y) * SimConstants.MaxSlideSpeed;
                 accel = 22f;
             }
             else
             {
                 Vector3 wish = Wish(in input);
                 Vector3 worldWish = RotateToWorld(wish, input.YawRadians);
-                wishHorizontal = worldWish * 8f;
+                wishHorizontal = worldWish * SimConstants.MoveSpeed;
                 // Turning is quicker than stopping, 45 against 30 per second squared; at 0.05s a
                 // tick that is 2.25 against 1.5 m/s per tick.
-                accel = worldWish.LengthSquared() > 0f ? 45f : 30f;
+                accel = worldWish.LengthSquared() > 0f ? SimConstants.Acceleration : SimConstants.Friction;
             }
             horizontal = MoveTowards(horizontal, wishHorizontal, accel * dt);
 
@@ -244,15 +244,15 @@ namespace GameCore
 
             byte newCoyote;
             if (state.OnGround && !walled)
-                newCoyote = 3; // 0.15s
+                newCoyote = SimConstants.CoyoteTicks; // 0.15s
             else
                 newCoyote = Decay(state.CoyoteRemaining);
             // A press is remembered for four ticks, so at 0.05s a jump tapped 0.2s before landing
             // still fires.
-            byte newBuffer = jumpHeld ? (byte)4 : Decay(state.JumpBufferRemaining);
+            byte newBuffer = jumpHeld ? (byte)SimConstants.JumpBufferTicks : Decay(state.JumpBufferRemaining);
             if (canJump && wantsJump)
             {
-                vy = 7.5f; // ~1.25m jump with 22 m/s² gravity
+                vy = SimConstants.JumpSpeed; // ~1.25m jump with 22 m/s² gravity
                 newCoyote = 0;
                 newBuffer = 0;
             }
@@ -265,7 +265,7 @@ namespace GameCore
             {
                 // 22 per second squared times 0.05s takes 1.1 m/s off each tick; 7.5 m/s up
                 // reaches about 1.28m.
-                vy -= 22f * dt;
+                vy -= SimConstants.Gravity * dt;
             }
             coyoteNext = newCoyote;
             jumpBufferNext = newBuffer;
@@ -286,8 +286,8 @@ namespace GameCore
             // A buffered jump still tracks the key, so a press on the way down is
             // remembered the same way it is on foot.
             coyoteNext = 0;
-            jumpBufferNext = input.Has(InputButtons.Jump) ? (byte)4 : Decay(state.JumpBufferRemaining);
-            return new Vector3(state.Velocity.X, state.Velocity.Y - 22f * dt, state.Velocity.Z);
+            jumpBufferNext = input.Has(InputButtons.Jump) ? (byte)SimConstants.JumpBufferTicks : Decay(state.JumpBufferRemaining);
+            return new Vector3(state.Velocity.X, state.Velocity.Y - SimConstants.Gravity * dt, state.Velocity.Z);
         }
 
         private static Vector3 SwimVelocity(
@@ -314,19 +314,19 @@ namespace GameCore
             world = ClampLength(new Vector3(world.X, world.Y + vertical, world.Z), 1f);
 
             // Top swimming speed: 5.3 m/s.
-            Vector3 target = world * 5.3f;
+            Vector3 target = world * SimConstants.SwimSpeed;
 
             // Hold the feet about 1.4m under the surface: sink when you've drifted
             // high, rise when you've drifted low, capped so it never yanks you.
-            float towardSurface = (surfaceY - 1.4f - feetY) * 3f;
+            float towardSurface = (surfaceY - SimConstants.SwimFloatDepth - feetY) * SimConstants.BuoyancyRate;
             // Ten times the 3 gain is 30, so the vertical pull stays within one metre per second
             // wherever you are in the water.
-            target.Y += Math.Max(-1f, Math.Min(1f, towardSurface));
-            target = ClampLength(target, 5.3f);
+            target.Y += Math.Max(-SimConstants.MaxBuoyancySpeed, Math.Min(SimConstants.MaxBuoyancySpeed, towardSurface));
+            target = ClampLength(target, SimConstants.SwimSpeed);
 
             // Water's drag: swimming accelerates at one rate, and letting go
             // glides to a stop more slowly.
-            float accel = world.LengthSquared() > 0f ? 20f : 12f;
+            float accel = world.LengthSquared() > 0f ? SimConstants.SwimAcceleration : SimConstants.SwimFriction;
             return MoveTowards(state.Velocity, target, accel * dt);
         }
 
@@ -344,10 +344,10 @@ namespace GameCore
                 return breath <= 0 ? (ushort)0 : (ushort)(breath - 1);
             }
 
-            int recovered = breath + 4;
+            int recovered = breath + SimConstants.BreathRefillPerTick;
             // Four per tick to go up, one per tick to go down, to a maximum of 1200: that is 300
             // ticks, 15 seconds, to refill from empty.
-            return recovered >= 1200 ? (ushort)1200 : (ushort)recovered;
+            return recovered >= SimConstants.MaxBreathTicks ? (ushort)SimConstants.MaxBreathTicks : (ushort)recovered;
         }
 
         private static Vector3 RotateToWorld(Vector3 local, float yaw)
@@ -416,7 +416,7 @@ namespace GameCore
         private static void LimitByStep(CollisionWorld collision,
             float fromX, float fromZ, float feetY, ref float x, ref float z)
         {
-            float limit = feetY + 0.5f;
+            float limit = feetY + SimConstants.StepHeight;
 
             // The height is measured at the target using the start feet, so one tick can't carry
             // more than 0.5 of climb in.
@@ -451,7 +451,7 @@ namespace GameCore
 
             float rise = collision.SupportHeightAt(toX, toZ, feetY) - here;
             // The slope limit is 1, which is 45 degrees.
-            return rise <= 1f * stepped;
+            return rise <= SimConstants.MaxSlopeRatio * stepped;
         }
 
         /// <summary>
@@ -483,7 +483,7 @@ namespace GameCore
                 var input = inputs[startIndex + k];
                 // The tick is fixed at 0.05s and ignores wall clock, which is what makes a replay
                 // come out the same on both peers.
-                state = Step(in state, in input, 0.05f, collision, in body);
+                state = Step(in state, in input, SimConstants.TickDelta, collision, in body);
             }
             return state;
         }

@@ -624,9 +624,9 @@ namespace GameCore
             }
 
             // The limit of eight is checked after the amount has read.
-            if (count > 8)
+            if (count > QuestRules.MaxAmbushSize)
             {
-                problems.Add(new ParseError(number, line, string.Format("an ambush of {0} is a crowd. At most {1} spring at once; ", count, 8) + "for more, use two steps."));
+                problems.Add(new ParseError(number, line, string.Format("an ambush of {0} is a crowd. At most {1} spring at once; ", count, QuestRules.MaxAmbushSize) + "for more, use two steps."));
                 return;
             }
 

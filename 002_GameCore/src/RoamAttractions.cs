@@ -156,7 +156,7 @@ internal sealed class RoamBrain : EntityBrain
 
         // Pace times 8 is distance per second, and a second is 20 ticks. For example, pace 0.3
         // gives 0.12 a tick.
-        float maximumStep = 8.0f * _pace * (1.0f / 20.0f);
+        float maximumStep = SimConstants.MoveSpeed * _pace * SimConstants.TickDelta;
         Vector3 aim = _target;
         if (entity.Navigator != null && !entity.Navigator.TryAim(in entity.State, _target, maximumStep,
                 entity.NavBounds, out aim))
@@ -395,8 +395,8 @@ internal sealed class RoamBrain : EntityBrain
         float distance = Flat(target - from).Length();
         // For example, a distance of 16 at pace 0.32 moves 2.56 a second. That is 6.25 s, times 3
         // plus 4 gives 22.75 s, or 455 ticks.
-        float should = (distance / (8.0f * _pace) * 3.0f) + 4.0f;
-        _patience = (int)(should * 20.0f);
+        float should = (distance / (SimConstants.MoveSpeed * _pace) * 3.0f) + 4.0f;
+        _patience = (int)(should * SimConstants.TickRate);
     }
 
     private InputCommand Arrive(Entity entity)
@@ -436,7 +436,7 @@ internal sealed class RoamBrain : EntityBrain
                 float turnBy = SmallestGlance + ((WidestGlance - SmallestGlance) * NextUnit());
                 _lookYaw = _yawRadians + (NextUnit() < 0.5f ? turnBy : -turnBy);
                 // The next glance comes 12 to 27 ticks later.
-                _glanceIn = (int)(20.0f * (0.6f + (0.8f * NextUnit())));
+                _glanceIn = (int)(SimConstants.TickRate * (0.6f + (0.8f * NextUnit())));
             }
         }
 

@@ -12,7 +12,7 @@ namespace GameCore
             Skill = skill;
             // Levels outside 1 to 100 are clamped: 0 becomes 1 and 250 becomes 100; no skill
             // always gives level zero.
-            Level = skill == SkillId.None ? 0 : Math.Clamp(level, 1, 100);
+            Level = skill == SkillId.None ? 0 : Math.Clamp(level, 1, XpCurve.MaxLevel);
         }
 
         public SkillId Skill { get; }

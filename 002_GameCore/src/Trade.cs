@@ -10,7 +10,7 @@ public sealed class Trade
     /// <summary>
     /// Valid bag slots are 0 to 29, which also caps how many entries one side can hold.
     /// </summary>
-    private const int BagSlots = 30;
+    private const int BagSlots = Inventory.SlotCount;
 
     internal Trade(int id, int firstCharacterId, int secondCharacterId)
     {

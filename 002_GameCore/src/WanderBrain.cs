@@ -150,7 +150,7 @@ internal sealed class WanderBrain : EntityBrain
 
         _travelTicks++;
 
-        float maximumStep = 8.0f * _pace * (1.0f / 20.0f);
+        float maximumStep = SimConstants.MoveSpeed * _pace * SimConstants.TickDelta;
         Vector3 aim = _target;
         if (entity.Navigator != null && !entity.Navigator.TryAim(in entity.State, _target, maximumStep,
                 entity.NavBounds, out aim))
@@ -260,7 +260,7 @@ internal sealed class WanderBrain : EntityBrain
                 // One side at a time rather than a continuous scan.
                 float turnBy = WanderBrain.SmallestGlance + ((WanderBrain.WidestGlance - WanderBrain.SmallestGlance) * NextUnit());
                 _lookYaw = _yawRadians + (NextUnit() < 0.5f ? turnBy : -turnBy);
-                _glanceIn = (int)(20.0f * (0.6f + (0.8f * NextUnit())));
+                _glanceIn = (int)(SimConstants.TickRate * (0.6f + (0.8f * NextUnit())));
             }
         }
 
@@ -337,7 +337,7 @@ internal sealed class WanderBrain : EntityBrain
     /// How long a leg of this length may take: three times what it should, and two seconds more.
     /// </summary>
     private int PatienceFor(float length) =>
-        (int)(((length / (8.0f * _pace) * 3f) + 2f) * 20.0f);
+        (int)(((length / (SimConstants.MoveSpeed * _pace) * 3f) + 2f) * SimConstants.TickRate);
 
     private InputCommand Command(float forward)
     {

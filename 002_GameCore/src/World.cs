@@ -247,7 +247,7 @@ public sealed class World : ICharacterPositions
 
             // Each character runs exactly one input per tick, whatever its backlog, with the same
             // fixed step value and player body size.
-            entry.State = Movement.Step(entry.State, entry.LastApplied, 0.05f, _collision, BodySize.Player);
+            entry.State = Movement.Step(entry.State, entry.LastApplied, SimConstants.TickDelta, _collision, BodySize.Player);
         }
 
         // The tick is incremented after all characters have moved, so a snapshot taken now carries

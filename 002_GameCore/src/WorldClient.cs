@@ -286,14 +286,14 @@ public sealed class WorldClient
         _accumulator += elapsedSeconds * _clockScale;
         // The cap of 0.25 s allows at most five steps per Update. After a long stall the client
         // drops time instead of sending a flood of commands at once.
-        if (_accumulator > 0.25)
+        if (_accumulator > SimConstants.MaxCatchUpSeconds)
         {
-            _accumulator = 0.25;
+            _accumulator = SimConstants.MaxCatchUpSeconds;
         }
 
         // The fixed step is 50 ms (20 Hz), matching the server tick that snapshots and the remote
         // clock count in.
-        while (_accumulator >= 0.05f)
+        while (_accumulator >= SimConstants.TickDelta)
         {
             InputButtons buttons = InputButtons.None;
             if (_jumpLatched)
@@ -333,11 +333,11 @@ public sealed class WorldClient
             // states by the leftover accumulator.
             _predictedPrevious = _predictedCurrent;
             // The same per-frame integration the host runs for this body, so prediction and server converge when they agree.
-            _predictedCurrent = Movement.Step(_predictedCurrent, command, 0.05f, _content.Collision, BodySize.Player);
+            _predictedCurrent = Movement.Step(_predictedCurrent, command, SimConstants.TickDelta, _content.Collision, BodySize.Player);
             // Fatigue advances by the same rule the server runs, on the state this step just predicted.
             _fatigueTicks = FatigueRules.Advance(_fatigueTicks, _content.IsWithinBounds(_predictedCurrent.Position.X, _predictedCurrent.Position.Z));
 
-            _accumulator -= 0.05f;
+            _accumulator -= SimConstants.TickDelta;
         }
     }
 
@@ -1193,7 +1193,7 @@ public sealed class WorldClient
             {
                 // The first snapshot seeds the clock at the same two-tick lag that
                 // AdvanceRemoteClock aims for, so it starts without a snap.
-                _remoteClockTicks = snapshot.Tick - 2.0;
+                _remoteClockTicks = snapshot.Tick - (double)SimConstants.InterpolationDelayTicks;
             }
         }
 
@@ -1335,7 +1335,7 @@ public sealed class WorldClient
         // alpha is the leftover fraction of a step, from 0 up to just under 1. With 20 ms left in
         // the accumulator, alpha is 0.4, so the drawn position is 40% of the way to the newest
         // predicted state.
-        float alpha = (float)(_accumulator / 0.05f);
+        float alpha = (float)(_accumulator / SimConstants.TickDelta);
         position = Vector3.Lerp(_predictedPrevious.Position, _predictedCurrent.Position, alpha);
         air = AirState.Of(in _predictedCurrent);
         return true;
@@ -1365,10 +1365,10 @@ public sealed class WorldClient
 
         // The clock advances one tick per 50 ms of real time, so a 16 ms frame moves it 0.32
         // ticks.
-        _remoteClockTicks += elapsedSeconds / 0.05f;
+        _remoteClockTicks += elapsedSeconds / SimConstants.TickDelta;
         // The target trails the newest snapshot by two ticks. This gives one snapshot of slack, so
         // a single late packet still leaves a pair to interpolate between.
-        double target = _history[^1].Tick - 2.0;
+        double target = _history[^1].Tick - (double)SimConstants.InterpolationDelayTicks;
         double gap = target - _remoteClockTicks;
         // Past five ticks of drift, easing would take several seconds to catch up, so the clock
         // jumps straight to the target.
