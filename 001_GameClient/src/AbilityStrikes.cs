@@ -107,7 +107,7 @@ namespace GameClient
                 Radius = radius,
                 Height = height,
                 Scale = Mathf.Clamp(height / ReferenceHeight, MinScale, MaxScale),
-                Flight = Mathf.Max(message.LandsInTicks * (1f / 20f), 0.05f),
+                Flight = Mathf.Max(message.LandsInTicks * SimConstants.TickDelta, 0.05f),
             };
             // Seeded at spawn so the strike still has a point if the target vanishes before the
             // first Animate.

@@ -152,7 +152,7 @@ namespace GameClient
             SetText(_title, Title(), ref _titleText);
             // Always shown against 120, the same slot count BuildBank draws and HasRoomFor treats
             // as full.
-            SetText(_used, $"{_session.UsedSlots} / {120}", ref _usedText);
+            SetText(_used, $"{_session.UsedSlots} / {Bank.SlotCount}", ref _usedText);
 
             int signature = Signature();
             if (!_hasBuilt || signature != _built)
@@ -293,7 +293,7 @@ namespace GameClient
             // Entries are in bank-slot order, so one pass walks sparse slot
             // numbers against the dense list.
             int at = 0;
-            for (int i = 0; i < 120; i++)
+            for (int i = 0; i < Bank.SlotCount; i++)
             {
                 // Skips any entry whose slot is below i, so duplicate or out-of-range slot numbers
                 // are passed over rather than drawn twice.
@@ -464,7 +464,7 @@ namespace GameClient
         {
             // Under 120 used, some slot is free, so any item fits; at 120 only a stack already
             // held can grow.
-            if (_session.UsedSlots < 120) return true;
+            if (_session.UsedSlots < Bank.SlotCount) return true;
             for (int i = 0; i < _session.Entries.Count; i++)
                 if (_session.Entries[i].ItemId == itemId) return true;
             return false;

@@ -267,7 +267,7 @@ namespace GameClient
             float share = mine.RemainingShare(now);
             // DurationTicks times 0.05 treats a tick as 50ms; a 60-tick channel with share 0.25
             // shows "3.0".
-            float seconds = share * mine.DurationTicks * 0.05f;
+            float seconds = share * mine.DurationTicks * SimConstants.TickDelta;
 
             _name.text = Abilities.DisplayName(mine.Ability);
             _seconds.text = seconds.ToString("0.0");

@@ -405,7 +405,7 @@ namespace GameClient
 
         void ConfigureInput()
         {
-            _input.maxLength = 128;
+            _input.maxLength = PlayerText.MaxMessageLength;
             _input.multiline = false;
 
             // Nothing in chat wants rich text: a '<' in a player's message would parse as a tag.

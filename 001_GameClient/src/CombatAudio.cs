@@ -309,7 +309,7 @@ namespace GameClient
             _pendingAbilities.Add(new PendingAbility
             {
                 Ability = ability,
-                DueAt = Time.time + landsAfter * 0.05f
+                DueAt = Time.time + landsAfter * SimConstants.TickDelta
             });
         }
 

@@ -185,7 +185,7 @@ namespace GameClient
             _lines.Add(
                 $"You: hp {(state != null ? state.Health : -1)}  " +
                 $"ad {own.AttackDamage}  dmg {ProfileRange(in own)}  reach {own.Range:0.##}m  " +
-                $"swing {own.SwingTicks}t ({own.SwingTicks / 20f:0.##}s)");
+                $"swing {own.SwingTicks}t ({own.SwingTicks / (float)SimConstants.TickRate:0.##}s)");
             _lines.Add($"     at ({me.x:0.#}, {me.y:0.#}, {me.z:0.#})   " +
                        $"fighting: {(state != null && state.IsFighting ? state.Target.Id.ToString() : "nobody")}");
 
@@ -348,7 +348,7 @@ namespace GameClient
             {
                 _lines.Add($"   hearing {entity.Def.Combat.HearingRange:0.##}m" +
                            (entity.IsInvestigating
-                               ? $"  — GOING TO LOOK at a noise, {entity.HeardTicks / 20f:0.0}s left"
+                               ? $"  — GOING TO LOOK at a noise, {entity.HeardTicks / (float)SimConstants.TickRate:0.0}s left"
                                : string.Empty));
             }
         }

@@ -456,7 +456,7 @@ namespace GameClient
             if (_attributedFor != client) { _attributedFor = client; _attribution.Clear(); }
 
             // Seconds are turned into ticks at 20 per second, so 0.5 seconds back is 10 ticks.
-            uint elapsed = (uint)Mathf.Max(0, Mathf.RoundToInt(secondsAgo * 20f));
+            uint elapsed = (uint)Mathf.Max(0, Mathf.RoundToInt(secondsAgo * SimConstants.TickRate));
             uint currentTick = client.LatestServerTick;
             // Clamped at 0, so an unsigned subtraction in the first ticks cannot wrap round.
             uint fromTick = currentTick > elapsed ? currentTick - elapsed : 0;

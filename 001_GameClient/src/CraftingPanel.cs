@@ -547,7 +547,7 @@ namespace GameClient
 
             // Only the first 30 bag slots are folded in; changes in any later slot do not trigger
             // a rebuild.
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Inventory.SlotCount; i++)
             {
                 ItemStack stack = bag?.Own == null ? default(ItemStack) : bag.Own.At(i);
                 hash = hash * 31 + stack.ItemId;

@@ -96,7 +96,7 @@ namespace GameClient
         /// Sized to eight; the face reads this same array, so lock changes reach it without being
         /// copied.
         /// </summary>
-        private readonly bool[] _locked = new bool[8];
+        private readonly bool[] _locked = new bool[Emotes.SlotCount];
 
         /// <summary>The slot under the cursor while open, -1 for the hub or beyond it.</summary>
         private int _hovered = -1;

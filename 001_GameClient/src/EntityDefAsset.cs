@@ -95,8 +95,8 @@ namespace GameClient
             [Tooltip("The least that falls, or 0 for 'the same as Max Quantity' — a row that always drops the same number, which is what most rows are.")]
             public int minQuantity;
             [Tooltip("How often it falls, out of 1000. 1000 always, 500 half the time, 1 for one kill in a thousand. 0 switches the row off, which is a supported thing to author while you are tuning a table.")]
-            [Range(0, 1000)]
-            public int chance = 1000;
+            [Range(0, DropTable.ChanceDenominator)]
+            public int chance = DropTable.ChanceDenominator;
             [Tooltip("The most that falls when this row comes up.")]
             public int maxQuantity = 1;
         }
@@ -129,7 +129,7 @@ namespace GameClient
         /// </summary>
         public int AttackSwingTicks
             => attackIntervalSeconds > 0f
-                ? Mathf.Max(1, Mathf.RoundToInt(attackIntervalSeconds * 20f))
+                ? Mathf.Max(1, Mathf.RoundToInt(attackIntervalSeconds * SimConstants.TickRate))
                 : 0;
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace GameClient
         /// one tick, so anything under 0.025s rounds to 0 and is treated as "never respawns".
         /// </summary>
         public int RespawnTicks
-            => respawnSeconds > 0f ? Mathf.RoundToInt(respawnSeconds * 20f) : 0;
+            => respawnSeconds > 0f ? Mathf.RoundToInt(respawnSeconds * SimConstants.TickRate) : 0;
 
         public int Id => id;
         public string Key => key;

@@ -380,7 +380,7 @@ namespace GameClient
             while (client.TryDequeueEntitySwing(out EntitySwingMessage s))
             {
                 // Ticks converted at 20 per second, for example 30 ticks gives 1.5 s.
-                float secondsLeft = s.WindUpTicks / 20f;
+                float secondsLeft = s.WindUpTicks / (float)SimConstants.TickRate;
 
                 // A swing with no windup time is how the server signals a cut. It is recorded even
                 // if nothing was showing, so that WasCutSince still answers.
@@ -461,7 +461,7 @@ namespace GameClient
                     else if (!evaded)
                     {
                         // Ran to its end: a special that sustains holds its pose for its own length.
-                        float remaining = EntitySpecials.SustainTicks(wound.Special) * 0.05f;
+                        float remaining = EntitySpecials.SustainTicks(wound.Special) * SimConstants.TickDelta;
 
                         if (remaining > 0f)
                         {

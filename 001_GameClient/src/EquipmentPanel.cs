@@ -244,7 +244,7 @@ namespace GameClient
             // The model turns against the drag, scaled by 0.6 and measured from the last move
             // rather than the grab. A move of 50 pixels to the right passes -30 to Turn, and a
             // move of 20 back to the left passes 12.
-            _rig.Turn(-(now - _turnedFrom) * 0.6f);
+            _rig.Turn(-(now - _turnedFrom) * CharacterPreview.DegreesPerPixel);
             _turnedFrom = now;
             evt.StopPropagation();
         }
@@ -678,7 +678,7 @@ namespace GameClient
             SetText(_healthValue, CharacterSheet.MaxHealth(skills, _totals).ToString("N0"), ref _healthText);
 
             // Energy is always 100.
-            SetText(_energyValue, 100.ToString("N0"), ref _energyText);
+            SetText(_energyValue, Abilities.EnergyMax.ToString("N0"), ref _energyText);
             SetText(_manaValue, CombatRules.MaxManaFor(skills).ToString("N0"), ref _manaText);
 
             SetText(_attackValue, _swing.AttackDamage.ToString("N0"), ref _attackText);

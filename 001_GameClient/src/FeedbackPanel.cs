@@ -122,9 +122,9 @@ namespace GameClient {
         private void ConfigureFields() {
             // Kept in step with the "/ 2000" counter in Refresh; changing one limit means changing
             // the other.
-            _title.maxLength = 120;
+            _title.maxLength = FeedbackRules.MaxTitleLength;
             _title.multiline = false;
-            _description.maxLength = 2000;
+            _description.maxLength = FeedbackRules.MaxDescriptionLength;
             _description.multiline = true;
             _description.verticalScrollerVisibility = ScrollerVisibility.Auto;
 

@@ -208,7 +208,7 @@ namespace GameClient
 
             // ModeTicks read as seconds at 0.05 per tick: 40 ticks into a mode gives 2 seconds of
             // twist, 440 degrees.
-            float time = fish.ModeTicks * 0.05f;
+            float time = fish.ModeTicks * SimConstants.TickDelta;
             Transform t = shown.Body.transform;
             float heading = fish.Heading * Mathf.Rad2Deg + ModelYawOffset;
 

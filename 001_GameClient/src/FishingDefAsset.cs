@@ -298,7 +298,7 @@ namespace GameClient
                                "not out of 1000.";
                     if (row.Quantity < 1)
                         return $"lands {row.Quantity} of '{row.Item.DisplayName}', which is nothing.";
-                    if (row.RequiresLevel > 100)
+                    if (row.RequiresLevel > XpCurve.MaxLevel)
                         return $"puts '{row.Item.DisplayName}' behind level {row.RequiresLevel}, " +
                                "past the last level there is (100).";
                     if (!FishGrades.IsDefined((byte)row.Grade))
@@ -344,7 +344,7 @@ namespace GameClient
                 if (row.Quantity < 1 || row.Quantity > byte.MaxValue)
                     return $"finds {row.Quantity} of '{row.Item.DisplayName}'; it must be 1 to " +
                            $"{byte.MaxValue}.";
-                if (row.RequiresLevel > 100)
+                if (row.RequiresLevel > XpCurve.MaxLevel)
                     return $"puts the find '{row.Item.DisplayName}' behind level {row.RequiresLevel}, " +
                            "past the last level there is (100).";
 

@@ -770,7 +770,7 @@ namespace GameClient
         {
             // Pond marks draw in the transparent queue from 3050 upward, each layer after the one
             // before, and stay below the standing sprites at 3080 and the word at 3083.
-            PondMark mark = new(name, _root, texture, 3050 + layer, quads);
+            PondMark mark = new(name, _root, texture, PondMark.Marks + layer, quads);
             _pond.Add(mark);
             return mark;
         }
@@ -859,7 +859,7 @@ namespace GameClient
             Shader shader = Shader.Find("Sprites/Default");
             // Glow, pip and hoop draw in that order through their render queues, so the disc sits
             // over its glow and the hoop over both.
-            return new Material(shader) { name = name, renderQueue = 3080 + layer };
+            return new Material(shader) { name = name, renderQueue = PondMark.Standing + layer };
         }
 
         private static Sprite SpriteOf(Texture2D texture)

@@ -14,9 +14,9 @@ namespace GameClient
         /// <summary>
         /// At 20 ticks a second this is a full breath of 60 seconds; the bar hides at or above it.
         /// </summary>
-        private const int BreathMaxTicks = 1200;
-        private const int FatigueGraceTicks = 400;
-        private const int TicksPerSecond = 20;
+        private const int BreathMaxTicks = SimConstants.MaxBreathTicks;
+        private const int FatigueGraceTicks = FatigueRules.GraceTicks;
+        private const int TicksPerSecond = SimConstants.TickRate;
 
         private SimRunner _runner;
         private bool _menuOpen;
@@ -282,7 +282,7 @@ namespace GameClient
             GUI.Box(bar, GUIContent.none);
             GUI.Box(new Rect(bar.x, bar.y, bar.width * fraction, bar.height), GUIContent.none);
             // Whole seconds rounded down: 399 ticks shows 19s.
-            GUI.Label(new Rect(bar.x, bar.y - 18f, bar.width, 18f), breathTicks > 0 ? $"Breath {breathTicks / 20}s" : "Out of air");
+            GUI.Label(new Rect(bar.x, bar.y - 18f, bar.width, 18f), breathTicks > 0 ? $"Breath {breathTicks / TicksPerSecond}s" : "Out of air");
         }
 
         private void DrawFatigue()

@@ -134,7 +134,7 @@ namespace GameClient
                                  // Converted at bake, like the payout's interval: the
                                  // server counts in ticks.
                                  spotId != 0
-                                     ? Mathf.Max(1, Mathf.RoundToInt(spotStaySeconds * 20f))
+                                     ? Mathf.Max(1, Mathf.RoundToInt(spotStaySeconds * SimConstants.TickRate))
                                      : 0,
                                  requiredToolKind);
         }
@@ -148,7 +148,7 @@ namespace GameClient
         /// gives 1 rather than 0, so a payout never fires every tick by rounding.
         /// </summary>
         private int IntervalTicks() =>
-            Mathf.Max(1, Mathf.RoundToInt(intervalSeconds * 20f));
+            Mathf.Max(1, Mathf.RoundToInt(intervalSeconds * SimConstants.TickRate));
 
         public override string Validate()
         {

@@ -202,7 +202,7 @@ namespace GameClient
         public int AttackSwingTicks =>
             attackInterval <= 0f
                 ? 0
-                : Mathf.Max(1, Mathf.RoundToInt(attackInterval * 20f));
+                : Mathf.Max(1, Mathf.RoundToInt(attackInterval * SimConstants.TickRate));
 
         public override ItemDef ToCoreDef()
         {
@@ -275,9 +275,8 @@ namespace GameClient
             // never warned about here.
             if (IsWeapon && weaponDamage > 0)
             {
-                // 0.05 is ServerTick.FixedDeltaTime, restated rather than referenced: ClientGame
-                // cannot compile Networking code, and it is the same rate AttackSwingTicks converts by.
-                var seconds = AttackSwingTicks > 0 ? AttackSwingTicks * 0.05f : 2f;
+                // The tick length is the same rate AttackSwingTicks converts by.
+                var seconds = AttackSwingTicks > 0 ? AttackSwingTicks * SimConstants.TickDelta : 2f;
                 // An interval of 0 prices the swing at 2 s, treated as a fist's. For example, 12
                 // damage at fist speed gives 12 / 2 = 6.0 dps, which is inside the band.
                 var dps = weaponDamage / seconds;
@@ -331,7 +330,7 @@ namespace GameClient
             // The level is checked only when a skill is named. With no skill, requiresLevel is
             // ignored entirely, whatever it holds.
             if (requiresSkill != SkillId.None
-                && (requiresLevel < 1 || requiresLevel > 100))
+                && (requiresLevel < 1 || requiresLevel > XpCurve.MaxLevel))
             {
                 return $"requires {requiresSkill} {requiresLevel}, which is not a level anybody can " +
                        "have. Levels run from 1 to 100.";

@@ -90,7 +90,7 @@ namespace GameClient
             {
                 Ability = ability,
                 Position = position,
-                SecondsLeft = message.DurationTicks * 0.05f
+                SecondsLeft = message.DurationTicks * SimConstants.TickDelta
             };
 
             live.Disc = new GroundSector("GroundEffect", Abilities.IsSpell(ability) ? Footprint : Landing, transform, 0f, 0.4f);

@@ -184,9 +184,9 @@ namespace GameClient
             {
                 // 1 is allowed and refuses nobody; the level is checked only when a skill is
                 // named, matching Requirement.
-                if (requiresLevel < 1 || requiresLevel > 100)
+                if (requiresLevel < 1 || requiresLevel > XpCurve.MaxLevel)
                     return $"requires {requiresSkill} level {requiresLevel}, which is not a level. " +
-                           $"Use 1 to {100}, or set the skill to None for no requirement.";
+                           $"Use 1 to {XpCurve.MaxLevel}, or set the skill to None for no requirement.";
             }
 
             if (requiresQuest != null)

@@ -381,7 +381,7 @@ namespace GameClient
             _slots.Clear();
 
             // Thirty cells. The header's "n / 30" counts against the same number.
-            for (int i = 0; i < 30; i++)
+            for (int i = 0; i < Inventory.SlotCount; i++)
             {
                 var root = new VisualElement { name = $"inventory-slot-{i + 1}" };
                 root.AddToClassList("slot");
@@ -767,7 +767,7 @@ namespace GameClient
             bool armed = _menu.IsArmed;
             // SetText compares the new string with the last one applied, so the label is written
             // only when the text changes. The string itself is still built every frame.
-            SetText(_used, armed ? "use on what?" : $"{_backpack.Own.UsedSlots} / {30}", ref _usedText);
+            SetText(_used, armed ? "use on what?" : $"{_backpack.Own.UsedSlots} / {Inventory.SlotCount}", ref _usedText);
             _used?.EnableInClassList("bag__used--armed", armed);
         }
 

@@ -56,7 +56,7 @@ namespace GameClient
 
             // Stay seconds become ticks at 20 per second and at least 1. For example, 180s gives
             // 3600 ticks, and 0.01s rounds to 0, which becomes 1.
-            int stay = Mathf.Max(1, Mathf.RoundToInt(staySeconds * 20f));
+            int stay = Mathf.Max(1, Mathf.RoundToInt(staySeconds * SimConstants.TickRate));
 
             return new OreFieldDef(Id, Key, DisplayName, entries.ToArray(), liveAtOnce, stay);
         }

@@ -162,7 +162,7 @@ namespace GameClient
             if (projectile == null)
                 projectile = instance.AddComponent<Projectile>();
 
-            float wait = AttackAnimations.WindUpTicks(strike.Animation) * 0.05f;
+            float wait = AttackAnimations.WindUpTicks(strike.Animation) * SimConstants.TickDelta;
 
             // Asked every frame while the throw is held: it is dropped if the entity is gone, stunned,
             // or was cut since the throw began.
@@ -176,7 +176,7 @@ namespace GameClient
             // Entity strikes aim at a character through CharacterAim, while character swings aim
             // at entities through this class. The wind-up becomes the hold, and ticks convert at
             // 0.05 s each, so 10 travel ticks fly for 0.5 s.
-            projectile.Launch(hand, _characterAim, strike.Target, strike.TravelTicks * 0.05f, wait, StillHeld);
+            projectile.Launch(hand, _characterAim, strike.Target, strike.TravelTicks * SimConstants.TickDelta, wait, StillHeld);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace GameClient
 
             // There is no hold, so a character's bolt follows `from` only through the prefab's
             // launch delay.
-            projectile.Launch(from, this, swing.Target.Id, swing.TravelTicks * 0.05f);
+            projectile.Launch(from, this, swing.Target.Id, swing.TravelTicks * SimConstants.TickDelta);
         }
 
         private GameObject PrefabFor(AttackAnimation animation)

@@ -168,9 +168,9 @@ namespace GameClient
             }
 
             // Levels run 1 to 100 inclusive.
-            if (recipe.level < 1 || recipe.level > 100)
+            if (recipe.level < 1 || recipe.level > XpCurve.MaxLevel)
             {
-                return "needs " + recipe.skill + " level " + recipe.level + ", which is not a level. Use 1 to " + 100 + '.';
+                return "needs " + recipe.skill + " level " + recipe.level + ", which is not a level. Use 1 to " + XpCurve.MaxLevel + '.';
             }
 
             if (recipe.xp < 0)

@@ -265,7 +265,7 @@ namespace GameClient
                 Vector3 position = impact.Position.ToUnity();
                 // Ticks are 0.05 s each, floored at 0.05 s so Advance never divides by zero; e.g.
                 // 12 ticks falls in 0.6 s, 0 ticks in 0.05 s.
-                float fallSeconds = Mathf.Max(0.05f, impact.FallTicks * 0.05f);
+                float fallSeconds = Mathf.Max(0.05f, impact.FallTicks * SimConstants.TickDelta);
 
                 // A Following rock is preferred over a Waiting one for the same entity.
                 Rock rock = Find(impact.EntityId, State.Following) ?? Find(impact.EntityId, State.Waiting);

@@ -286,7 +286,7 @@ namespace GameClient
             hash = hash * 31 + _session.Keeper.Id.GetHashCode();
             // A missing bag or Own yields default stacks, so a window with no bag still hashes
             // thirty empty slots and gives a stable signature rather than failing.
-            for (int n = 0; n < 30; n++) { var stack = bag?.Own?.At(n) ?? default; hash = hash * 31 + stack.ItemId.GetHashCode(); hash = hash * 31 + stack.Quantity; }
+            for (int n = 0; n < Inventory.SlotCount; n++) { var stack = bag?.Own?.At(n) ?? default; hash = hash * 31 + stack.ItemId.GetHashCode(); hash = hash * 31 + stack.Quantity; }
             return hash;
         }
 

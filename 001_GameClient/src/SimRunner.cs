@@ -723,7 +723,7 @@ namespace GameClient
                 animator.Emote(entry.Emote);
             // Our own emote holds us still for as long as it plays.
             if (local)
-                _emoteHoldUntil = Time.time + GameCore.Emotes.HoldTicks(entry.Emote) * 0.05f;
+                _emoteHoldUntil = Time.time + GameCore.Emotes.HoldTicks(entry.Emote) * SimConstants.TickDelta;
         }
 
         private void DressBody(int characterId, BodyPieces wardrobe, WorldClient client)

@@ -671,7 +671,7 @@ namespace GameClient
             int level = XpCurve.LevelForXp(current);
             // Level 100 is the cap; at the cap the caption changes and the remaining xp is
             // blanked.
-            bool maxed = level >= 100;
+            bool maxed = level >= XpCurve.MaxLevel;
             SetText(_nextCaption, maxed ? "Maximum level" : $"XP to level {level + 1}", ref _paintedNextCaption);
             // The remaining xp is the next level's threshold minus the current xp. For example, a
             // threshold of 1,000 with 820 xp shows "180".
@@ -694,7 +694,7 @@ namespace GameClient
                 row.Fill.style.width = Length.Percent(fraction * 100f);
 
                 // At the cap the line is empty; below it, the text reads like "180 xp to 6".
-                row.ToNext.text = level >= 100
+                row.ToNext.text = level >= XpCurve.MaxLevel
                     ? string.Empty
                     : $"{Figure(XpCurve.XpForLevel(level + 1) - xp)} xp to {level + 1}";
 

@@ -487,7 +487,7 @@ namespace GameClient
             SkillIcons.Apply(row.Skill, row.Well, row.Icon, row.Initial);
 
             // From level 100 up the tooltip names no next level.
-            row.TooltipText = level >= 100
+            row.TooltipText = level >= XpCurve.MaxLevel
                 ? $"{xp:N0} xp — maximum level"
                 : $"{xp:N0} / {XpCurve.XpForLevel(level + 1):N0} xp to level {level + 1}";
         }

@@ -147,7 +147,7 @@ namespace GameClient
         /// </summary>
         private static float PulseProgress(EntitySpecial special, float elapsedSeconds)
         {
-            float period = EntitySpecials.PulseTicks(special) * 0.05f;
+            float period = EntitySpecials.PulseTicks(special) * SimConstants.TickDelta;
             // A period of 0 shows the cone full rather than dividing by zero; e.g. 20 ticks is 1
             // s, so 2.5 s in gives 0.5.
             return period <= 0f ? 1f : Mathf.Repeat(elapsedSeconds, period) / period;
@@ -163,7 +163,7 @@ namespace GameClient
             while (client.TryDequeuePlayerCast(out cast))
             {
                 // Ticks are 0.05 s each; a cast with no time is never drawn.
-                float castSeconds = cast.CastTicks * 0.05f;
+                float castSeconds = cast.CastTicks * SimConstants.TickDelta;
                 if (castSeconds <= 0f)
                 {
                     continue;

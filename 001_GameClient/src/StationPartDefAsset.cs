@@ -99,7 +99,7 @@ namespace GameClient
             }
 
             if (requiresSkill != SkillId.None
-                && (requiresLevel < 1 || requiresLevel > 100))
+                && (requiresLevel < 1 || requiresLevel > XpCurve.MaxLevel))
             {
                 return $"requires {requiresSkill} level {requiresLevel}, which is not a level. "
                     + "Levels run from 1 to 100.";

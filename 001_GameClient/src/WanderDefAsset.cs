@@ -92,7 +92,7 @@ namespace GameClient
         /// rather than yielding a negative pause.
         /// </summary>
         private static int PauseTicks(float seconds)
-            => Mathf.Max(0, Mathf.RoundToInt(seconds * 20f));
+            => Mathf.Max(0, Mathf.RoundToInt(seconds * SimConstants.TickRate));
 
         public override string Validate()
         {

@@ -26,7 +26,7 @@ namespace GameClient
         /// <summary>
         /// A 10-pixel drag turns the figure 6 degrees.
         /// </summary>
-        const float TurnDegreesPerPixel = 0.6f;
+        const float TurnDegreesPerPixel = CharacterPreview.DegreesPerPixel;
 
         // The class's handle on a name only the .uxml knows: one place to look, one message on
         // a miss.

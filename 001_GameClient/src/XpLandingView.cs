@@ -943,7 +943,7 @@ namespace GameClient
             if (_lastClock < row.HoldUntil) return 1f;
 
             int level = XpCurve.LevelForXp((long)row.FillXp);
-            if (level >= 100) return 1f;
+            if (level >= XpCurve.MaxLevel) return 1f;
 
             long current = XpCurve.XpForLevel(level);
             long next = XpCurve.XpForLevel(level + 1);
@@ -1000,7 +1000,7 @@ namespace GameClient
         private void Chase(Row row, double arrived, double now, float dt)
         {
             int level = XpCurve.LevelForXp((long)row.FillXp);
-            if (level >= 100)
+            if (level >= XpCurve.MaxLevel)
             {
                 /* There is no next level, so nothing is chased */
                 row.FillXp = arrived;
@@ -1033,7 +1033,7 @@ namespace GameClient
             bool holding = now < row.HoldUntil;
             int level = XpCurve.LevelForXp((long)row.FillXp);
 
-            bool maxed = level >= 100;
+            bool maxed = level >= XpCurve.MaxLevel;
             long floor = XpCurve.XpForLevel(level);
             long nextAt = maxed ? floor : XpCurve.XpForLevel(level + 1);
             // The span is at least 1 so a zero-width level cannot divide by zero.
@@ -1056,8 +1056,8 @@ namespace GameClient
             /* What is left to the next level, from the XP that has arrived */
             int arrivedLevel = XpCurve.LevelForXp((long)arrived);
             // Past the highest level there is no next threshold, so nothing is counted to it.
-            long nextLevel = arrivedLevel >= 100 ? 0L : XpCurve.XpForLevel(arrivedLevel + 1) - (long)arrived;
-            string detail = arrivedLevel >= 100 ? "Highest level" : $"{nextLevel.ToString("N0", CultureInfo.InvariantCulture)} to level {arrivedLevel + 1}";
+            long nextLevel = arrivedLevel >= XpCurve.MaxLevel ? 0L : XpCurve.XpForLevel(arrivedLevel + 1) - (long)arrived;
+            string detail = arrivedLevel >= XpCurve.MaxLevel ? "Highest level" : $"{nextLevel.ToString("N0", CultureInfo.InvariantCulture)} to level {arrivedLevel + 1}";
 
             if (row.LevelledTo > 0)
             {
@@ -1076,7 +1076,7 @@ namespace GameClient
             long nextAt2 = XpCurve.XpForLevel(arrivedLevel + 1);
             // Near means at least 90% of the way through the arrived level, and is not shown on a
             // row that has levelled.
-            bool near = row.LevelledTo == 0 && arrivedLevel < 100
+            bool near = row.LevelledTo == 0 && arrivedLevel < XpCurve.MaxLevel
                         && arrived - stepAt >= NearShare * (nextAt2 - stepAt);
             row.Note.EnableInClassList("xp-card__note--near", near);
             row.Note.style.color = near
