@@ -986,16 +986,16 @@ public sealed class CollisionWorld
         var counts = new int[cols * rows + 1];
         // Each item's cell range is kept so that the fill pass visits exactly the cells the tally
         // counted, and the cursors end exactly at each range's end.
-        var cols0 = new (int c0, int c1, int r0, int r1)[n];
+        var cellRanges = new (int c0, int c1, int r0, int r1)[n];
 
         for (int i = 0; i < n; i++)
         {
             float r = radius[i];
-            cols0[i] = (ColumnOf(centreX[i] - r, minX, cols), ColumnOf(centreX[i] + r, minX, cols),
+            cellRanges[i] = (ColumnOf(centreX[i] - r, minX, cols), ColumnOf(centreX[i] + r, minX, cols),
                         ColumnOf(centreZ[i] - r, minZ, rows), ColumnOf(centreZ[i] + r, minZ, rows));
 
-            for (int rr = cols0[i].r0; rr <= cols0[i].r1; rr++)
-                for (int cc = cols0[i].c0; cc <= cols0[i].c1; cc++)
+            for (int rr = cellRanges[i].r0; rr <= cellRanges[i].r1; rr++)
+                for (int cc = cellRanges[i].c0; cc <= cellRanges[i].c1; cc++)
                     counts[rr * cols + cc + 1]++;
         }
 
@@ -1009,9 +1009,9 @@ public sealed class CollisionWorld
         var cursor = new int[cols * rows];
         for (int i = 0; i < n; i++)
         {
-            for (int rr = cols0[i].r0; rr <= cols0[i].r1; rr++)
+            for (int rr = cellRanges[i].r0; rr <= cellRanges[i].r1; rr++)
             {
-                for (int cc = cols0[i].c0; cc <= cols0[i].c1; cc++)
+                for (int cc = cellRanges[i].c0; cc <= cellRanges[i].c1; cc++)
                 {
                     int cell = rr * cols + cc;
                     // The cursor is the next free slot within this cell's range.

@@ -1001,10 +1001,10 @@ public sealed class EntityWorld
         var inReach = CombatRules.IsWithinReach(entity.State.Position, engageBody,
             aim, BodySize.Player, enemy.Range);
 
-        // atPlace is the flat distance to the place, or 0 without one. depth is computed only for
+        // placeDistance is the flat distance to the place, or 0 without one. depth is computed only for
         // a lone fighter, since only that branch reads it.
-        var atPlace = entity.HasPlace ? MathF.Sqrt(FlatDistanceSquared(entity.State.Position, entity.Place)) : 0f;
-        var pat = entity.HasPlace && atPlace <= PlaceTolerance;
+        var placeDistance = entity.HasPlace ? MathF.Sqrt(FlatDistanceSquared(entity.State.Position, entity.Place)) : 0f;
+        var atPlace = entity.HasPlace && placeDistance <= PlaceTolerance;
         var depth = entity.HasPlace ? 0f : BeyondLoneDepth(entity, aim, enemy.Range);
 
         if (inReach)
@@ -1014,8 +1014,8 @@ public sealed class EntityWorld
             // A lone fighter settles once it is deep enough in its reach, or when it cannot walk any
             // closer; one with a place settles on reaching it.
             if (!entity.HasPlace) quiescent = depth <= 0f || !_navigation.IsWalkableLine(engageBody, entity.State.Position, aim, 0.4f);
-            else if (entity.Crowded) quiescent = atPlace <= CrowdedPlaceTolerance;
-            else quiescent = entity.Settled | pat;
+            else if (entity.Crowded) quiescent = placeDistance <= CrowdedPlaceTolerance;
+            else quiescent = entity.Settled | atPlace;
 
             if (quiescent)
             {
@@ -1034,7 +1034,7 @@ public sealed class EntityWorld
 
         // Out of reach but already standing at its place, the creature heads for the target itself
         // instead.
-        var toPlace = entity.HasPlace && (inReach || !pat);
+        var toPlace = entity.HasPlace && (inReach || !atPlace);
         var mark = toPlace ? entity.Place : aim;
 
         var waypoint = mark;
@@ -1064,11 +1064,11 @@ public sealed class EntityWorld
 
         // Ease off near the mark rather than charging it at full speed.
         var throttle = 1f;
-        if (toPlace && atPlace < PlaceSlowdown)
+        if (toPlace && placeDistance < PlaceSlowdown)
         {
             // Easing is linear inside PlaceSlowdown. For example, 1 ft from the place gives 1/2.5
             // = 0.4, and anything under 0.875 ft floors at 0.35.
-            var eased = atPlace / PlaceSlowdown;
+            var eased = placeDistance / PlaceSlowdown;
             throttle = eased < PlaceSlowest ? PlaceSlowest : eased;
         }
         else if (!entity.HasPlace && depth < 0.5f)
@@ -1146,19 +1146,19 @@ public sealed class EntityWorld
         for (var i = 0; i < count; i++)
         {
             var entity = ring[i];
-            var dx0 = entity.State.Position.X - target.X;
-            var dz0 = entity.State.Position.Z - target.Z;
+            var dx = entity.State.Position.X - target.X;
+            var dz = entity.State.Position.Z - target.Z;
             // With no horizontal offset the bearing falls back to directly behind the creature's
             // facing. The yaw is converted at 9.58738e-05 rad per unit, where 65536 units make one
             // full turn.
-            var angle0 = dx0 * dx0 + dz0 * dz0 > 0.000001f
-                ? MathF.Atan2(dx0, dz0)
+            var bearing = dx * dx + dz * dz > 0.000001f
+                ? MathF.Atan2(dx, dz)
                 : entity.State.Yaw * 9.58738e-05f + MathF.PI;
 
-            var range0 = CombatRules.EnemyProfileFor(entity.Def.Combat).Range;
+            var attackRange = CombatRules.EnemyProfileFor(entity.Def.Combat).Range;
 
             // Measured from the target's centre to the creature's centre.
-            var radius = BodySize.Player.Radius + entity.Def.Body.Radius + range0 * EntityWorld.PlaceReachShare;
+            var radius = BodySize.Player.Radius + entity.Def.Body.Radius + attackRange * EntityWorld.PlaceReachShare;
 
             // This is the angle the body plus the crowded tolerance subtends at this radius. The
             // ratio is clamped to 1, so Asin never sees more than 1 and the width tops out at pi
@@ -1168,20 +1168,20 @@ public sealed class EntityWorld
 
             // This is an insertion sort by bearing. All four parallel arrays move together, so an
             // index names the same creature in each of them.
-            var i2 = i;
-            while (i2 > 0 && _ringAngles[i2 - 1] > angle0)
+            var insertAt = i;
+            while (insertAt > 0 && _ringAngles[insertAt - 1] > bearing)
             {
-                _ringAngles[i2] = _ringAngles[i2 - 1];
-                _ringWidths[i2] = _ringWidths[i2 - 1];
-                _ringRadii[i2] = _ringRadii[i2 - 1];
-                _ringOrder[i2] = _ringOrder[i2 - 1];
-                i2--;
+                _ringAngles[insertAt] = _ringAngles[insertAt - 1];
+                _ringWidths[insertAt] = _ringWidths[insertAt - 1];
+                _ringRadii[insertAt] = _ringRadii[insertAt - 1];
+                _ringOrder[insertAt] = _ringOrder[insertAt - 1];
+                insertAt--;
             }
 
-            _ringAngles[i2] = angle0;
-            _ringWidths[i2] = minWidth;
-            _ringRadii[i2] = radius;
-            _ringOrder[i2] = entity;
+            _ringAngles[insertAt] = bearing;
+            _ringWidths[insertAt] = minWidth;
+            _ringRadii[insertAt] = radius;
+            _ringOrder[insertAt] = entity;
         }
 
         // When the widths add up to more than the whole circle, every one is shrunk to fit.

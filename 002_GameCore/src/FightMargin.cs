@@ -279,12 +279,12 @@ namespace GameCore
                     // the special that follows first.
                     EntitySpecial first = specials[(start + k) % count];
                     EntitySpecial second = specials[(start + k + 1) % count];
-                    int first_cooldown = EntitySpecials.CooldownTicks(first);
+                    int firstCooldown = EntitySpecials.CooldownTicks(first);
 
                     bool holds = EntitySpecials.CooldownTicks(first) > 0;
                     if (holds)
                     {
-                        clear = at + first_cooldown;
+                        clear = at + firstCooldown;
                     }
 
                     // The special's wind-up and sustain before the next blow.

@@ -701,9 +701,9 @@ namespace GameCore
         /// </summary>
         private FishEvent FlopBackIn(uint tick, float fisherX, float fisherZ)
         {
-            float back = _flopToX - _flopFromX;
-            float back2 = _flopToZ - _flopFromZ;
-            Heading = back * back + back2 * back2 > 0.0000001f ? (float)Math.Atan2(back, back2) : Heading;
+            float backX = _flopToX - _flopFromX;
+            float backZ = _flopToZ - _flopFromZ;
+            Heading = backX * backX + backZ * backZ > 0.0000001f ? (float)Math.Atan2(backX, backZ) : Heading;
 
             FlopBacks++;
             Luck = Math.Max(0, Luck - 1);
@@ -755,8 +755,8 @@ namespace GameCore
 
             float fromBearing = (float)Math.Atan2(X - fisherX, Z - fisherZ);
             bool found = false;
-            float found2X = X;
-            float found2Z = Z;
+            float foundX = X;
+            float foundZ = Z;
             float foundNovelty = -1f;
             float foundRadius = 0f;
 
@@ -766,9 +766,9 @@ namespace GameCore
             float[] spreads = { 2.1f, (float)Math.PI };
             for (int ring = 0; ring < rings.Length && !found; ring++)
             {
-                for (int windowing = 0; windowing < spreads.Length && !found; windowing++)
+                for (int spreadIndex = 0; spreadIndex < spreads.Length && !found; spreadIndex++)
                 {
-                    float spread = spreads[windowing];
+                    float spread = spreads[spreadIndex];
                     for (int attempt = 0; attempt < 12; attempt++)
                     {
                         float heading = fromBearing + (NextUnit(ref rng) * 2f - 1f) * spread;
@@ -795,8 +795,8 @@ namespace GameCore
                         if (novelty > foundNovelty)
                         {
                             foundNovelty = novelty;
-                            found2X = x;
-                            found2Z = z;
+                            foundX = x;
+                            foundZ = z;
                             foundRadius = open;
                             found = true;
                         }
@@ -804,8 +804,8 @@ namespace GameCore
                 }
             }
 
-            TargetX = found2X;
-            TargetZ = found2Z;
+            TargetX = foundX;
+            TargetZ = foundZ;
             _nowhereToRun = !found;
             // Only a target with three tiles of water around it counts as open, which lets
             // KeepOffTheBank steer even close to it.

@@ -280,16 +280,16 @@ public sealed class InteractionState
             {
                 if (!entities.TryGet(id, out EntityTable.Known known) || known.Def == null) continue;
 
-                InteractionOption option1 = InteractVerb(known.Def);
-                if (option1 == InteractionOption.None) continue;
-                if (!client.TryGetEntityRenderState(id, out Vector3 at2, out float _)) continue;
+                InteractionOption verb = InteractVerb(known.Def);
+                if (verb == InteractionOption.None) continue;
+                if (!client.TryGetEntityRenderState(id, out Vector3 entityAt, out float _)) continue;
 
-                float distanceSquared = Vector3.DistanceSquared(at2, at);
+                float distanceSquared = Vector3.DistanceSquared(entityAt, at);
                 // Four metres, matching InteractionRules.TalkRange and the entity range used by
                 // TryGetEntityTarget and IsInRange.
                 if (distanceSquared > InteractionRules.TalkRange * InteractionRules.TalkRange) continue;
 
-                Consider(in at, in at2, forwardX, forwardZ, distanceSquared, InteractTarget.Entity(id), option1);
+                Consider(in at, in entityAt, forwardX, forwardZ, distanceSquared, InteractTarget.Entity(id), verb);
             }
 
         if (groundItems != null)
@@ -301,11 +301,11 @@ public sealed class InteractionState
             {
                 if (!groundItems.TryGet(id, out GroundItemTable.Known known)) continue;
 
-                Vector3 at3 = known.Position;
-                float distanceSquared = Vector3.DistanceSquared(at3, at);
+                Vector3 itemAt = known.Position;
+                float distanceSquared = Vector3.DistanceSquared(itemAt, at);
                 if (distanceSquared > pickUpRange * pickUpRange) continue;
 
-                Consider(in at, in at3, forwardX, forwardZ, distanceSquared, InteractTarget.GroundItem(known.GroundItemId), InteractionOption.PickUp);
+                Consider(in at, in itemAt, forwardX, forwardZ, distanceSquared, InteractTarget.GroundItem(known.GroundItemId), InteractionOption.PickUp);
             }
         }
 

@@ -468,7 +468,7 @@ namespace GameCore
             if (vertices.Count == 0 || indices.Count < 3) return null;
 
             float minX = float.PositiveInfinity, maxX = float.NegativeInfinity;
-            float minZ2 = float.PositiveInfinity, maxZ = float.NegativeInfinity;
+            float minZ = float.PositiveInfinity, maxZ = float.NegativeInfinity;
             minY = float.PositiveInfinity;
 
             for (int i = 0; i < vertices.Count; ++i)
@@ -477,14 +477,14 @@ namespace GameCore
                 if (v.X < minX) minX = v.X;
                 if (v.X > maxX) maxX = v.X;
                 if (v.Y < minY) minY = v.Y;
-                if (v.Z < minZ2) minZ2 = v.Z;
+                if (v.Z < minZ) minZ = v.Z;
                 if (v.Z > maxZ) maxZ = v.Z;
             }
 
             // The origin snaps down to a multiple of cellSize, so maps built at one cell size
             // share a lattice.
             originX = MathF.Floor(minX / cellSize) * cellSize;
-            originZ = MathF.Floor(minZ2 / cellSize) * cellSize;
+            originZ = MathF.Floor(minZ / cellSize) * cellSize;
             // One extra column makes room for a maximum that falls exactly on a cell boundary.
             columns = Math.Max(1, (int)MathF.Ceiling((maxX - originX) / cellSize) + 1);
             rows = Math.Max(1, (int)MathF.Ceiling((maxZ - originZ) / cellSize) + 1);

@@ -163,12 +163,12 @@ public sealed partial class WorldHost
         var ground = _world.Collision.SupportHeightAt(groundX, groundZ, state.Position.Y);
         var landing = new Vector3(groundX, ground, groundZ);
         if (!Abilities.IsGroundPointInReach(AbilityId.Leap, in state, landing)
-            || !LeapArc.TryPlan(state.Position, landing, out var apex, out var ticks))
+            || !LeapArc.TryPlan(state.Position, landing, out var launchVelocity, out var ticks))
         {
             return false;
         }
         var profile = CombatRules.ProfileFor(AbilityId.Leap, peer.Equipment, _defs.Items, peer.Skills);
-        _world.SetState(peer.CharacterId, LeapArc.Launch(in state, apex, ticks));
+        _world.SetState(peer.CharacterId, LeapArc.Launch(in state, launchVelocity, ticks));
         peer.Leap = new GroundEffect
         {
             Ability = AbilityId.Leap,

@@ -158,8 +158,8 @@ namespace GameCore {
                 return;
             }
             if (parts.Length == 2 && string.Equals(parts[0], "/hurt", StringComparison.OrdinalIgnoreCase)
-                && int.TryParse(parts[1], out int amount2)) {
-                DamageCharacter(peer.CharacterId, amount2);
+                && int.TryParse(parts[1], out int damage)) {
+                DamageCharacter(peer.CharacterId, damage);
                 return;
             }
             if (parts.Length >= 2 && string.Equals(parts[0], "/tp", StringComparison.OrdinalIgnoreCase)) {
@@ -698,13 +698,13 @@ namespace GameCore {
                 // the wind-up runs out.
                 entity.WindingUp = special;
                 entity.SwingTicks = EntitySpecials.WindUpTicks(special);
-                int special_cooldown = EntitySpecials.CooldownTicks(special);
-                if (special_cooldown > 0) {
-                    entity.SpecialCooldownUntilTick = _world.Tick + (uint)special_cooldown;
+                int specialCooldown = EntitySpecials.CooldownTicks(special);
+                if (specialCooldown > 0) {
+                    entity.SpecialCooldownUntilTick = _world.Tick + (uint)specialCooldown;
                 }
                 entity.SwingTarget = target.CharacterId;
                 entity.StrikeAnnounced = false;
-                EntitySwingMessage twind = new EntitySwingMessage {
+                EntitySwingMessage windUpSwing = new EntitySwingMessage {
                     EntityId = entity.Id,
                     Special = (byte)special,
                     WindUpTicks = (ushort)entity.SwingTicks,
@@ -712,7 +712,7 @@ namespace GameCore {
                         : profile.Range * EntitySpecials.ReachMultiplier(special),
                     Target = target.CharacterId
                 };
-                SendToPeersSeeing(entity.Id, in twind);
+                SendToPeersSeeing(entity.Id, in windUpSwing);
             }
         }
 

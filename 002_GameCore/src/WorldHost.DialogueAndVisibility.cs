@@ -49,12 +49,12 @@ namespace GameCore
                 if (!_world.TryGetState(target.CharacterId, out state)) continue;
 
                 // Striking may change the list of bolts, so start over rather than trust the index.
-                int blowsBefore = _entityBolts.Count;
+                int boltsBefore = _entityBolts.Count;
                 StrikeCharacter(target, bolt.Damage, bolt.Magic, bolt.EntityId);
                 // Setting i to -1 restarts the walk at index 0 after the loop's increment; bolts
                 // already removed are gone, so a restart only revisits bolts that have not yet
                 // landed.
-                if (_entityBolts.Count != blowsBefore) i = -1;
+                if (_entityBolts.Count != boltsBefore) i = -1;
             }
         }
 
@@ -706,16 +706,16 @@ namespace GameCore
             int anotherLandsUp = LargestCatch(shoal);
             // The hold is counted in fish; with 5 fish held, one other line and a largest catch of
             // 1, the sum 5 plus 1 plus 1 is 7, which fits under 8.
-            int sessions = FishIn(station.Storage);
+            int projectedFish = FishIn(station.Storage);
             foreach (KeyValuePair<int, Peer> entry in _peers)
             {
                 Peer other = entry.Value;
                 if (other == peer || other.FishingAt.IsEmpty) continue;
                 if (other.FishingAt.Id != station.EntityId) continue;
                 // Every other line at this stand is counted at this shoal's largest catch.
-                sessions += LargestCatch(shoal);
+                projectedFish += LargestCatch(shoal);
             }
-            return sessions + anotherLandsUp <= 8;
+            return projectedFish + anotherLandsUp <= 8;
         }
 
         private static int LargestCatch(FishingDef shoal)

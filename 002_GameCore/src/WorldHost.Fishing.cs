@@ -694,7 +694,7 @@ public sealed partial class WorldHost
     private int BestToolInBag(Peer peer, ToolKind kind)
     {
         GearDef best = null;
-        for (int slot = 0; slot < ChatCostTicks; slot++)
+        for (int slot = 0; slot < Inventory.SlotCount; slot++)
         {
             ItemStack stack = peer.Inventory.At(slot);
             if (stack.IsEmpty || !_defs.Items.TryGet(stack.ItemId, out ItemDef item))

@@ -378,10 +378,9 @@ namespace GameCore
             if (!_peersByCharacter.TryGetValue(characterId, out peer)) return false;
             ItemDef def;
             if (!_defs.Items.TryGet(itemId, out def)) return false;
-            int overflow;
             // Returns false when the item cannot be added, and in that case no inventory update is
             // sent.
-            if (!peer.Inventory.TryAdd(def, quantity, out overflow)) return false;
+            if (!peer.Inventory.TryAdd(def, quantity, out _)) return false;
             SendInventory(peer);
             return true;
         }
@@ -442,8 +441,7 @@ namespace GameCore
             // costs an item.
             if (!peer.Cooldowns.CanEat(_world.Tick)) return;
 
-            int overflow;
-            if (!peer.Inventory.TryRemoveOne(bagSlot, out overflow)) return;
+            if (!peer.Inventory.TryRemoveOne(bagSlot, out _)) return;
             SendInventory(peer);
             HealCharacter(peer.CharacterId, consumable.HealAmount);
             // Eating also starts the global cooldown, for the same number of ticks that chat
@@ -639,37 +637,37 @@ namespace GameCore
                 OreField field = _oreFields[f];
                 InteractableDef def;
                 if (!_defs.Interactables.TryGet(field.DefId, out def)) continue;
-                OreFieldDef deals = def as OreFieldDef;
-                if (deals == null) continue;
+                OreFieldDef oreField = def as OreFieldDef;
+                if (oreField == null) continue;
                 // A field never holds more live veins than it has spots.
-                int dealAt = Math.Min(deals.LiveCount, field.Spots.Count);
-                for (int i = 0; i < dealAt; i++) DealVein(field, deals, vacated: 0);
+                int veinsToDeal = Math.Min(oreField.LiveCount, field.Spots.Count);
+                for (int i = 0; i < veinsToDeal; i++) DealVein(field, oreField, vacated: 0);
             }
         }
 
         /// <summary>
         /// Picks a free spot and a vein and puts them in. Returns false when either is missing.
         /// </summary>
-        bool DealVein(OreField field, OreFieldDef deals, int vacated)
+        bool DealVein(OreField field, OreFieldDef oreField, int vacated)
         {
             // _freeSpots is a shared scratch list and is rebuilt on every deal.
             _freeSpots.Clear();
             for (int i = 0; i < field.Spots.Count; i++)
                 if (!_dealtVeins.ContainsKey(field.Spots[i])) _freeSpots.Add(field.Spots[i]);
             int spotIndex = OreFieldRules.ChooseSpot(_freeSpots, vacated, ref _oreRng);
-            int veinIndex = OreFieldRules.PickVein(deals.Veins, ref _oreRng);
+            int veinIndex = OreFieldRules.PickVein(oreField.Veins, ref _oreRng);
             // With no free spot or no pickable vein, nothing is dealt. The field then runs one
             // vein short until a later move deals again.
             if (spotIndex < 0 || veinIndex < 0) return false;
 
-            OreFieldVein pick = deals.Veins[veinIndex];
+            OreFieldVein pick = oreField.Veins[veinIndex];
             var vein = new DealtVein
             {
                 Spot = _freeSpots[spotIndex],
                 Field = field,
                 VeinDefId = pick.VeinDefId,
                 Share = pick.Share,
-                MovesAtTick = _world.Tick + (uint)OreFieldRules.StayTicks(deals.StayTicks, ref _oreRng),
+                MovesAtTick = _world.Tick + (uint)OreFieldRules.StayTicks(oreField.StayTicks, ref _oreRng),
             };
             // A dealt vein starts with an empty Taken map, so every character's share is fresh on
             // a newly dealt vein.
@@ -688,9 +686,9 @@ namespace GameCore
             _transport.BroadcastVein(new VeinMessage { PlacementId = vein.Spot, VeinDefId = 0 });
 
             InteractableDef def;
-            OreFieldDef deals;
-            if (_defs.Interactables.TryGet(vein.Field.DefId, out def) && (deals = def as OreFieldDef) != null)
-                DealVein(vein.Field, deals, vacated: vein.Spot);
+            OreFieldDef oreField;
+            if (_defs.Interactables.TryGet(vein.Field.DefId, out def) && (oreField = def as OreFieldDef) != null)
+                DealVein(vein.Field, oreField, vacated: vein.Spot);
         }
 
         /// <summary>The vein dealt under this placement right now, for everything that names its target.</summary>

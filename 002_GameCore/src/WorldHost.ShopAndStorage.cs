@@ -699,7 +699,7 @@ public sealed partial class WorldHost
     {
         refusal = InteractionEnd.Unavailable;
         if (!_stations.TryGetValue(entityId, out station)
-            || !_entities.TryGet(station.EntityId, out var egg))
+            || !_entities.TryGet(station.EntityId, out var stationEntity))
         {
             station = null;
             return false;
@@ -712,7 +712,7 @@ public sealed partial class WorldHost
             return false;
         }
         if (!_world.TryGetState(peer.CharacterId, out var hero)
-            || !WithinStationRange(in hero.Position, egg, range))
+            || !WithinStationRange(in hero.Position, stationEntity, range))
         {
             station = null;
             refusal = InteractionEnd.OutOfRange;
