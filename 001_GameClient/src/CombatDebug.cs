@@ -363,13 +363,13 @@ namespace GameClient
             if (range <= 0f)
                 return;
 
-            float watch = CombatRules.ReachBetween(range, entity.Def.Body, BodySize.Player);
+            float aggroReach = CombatRules.ReachBetween(range, entity.Def.Body, BodySize.Player);
             // Must use the same rule as the ring in LateUpdate, horizontal distance from home
             // against the leash, or the panel and the world view would disagree.
             bool watching = fromHome <= leash;
 
-            _lines.Add($"   aggro: {watch:0.##}m " +
-                       $"({(distance <= watch ? "YOU ARE INSIDE IT" : "you are outside it")})  " +
+            _lines.Add($"   aggro: {aggroReach:0.##}m " +
+                       $"({(distance <= aggroReach ? "YOU ARE INSIDE IT" : "you are outside it")})  " +
                        $"authored {range:0.##}m");
 
             if (!watching)

@@ -294,7 +294,7 @@ namespace GameClient
             // Check gives the reason a single craft would fail; CountMakeable gives how many can
             // be made now, and drives the All button.
             CraftEnd can = CraftingSession.Check(recipe, Bag, Skills, items);
-            int spare = CraftingSession.CountMakeable(recipe, Bag, Skills, items);
+            int makeable = CraftingSession.CountMakeable(recipe, Bag, Skills, items);
 
             VisualElement row = new VisualElement();
             row.AddToClassList("recipe");
@@ -362,10 +362,10 @@ namespace GameClient
             actions.Add(one);
 
             // The count shows only above one, since "All (1)" would do the same as Make.
-            Button all = new Button { text = spare > 1 ? string.Format("All ({0})", spare) : "All" };
+            Button all = new Button { text = makeable > 1 ? string.Format("All ({0})", makeable) : "All" };
             all.AddToClassList("recipe__button");
             // Dimmed below two, as it would make no more than Make does, but still clickable.
-            all.EnableInClassList("recipe__button--dim", spare < 2);
+            all.EnableInClassList("recipe__button--dim", makeable < 2);
             all.clicked += () => _session.TryCraftAll(client, recipe);
             actions.Add(all);
 

@@ -612,17 +612,17 @@ namespace GameClient
             RefreshName(client);
 
             var skills = Skills;
-            var rev = skills != null ? skills.TotalXp : 0L;
+            var totalXp = skills != null ? skills.TotalXp : 0L;
             // Skips the repaint unless the loadout version, the total skill XP or the client has
             // changed. Total XP is the only sign of a skill change read here, so anything that
             // moves skills without moving XP is not repainted.
-            if (_painted == _loadout.Version && _paintedXp == rev && ReferenceEquals(_paintedFor, client))
+            if (_painted == _loadout.Version && _paintedXp == totalXp && ReferenceEquals(_paintedFor, client))
             {
                 return;
             }
 
             _painted = _loadout.Version;
-            _paintedXp = rev;
+            _paintedXp = totalXp;
             _paintedFor = client;
 
             RefreshSquares(client);
@@ -635,7 +635,7 @@ namespace GameClient
             {
                 var square = _squares[i];
 
-                var worn = _loadout.TryGetWorn(client, square.Slot, out var index, out var def);
+                var worn = _loadout.TryGetWorn(client, square.Slot, out var itemId, out var def);
                 // An empty square is disabled, so it neither clicks nor looks clickable.
                 square.Root.SetEnabled(worn);
                 square.Well.EnableInClassList("slot--empty", !worn);
@@ -656,9 +656,9 @@ namespace GameClient
                 else
                 {
                     square.Icon.style.backgroundImage = StyleKeyword.None;
-                    // A worn item with no definition is shown by its index, as "Item 12?", so the
+                    // A worn item with no definition is shown by its id, as "Item 12?", so the
                     // square is never blank.
-                    square.Name.text = def != null ? def.DisplayName : $"Item {index}?";
+                    square.Name.text = def != null ? def.DisplayName : $"Item {itemId}?";
                 }
             }
         }
@@ -724,12 +724,12 @@ namespace GameClient
 
         string HoverText(EquipSlot slot)
         {
-            if (!_loadout.TryGetWorn(_runner.ActiveClient, slot, out var index, out var def))
+            if (!_loadout.TryGetWorn(_runner.ActiveClient, slot, out var itemId, out var def))
             {
                 return string.Empty;
             }
 
-            return (def != null ? def.DisplayName : $"Item {index}?") + " — click to take it off";
+            return (def != null ? def.DisplayName : $"Item {itemId}?") + " — click to take it off";
         }
 
         void Say(string text)
@@ -740,13 +740,13 @@ namespace GameClient
 
         void ShowWornTooltip(EquipSlot slot, VisualElement anchor)
         {
-            if (!_loadout.TryGetWorn(_runner.ActiveClient, slot, out var index, out var def))
+            if (!_loadout.TryGetWorn(_runner.ActiveClient, slot, out var itemId, out var def))
             {
                 _tooltip.Hide();
                 return;
             }
 
-            _tooltip.Show(def, index, anchor);
+            _tooltip.Show(def, itemId, anchor);
         }
 
         void Show(bool visible)

@@ -406,11 +406,11 @@ namespace GameClient
         /// <summary>A leap that missed the bank: a flop at the same pace as it left it (term 309).</summary>
         private static Vector3 OnTheBank(in GameCore.FishSample fish, float surface, CollisionWorld collision, out int hop)
         {
-            // One flop every 10 ticks; hop counts whole flops and apex is the fraction through the
+            // One flop every 10 ticks; hop counts whole flops and flopPhase is the fraction through the
             // current one.
             float flops = fish.ModeTicks / 10f;
             hop = Mathf.FloorToInt(flops);
-            float apex = flops - hop;
+            float flopPhase = flops - hop;
             float airborne = 0.6f;
 
             // Every hop after the first rises and falls in the first part of its beat,
@@ -422,7 +422,7 @@ namespace GameClient
             float height = FlopHeight * Mathf.Sqrt(Mathf.Max(1f, FishingRules.FlopLength(reach) / 0.55f));
             // Hop 0 stays on the ground; later hops are airborne only for the first 60% of each
             // beat.
-            float shown = hop > 0 && apex < airborne ? Mathf.Sin(apex / airborne * Mathf.PI) * height : 0f;
+            float shown = hop > 0 && flopPhase < airborne ? Mathf.Sin(flopPhase / airborne * Mathf.PI) * height : 0f;
 
             // Lifted 0.05 above the ground so the body does not sink into it.
             return new Vector3(fish.X, GroundAt(fish.X, fish.Z, surface, collision) + 0.05f + shown, fish.Z);

@@ -193,8 +193,8 @@ namespace GameClient
                 // The wedge's leading edge sits at the elapsed share of the turn: fraction 0.25
                 // puts it at 270 degrees (9 o'clock), and the fill runs from there clockwise back
                 // round to 12, a quarter of the circle.
-                float to = (1f - Mathf.Clamp01(_fraction)) * 360f;
-                Vector2 leading = OnEdge(centre, to);
+                float leadingDegrees = (1f - Mathf.Clamp01(_fraction)) * 360f;
+                Vector2 leading = OnEdge(centre, leadingDegrees);
 
                 Painter2D painter = context.painter2D;
 
@@ -205,10 +205,10 @@ namespace GameClient
                 // The corners in clockwise order from 12: top right, bottom right, bottom left,
                 // top left. Only those still ahead of the leading edge belong to the wedge.
                 float corner = Mathf.Atan2(width / 2f, height / 2f) * Mathf.Rad2Deg;
-                AddCornerIfPast(painter, to, corner, new Vector2(width, 0f));
-                AddCornerIfPast(painter, to, 180f - corner, new Vector2(width, height));
-                AddCornerIfPast(painter, to, 180f + corner, new Vector2(0f, height));
-                AddCornerIfPast(painter, to, 360f - corner, Vector2.zero);
+                AddCornerIfPast(painter, leadingDegrees, corner, new Vector2(width, 0f));
+                AddCornerIfPast(painter, leadingDegrees, 180f - corner, new Vector2(width, height));
+                AddCornerIfPast(painter, leadingDegrees, 180f + corner, new Vector2(0f, height));
+                AddCornerIfPast(painter, leadingDegrees, 360f - corner, Vector2.zero);
                 painter.LineTo(new Vector2(width / 2f, 0f));
                 painter.ClosePath();
                 painter.Fill();
@@ -481,9 +481,9 @@ namespace GameClient
             _window.Add(_ghost);
 
             // One charge cell at most per ability kind, for the abilities riding on the current fight.
-            for (int rider = 0; rider < Abilities.All.Length; rider++)
+            for (int chargeIndex = 0; chargeIndex < Abilities.All.Length; chargeIndex++)
             {
-                VisualElement slot = _window.Q<VisualElement>(string.Format("hud-charge-{0}", rider + 1));
+                VisualElement slot = _window.Q<VisualElement>(string.Format("hud-charge-{0}", chargeIndex + 1));
                 if (slot == null) { break; }
 
                 Label name = UiShell.NewLabel("hud-charge__name");

@@ -373,8 +373,8 @@ namespace GameClient
         {
             var entities = Entities();
             return session.Station.Kind == TargetKind.Entity && entities != null
-                && entities.TryGet(session.Station.Id, out var ed) && !string.IsNullOrEmpty(ed.DisplayName)
-                ? ed.DisplayName : null;
+                && entities.TryGet(session.Station.Id, out var station) && !string.IsNullOrEmpty(station.DisplayName)
+                ? station.DisplayName : null;
         }
 
         string PondName(WorldClient client, FishingSession session)

@@ -556,7 +556,7 @@ namespace GameClient
             // A drag ends in a move, a drop or a sale, or in nothing at all.
             if (_menu.IsDragging)
             {
-                int offTarget = SlotAt(point);
+                int overSlot = SlotAt(point);
                 // Off the grid but still over the window or the menu is not a drop.
                 bool onPanel = Within(_window, point) || Within(_menuBox, point);
                 // ContainsPointer, not the window's own rect: a drag INTO the shop has to land in the
@@ -564,7 +564,7 @@ namespace GameClient
                 bool atCounter = counter != null && counter.ContainsPointer(GuiPointer());
                 if (_menu.TryResolveDrag(
                         _backpack.Own,
-                        offTarget,
+                        overSlot,
                         onPanel,
                         atCounter,
                         out ItemRequest dragged) && client != null)

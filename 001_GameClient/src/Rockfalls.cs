@@ -235,7 +235,7 @@ namespace GameClient
 
                 // An interruption short of the full cast means it was broken: the rock shrinks
                 // away without falling.
-                if (_entities.TryGetInterrupted(rock.EntityId, out EntitySpecial _, out float fraction) && fraction < 1f)
+                if (_entities.TryGetInterrupted(rock.EntityId, out EntitySpecial _, out float secondsAgo) && secondsAgo < 1f)
                 {
                     rock.Phase = State.Shrinking;
                 }

@@ -158,18 +158,18 @@ namespace GameClient
                 if (!client.Defs.TryGet(placement.DefId, out var def)
                     || def.Behaviour != InteractableBehaviour.Fish) continue;
 
-                var hc = placement.Position.ToUnity();
+                var shoalCentre = placement.Position.ToUnity();
                 // The placement's own point first, then rings out to its reach. The disc reaches
                 // what the rod can be cast at, so a ring standing on land under its own centre is
                 // still drawn somewhere true (recorded 2026-07-27: the blarg_shoal and all three
                 // duck ponds drew none).
-                if (!TryWaterSurfaceNear(collision, hc, placement.Radius, out var surfaceY))
+                if (!TryWaterSurfaceNear(collision, shoalCentre, placement.Radius, out var surfaceY))
                 {
                     // Was silent, which read as the shoal simply having no ripple
                     // (recorded 2026-07-27). Named so the next one is findable rather than
                     // another guess about why it is not there.
                     Debug.LogWarning(
-                        $"ShoalRipple: shoal '{def.Key}' at {hc} has no water within its {placement.Radius}m " +
+                        $"ShoalRipple: shoal '{def.Key}' at {shoalCentre} has no water within its {placement.Radius}m " +
                         "reach — no ripple drawn. Check the WaterVolumeAuthoring body reaches the placement.");
                     continue;
                 }

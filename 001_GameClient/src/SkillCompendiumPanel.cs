@@ -580,11 +580,11 @@ namespace GameClient
                 ? (overall ? string.Empty : Skill.DisplayName(_tab) + " hiscores")
                 : (overall ? "Skills" : "Unlocks");
             SetText(_listHeading, heading, ref _paintedListHeading);
-            bool boss = !overall && !board && _collection.HasCollection(_tab);
-            bool isCollection = boss && _collectionView;
+            bool hasCollectionViews = !overall && !board && _collection.HasCollection(_tab);
+            bool isCollection = hasCollectionViews && _collectionView;
             // On a skill that has a collection, the view buttons take the heading's place.
-            Display(_listHeading, !(board && overall) && !boss);
-            Display(_views, boss);
+            Display(_listHeading, !(board && overall) && !hasCollectionViews);
+            Display(_views, hasCollectionViews);
             _viewUnlocks?.EnableInClassList("compendium__sort--selected", !isCollection);
             _viewCollection?.EnableInClassList("compendium__sort--selected", isCollection);
             Display(_collectionCount, isCollection);

@@ -208,20 +208,20 @@ namespace GameClient
         {
             foreach (var canvas in Object.FindObjectsByType<Canvas>(FindObjectsInactive.Include))
             {
-                var wasBuilt = canvas.transform.Find(RetiredWindowName);
+                var retiredWindow = canvas.transform.Find(RetiredWindowName);
                 // Inactive leftovers are skipped so each run warns only about a window that was
                 // actually drawing.
-                if (wasBuilt == null || !wasBuilt.gameObject.activeSelf)
+                if (retiredWindow == null || !retiredWindow.gameObject.activeSelf)
                 {
                     continue;
                 }
-                wasBuilt.gameObject.SetActive(false);
+                retiredWindow.gameObject.SetActive(false);
                 Debug.LogWarning(
                     $"Switched off a leftover '{RetiredWindowName}' object under '{canvas.name}'. It is the uGUI skills window, which " +
                     "this panel replaced — its script is gone, so nothing was left to hide it and it would have drawn over the game " +
                     "forever. Delete the object from the scene; Prividor ▸ Build Skills Panel no longer exists and nothing will " +
                     "rebuild it.",
-                    wasBuilt.gameObject);
+                    retiredWindow.gameObject);
             }
         }
 

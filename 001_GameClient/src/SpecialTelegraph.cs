@@ -101,9 +101,9 @@ namespace GameClient
                 if (!_entities.TryGetWindUp(id, out float progress, out EntitySpecial special, out float reach))
                 {
                     // No wind-up: a sustained special fills once per pulse instead.
-                    live = _entities.TryGetSustained(id, out special, out reach, out float start, out float now);
+                    live = _entities.TryGetSustained(id, out special, out reach, out float secondsLeft, out float totalSeconds);
                     // progress is the fill fraction, 0..1.
-                    progress = live ? PulseProgress(special, now - start) : 0f;
+                    progress = live ? PulseProgress(special, totalSeconds - secondsLeft) : 0f;
                 }
 
                 if (special == EntitySpecial.None || !EntitySpecials.HasGroundCone(special) ||

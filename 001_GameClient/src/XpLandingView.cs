@@ -682,7 +682,7 @@ namespace GameClient
 
             // Travel time is squared, so lights start slowly off the burst and speed into the bar.
             float u = Mathf.Clamp01((float)((t - spark.Depart) / (spark.Arrive - spark.Depart)));
-            float eased2 = u * u;
+            float travel = u * u;
 
             /* The bow runs along the line's normal, turned to point up the screen (screen y points
                down) */
@@ -696,9 +696,9 @@ namespace GameClient
             // bow upward on screen.
             if (normal.y > 0f) normal = -normal;
 
-            Vector2 control1 = (popout + target) * 0.5f + normal * spark.Bend;
-            float inv = 1f - eased2;
-            return inv * inv * popout + 2f * inv * eased2 * control1 + eased2 * eased2 * target;
+            Vector2 control = (popout + target) * 0.5f + normal * spark.Bend;
+            float inv = 1f - travel;
+            return inv * inv * popout + 2f * inv * travel * control + travel * travel * target;
         }
 
         private static void Place(VisualElement element, Vector2 centre, float size, float opacity)
