@@ -27,7 +27,7 @@ for (int i = 0; i < args.Length; i++)
     }
 }
 string root = ProjectRoot();
-contentPath ??= root == null ? null : Path.Combine(root, "001_GameClient", "Assets", "StreamingAssets", "world.collision");
+contentPath ??= root == null ? null : Path.Combine(root, "GameClient", "Assets", "StreamingAssets", "world.collision");
 defsPath ??= root == null ? null : Path.Combine(root, "Content", "defs.server");
 
 var host = new WorldServerHost(secret, WorldServerHost.LoadContent(contentPath), WorldServerHost.LoadDefs(defsPath), debugCommands, feedbackPoints);

@@ -20,7 +20,7 @@ public class CollisionDataTests
     [Fact]
     public void TheShippedWorldIsWrittenBackByteForByte()
     {
-        byte[] shipped = File.ReadAllBytes(ContentTests.Shipped("001_GameClient/Assets/StreamingAssets/world.collision"));
+        byte[] shipped = File.ReadAllBytes(ContentTests.Shipped("GameClient/Assets/StreamingAssets/world.collision"));
         WorldContent world = CollisionData.Read(new MemoryStream(shipped));
 
         var written = new MemoryStream();

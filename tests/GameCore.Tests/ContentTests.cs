@@ -11,7 +11,7 @@ namespace GameCore.Tests;
 public class ContentTests
 {
     private const string ServerDefs = "Content/defs.server";
-    private const string ClientDefs = "001_GameClient/Assets/StreamingAssets/defs.client";
+    private const string ClientDefs = "GameClient/Assets/StreamingAssets/defs.client";
 
     // The repository root is the folder holding Game.sln, above the test binaries or, when they
     // are built elsewhere, above this file.
@@ -31,7 +31,7 @@ public class ContentTests
 
     private static WorldHost Host(out WorldContent world, out ContentDefs defs)
     {
-        using (FileStream file = File.OpenRead(Shipped("001_GameClient/Assets/StreamingAssets/world.collision")))
+        using (FileStream file = File.OpenRead(Shipped("GameClient/Assets/StreamingAssets/world.collision")))
             world = CollisionData.Read(file);
         defs = Defs(ServerDefs, DefFileHalf.SimulationOnly);
         return new WorldHost(new World(world.Collision), new LoopbackTransport(0), new MemoryCharacterStore(), world, defs);

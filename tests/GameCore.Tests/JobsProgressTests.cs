@@ -14,7 +14,7 @@ public class JobsProgressTests
     public void AMemberAheadSyncsBackToTheStepTheOtherStandsOnButNobodySyncsForward()
     {
         WorldContent world;
-        using (FileStream file = File.OpenRead(Shipped("001_GameClient/Assets/StreamingAssets/world.collision")))
+        using (FileStream file = File.OpenRead(Shipped("GameClient/Assets/StreamingAssets/world.collision")))
             world = CollisionData.Read(file);
         ContentDefs defs;
         using (FileStream file = File.OpenRead(Shipped("Content/defs.server")))

@@ -17,7 +17,7 @@ public static class Program
 
     public static void Main(string[] args)
     {
-        string path = args.Length > 0 ? args[0] : Path.Combine("001_GameClient", "Assets", "StreamingAssets", "world.collision");
+        string path = args.Length > 0 ? args[0] : Path.Combine("GameClient", "Assets", "StreamingAssets", "world.collision");
         WorldContent content = Build();
         using (FileStream file = File.Create(path)) CollisionData.Write(file, content);
         Console.WriteLine($"Wrote {path}: hash {content.ContentHash:x16}.");

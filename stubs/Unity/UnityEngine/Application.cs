@@ -22,7 +22,7 @@ namespace UnityEngine
         public static bool isFocused => true;
         public static int targetFrameRate { get; set; } = -1;
 
-        /// The client's Assets folder: UNITY_DATA_PATH if set, else the first `001_GameClient/Assets`
+        /// The client's Assets folder: UNITY_DATA_PATH if set, else the first `GameClient/Assets`
         /// found walking up from the program's folder or the current directory.
         public static string dataPath => s_dataPath ??= FindDataPath();
 
@@ -53,14 +53,14 @@ namespace UnityEngine
             string fromEnvironment = Environment.GetEnvironmentVariable("UNITY_DATA_PATH");
             if (!string.IsNullOrEmpty(fromEnvironment)) return Path.GetFullPath(fromEnvironment);
             string[] starts = { AppContext.BaseDirectory, Environment.CurrentDirectory };
-            foreach (string relative in new[] { Path.Combine("001_GameClient", "Assets"), "001_GameClient" })
+            foreach (string relative in new[] { Path.Combine("GameClient", "Assets"), "GameClient" })
             {
                 foreach (string start in starts)
                 {
                     for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                     {
                         string candidate = Path.Combine(dir.FullName, relative);
-                        if (Directory.Exists(candidate)) return Path.Combine(dir.FullName, "001_GameClient", "Assets");
+                        if (Directory.Exists(candidate)) return Path.Combine(dir.FullName, "GameClient", "Assets");
                     }
                 }
             }
