@@ -266,8 +266,13 @@ namespace GameClient
             // The ability on the pressed slot, for the reach check and the refusal line.
             AbilityId pressed = _abilities.At(slot);
 
-            // A press at a selected target beyond the ability's reach is refused here rather than sent.
-            if (casting && IsOutOfReach(client, pressed)) refusal = HotbarRefusal.OutOfReach;
+            // A press at a selected target beyond the ability's reach is refused here rather than sent;
+            // a basic attack still goes out, as the server's answer is its only "too far" line.
+            if (casting && IsOutOfReach(client, pressed))
+            {
+                refusal = HotbarRefusal.OutOfReach;
+                casting = pressed == AbilityId.BasicAttack;
+            }
 
             // Refused presses are counted too, so PressCount and LastRefusal report every press,
             // not only the ones that went out.
